@@ -1,0 +1,16 @@
+// Stand-in for Il2CppSystem.Object and Il2CppSystem.Type: the game runtime's object root, and a type's name.
+namespace Il2CppSystem
+{
+    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public Type GetIl2CppType() => new Type(GetType());
+    }
+
+    public class Type
+    {
+        readonly System.Type type;
+        public Type(System.Type type) => this.type = type;
+        public string Name => type.Name;
+        public string FullName => type.FullName;
+    }
+}
