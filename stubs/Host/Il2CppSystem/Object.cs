@@ -14,3 +14,15 @@ namespace Il2CppSystem
         public string FullName => type.FullName;
     }
 }
+
+namespace Il2CppSystem
+{
+    // Stand-in for an Il2Cpp delegate: it wraps the managed delegate that DelegateSupport.ConvertDelegate
+    // or an implicit conversion hands it. Every game and UI Toolkit delegate type derives from it.
+    public class Delegate : Object
+    {
+        public System.Delegate Managed { get; set; }
+
+        public object DynamicInvoke(params object[] args) => Managed?.DynamicInvoke(args);
+    }
+}
