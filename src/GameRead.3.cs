@@ -236,37 +236,37 @@ static partial class GameRead
 
         TypedValue happiness = Of("HappinessTraining");
         // The readable names of the intensity rows are passed to RecommendedIntensity. The first
-        // of them becomes FirstTeamChoice, which is null when the list is empty.
+        // of them becomes AutomaticIntensity, which is null when the list is empty.
         var rows2 = Rows(Of("PlayerTraining.IndividualTrainingIntensityList"));
         List<string> onTeam = [.. rows2.Select(RowName)];
         string shown = Words("PlayerTraining.TrainingIntensityOrRest.IndividualTrainingIntensityRow.DisplayValue");
         return new(
-            Ref: person,
+            Reference: person,
             Person: ReferenceField(person, 1685218662u) ?? 0,
             Name: Words("Name"),
             Age: Whole(Of("Age")),
-            Position: Words("PositionCombinedString"),
+            Positions: Words("PositionCombinedString"),
             Condition: Whole(Of("Condition")),
             Sharpness: Whole(Of("Sharpness")),
-            FocusLine: ScreenWeek.ReadableName(FieldByName(happiness, "Description")) ?? "",
-            WhyHappy: FirstReason(FieldById(happiness, HappyField)),
-            WhyComplains: FirstReason(FieldById(happiness, ComplaintField)),
-            WorkloadOpinion: Words("PlayerTraining.Workload"),
-            ActualRating: GameData.Decimal(Of("PlayerTraining.TrainingRating")),
+            Happiness: ScreenWeek.ReadableName(FieldByName(happiness, "Description")) ?? "",
+            HappyReason: FirstReason(FieldById(happiness, HappyField)),
+            Complaint: FirstReason(FieldById(happiness, ComplaintField)),
+            Workload: Words("PlayerTraining.Workload"),
+            Rating: GameData.Decimal(Of("PlayerTraining.TrainingRating")),
             Focus: Words("PlayerTraining.AdditionalFocus.IndividualTrainingType.Name"),
-            FocusIsFixed: GameData.IsTrue(Of("PlayerTraining.AdditionalFocus.CanEdit")),
-            NewPosition: Words("PlayerTraining.TrainingPosition.NewPositionAndRoleRow.DisplayValue"),
-            PositionRead: Words("PlayerTraining.TrainingPosition.NewPositionSuitabilityString"),
-            PositionIsFixed: GameData.IsTrue(Of("PlayerTraining.TrainingPosition.CanEdit")),
-            OutOfPositionPick: Words("PlayerTraining.OOPTraining.IndividualOOPTrainingRole.Name"),
+            CanFocus: GameData.IsTrue(Of("PlayerTraining.AdditionalFocus.CanEdit")),
+            RoleIn: Words("PlayerTraining.TrainingPosition.NewPositionAndRoleRow.DisplayValue"),
+            Suitability: Words("PlayerTraining.TrainingPosition.NewPositionSuitabilityString"),
+            CanRole: GameData.IsTrue(Of("PlayerTraining.TrainingPosition.CanEdit")),
+            RoleOut: Words("PlayerTraining.OOPTraining.IndividualOOPTrainingRole.Name"),
             Intensity: shown,
-            IntensityIsFixed: GameData.IsTrue(Of("PlayerTraining.TrainingIntensityOrRest.CanEdit")),
-            RecommendedIntensity: IndividualRules.RecommendedIntensity(shown, onTeam,
+            CanIntensity: GameData.IsTrue(Of("PlayerTraining.TrainingIntensityOrRest.CanEdit")),
+            IntensityWanted: IndividualRules.RecommendedIntensity(shown, onTeam,
                 GameData.Number(Of("PlayerTraining.TrainingIntensityOrRest.IntensityRecommendation")) ?? 0),
             BestPosition: GameData.Number(Of("coachbestposition")) ?? 0,
             Attributes: [.. attributes],
             Focuses: [.. FocusChoices(Of("PlayerTraining.IndividualTrainingAdditionalFocusList"))],
-            FirstTeamChoice: onTeam.FirstOrDefault());
+            AutomaticIntensity: onTeam.FirstOrDefault());
     }
 
     /// <summary>

@@ -282,11 +282,10 @@ namespace TrainingAssistant {
             var name = names.Where((candidate, i) => i == slot).FirstOrDefault() ?? "";
             var effectiveness = Get(values, t + ".TacticalEffectiveness");
             // Each AreaFields entry supplies a label and a sub-path under TacticalEffectiveness,
-            // from which Grade, Value and ReasonText are read.
+            // from which Grade and Value are read.
             var areas = AreaFields.Select(f => new AreaScore(f.Item1, Whole(GameData.Navigate(effectiveness, f.Item2 + ".Grade")),
-                (float)(GameData.Number(GameData.Navigate(effectiveness, f.Item2 + ".Value")) ?? 0),
-                GameData.Navigate(effectiveness, f.Item2 + ".ReasonText")?.AsString() ?? "")).ToList();
-            float score(string field) => (float)(GameData.Number(GameData.Navigate(effectiveness, field)) ?? 0);
+                Whole(GameData.Navigate(effectiveness, f.Item2 + ".Value")))).ToList();
+            int score(string field) => Whole(GameData.Navigate(effectiveness, field));
             // In-possession positions that read as 0 are dropped, so the list can hold fewer than
             // eleven entries.
             return new TacticFacts(names.ElementAtOrDefault(slot) ?? "", name, slot, Get(values, t + ".MentalityString")?.AsString() ?? "",

@@ -12,7 +12,7 @@ namespace TrainingAssistant;
 /// </summary>
 internal record MentoringGroupFacts(
     string Name,
-    IReadOnlyList<string> Players,
+    IReadOnlyList<string> PlayerNames,
     IReadOnlyList<long> PlayerIds);
 
 internal record MentoringFacts(

@@ -272,7 +272,7 @@ internal static partial class PlanWindow
                     return null;
                 }
 
-                if (Harvest == PlanType.Individual)
+                if (Harvest == HarvestLevel.Off)
                 {
                     return Place?.RoleIn;
                 }
@@ -290,7 +290,7 @@ internal static partial class PlanWindow
                     return null;
                 }
 
-                if (Harvest == PlanType.Individual)
+                if (Harvest == HarvestLevel.Off)
                 {
                     return Place?.RoleOut;
                 }
@@ -307,7 +307,7 @@ internal static partial class PlanWindow
         {
             get
             {
-                if (Harvest == PlanType.Individual || Facts.AutomaticIntensity == null)
+                if (Harvest == HarvestLevel.Off || Facts.AutomaticIntensity == null)
                 {
                     return Facts.IntensityWanted;
                 }

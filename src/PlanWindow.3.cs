@@ -277,7 +277,7 @@ internal static partial class PlanWindow
             Fixtures: FixturesOf(week), Type: type, Objective: objective, Areas: areas,
             Youth: IsYouth, AgeGroup: current.Team.AgeGroup,
             BondingSessions: BondingOf(week), Focus: focus, Harvest: Harvest,
-            WeekIndex: week.DayNumber / 7)).Days;
+            WeekNumber: week.DayNumber / 7)).Days;
         // The hand value is null when the week has no edits, and the built days go through
         // unchanged.
         plan.HandEdited.TryGetValue(Key(week), out var hand);

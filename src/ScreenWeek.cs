@@ -64,7 +64,7 @@ internal static class ScreenWeek
     /// The year and month a heading names: its four-digit year and the longest month name found in it. Each entry of
     /// the month names may hold several forms split by '|'; their position counts modulo twelve.
     /// </summary>
-    public static (int, int)? MonthOf(string? words, IReadOnlyList<string>? monthNames = null)
+    public static (int year, int month)? MonthOf(string? words, IReadOnlyList<string>? monthNames = null)
     {
         if (string.IsNullOrEmpty(words))
             return null;

@@ -7,4 +7,4 @@ namespace TrainingAssistant;
 internal readonly record struct Session(
     int Id, string Name, SessionGroup Group,
     int Condition, int Fatigue, int Injury, int Sharpness, int Happiness,
-    int MaxPerWeek, bool IgnoresGroupLimit);
+    int MaxPerWeek, bool Assignable);

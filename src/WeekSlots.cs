@@ -55,9 +55,9 @@ internal static class WeekSlots
         week > today;
 
     // the slots of the remaining days of the week, to write into the save
-    public static List<(DateOnly Date, int Slot, int Unit)> ToWrite(DateOnly week, int[][] days, DateOnly today)
+    public static List<(DateOnly Date, int Slot, int Session)> ToWrite(DateOnly week, int[][] days, DateOnly today)
     {
-        var output = new List<(DateOnly Date, int Slot, int Unit)>();
+        var output = new List<(DateOnly Date, int Slot, int Session)>();
         for (var day = 0; day < days.Length; day++)
         {
             var current = week.AddDays(day);

@@ -64,17 +64,17 @@ static class WeekView
     {
         // The order of checks matters. Rest on an ordinary day gets a lighter grey, while rest on
         // a match day falls through to the darker grey that travel shares.
-        if (id == Tactics.Rest && !onMatchDay)
+        if (id == SessionCatalog.Rest && !onMatchDay)
         {
             return (Ui.Hex("#a6a6a6"), Ui.Hex("#474747"), Ui.Hex("#5c5c5c"), Ui.Plain);
         }
 
-        if (id == Tactics.Rest || id == Tactics.Travel)
+        if (id == SessionCatalog.Rest || id == SessionCatalog.Travel)
         {
             return (Ui.Hex("#5f5f5f"), Ui.Hex("#303030"), Ui.Hex("#3e3e3e"), Ui.Hex("#8f9195"));
         }
 
-        if (id == Tactics.Matchday)
+        if (id == SessionCatalog.Match)
         {
             return (Ui.White, Ui.Hex("#5e9073"), Ui.Hex("#74a287"), Ui.White);
         }
@@ -179,7 +179,7 @@ static class WeekView
         if (match is null)
         {
             // With no fixture the slot shows only the localised matchday session name.
-            strip.Add(Ui.Text(Texts.Session(Tactics.Matchday), size, Ui.White, true));
+            strip.Add(Ui.Text(Texts.Session(SessionCatalog.Match), size, Ui.White, true));
         }
         else
         {
@@ -273,12 +273,12 @@ static class WeekView
     {
         // Travel and rest are checked before the catalog lookup, so their ids never reach
         // SessionCatalog.Get here.
-        if (id == Tactics.Travel)
+        if (id == SessionCatalog.Travel)
         {
             return "calendar-training-gradient-travel";
         }
 
-        if (id == Tactics.Rest)
+        if (id == SessionCatalog.Rest)
         {
             return "calendar-training-gradient-rest";
         }
@@ -297,12 +297,12 @@ static class WeekView
     /// <summary>The game's icon class for a session, by its group and, for the other groups, by its name.</summary>
     public static string IconClass(int id)
     {
-        if (id == Tactics.Travel)
+        if (id == SessionCatalog.Travel)
         {
             return "game-concepts-abroad-plane_small";
         }
 
-        if (id == Tactics.Rest)
+        if (id == SessionCatalog.Rest)
         {
             return "game-concepts-training-rest_small";
         }
@@ -347,7 +347,7 @@ static class WeekView
         gradient.pickingMode = PickingMode.Ignore;
         // Travel, and rest on a match day, are drawn at 0.55 opacity. Past days multiply this
         // further through OpacityOf.
-        if (id == Tactics.Travel || (onMatchDay && id == Tactics.Rest))
+        if (id == SessionCatalog.Travel || (onMatchDay && id == SessionCatalog.Rest))
         {
             gradient.style.opacity = 0.55f;
         }
@@ -499,7 +499,7 @@ static class WeekView
             column.Add(header);
             // Checked once per day so that every rest strip on a match day gets the match-day
             // colouring, whatever slot the match is in.
-            var matchDay = days[d].Contains(Tactics.Matchday);
+            var matchDay = days[d].Contains(SessionCatalog.Match);
             for (var s = 0; s < 3; s++)
             {
                 // Copies of the loop counters. A for-loop variable is shared across iterations, so
@@ -511,7 +511,7 @@ static class WeekView
                 // Declared before the strip is built so the click lambda can capture it. By the
                 // time a click runs, it holds the finished strip.
                 VisualElement strip = null!;
-                if (id == Tactics.Matchday)
+                if (id == SessionCatalog.Match)
                 {
                     MatchLabel? match = null;
                     // With no entry for this day, match stays null and MatchStrip draws a plain
@@ -522,7 +522,7 @@ static class WeekView
                 else
                 {
                     // Travel strips get neither a click nor a hover handler.
-                    var recreation = id == Tactics.Travel;
+                    var recreation = id == SessionCatalog.Travel;
                     // A non-null note marks the slot as changed. The same note is handed on to the
                     // hover callback.
                     var note = changeNote?.Invoke(d, s);
@@ -677,12 +677,12 @@ static class WeekView
                 column.style.backgroundColor = Ui.Faded(Ui.Gold, 0.14f);
             }
 
-            var matchDay = days[d].Contains(Tactics.Matchday);
+            var matchDay = days[d].Contains(SessionCatalog.Match);
             for (var s = 0; s < 3; s++)
             {
                 var id = days[d][s];
                 VisualElement strip;
-                if (id == Tactics.Matchday)
+                if (id == SessionCatalog.Match)
                 {
                     MatchLabel? match = null;
                     matches?.TryGetValue(d, out match);
@@ -692,7 +692,7 @@ static class WeekView
                 {
                     // The lambda captures id, declared inside the loop, so each strip reports its
                     // own session. Travel gets no hover.
-                    strip = Strip(id, matchDay, new StripOptions { Height = MatchCardHeight, Size = 11.5f, Wrap = true, Hover = hover is null || id == Tactics.Travel ? null : (element, inside) => hover(element, id, inside) });
+                    strip = Strip(id, matchDay, new StripOptions { Height = MatchCardHeight, Size = 11.5f, Wrap = true, Hover = hover is null || id == SessionCatalog.Travel ? null : (element, inside) => hover(element, id, inside) });
                 }
 
                 if (s > 0)
