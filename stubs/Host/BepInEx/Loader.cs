@@ -3,6 +3,7 @@
 // the plug-in's UpdateComponents, which calls Update on every component it added, as Unity does.
 using System.Reflection;
 using BepInEx.Logging;
+using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace BepInEx.Unity.IL2CPP
@@ -18,9 +19,12 @@ namespace BepInEx.Unity.IL2CPP
 
         public abstract void Load();
 
-        // The component is created through its (IntPtr) constructor, as Il2CppInterop does for injected types.
+        // The component is created through its (IntPtr) constructor, as Il2CppInterop does for an injected type,
+        // which must have been registered first.
         public T AddComponent<T>() where T : Il2CppObjectBase
         {
+            if (!ClassInjector.IsRegistered(typeof(T)))
+                throw new InvalidOperationException($"{typeof(T).Name} is not registered in Il2Cpp");
             var component = (T)Activator.CreateInstance(typeof(T), IntPtr.Zero);
             components.Add(component);
             return component;

@@ -24,5 +24,11 @@ namespace Il2CppSystem
         public System.Delegate Managed { get; set; }
 
         public object DynamicInvoke(params object[] args) => Managed?.DynamicInvoke(args);
+
+        // What a delegate type's + operator gives: one delegate calling both in turn.
+        protected static T Combined<T>(T first, T second) where T : Delegate, new() =>
+            new T { Managed = System.Delegate.Combine(first?.Managed, second?.Managed) };
     }
+
+    public class Action<T> : Delegate { }
 }
