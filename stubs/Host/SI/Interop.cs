@@ -1,0 +1,53 @@
+// Stand-in for the game's interop values (SI.Interop): references that name a game object by id pairs,
+// numbers, the null reference and byte messages, each holding what it was made with.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+namespace SI.Interop
+{
+    public class InteropReference : Il2CppSystem.Object
+    {
+        public Il2CppSystem.Collections.Generic.List<Pair> m_id { get; protected set; }
+
+        public class Pair : Il2CppSystem.Object
+        {
+            public Pair(uint id, long value)
+            {
+                ID = id;
+                Value = value;
+            }
+
+            public uint ID { get; }
+            public long Value { get; }
+        }
+    }
+
+    public class ActionReference : InteropReference
+    {
+        public ActionReference(Il2CppSystem.Collections.Generic.List<Pair> id) => m_id = id;
+    }
+
+    public class NullReference : Il2CppSystem.Object
+    {
+        public static NullReference Instance { get; } = new();
+    }
+
+    public class DynamicNumber : Il2CppSystem.Object
+    {
+        readonly int value;
+
+        DynamicNumber(int value) => this.value = value;
+
+        public static DynamicNumber Create(int value) => new(value);
+
+        public override string ToString() => value.ToString();
+    }
+
+    public class SmallMessage : Il2CppSystem.Object
+    {
+        readonly Il2CppStructArray<byte> buffer;
+
+        public SmallMessage(Il2CppStructArray<byte> buffer) => this.buffer = buffer;
+
+        public Il2CppStructArray<byte> GetBuffer() => buffer;
+    }
+}
