@@ -31,7 +31,7 @@ namespace SI.Bindable
         public void SetRoot(string name, TypedValue value) => roots[name] = value;
 
         // The value at a path below the owner, or below the root whose name starts the path.
-        internal TypedValue Resolve(TypedValue owner, string path)
+        public TypedValue Resolve(TypedValue owner, string path)
         {
             var steps = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
             int taken = 0;

@@ -2,6 +2,7 @@
 // tree's values and records. A value holds what it was created with; a record holds values by field id,
 // and field names come from the property identifier set, which a runner or test fills.
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using FM.GamePlugin;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -55,6 +56,8 @@ namespace SI.Core
         public PanelClosedDelegate OnPanelClosed { get; set; }
         public NewHighestPanelAfterClosingDelegate OnNewHighestPanelAfterClosing { get; set; }
 
+        // Never inlined, so a Harmony prefix on it runs for every caller, as on the game's own method.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Open(PanelID id, string name, TypedValue data, Panel.TransitionCompleteCallback onComplete,
             string transition, RebindMethod rebind)
         {

@@ -2,10 +2,17 @@
 // game namespace that the plug-in imports but takes nothing from.
 namespace SI.Translation
 {
-    // The language the game shows, which a runner or test sets from its world.
+    // The language the game shows, which a runner or test sets from its world. Until it is set the
+    // game has no current language, and reading it throws.
     public static class TranslationManager
     {
-        public static string CurrentLanguage { get; set; } = "English";
+        static string language;
+
+        public static string CurrentLanguage
+        {
+            get => language ?? throw new InvalidOperationException("The game has no current language yet");
+            set => language = value;
+        }
     }
 }
 
