@@ -127,6 +127,17 @@ namespace SI.Core
             set => fields[field] = value;
         }
 
+        // The field named so by the property identifier set, or by its number where it has no name;
+        // else the id of that name, for a field still to be set.
+        internal uint? IdOf(string name)
+        {
+            foreach (var id in fields.Keys)
+                if (string.Equals(PropertyIdentifierSet.Instance.GetInfo(new PropertyID(id))?.Name ?? id.ToString(), name,
+                        StringComparison.OrdinalIgnoreCase))
+                    return id;
+            return PropertyIdentifierSet.Instance.IdOf(name);
+        }
+
         public IEnumerator<Il2CppSystem.Collections.Generic.KeyValuePair<uint, TypedValue>> GetEnumerator() =>
             fields.Select(pair => new Il2CppSystem.Collections.Generic.KeyValuePair<uint, TypedValue>(pair.Key, pair.Value))
                 .ToList().GetEnumerator();
@@ -169,7 +180,7 @@ namespace SI.Core
         {
             Il2CppSystem.Collections.Generic.List<TypedValue> list =>
                 int.TryParse(step, out var index) && index >= 0 && index < list.Count ? list[index] : null,
-            Record record => PropertyIdentifierSet.Instance.IdOf(step) is { } id ? record[id] : null,
+            Record record => record.IdOf(step) is { } id ? record[id] : null,
             _ => null,
         };
 
@@ -178,7 +189,7 @@ namespace SI.Core
         {
             var steps = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
             var owner = steps[..^1].Aggregate(this, (at, step) => at?.Child(step));
-            if (owner?.value is not Record record || PropertyIdentifierSet.Instance.IdOf(steps[^1]) is not { } id)
+            if (owner?.value is not Record record || record.IdOf(steps[^1]) is not { } id)
                 throw new ArgumentException($"no field at {path}");
             record[id] = field;
         }
