@@ -30,10 +30,10 @@ namespace BepInEx.Unity.IL2CPP
             return component;
         }
 
-        public IReadOnlyList<Il2CppObjectBase> Components => components;
-
+        // A destroyed component gets no more updates, as in Unity.
         public void UpdateComponents()
         {
+            components.RemoveAll(component => component is UnityEngine.Object unity && unity == null);
             foreach (var component in components.ToArray())
                 component.GetType()
                     .GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)

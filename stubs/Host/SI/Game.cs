@@ -20,7 +20,7 @@ namespace SI.GP.Data
 {
     public class LiveMatchController : Il2CppSystem.Object
     {
-        public bool InPossession { get; set; }
+        public bool InPossession { get; }
     }
 }
 
