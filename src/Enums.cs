@@ -13,10 +13,10 @@ internal enum Objective { Balanced, Tactical, Physical, Effectiveness, Developme
 internal enum WeekFocus { Balanced, Attack, Defence }
 
 /// <summary>
-/// The training preset's level. 0 is the preset switched off; the youth teams take A, which is
-/// also the level the switch turns on.
+/// The training preset's level, shown by its name. 0 is the preset switched off; the youth teams
+/// take A, which is also the level the switch turns on.
 /// </summary>
-internal enum HarvestLevel { Off = 0, None = Off, Normal = Off, A = 1, Light = A, FullSquad = A, FlatOutYouth = A, B = 2, C = 3 }
+internal enum HarvestLevel { Off = 0, None = Off, Normal = Off, A = 1, B = 2, C = 3 }
 
 /// <summary>
 /// A tactical area. The number is the id of the tactical session that trains it (0-3 in

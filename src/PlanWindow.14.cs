@@ -105,7 +105,7 @@ internal static partial class PlanWindow
             return count;
 
         if (Harvest != HarvestLevel.None)
-            return HarvestName(team.FirstTeam ? Harvest : HarvestLevel.Light) + " · " + count;
+            return HarvestName(team.FirstTeam ? Harvest : HarvestLevel.A) + " · " + count;
 
         if (team.FirstTeam)
             return (teamData.Plan.UseSuggestion

@@ -310,7 +310,7 @@ internal static partial class PlanWindow
         // While a preset is on, every week is named after it. Youth teams always show the
         // full-squad level.
         if (Harvest != HarvestLevel.None)
-            return Of("ScheduleSubjectOnly", HarvestName(IsYouth ? HarvestLevel.FullSquad : Harvest));
+            return Of("ScheduleSubjectOnly", HarvestName(IsYouth ? HarvestLevel.A : Harvest));
         var planned = Planned(week);
         var (name, subject) = WeekRules.Title(TypeOf(week), planned.Objective,
             SeasonRules.MatchesInWeek(FixturesOf(week)), planned.Focus, IsYouth);
@@ -570,7 +570,7 @@ internal static partial class PlanWindow
         label.Add(track);
 
         // Any click, including on the wording, reaches the whole switch.
-        Ui.OnClick(label, () => SetHarvest(on ? HarvestLevel.None : HarvestLevel.FlatOutYouth));
+        Ui.OnClick(label, () => SetHarvest(on ? HarvestLevel.None : HarvestLevel.A));
         wrap.Add(label);
         return wrap;
     }
