@@ -308,7 +308,7 @@ internal static partial class PlanWindow
     static string ScheduleNameOf(DateOnly week)
     {
         // While a preset is on, every week is named after it. Youth teams always show the
-        // full-squad level.
+        // level A, as the text says.
         if (Harvest != HarvestLevel.None)
             return Of("ScheduleSubjectOnly", HarvestName(IsYouth ? HarvestLevel.A : Harvest));
         var planned = Planned(week);
