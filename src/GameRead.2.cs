@@ -5,7 +5,7 @@
  * from the shared readings counter, so its nodes sit under Scope + "R" + number and stay apart
  * from those of other reads. Results go back through done callbacks (schedules, responsibility
  * group, owner ids, today's date) or are written to the log or to a file under the BepInEx root.
- * The team dumps first get the team list through Teams and pick a team by index.
+ * The team dumps first get the team list through ReadTeams and pick a team by index.
  */
 using System;
 using System.Collections.Generic;
@@ -188,7 +188,7 @@ internal static partial class GameRead
     /// template name.</summary>
     public static void DumpTeamWeeks()
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             foreach (var team in teams)
             {
@@ -243,7 +243,7 @@ internal static partial class GameRead
 
     public static void DumpIndividualFile(int teamIndex)
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             // teamIndex indexes the list in the order Teams supplies it.
             TeamFacts team = teams[teamIndex];
@@ -260,7 +260,7 @@ internal static partial class GameRead
     /// it and the roles its dropdown offers.</summary>
     public static void DumpSlotRoles(int teamIndex)
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             TeamFacts team = teams[teamIndex];
             string scope = $"{Scope}R{++readings}";
@@ -277,24 +277,7 @@ internal static partial class GameRead
                     TypedValue? tactic = Get(found, scope + ".team.Tactic");
                     // Without a tactic nothing is written and no file is made.
                     if (tactic is null) return;
-                    var paths = new List<string>();
-                    foreach (bool possession in new[] { true, false })
-                    {
-                        for (int slot = 0; slot < PlayersOnPitch; slot++)
-                        {
-                        string each = $"{scope}.Slot{(possession ? "I" : "O")}{slot}";
-                        // Each slot node holds its index, the possession flag (each under two
-                        // spellings) and the tactic, and both reads for the slot are made through
-                        // that node's tactic.
-                        GameData.Hold(each + ".TeamSelectionIndex", TypedValue.Create(slot), KeepNodes);
-                        GameData.Hold(each + ".teamselectionindex", TypedValue.Create(slot), KeepNodes);
-                        GameData.Hold(each + ".InPossession", TypedValue.Create(possession), KeepNodes);
-                        GameData.Hold(each + ".inpossession", TypedValue.Create(possession), KeepNodes);
-                        GameData.Hold(each + ".T", tactic, KeepNodes);
-                        paths.Add(each + ".T.PositionFromTeamSelectionIndex");
-                        paths.Add(each + ".T.AvailableRolesDropdown");
-                    }
-                    }
+                    var paths = Target.Paths(PlayersOnPitch, tactic, scope);
                 ReadAll(paths, values =>
                 {
                     var lines = new List<string>();
@@ -312,9 +295,37 @@ internal static partial class GameRead
         });
     }
 
+    /// <summary>The pitch slots of a tactic, in and out of possession, held under a scope.</summary>
+    private static class Target
+    {
+        /// <summary>Holds every slot's nodes and gives the two paths read for each slot.</summary>
+        internal static List<string> Paths(int players, TypedValue tactic, string scope)
+        {
+            var paths = new List<string>();
+            foreach (bool possession in new[] { true, false })
+            {
+                for (int slot = 0; slot < players; slot++)
+                {
+                    string each = $"{scope}.Slot{(possession ? "I" : "O")}{slot}";
+                    // Each slot node holds its index, the possession flag (each under two
+                    // spellings) and the tactic, and both reads for the slot are made through
+                    // that node's tactic.
+                    GameData.Hold(each + ".TeamSelectionIndex", TypedValue.Create(slot), KeepNodes);
+                    GameData.Hold(each + ".teamselectionindex", TypedValue.Create(slot), KeepNodes);
+                    GameData.Hold(each + ".InPossession", TypedValue.Create(possession), KeepNodes);
+                    GameData.Hold(each + ".inpossession", TypedValue.Create(possession), KeepNodes);
+                    GameData.Hold(each + ".T", tactic, KeepNodes);
+                    paths.Add(each + ".T.PositionFromTeamSelectionIndex");
+                    paths.Add(each + ".T.AvailableRolesDropdown");
+                }
+            }
+            return paths;
+        }
+    }
+
     public static void DumpTacticSlots(int teamIndex)
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             TeamFacts team = teams[teamIndex];
             int reading = ++readings;
@@ -327,13 +338,11 @@ internal static partial class GameRead
 
     public static void DumpPaths(int teamIndex, int playerIndex, IReadOnlyList<string> fields)
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             TeamFacts team = teams[teamIndex];
             string scope = $"{Scope}R{++readings}";
             GameData.Hold(scope + ".team", team.Reference, KeepNodes);
-            // The formation name taken from TeamFacts is held as its own node under the team node.
-            GameData.Hold(scope + ".team.FormationName", TypedValue.Create(team.FormationName), KeepNodes);
             string players = scope + ".team.PlayersAvailableForTraining";
             string coach = scope + ".team.AssistantManagerOrBestCoach";
 
@@ -345,7 +354,7 @@ internal static partial class GameRead
 
     public static void DumpIndividual(int teamIndex)
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             TeamFacts team = teams[teamIndex];
             int reading = ++readings;
@@ -374,7 +383,7 @@ internal static partial class GameRead
     /// <summary>Reads one player's training target role and name, with the team's coach held as judge.</summary>
     public static void DumpIndividualPlayer(int teamIndex, int playerIndex)
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             TeamFacts team = teams[teamIndex];
             int reading = ++readings;
@@ -410,7 +419,7 @@ internal static partial class GameRead
 
     public static void DumpCalendarTargets()
     {
-        Teams(teams =>
+        ReadTeams(teams =>
         {
             foreach (var team in teams)
             {

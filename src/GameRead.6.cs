@@ -19,73 +19,67 @@ namespace TrainingAssistant
     /// <summary>Reads the live game: which players are training, on what pitch places, and with whom.</summary>
     internal static partial class GameRead
     {
-        /// <summary>
-        /// Who every group of the first team may be offered, by memory of their preferred positions and personality.
-        /// <paramref name="done"/> gets null when there is no human match in progress.
-        /// </summary>
-        internal static void ReadMentoring(MentoringFacts.Required wanted, Action<MentoringInput?> done)
+        /// <summary>A team's squad and the places of its tactic, read under a scope of its own.</summary>
+        internal static void Squad(TeamFacts team, Action<SquadFacts?> done) => ReadSquad($"{Scope}R{++readings}", team, done);
+
+        /// <summary>The training menus of the given persons of a team, in their order, read under a scope of its own.</summary>
+        internal static void TrainingMenus(TeamFacts team, IReadOnlyList<SI.Core.TypedValue> persons, Action<IReadOnlyList<TrainingMenu>> done) =>
+            ReadTrainingMenus($"{Scope}R{++readings}", team, persons, done);
+
+        /// <summary>The person-relative fields a training menu is built from.</summary>
+        private static readonly string[] TrainingFields =
         {
-            GameData.Read(HumanPath + ".team.Groups", hit =>
-            {
-                var groups = GameData.DirectFields(hit);
-                // When the groups value yields no direct fields, `done` gets null and no further
-                // read is started.
-                if (groups == null) { done(null); return; }
-                // `last` is the index of the last group already requested, and -1 means none yet.
-                // `next` is declared before it is assigned so the lambda can pass itself as the
-                // callback of its own read.
-                int last = -1;
-                Action next = null!;
-                // Runs after the group fields have been read. It turns each group into facts,
-                // reads personality memory for the distinct people off the calling thread, and
-                // builds one candidate per person.
-                Action<Dictionary<string, GameData.Found>> after = values =>
-                {
-                    var read = groups.Items.Select(g => MentoringFacts.Read(g.Node, values, wanted)).ToList();
-                    var people = read.SelectMany(t => t.Players.Select(p => p.Person)).Distinct().ToList();
-                    HashSet<long>? eligible = null;
-                    var task = Task.Run(() => PersonalityMemory.ReadFromGame(people));
-                    // The continuation waits until the task has finished, whether it succeeded or
-                    // failed.
-                    GameData.WaitUntil(() => task.IsCompleted, () =>
-                    {
-                        // A faulted or cancelled task leaves `memory` null. Candidates are still
-                        // built, and the log reports "no" players.
-                        var memory = task.IsCompletedSuccessfully ? task.Result : null;
-                        string version = PersonalityMemory.VersionName();
-                        TrainingAssistantPlugin.Logger.LogInfo(
-                            $"[Training] mentoring memory: version {version ?? "unknown"}, {memory?.Count.ToString() ?? "no"} of {people.Count} players; "
-                            + (eligible != null ? $"{eligible!.Count} may join the first team's groups" : "no group to ask who may join"));
-                        // A person can sit in several groups. GroupBy keeps one candidate per
-                        // person, and OrderBy puts entries with an empty Team string first.
-                        // Because OrderBy is stable, the earliest group wins among equal keys.
-                        // Example: a person listed in group A with Team "U21" and in group B with
-                        // Team "" keeps the B entry.
-                        List<MentoringCandidate> candidates = read.SelectMany(t => t.Players.Select(p => ToCandidate(p, memory, t.Team, eligible?.Contains(PersonNumber(p.Reference)) ?? false)))
-                            .GroupBy(c => c.Person)
-                            .Select(g => g.OrderBy(c => c.Team.Length > 0 ? 1 : 0).First()).ToList();
-                        done(new MentoringInput(candidates, read, memory, version));
-                    });
-                };
-                next = () =>
-                {
-                    int from = last + 1;
-                    // Trace with 3 groups: the first pass reads 0–2 and sets `last` to 2. The next
-                    // call sees `from` 3 ≥ 3 and, because `last` < 5, passes GameData.All. With no
-                    // groups at all, `last` stays -1 and `after` runs at once with GameData.All.
-                    if (from >= groups.Items.Count) { after(last < 5 ? GameData.All : GameData.RetainPeopleAndAttributes); return; }
-                    // Caps the pass at index 5, so it requests at most six groups. For example, 4
-                    // groups gives indexes 0..3.
-                    last = Math.Min(5, groups.Items.Count - 1);
-                    // For each requested group, reads the reference field picked by that id plus
-                    // the rating fields. Passing `next` as the callback makes the range check run
-                    // again once the read finishes.
-                    GameData.Read(
-                        Enumerable.Range(from, last - from + 1).SelectMany(i => GameData.ReferenceField(GameData.FieldById(groups.Items[i], "9286639102")).Concat(GameData.RatingFields))
-                            .Select(f => f.Path).ToList(), next);
-                };
-                next();
-            }, GameData.RetainPeopleAndAttributes);
+            "PlayerTraining", "PlayerTraining.AdditionalFocus", "PlayerTraining.IndividualTrainingAdditionalFocusList",
+            "PlayerTraining.TrainingPosition", "PlayerTraining.IndividualTrainingPositionList", "PlayerTraining.OOPTraining",
+            "PlayerTraining.OOPTraining.PossibleIndividualOOPTrainingRoles", "PlayerTraining.IndividualTrainingIntensityList",
+        };
+
+        /// <summary>
+        /// Everyone who may join a mentoring group, from the given teams or, without them, from every team read anew.
+        /// </summary>
+        internal static void MentoringCandidates(Action<MentoringInput> done, IReadOnlyList<TeamFacts>? teams, bool withMemory)
+        {
+            if (teams != null) MentoringFromTeams(teams, withMemory, done);
+            else ReadTeams(read => MentoringFromTeams(read, withMemory, done));
+        }
+
+        /// <summary>One team's players for mentoring, with its groups when asked, read under a scope of its own.</summary>
+        private static void Mentoring(TeamFacts team, bool youth, bool withGroups, Action<MentoringFacts> done)
+        {
+            var scope = $"{Scope}R{++readings}";
+            ReadAll(new[] { HumanPath }, top => MentoringWithTop(scope, team, youth, withGroups, done, top), null);
+        }
+
+        /// <summary>Every mentoring field but the required ones may stay unanswered.</summary>
+        private static bool OptionalPath(string path) => !MentoringRequired.Any(f => path.EndsWith(".person." + f));
+
+        private static Dictionary<long, PersonValues> PersonMemory(IReadOnlyCollection<long> people) => PersonalityMemory.ReadFromGame(people);
+
+        /// <summary>Ready once the memory read has finished, whether it succeeded or failed.</summary>
+        private static bool MentoringInputReady(Task<Dictionary<long, PersonValues>> memory) => memory.IsCompleted;
+
+        /// <summary>
+        /// Turns each team's players into candidates, with the memory read for the distinct people.
+        /// </summary>
+        private static void FinishMentoringInput(Action<MentoringInput> done, TeamFacts first, List<MentoringFacts> read,
+            HashSet<long>? eligible, List<long> people, Task<Dictionary<long, PersonValues>> task)
+        {
+            // A faulted or cancelled task leaves `memory` null. Candidates are still
+            // built, and the log reports "no" players.
+            var memory = task.IsCompletedSuccessfully ? task.Result : null;
+            string version = PersonalityMemory.VersionName();
+            TrainingAssistantPlugin.Logger.LogInfo(
+                $"[Training] mentoring memory: version {version ?? "unknown"}, {memory?.Count.ToString() ?? "no"} of {people.Count} players; "
+                + (eligible != null ? $"{eligible!.Count} may join the first team's groups" : "no group to ask who may join"));
+            // A person can sit in several groups. GroupBy keeps one candidate per
+            // person, and OrderBy puts entries with an empty Team string first.
+            // Because OrderBy is stable, the earliest group wins among equal keys.
+            // Example: a person listed in group A with Team "U21" and in group B with
+            // Team "" keeps the B entry.
+            List<MentoringCandidate> candidates = read.SelectMany(t => t.Players.Select(p => ToCandidate(p, memory, t.Team, eligible?.Contains(PersonNumber(p.Reference)) ?? false)))
+                .GroupBy(c => c.Person)
+                .Select(g => g.OrderBy(c => c.Team.Length > 0 ? 1 : 0).First()).ToList();
+            done(new MentoringInput(candidates, read, memory, version));
         }
 
         /// <summary>
@@ -214,7 +208,7 @@ namespace TrainingAssistant
             GameData.Hold(scope + ".Tactic", tactic, KeepNodes);
             // Names each slot by phase: "I" for in possession and "O" for out of possession.
             string Slot(bool inPossession, int i) => $"{scope}.Slot{(inPossession ? "I" : "O")}{i}";
-            ReadAll(Target.Paths(PlayersOnPitch, tactic.Path, scope), values =>
+            ReadAll(Target.Paths(PlayersOnPitch, tactic, scope), values =>
             {
                 var places = new List<TacticPlace>();
                 for (int i = 0; i < PlayersOnPitch; i++)

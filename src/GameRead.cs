@@ -1,8 +1,8 @@
 /*
  * Reads training-related game state by binding dotted paths to the game's bindable references and
- * collecting the first value each one reports, always through callbacks rather than return values.
- * ReadAll is the core: it binds a batch of paths, stores a copy of each path's first value and
- * calls back once enough paths have answered. The public readers chain several ReadAll rounds,
+ * collecting the latest value each one reports, always through callbacks rather than return values.
+ * ReadAll (GameRead.4) is the core: it binds a batch of paths, stores a copy of each path's latest
+ * value and calls back once the values have settled. The public readers chain several ReadAll rounds,
  * holding each intermediate value as a named node under a per-read scope so that the next round's
  * paths can start from it. Each read takes a fresh number from the shared readings counter, so the
  * nodes it holds never share names with those of other reads still in progress. Results become the
@@ -82,60 +82,6 @@ namespace TrainingAssistant {
         const string AttributeValue = "AttributeValues.PropertyValue";
         const string AttributeCategory = "AttributeTypeInfo.AttributeHighlightCategory";
 
-        /// <summary>
-        /// Binds every path and calls then with a dictionary of copied values keyed by path; paths
-        /// that never answer are simply absent, so callers look values up with Get and treat a miss
-        /// as null.
-        /// </summary>
-        static void ReadAll(IReadOnlyList<string> paths, Action<Dictionary<string, TypedValue>> then,
-            IReadOnlyCollection<string>? optional = null) {
-            var values = new Dictionary<string, TypedValue>();
-            var watching = new HashSet<object>(ReferenceEqualityComparer.Instance);
-            var bound = 0;
-            // Example: Tactic passes 24 paths with 2 optional, so then runs once 22 arrivals have
-            // been counted; arrivals of optional paths and failed lookups add to the same count.
-            var awaited = paths.Count - (optional?.Count ?? 0);
-            var arrived = 0;
-
-            // Counts one arrival and, once the count reaches awaited, logs every path that holds a
-            // value and hands the dictionary to then.
-            void Check() {
-                if (++arrived < awaited) return;
-                // Strips each path up to and including its first dot, so the log names the fields
-                // rather than the scope prefix.
-                var names = string.Join(", ", paths.Select(p => p[(p.IndexOf('.') + 1)..]));
-                TrainingAssistantPlugin.Logger.LogInfo($"[Training] {names}: {string.Join(" ", paths.Where(values.ContainsKey).Select(p => DevRecorder.Describe(values[p])))}");
-                then(values);
-            }
-
-            // Peeks at the chain's first nodes before resolving the path, so afterwards NewNodes
-            // can tell whether this lookup created any.
-            void Bind(string path, int timeout) {
-                var created = ChainLink.PeekFirstNodes();
-                var reference = global::Il2CppSI.Core.Utility.GetBindableReferenceFromString(path, timeout: timeout);
-                // A path that cannot be resolved still counts as arrived, so one bad path does not
-                // hold back the callback for the rest.
-                if (reference == null) { Check(); return; }
-                var handler = reference.Value.Subscribe();
-                // When the lookup created no new nodes, the handler is seeded with the reference's
-                // current value as both previous and current.
-                if (!NewNodes(created, watching).Any()) handler.SetPreviousAndCurrent(reference.Value.Current);
-                handler.NewValue += (Action<object, object?>)((sender, value) => {
-                    // A null sender is ignored, and so is a path that already has a value, so each
-                    // path is stored and counted at most once.
-                    if (sender == null || values.TryGetValue(path, out _)) return;
-                    values[path] = SI.Core.TypedValue.CreateCopyFrom((TypedValue)sender);
-                    Check();
-                });
-            }
-
-            // Optional paths are bound at once with timeout 0.
-            foreach (var path in paths.Where(p => optional?.Contains(p) == true)) Bind(path, 0);
-            // Required paths are bound with timeout 1, each one through SchedulerSafeValue, which
-            // also receives then.
-            foreach (var path in paths.Where(p => optional?.Contains(p) != true))
-                SchedulerSafeValue(() => Bind(path, timeout: 1), then);
-        }
         /// <summary>
         /// Returns null both for a path that failed and for one that has not answered.
         /// </summary>
@@ -325,7 +271,7 @@ namespace TrainingAssistant {
             ReadAll([scope + ".team.FixtureList"], values => {
                 var human = ReferenceField(team.Reference, TeamIdField);
                 var fixtures = GameData.AsList(Get(values, scope + ".team.FixtureList"));
-                var upcoming = new List<(System.DateOnly date, bool home, string node)>();
+                var upcoming = new List<(System.DateOnly date, bool away, string node)>();
                 var past = new List<(System.DateOnly date, string node)>();
                 // Each fixture is copied and held as F{i}, keeping its index in the list even when
                 // earlier fixtures were skipped.
@@ -354,11 +300,18 @@ namespace TrainingAssistant {
                     var currentFirst = past.All(f => f.date < from.AddDays(-21)) ? SeasonRules.FirstLeagueMatch(facts) : null;
                     TrainingAssistantPlugin.Logger.LogInfo($"[Training] {team.Name}: {upcoming.Count} matches to come, {past.Count} gone by, first of the league {currentFirst}");
                     // Only upcoming fixtures are returned, sorted by date.
-                    done(upcoming.Select(m => new GameMatch(m.date, m.home,
-                        GameData.Competition(read, m.node, m.date, league, m.home)))
+                    done(upcoming.Select(m => ToMatch(read, m.node, m.date, league, m.away))
                         .OrderBy(m => m.Date).ToList(), currentFirst);
                 });
             });
+        }
+
+        /// <summary>One upcoming fixture from its FixtureFields read under node; away is whether the human's team is the away side.</summary>
+        static GameMatch ToMatch(Dictionary<string, TypedValue> read, string node, System.DateOnly date, long league, bool away) {
+            long competition = GameData.Number(Get(read, node + ".Competition.UniqueId")) ?? 0;
+            return new GameMatch(date, away, Text(Get(read, node + ".TeamOpponent.Name")), Text(Get(read, node + ".TeamOpponent.AbbreviatedName")),
+                GameData.Number(Get(read, node + ".TeamOpponent.Club.UniqueId")) ?? 0, competition,
+                Text(Get(read, node + ".Competition.ShortName")), Text(Get(read, node + ".MatchVenueShort")), competition == league);
         }
 
         // This week's planned sessions, one string[3] (Name, ShortDescription, Description) per day.

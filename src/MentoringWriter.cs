@@ -376,6 +376,59 @@ namespace TrainingAssistant
                     : "NativeMethodInfoPtr_Bind_Public_Key_byref_ReadOnlySpan_1_Char_ValueChangedCallback_0",
                 bindings, null, path, Il2CppInterop.Runtime.IL2CPP.Il2CppObjectBaseToPtrNotNull(callback));
         }
+
+        /// <summary>
+        /// Writes a value at a path and holds the node there until it is removed; gives the node's key.
+        /// </summary>
+        public static unsafe ulong Set(Bindings bindings, string path, TypedValue value)
+        {
+            fixed (char* chars = path)
+            {
+                var span = new Chars { Start = chars, Length = path.Length };
+                void** args = stackalloc void*[] { &span, (void*)Il2CppInterop.Runtime.IL2CPP.Il2CppObjectBaseToPtrNotNull(value) };
+                return Call("NativeMethodInfoPtr_Set_Public_Key_byref_ReadOnlySpan_1_Char_TypedValue_0", bindings, args);
+            }
+        }
+
+        /// <summary>
+        /// Calls a Bind method: the root's key and the path by reference, no owner, and the callback.
+        /// Without a root the path is resolved from the top of the tree.
+        /// </summary>
+        private static unsafe ulong Invoke(string field, Bindings bindings, ulong? root, string path, nint callback)
+        {
+            fixed (char* chars = path)
+            {
+                var span = new Chars { Start = chars, Length = path.Length };
+                ulong key = root ?? 0;
+                void** args = stackalloc void*[4];
+                int count = 0;
+                if (root != null) args[count++] = &key;
+                args[count++] = &span;
+                if (bindTakesOwner) args[count++] = null;
+                args[count] = (void*)callback;
+                return Call(field, bindings, args);
+            }
+        }
+
+        /// <summary>
+        /// Runs the binding method that the field points at on the bindings and unboxes the key it gives.
+        /// </summary>
+        private static unsafe ulong Call(string field, Bindings bindings, void** args)
+        {
+            nint thrown = 0;
+            var result = Il2CppInterop.Runtime.IL2CPP.il2cpp_runtime_invoke(Method(field),
+                Il2CppInterop.Runtime.IL2CPP.Il2CppObjectBaseToPtrNotNull(bindings), args, ref thrown);
+            if (thrown != 0)
+                throw new InvalidOperationException($"{field} failed in the game");
+            return *(ulong*)Il2CppInterop.Runtime.IL2CPP.il2cpp_object_unbox(result);
+        }
+
+        /// <summary>A ReadOnlySpan of chars as the native side lays it out.</summary>
+        private unsafe struct Chars
+        {
+            public char* Start;
+            public int Length;
+        }
     }
 
     /// <summary>Where one build keeps a stored person's values.</summary>

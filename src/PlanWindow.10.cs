@@ -352,7 +352,7 @@ internal static partial class PlanWindow
             return;
         }
         // It uses the first team flagged FirstTeam; LINQ's First throws if there is none.
-        GameRead.Teams(list => GameRead.Squad(list.First(t => t.FirstTeam), squad =>
+        GameRead.ReadTeams(list => GameRead.Squad(list.First(t => t.FirstTeam), squad =>
         {
             if (squad == null)
                 return;

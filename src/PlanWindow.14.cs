@@ -388,7 +388,7 @@ internal static partial class PlanWindow
                         teamPlan.Marked = true;
                         GameData.After(AnswerSeconds, () =>
                         {
-                            GameRead.Teams(list =>
+                            GameRead.ReadTeams(list =>
                             {
                                 teams = list;
                                 foreach (var fresh in list)

@@ -343,7 +343,7 @@ static partial class PlanWindow
         {
             // An unread date leaves today at the default DateOnly.
             today = date.GetValueOrDefault();
-            GameRead.Teams(TeamsRead);
+            GameRead.ReadTeams(TeamsRead);
         }
 
         internal void TeamsRead(IReadOnlyList<TeamFacts> list)
@@ -406,7 +406,7 @@ static partial class PlanWindow
 
         internal void Dated(DateOnly? date)
         {
-            GameRead.Teams(list =>
+            GameRead.ReadTeams(list =>
             {
                 var team = list.FirstOrDefault(t => t.UniqueId == shown.Team.UniqueId);
                 // Stops when the shown team is gone, the window has closed or another team is now

@@ -231,7 +231,7 @@ internal static partial class PlanWindow
                 today = day;
                 // The team list is filtered again by UniqueId against the same plan, and the chain
                 // starts at index 0.
-                GameRead.Teams(list => ApplyTeam(list.Where(t =>
+                GameRead.ReadTeams(list => ApplyTeam(list.Where(t =>
                     plan.Team(t.UniqueId).Approved.Contains(Key(week)) &&
                     !plan.Team(t.UniqueId).Written.Contains(Key(week))).ToList(), 0, week));
             });

@@ -42,6 +42,8 @@ internal static partial class ScreenWatch
     private static float lookUntil;
     private static float nextHook;
     private static nint hookedTo;
+    /// <summary>Whether the panel events of a manager are followed.</summary>
+    private static bool Hooked => hookedTo != 0;
     private static bool failed;
     private static PanelManager.PanelReadyDelegate? onReady;
     private static PanelManager.PanelClosedDelegate? onClosed;
