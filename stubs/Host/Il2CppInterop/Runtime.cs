@@ -11,10 +11,10 @@ namespace Il2CppInterop.Runtime
             @delegate == null ? null : new TIl2Cpp { Managed = @delegate };
     }
 
-    public static class IL2CPP
+    public static partial class IL2CPP
     {
         public static nint Il2CppObjectBaseToPtrNotNull(Il2CppObjectBase obj) =>
-            obj?.Pointer ?? throw new NullReferenceException("The object is null");
+            Remember(obj ?? throw new NullReferenceException("The object is null"));
     }
 
     public static class Il2CppType

@@ -1,6 +1,9 @@
-// Stand-in for the game's bindable data tree (SI.Bindable and its Reference namespaces). Plain for now:
-// named values a runner or test sets at the root, paths that resolve field by field through records
-// and lists below a root or an owner value, and requests that call back with the value found.
+// Stand-in for the game's bindable data tree (SI.Bindable and its Reference namespace): named values a
+// runner or test sets at the root, values held under a name of their own, and paths that resolve field
+// by field through records, references and lists below a root, a held value, a node or an owner. Each
+// binding calls back with the value it finds and again whenever a change in the tree changes it. The
+// game reaches Bind and Set through their native method pointers; here the pointer fields lead to
+// managed methods that read their arguments as the native side lays them out.
 using Il2CppInterop.Runtime;
 using SI.Core;
 
@@ -8,11 +11,33 @@ namespace SI.Bindable
 {
     public enum RebindMethod { None }
 
-    public class Bindings : Il2CppSystem.Object
+    public unsafe class Bindings : Il2CppSystem.Object
     {
+        static readonly nint NativeMethodInfoPtr_Bind_Public_Key_byref_ReadOnlySpan_1_Char_ValueChangedCallback_0 =
+            IL2CPP.NativeMethod((self, args) => IL2CPP.Box(Of(self).Bind(0, IL2CPP.Text(args[0]), Callback(args[1])).m_key));
+        static readonly nint NativeMethodInfoPtr_Bind_Public_Key_byref_Key_byref_ReadOnlySpan_1_Char_ValueChangedCallback_0 =
+            IL2CPP.NativeMethod((self, args) => IL2CPP.Box(Of(self).Bind(*(ulong*)args[0], IL2CPP.Text(args[1]), Callback(args[2])).m_key));
+        static readonly nint NativeMethodInfoPtr_Set_Public_Key_byref_ReadOnlySpan_1_Char_TypedValue_0 =
+            IL2CPP.NativeMethod((self, args) => IL2CPP.Box(Of(self).Set(IL2CPP.Text(args[0]), IL2CPP.ObjectOf<TypedValue>((nint)args[1])).m_key));
+
+        static Bindings Of(nint self) => IL2CPP.ObjectOf<Bindings>(self);
+        static ValueChangedCallback Callback(void* pointer) => IL2CPP.ObjectOf<ValueChangedCallback>((nint)pointer);
+
         readonly Dictionary<string, TypedValue> roots = new(StringComparer.OrdinalIgnoreCase);
-        readonly Dictionary<ulong, (TypedValue Owner, string Path, List<ValueChangedCallback> Callbacks)> nodes = new();
+        readonly Dictionary<ulong, Node> nodes = new();
         ulong lastKey;
+        bool refreshing, changedAgain;
+
+        // A binding, request or held value: what it resolves from, and what it last told its callbacks.
+        class Node
+        {
+            public ulong Root;
+            public TypedValue Owner;
+            public string Path;
+            public TypedValue Held;
+            public readonly List<ValueChangedCallback> Callbacks = new();
+            public TypedValue Told;
+        }
 
         public struct Key
         {
@@ -28,9 +53,13 @@ namespace SI.Bindable
         }
 
         // A named value at the top of the tree, as the game's own data stands there.
-        public void SetRoot(string name, TypedValue value) => roots[name] = value;
+        public void SetRoot(string name, TypedValue value)
+        {
+            roots[name] = value;
+            Changed();
+        }
 
-        // The value at a path below the owner, or below the root whose name starts the path.
+        // The value at a path below the owner, or below the root or held value whose name starts the path.
         public TypedValue Resolve(TypedValue owner, string path)
         {
             var steps = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
@@ -39,52 +68,106 @@ namespace SI.Bindable
                 for (int count = steps.Length; count > 0 && owner == null; count--)
                     if (roots.TryGetValue(string.Join('.', steps[..count]), out owner)) taken = count;
             var value = steps[taken..].Aggregate(owner, (at, step) => at?.Child(step));
-            if (value == null) return null;
-            var found = TypedValue.CreateCopyFrom(value);
-            found.Path = path;
-            return found;
+            return value == null ? null : TypedValue.CreateCopyFrom(value);
         }
 
-        internal ulong[] NodeKeys => nodes.Keys.ToArray();
-
-        internal bool Holds(string path) => nodes.Values.Any(node => node.Owner == null && node.Path == path);
-
-        internal Key Node(TypedValue owner, string path, ValueChangedCallback callback)
+        Key Add(Node node)
         {
             var key = new Key(++lastKey);
-            nodes[key.m_key] = (owner, path, callback == null ? new() : new() { callback });
+            nodes[key.m_key] = node;
+            return key;
+        }
+
+        // Binds a path below a node's value, or from the top of the tree when root is 0.
+        Key Bind(ulong root, string path, ValueChangedCallback callback)
+        {
+            var node = new Node { Root = root, Path = path };
+            node.Callbacks.Add(callback);
+            var key = Add(node);
+            Tell(key.m_key, node);
+            return key;
+        }
+
+        // A path inside a value already in the tree sets that field; any other path holds the value
+        // under its own name until the node is removed.
+        Key Set(string path, TypedValue value)
+        {
+            int dot = path.LastIndexOf('.');
+            if (dot > 0 && Resolve(null, path[..dot]) is { } owner && owner.Has(path[(dot + 1)..]))
+                owner.SetTypedValue(path[dot..], value);
+            else
+                roots[path] = value;
+            var key = Add(new Node { Path = path, Held = roots.GetValueOrDefault(path) });
+            Changed();
             return key;
         }
 
         // The owner keeps the request alive in the game; here the request lives until it is removed.
         public Key Request(TypedValue owner, string path, UnityEngine.GameObject keeper, ValueChangedCallback callback)
         {
-            var key = Node(owner, path, callback);
-            if (Get(ref key) is { } value) callback?.DynamicInvoke(key, value);
+            var node = new Node { Owner = owner, Path = path };
+            node.Callbacks.Add(callback);
+            var key = Add(node);
+            Tell(key.m_key, node);
             return key;
         }
 
-        public TypedValue Get(ref Key key) =>
-            nodes.TryGetValue(key.m_key, out var node) ? Resolve(node.Owner, node.Path) : null;
+        public TypedValue Get(ref Key key) => nodes.TryGetValue(key.m_key, out var node) ? ValueOf(node) : null;
 
-        public void Remove(ref Key key) => nodes.Remove(key.m_key);
+        TypedValue ValueOf(Node node) =>
+            node.Root == 0 ? Resolve(node.Owner, node.Path)
+            : nodes.TryGetValue(node.Root, out var root) && ValueOf(root) is { } under ? Resolve(under, node.Path) : null;
+
+        // A held value goes with its node, unless it has been held again since.
+        public void Remove(ref Key key)
+        {
+            if (!nodes.Remove(key.m_key, out var node)) return;
+            if (node.Held != null && roots.TryGetValue(node.Path, out var held) && held == node.Held)
+            {
+                roots.Remove(node.Path);
+                Changed();
+            }
+        }
 
         public void Unbind(ref Key key, ValueChangedCallback callback)
         {
             if (nodes.TryGetValue(key.m_key, out var node)) node.Callbacks.Remove(callback);
         }
+
+        // Something in the tree changed: every binding whose value is now another is called back.
+        // A change made from inside a callback is taken up once the current round is done.
+        public void Changed()
+        {
+            if (refreshing)
+            {
+                changedAgain = true;
+                return;
+            }
+            refreshing = true;
+            try
+            {
+                do
+                {
+                    changedAgain = false;
+                    foreach (var key in nodes.Keys.ToList())
+                        if (nodes.TryGetValue(key, out var node) && node.Callbacks.Count > 0)
+                            Tell(key, node);
+                } while (changedAgain);
+            }
+            finally { refreshing = false; }
+        }
+
+        void Tell(ulong key, Node node)
+        {
+            var value = ValueOf(node);
+            if (value == null || value.SameAs(node.Told)) return;
+            node.Told = value;
+            foreach (var callback in node.Callbacks.ToList())
+                callback.DynamicInvoke(new Key(key), value);
+        }
     }
 
     public class BindingSubsystem : Bindings { }
-}
-
-namespace SI.Bindable.Reference
-{
-    public static class ChainLink
-    {
-        // The nodes the data tree holds now, so that a later look can tell which ones a lookup made.
-        public static ulong[] PeekFirstNodes() => GameSubsystems.Get<BindingSubsystem>().NodeKeys;
-    }
 }
 
 namespace SI.Bindable.Reference.Core

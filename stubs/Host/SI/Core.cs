@@ -159,10 +159,9 @@ namespace SI.Core
         public static TypedValue Create(SmallMessage value) => new(value);
         public static TypedValue Create(Il2CppSystem.Collections.Generic.List<TypedValue> value) => new(value);
 
-        public static TypedValue CreateCopyFrom(TypedValue other) => new(other.value) { Path = other.Path };
+        public static TypedValue Create(InteropReference value) => new(value);
 
-        // Where in the data tree the value was read, when it was read there.
-        public string Path { get; internal set; }
+        public static TypedValue CreateCopyFrom(TypedValue other) => new(other.value);
 
         public bool IsNull => value is null or NullReference;
 
@@ -175,23 +174,29 @@ namespace SI.Core
             _ => value.ToString(),
         };
 
-        // The field or element one step below: a list takes an index, a record a field name.
-        internal TypedValue Child(string step) => value switch
-        {
-            Il2CppSystem.Collections.Generic.List<TypedValue> list =>
-                int.TryParse(step, out var index) && index >= 0 && index < list.Count ? list[index] : null,
-            Record record => record.IdOf(step) is { } id ? record[id] : null,
-            _ => null,
-        };
+        // The fields of a record, or of the game object a reference leads to.
+        Record Fields => value as Record ?? (value as InteropReference)?.Fields;
 
-        // Sets the field at a relative path such as ".Name" inside this value's record.
+        // The field or element one step below: a list takes an index, a record or reference a field name.
+        internal TypedValue Child(string step) => value is Il2CppSystem.Collections.Generic.List<TypedValue> list
+            ? int.TryParse(step, out var index) && index >= 0 && index < list.Count ? list[index] : null
+            : Fields is { } record && record.IdOf(step) is { } id ? record[id] : null;
+
+        internal bool Has(string field) => Fields is { } record && record.IdOf(field) is { } id && record[id] != null;
+
+        // The same value: equal for plain values, the same object for records, references and lists.
+        internal bool SameAs(TypedValue other) => other != null && Equals(value, other.value);
+
+        // Sets the field at a relative path such as ".Name" inside this value's record, and the data
+        // tree's bindings hear of it.
         public void SetTypedValue(string path, TypedValue field)
         {
             var steps = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
             var owner = steps[..^1].Aggregate(this, (at, step) => at?.Child(step));
-            if (owner?.value is not Record record || record.IdOf(steps[^1]) is not { } id)
+            if (owner?.Fields is not { } record || record.IdOf(steps[^1]) is not { } id)
                 throw new ArgumentException($"no field at {path}");
             record[id] = field;
+            GameSubsystems.Get<BindingSubsystem>().Changed();
         }
     }
 }
