@@ -850,7 +850,7 @@ namespace TrainingAssistant
             // middle, and bars are placed from there.
             bars = Ui.Grow(Ui.Box(), 1f);
             // The zero line the bars sit against.
-            var axis = Ui.Box(height: 1f, color: Ui.Hex("#565a64"));
+            var axis = Ui.Box(height: 1f, back: Ui.Hex("#565a64"));
             axis.style.position = Position.Absolute;
             axis.style.left = 4 * scale;
             axis.style.right = 4 * scale;
@@ -897,7 +897,7 @@ namespace TrainingAssistant
                     // Example: with widest at 12, a -6 day is 18 high before scaling and hangs
                     // down. A zero day is a 1-high sliver, and any other day is at least 3.
                     var size = new[] { 12f * scale, Math.Max(value == 0 ? 1f : 3f, Math.Abs(value) / widest * 36f) * scale };
-                    var bar = Ui.Box(width: size[0], height: size[1], color: color);
+                    var bar = Ui.Box(width: size[0], height: size[1], back: color);
                     bar.style.position = Position.Absolute;
                     bar.style.left = Length.Percent(50f);
                     // Two 12-wide bars start at -13 and +1 from the middle, leaving a 2 gap

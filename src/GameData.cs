@@ -314,7 +314,7 @@ namespace TrainingAssistant
         /// Write a value at a path; with a positive time the node is released once that
         /// time has passed.
         /// </summary>
-        public static ulong Hold(string path, TypedValue value, float seconds)
+        public static ulong Hold(string path, TypedValue value, float seconds = 0f)
         {
             // Set writes the value and returns the node's key, which the caller can pass to
             // Release.

@@ -85,7 +85,7 @@ internal static partial class PlanWindow
     {
         // Started records the unscaled time at which this stage was built.
         var stage = new MentorStage { Scene = scene, Started = Time.unscaledTime };
-        var root = Ui.Grow(Ui.Box(bg: Ui.Hex("#091416")));
+        var root = Ui.Grow(Ui.Box(back: Ui.Hex("#091416")));
         root.style.overflow = Overflow.Hidden;
         root.pickingMode = PickingMode.Position;
         body.Add(root);
@@ -124,7 +124,7 @@ internal static partial class PlanWindow
         speech.style.left = speech.style.right = 0;
         speech.style.alignItems = Align.Center;
         speech.pickingMode = PickingMode.Ignore;
-        var badge = Ui.Row(h: 24);
+        var badge = Ui.Row(height: 24);
         Ui.Pad(badge, 0, 12, 0, 12);
         Ui.Round(badge, 12);
         badge.style.justifyContent = Justify.Center;

@@ -61,7 +61,7 @@ internal static partial class PlanWindow
             // Choosing the suggestion clears Objective, and Choose clears UseSuggestion, so at
             // most one is active. That is why each named option also tests !UseSuggestion.
             // AllWeeksChanged is used because the objective applies to every week.
-            box.Add(OptionsRow(
+            box.Add(OptionsRow([
                 Option(Texts.Of("Suggestion"), StarIcon, current.Plan.UseSuggestion, true, false,
                     () => { current.Plan.UseSuggestion = true; current.Plan.Objective = null; current.Plan.AllWeeksChanged(); Saved(); }),
                 Option(Texts.Of("Balanced"), BarsIcon, !current.Plan.UseSuggestion && current.Plan.Objective == Objective.Balanced, false, false,
@@ -71,7 +71,7 @@ internal static partial class PlanWindow
                 Option(Texts.Of("Physical"), GameIcon("game-concepts-training-physical_small"), !current.Plan.UseSuggestion && current.Plan.Objective == Objective.Physical, false, false,
                     () => Choose(Objective.Physical)),
                 Option(Texts.Of("Effectiveness"), GaugeIcon, !current.Plan.UseSuggestion && current.Plan.Objective == Objective.Effectiveness, false, false,
-                    () => Choose(Objective.Effectiveness))));
+                    () => Choose(Objective.Effectiveness))]));
             left.Add(Shining(box, how));
         }
 

@@ -144,13 +144,14 @@ internal static partial class PlanWindow
             // Going back only switches the page and redraws. Nothing about the week is saved here.
             page = Page.Plan;
             Redraw();
-        }, block: true, height: 32f, fontSize: 13f));
+        }, enabled: true, height: 32f, fontSize: 13f));
         // The tick is shown only for an in-game week whose key is among the written weeks.
         bool approved = InGame(week) && current.Plan.Written.Contains(Key(week));
-        // The approve button is drawn blue only for a team the user controls.
+        // The approve button is dimmed for a team the user does not control; its click then
+        // ends in the charge warning.
         foot.Add(Ui.Margin(ApproveWeekButton((approved ? "✓ " : "") + Texts.Of("ApproveWeek"),
-            () => ApproveWeek(week), blue: yours), left: 10f));
-        foot.Add(Ui.Margin(Ui.GreenButton(Texts.Of("ApproveSeason"), ApproveSeason, block: true),
+            () => ApproveWeek(week), enabled: yours), left: 10f));
+        foot.Add(Ui.Margin(Ui.GreenButton(Texts.Of("ApproveSeason"), ApproveSeason, enabled: true),
             left: 10f));
         return foot;
     }
@@ -178,13 +179,13 @@ internal static partial class PlanWindow
 
         column.Add(Ui.Margin(Ui.Text(Texts.Of("Intensity"), 11.5f, Ui.Dim),
             top: 8f, bottom: 5f));
-        VisualElement bar = Ui.Box(height: 6f, background: Ui.Hex("#4d4d4d"));
+        VisualElement bar = Ui.Box(height: 6f, back: Ui.Hex("#4d4d4d"));
         Ui.Round(bar, 3f);
         bar.style.overflow = Overflow.Hidden;
         // Every planned session counts towards the intensity except ids 300, 301, 402 and 500.
         int hard = days.SelectMany(d => d)
             .Count(id => id is not (300 or 301 or 402 or 500));
-        VisualElement fill = Ui.Box(height: 6f, background: Ui.Lime);
+        VisualElement fill = Ui.Box(height: 6f, back: Ui.Lime);
         // Fifteen counted sessions fill the bar. For example, 12 counted sessions give 80%, and
         // anything above 15 is capped at 100%.
         fill.style.width = Length.Percent(Math.Min(100f, hard * 100f / 15f));
@@ -255,14 +256,14 @@ internal static partial class PlanWindow
                 // points. It is rotated about its left middle by the angle of the rise over the
                 // run, so it starts exactly at the earlier point.
                 VisualElement line = Ui.Box(width: (float)Math.Sqrt(across * across + down * down), height: 1.5f,
-                    background: Ui.Hex("#7f8690"));
+                    back: Ui.Hex("#7f8690"));
                 line.style.position = Position.Absolute;
                 line.style.left = x;
                 line.style.top = y;
                 line.style.transformOrigin = new TransformOrigin(Length.Percent(0f), Length.Percent(50f));
                 line.style.rotate = new Rotate(new Angle((float)(Math.Atan2(down, across) * 180 / Math.PI), AngleUnit.Degree));
                 plot.Add(line);
-                VisualElement separator = Ui.Box(width: 1f, height: 78f, background: Ui.Line2);
+                VisualElement separator = Ui.Box(width: 1f, height: 78f, back: Ui.Line2);
                 separator.style.position = Position.Absolute;
                 separator.style.left = width * day;
                 separator.style.top = 0f;
@@ -416,19 +417,19 @@ internal static partial class PlanWindow
             }
             Ui.Round(row, 3f);
             row.Add(Ui.Grow(Ui.Text(name, 12f, Ui.Plain), 1f));
-            VisualElement bar = Ui.Box(width: 78f, height: 6f, background: Ui.Hex("#3a3a3a"));
+            VisualElement bar = Ui.Box(width: 78f, height: 6f, back: Ui.Hex("#3a3a3a"));
             Ui.Round(bar, 3f);
             // A swing of 40 or more fills half the bar. For example, a `towards` of 20 gives a
             // mark of 19.5.
             float extent = Math.Min(39f, Math.Abs(towards) / 40f * 39f);
-            VisualElement mark = Ui.Box(width: extent, height: 6f, background: good ? Ui.Good : Ui.Bad);
+            VisualElement mark = Ui.Box(width: extent, height: 6f, back: good ? Ui.Good : Ui.Bad);
             mark.style.position = Position.Absolute;
             // Positive swings grow right from the centre line. Negative ones are shifted so they
             // end at the centre and extend left.
             mark.style.left = towards >= 0 ? 39f : 39f - extent;
             Ui.Round(mark, 3f);
             bar.Add(mark);
-            VisualElement middle = Ui.Box(width: 1f, height: 10f, background: Ui.Hex("#777777"));
+            VisualElement middle = Ui.Box(width: 1f, height: 10f, back: Ui.Hex("#777777"));
             middle.style.position = Position.Absolute;
             middle.style.left = 39f;
             middle.style.top = -2f;

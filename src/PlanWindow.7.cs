@@ -268,7 +268,7 @@ internal static partial class PlanWindow
             // the write starts.
             current = teamData;
             var days = DaysOf(week);
-            var names = ScheduleNames((week, days));
+            var names = ScheduleNames([(week, days)]);
             current = null;
             WeekWriter.ApplyAll(team, [(week, days)], today, names, (written, _) =>
             {

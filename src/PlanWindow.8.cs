@@ -220,7 +220,7 @@ internal static partial class PlanWindow
                 // Runs after both success and failure, so the setting is always restored before
                 // the next team.
                 TrainingAssistantPlugin.SquadReadCoach.Value = keep;
-                Ui.After(3, () => Next(i + 1));
+                GameData.After(3, () => Next(i + 1));
             });
         }
         Next(0);

@@ -142,7 +142,11 @@ namespace TrainingAssistant
 
             void click(SquadFilter value, string text)
             {
-                var segment = Ui.Button(text, () =>
+                // A flat segment inside the bordered row: its caption, centred, and the click.
+                var segment = Ui.Row(height: 28f);
+                segment.style.justifyContent = Justify.Center;
+                segment.Add(Ui.Semi(text, 12.5f, Ui.Dim));
+                Ui.OnClick(segment, () =>
                 {
                     // Rebuilding the list recreates its rows and their tickets, so the tickets
                     // need no separate refill here.
@@ -150,7 +154,7 @@ namespace TrainingAssistant
                     FillSpeech();
                     FillList();
                     FillHead();
-                }, etch: false, height: 28f, fontSize: 12.5f);
+                });
                 segment.style.minWidth = 32f;
                 segment.style.paddingLeft = 8;
                 segment.style.paddingRight = 8;
@@ -178,7 +182,7 @@ namespace TrainingAssistant
                 foreach (var line in open)
                     foreach (var setting in TrainingSettings.Where(line.Changes))
                         if (all) line.Marked.Remove(setting); else line.Marked.Add(setting);
-                RefillIndividual();
+                FillAllTickets();
             }), height: 28f, fontSize: 12f)), left: 14));
         }
 

@@ -5,7 +5,8 @@
  * resolve to. Small builders such as Box, Row, Text, Border and Round are combined by the panel,
  * button and gauge builders, and OnClick and OnHover attach the handlers. A shared tween list
  * drives the motions: Animate queues a tween and Tick, which must be called repeatedly, advances
- * it and retires it.
+ * it and retires it. UiChain gives Grow, Fill, Pad and the margins in chained form, returning the
+ * element's own type.
  */
 using System;
 using System.Collections.Generic;
@@ -277,9 +278,9 @@ internal static class Ui
         NewText(text, bold ? "heading-sm" : "body-sm", size, color);
 
     /// <summary>
-    /// The game's medium label class, used for button captions.
+    /// The game's medium label class, used for button captions; without a colour it is Plain.
     /// </summary>
-    public static Label Semi(string text, float size, Color color) => NewText(text, "label-md", size, color);
+    public static Label Semi(string text, float size, Color? color = null) => NewText(text, "label-md", size, color ?? Plain);
 
     public static Label Paragraph(string text, float size, Color color)
     {
@@ -302,7 +303,7 @@ internal static class Ui
         return label;
     }
 
-    public static void Border(VisualElement element, Color color, float width)
+    public static void Border(VisualElement element, Color color, float width = 1f)
     {
         element.style.borderLeftWidth = width;
         element.style.borderRightWidth = width;
@@ -322,7 +323,8 @@ internal static class Ui
         element.style.borderBottomRightRadius = radius;
     }
 
-    public static void Pad(VisualElement element, float top, float right, float bottom, float left)
+    // Unnamed sides are set to 0, as in Margin.
+    public static void Pad(VisualElement element, float top = 0f, float right = 0f, float bottom = 0f, float left = 0f)
     {
         element.style.paddingTop = top;
         element.style.paddingRight = right;
@@ -486,7 +488,7 @@ internal static class Ui
     }
 
     // A grey button: the panel background, a grey border and a 4px rounded corner.
-    public static VisualElement GreyButton(string text, Action click, bool enabled = true, float height = 32f, float size = 13f)
+    public static VisualElement GreyButton(string text, Action click, bool enabled = true, float height = 32f, float fontSize = 13f)
     {
         var button = Row(height: height);
         Pad(button, 0, 14f, 0, 14f);
@@ -495,7 +497,7 @@ internal static class Ui
         Border(button, Hex("#666666"), 1f);
         Round(button, 4f);
 
-        button.Add(Semi(text, size, Hex("#eeeeee")));
+        button.Add(Semi(text, fontSize, Hex("#eeeeee")));
 
         // An enabled button with no click action gets neither handler nor dimming. A disabled one
         // is only dimmed to 0.45 and has no handlers.
@@ -509,7 +511,7 @@ internal static class Ui
     }
 
     // A small button tinted with the gold, stronger while it is on.
-    public static VisualElement TintedButton(string text, Action click, bool on = false, float height = 28f, float size = 11.5f)
+    public static VisualElement TintedButton(string text, Action click, bool on = false, float height = 28f, float fontSize = 11.5f)
     {
         // An on button holds 0.3 alpha whether hovered or not. An off button moves between 0.14 at
         // rest and 0.24 under the pointer.
@@ -526,7 +528,7 @@ internal static class Ui
         Border(button, on ? GoldLight : GoldLine, 1f);
         Round(button, 4f);
 
-        var label = Semi(text, size, on ? White : GoldInk);
+        var label = Semi(text, fontSize, on ? White : GoldInk);
         label.style.whiteSpace = WhiteSpace.Normal;
         label.style.unityTextAlign = TextAnchor.MiddleCenter;
         button.Add(label);
@@ -755,7 +757,7 @@ internal static class Ui
     }
 
     // Landing from above with a slight overshoot and a shrink from a little larger.
-    public static void Land(VisualElement element, float delay, float duration = 0.42f)
+    public static void Land(VisualElement element, float delay = 0f, float duration = 0.42f)
     {
         var end = OpacitySet(element);
         Animate(element, delay, duration, (e, t) =>
@@ -778,5 +780,38 @@ internal static class Ui
         // continues from where the element stands.
         var from = element.resolvedStyle.opacity;
         Animate(element, 0f, duration, (e, t) => e.style.opacity = from + (to - from) * Out(t));
+    }
+}
+
+// The chained forms of Ui's helpers, each returning the element it was given, so a builder's
+// result can be styled inline: Ui.Column().Grow().
+internal static class UiChain
+{
+    public static T Grow<T>(this T element) where T : VisualElement => Ui.Grow(element);
+
+    public static T Fill<T>(this T element) where T : VisualElement => Ui.Fill(element);
+
+    public static T Pad<T>(this T element, float top, float right, float bottom, float left) where T : VisualElement
+    {
+        Ui.Pad(element, top, right, bottom, left);
+        return element;
+    }
+
+    // Like Ui.Margin, these set the other three margins to 0.
+    public static T MarginTop<T>(this T element, float top) where T : VisualElement => Ui.Margin(element, top: top);
+
+    public static T MarginLeft<T>(this T element, float left) where T : VisualElement => Ui.Margin(element, left: left);
+
+    public static T Height<T>(this T element, float height) where T : VisualElement
+    {
+        element.style.height = height;
+        return element;
+    }
+
+    // Children stretch across the element's cross axis, where Row centres them.
+    public static T Stretch<T>(this T element) where T : VisualElement
+    {
+        element.style.alignItems = Align.Stretch;
+        return element;
     }
 }
