@@ -1,6 +1,6 @@
 // Stand-in for the game's plug-in layer (FM.GamePlugin): its date value and its event bridge. The
-// bridge records every event sent, in order, for a runner or test to read; carrying the events out
-// on the data tree comes with the full data tree.
+// bridge records every event sent, in order, for a runner or test to read, and the game carries each
+// out (GameAnswers).
 using System.Runtime.CompilerServices;
 using SI.Core;
 using SI.Interop;
@@ -23,7 +23,11 @@ namespace FM.GamePlugin
 
         // Never inlined, so a Harmony prefix on it runs for every caller, as on the game's own method.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendEvent(uint eventId, InteropReference target, TypedValue data) => sent.Add((eventId, target, data));
+        public void SendEvent(uint eventId, InteropReference target, TypedValue data)
+        {
+            sent.Add((eventId, target, data));
+            GameSubsystems.Get<GameAnswers>().Carry(eventId, target, data);
+        }
     }
 }
 

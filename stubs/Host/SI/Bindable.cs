@@ -67,6 +67,12 @@ namespace SI.Bindable
             if (owner == null)
                 for (int count = steps.Length; count > 0 && owner == null; count--)
                     if (roots.TryGetValue(string.Join('.', steps[..count]), out owner)) taken = count;
+            // A field the held value lacks is the game's context: the first step may be found on the
+            // values held beside it, as the human's training calendar is that of the team held with it.
+            var beside = string.Join('.', steps[..Math.Max(taken - 1, 0)]) + ".";
+            if (taken > 1 && taken < steps.Length && owner?.Child(steps[taken]) == null)
+                owner = roots.Where(r => r.Key.StartsWith(beside) && r.Key.IndexOf('.', beside.Length) < 0)
+                    .Select(r => r.Value).FirstOrDefault(r => r.Child(steps[taken]) != null) ?? owner;
             var value = steps[taken..].Aggregate(owner, (at, step) => at?.Child(step));
             return value == null ? null : TypedValue.CreateCopyFrom(value);
         }

@@ -1,0 +1,318 @@
+// Stand-in for the game's side of the events its interop bridge takes: the training calendar's
+// session edits and schedules, the training charge, the squad move, mentoring groups and individual
+// training. Each event changes the data tree as the game would, and the calendar screens' day lists
+// show each team's sessions by the game's names for them, which the world gives (SessionNames).
+// Clicking a session on a calendar opens the game's session card, with its confirm and cancel.
+using System.Globalization;
+using Il2CppInterop.Runtime;
+using SI.Bindable;
+using SI.Bindable.Reference.Core;
+using SI.Core;
+using SI.Interop;
+using UnityEngine;
+using UnityEngine.UIElements;
+using ValueList = Il2CppSystem.Collections.Generic.List<SI.Core.TypedValue>;
+
+namespace FM.GamePlugin
+{
+    public class GameAnswers : Il2CppSystem.Object
+    {
+        // The game's event ids and record fields, as the plug-in names them.
+        const uint BeginEdit = 1222759635, SelectSession = 1483633258, ConfirmSession = 3824478846,
+            CommitWeek = 4108082463, CancelWeek = 4108082471, ApplySchedule = 1632595570,
+            NewCustomSchedule = 1132029239, CreateCustomSchedule = 827224151,
+            TakeResponsibilityGroup = 142, CommitTeamSettings = 1733778041, MoveEvent = 44,
+            DeleteGroup = 62, AddGroup = 63, SetPlayers = 64, SetName = 74,
+            RoleInChanged = 0x7A4F514F, RoleOutChanged = 0x4620366D, FocusChanged = 0x4C555134,
+            IntensityChanged = 0x67787731, IntensityRowChanged = 0x64393268;
+        const uint DateField = 1131498817, SessionIndexField = 1382758229, SessionTypeField = 1330735726,
+            GroupNumberField = 1835493732, ActionField = 0x61636964, NumberField = 0x64726566,
+            ConditionLevelField = 0x636E646E;
+        const int ChangeClubSquad = 0x5A676A67, SlotsInDay = 3;
+        const string SessionCell = "calendar-training-session-gradient-element";
+        static readonly string[] PlayerSlots = { "MentoringGroupPlayerOne", "MentoringGroupPlayerTwo", "MentoringGroupPlayerThree" };
+        static uint nextField = 200000;
+
+        // The game's name for each session type it offers; a type it does not offer is not taken.
+        public Dictionary<int, string> SessionNames { get; } = new();
+
+        // Each team's sessions by day, three slots a day, once the calendar has changed them.
+        readonly Dictionary<(long Team, DateOnly Day), string[]> days = new();
+        // Calendar edits begun and not yet committed: the slot selected and the sessions confirmed.
+        readonly Dictionary<InteropReference, ((DateOnly, int)? Selected, Dictionary<(DateOnly Day, int Slot), int> Sessions)> edits = new();
+        // Responsibility groups taken and not yet committed.
+        readonly List<Record> taking = new();
+
+        static BindingSubsystem Tree => GameSubsystems.Get<BindingSubsystem>();
+
+        // Carries out an event sent to the bridge; the data tree's bindings then hear of the change.
+        public void Carry(uint id, InteropReference target, TypedValue data)
+        {
+            switch (id)
+            {
+                case BeginEdit: edits[target] = (null, new()); break;
+                case SelectSession when edits.TryGetValue(target, out var edit):
+                    edits[target] = ((DateOf(Field(data, DateField)), (int)Number(Field(data, SessionIndexField))), edit.Sessions);
+                    break;
+                case ConfirmSession when edits.TryGetValue(target, out var edit) && edit.Selected is { } slot:
+                    edit.Sessions[slot] = (int)Number(Field(data, SessionTypeField));
+                    break;
+                case CommitWeek when edits.Remove(target, out var edit): Commit(target, edit.Sessions); break;
+                case CancelWeek: edits.Remove(target); break;
+                case ApplySchedule: Clear(target, DateOf(Field(data, DateField))); break;
+                case NewCustomSchedule:
+                    foreach (var name in new[] { "Name", "FileName" }) Set(target.Fields, name, TypedValue.Create(""));
+                    break;
+                case CreateCustomSchedule: AddSchedule(data.AsString()); break;
+                case TakeResponsibilityGroup: taking.Add(target.Fields); break;
+                case CommitTeamSettings:
+                    foreach (var group in taking.Where(g => Child(g, "CanHumanTakeControl")?.AsString() != "False"))
+                        Set(group, "IsUserInControl", TypedValue.Create(true));
+                    taking.Clear();
+                    break;
+                case MoveEvent when target.m_id is { } ids && Enumerable.Range(0, ids.Count).Any(i => ids[i].ID == ActionField && ids[i].Value == ChangeClubSquad):
+                    MoveUp(Number(Field(Field(data, NumberField), NumberField)));
+                    break;
+                case DeleteGroup when TeamOf("TeamTraining", target) is { } team:
+                    Replace(team, "MentoringGroups", Items(Child(team, "MentoringGroups")).Where(g => NumberOf(g) != Number(data)));
+                    break;
+                case AddGroup when TeamOf("TeamTraining", target) is { } team:
+                    var groups = Items(Child(team, "MentoringGroups"));
+                    var number = new Il2CppSystem.Collections.Generic.List<InteropReference.Pair>();
+                    number.Add(new InteropReference.Pair(GroupNumberField, (int)groups.Select(NumberOf).DefaultIfEmpty().Max() + 1));
+                    var made = new Record();
+                    Set(made, "Name", TypedValue.Create(""));
+                    Set(made, "SelectedPlayers", TypedValue.Create(new ValueList()));
+                    Replace(team, "MentoringGroups", groups.Append(TypedValue.Create(new InteropReference(number, made))));
+                    break;
+                case SetPlayers:
+                    // The players are the ones selected in the group's widget, the mentor first.
+                    var selected = Items(Child(target.Fields, "SelectedPlayers"));
+                    for (int slot = 0; slot < PlayerSlots.Length; slot++)
+                        Set(target.Fields, PlayerSlots[slot], slot < selected.Count ? selected[slot] : null);
+                    break;
+                case SetName: Set(target.Fields, "Name", TypedValue.Create(data.AsString())); break;
+                case RoleInChanged: Take(target, "TrainingPosition", data); break;
+                case RoleOutChanged: Take(target, "OOPTraining", data); break;
+                case FocusChanged: Take(target, "AdditionalFocus", data); break;
+                case IntensityChanged:
+                    Set(Fields(Child(target.Fields, "TrainingIntensityOrRest")), "IndividualTrainingIntensityRow", data);
+                    break;
+                case IntensityRowChanged:
+                    // The team's intensity for each condition level, one row a level.
+                    var rows = Items(Child(target.Fields, "IntensityRows"));
+                    int level = (int)Number(Field(data, ConditionLevelField));
+                    while (rows.Count <= level) rows.Add(null);
+                    rows[level] = data;
+                    Set(target.Fields, "IntensityRows", TypedValue.Create(new ValueList(rows)));
+                    break;
+            }
+            Tree.Changed();
+        }
+
+        // A committed edit: each slot takes the session confirmed for it, where the game offers it.
+        void Commit(InteropReference calendar, Dictionary<(DateOnly Day, int Slot), int> sessions)
+        {
+            var team = TeamOf("TrainingCalendar", calendar) ?? FirstTeam();
+            foreach (var ((day, slot), type) in sessions)
+                if (slot is >= 0 and < SlotsInDay && SessionNames.TryGetValue(type, out var name))
+                    DayOf(team, day)[slot] = name;
+            Shown(team);
+        }
+
+        // A schedule applied to a week: a schedule the plug-in makes has no sessions of its own, so
+        // the week's days to come are emptied for the sessions that follow.
+        void Clear(InteropReference calendar, DateOnly week)
+        {
+            var team = TeamOf("TrainingCalendar", calendar) ?? FirstTeam();
+            for (var day = week; day < week.AddDays(7); day = day.AddDays(1))
+                if (day > Today) Array.Fill(DayOf(team, day), "");
+            Shown(team);
+        }
+
+        // The day's three sessions: as the calendar changed them, else this week's as the team's
+        // training lists them, else none.
+        string[] DayOf(TypedValue team, DateOnly day)
+        {
+            var key = (Number(Child(team, "UniqueId")), day);
+            if (days.TryGetValue(key, out var sessions)) return sessions;
+            var week = Items(Child(Fields(Child(team, "TeamTraining")), "CurrentWeekTraining"));
+            int at = day.DayNumber - MondayOf(Today).DayNumber;
+            return days[key] = at is >= 0 and < 7 && week.Count >= 28
+                ? Enumerable.Range(at * 4 + 1, SlotsInDay).Select(i => week[i]?.AsString() ?? "").ToArray()
+                : new string[SlotsInDay].Select(_ => "").ToArray();
+        }
+
+        // The team's week in its training data, and every calendar screen, show its sessions.
+        void Shown(TypedValue team)
+        {
+            var training = Fields(Child(team, "TeamTraining"));
+            var week = Items(Child(training, "CurrentWeekTraining"));
+            if (week.Count >= 28)
+            {
+                for (int d = 0; d < 7; d++)
+                    for (int s = 0; s < SlotsInDay; s++)
+                        week[d * 4 + 1 + s] = TypedValue.Create(DayOf(team, MondayOf(Today).AddDays(d))[s]);
+                Set(training, "CurrentWeekTraining", TypedValue.Create(new ValueList(week)));
+            }
+            ShowCalendars();
+        }
+
+        // Draws each calendar screen's day lists: the month its dropdown names, laid out from the
+        // Monday on or before the 1st, for the team named on its team dropdown, else the first team.
+        public void ShowCalendars()
+        {
+            foreach (var document in UnityEngine.Object.FindObjectsByType(Il2CppType.Of<UIDocument>(), FindObjectsSortMode.None))
+                foreach (var dropdown in ((UIDocument)document).rootVisualElement.Query("MonthDropdown").Matches())
+                {
+                    var block = dropdown;
+                    for (int up = 0; up < 8 && block.hierarchy.parent != null; up++) block = block.hierarchy.parent;
+                    if (!DateTime.TryParseExact(TextOf(dropdown), "MMMM yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var month))
+                        continue;
+                    var named = block.Query("SecondaryTabDropdownButton").Matches().Select(TextOf).FirstOrDefault();
+                    var team = Teams().FirstOrDefault(t => Child(t, "Name")?.AsString() == named) ?? FirstTeam();
+                    var first = MondayOf(DateOnly.FromDateTime(month));
+                    var lists = block.Query("EventsList").Matches().ToList();
+                    for (int i = 0; i < lists.Count && team != null; i++) Draw(lists[i], DayOf(team, first.AddDays(i)));
+                }
+        }
+
+        // A day's list: a cell for each slot, with the session's name on a button that opens the card.
+        void Draw(VisualElement list, string[] sessions)
+        {
+            list.Clear();
+            float height = list.layout.height / SlotsInDay;
+            for (int s = 0; s < SlotsInDay; s++)
+            {
+                var cell = Placed(new VisualElement(), 0f, s * height, list.layout.width, height);
+                cell.AddToClassList(SessionCell);
+                var button = Placed(new SIButton(), 0f, 0f, list.layout.width, height);
+                button.Add(Placed(new Label(sessions[s]) { name = "Name" }, 4f, 0f, list.layout.width - 8f, height));
+                OnClick(button, () => OpenCard(list));
+                cell.Add(button);
+                list.Add(cell);
+            }
+        }
+
+        // The session card over the screen the cell is on; confirm and cancel close it.
+        static void OpenCard(VisualElement cell)
+        {
+            var root = cell;
+            while (root.hierarchy.parent?.hierarchy.parent != null) root = root.hierarchy.parent;
+            var card = Placed(new VisualElement { name = "SessionCard" }, 660f, 300f, 600f, 400f);
+            foreach (var (name, left) in new[] { ("confirm", 300f), ("cancel", 450f) })
+            {
+                var button = Placed(new SIButton { name = name }, left, 340f, 130f, 40f);
+                button.Add(new Label(name == "confirm" ? "Confirm" : "Cancel"));
+                OnClick(button, () => card.RemoveFromHierarchy());
+                card.Add(button);
+            }
+            root.Add(card);
+        }
+
+        static T Placed<T>(T element, float left, float top, float width, float height) where T : VisualElement
+        {
+            element.style.position = Position.Absolute;
+            (element.style.left, element.style.top, element.style.width, element.style.height) = (left, top, width, height);
+            return element;
+        }
+
+        static void OnClick(VisualElement element, Action clicked) =>
+            element.RegisterCallback(DelegateSupport.ConvertDelegate<EventCallback<ClickEvent>>(new Action<ClickEvent>(_ => clicked())));
+
+        static string TextOf(VisualElement element) =>
+            element.Query().Matches().OfType<TextElement>().Select(t => t.text).FirstOrDefault(t => !string.IsNullOrEmpty(t));
+
+        // A schedule made from the draft goes on the schedule list of every team's calendar.
+        static void AddSchedule(string name)
+        {
+            var row = new Record();
+            Set(row, "Name", TypedValue.Create(name));
+            var data = new Record();
+            Set(data, "Name", TypedValue.Create(name));
+            Set(row, "EventData", TypedValue.Create(data));
+            var lists = new HashSet<Il2CppSystem.Object>();
+            foreach (var calendar in Teams().Append(Tree.Resolve(null, "Human")).Select(t => Fields(Child(t, "TrainingCalendar"))).Where(c => c != null))
+                if (Child(calendar, "TrainingSchedules") is { } list && lists.Add(list.Get()))
+                    Set(calendar, "TrainingSchedules", TypedValue.Create(new ValueList(Items(list).Append(TypedValue.Create(row)))));
+        }
+
+        // The player joins the first team's squad from whichever team he was in.
+        void MoveUp(long player)
+        {
+            var first = FirstTeam();
+            foreach (var team in Teams().Where(t => Fields(t) != Fields(first)))
+            {
+                var squad = Items(Child(team, "PlayersAvailableForTraining"));
+                var moving = squad.Where(p => Number(Child(p, "UniqueId")) == player).ToList();
+                if (moving.Count == 0) continue;
+                Replace(team, "PlayersAvailableForTraining", squad.Except(moving));
+                Replace(first, "PlayersAvailableForTraining", Items(Child(first, "PlayersAvailableForTraining")).Concat(moving));
+            }
+        }
+
+        // The training state takes the one the player chose: every field sent.
+        static void Take(InteropReference training, string state, TypedValue chosen)
+        {
+            if (Fields(Child(training.Fields, state)) is not { } fields || Fields(chosen) is not { } sent) return;
+            foreach (var field in sent) fields[field.Key] = field.Value;
+        }
+
+        static List<TypedValue> Teams() => Items(Tree.Resolve(null, "Human.Club.TrainingTeams"));
+
+        static TypedValue FirstTeam() => Teams().FirstOrDefault(t => Child(t, "IsFirstTeam")?.AsString() == "True") ?? Teams().FirstOrDefault();
+
+        // The team whose field holds the object the event was sent to.
+        static TypedValue TeamOf(string field, InteropReference target) =>
+            Teams().FirstOrDefault(t => ReferenceEquals(Child(t, field)?.Get(), target));
+
+        static DateOnly Today => DateOf(Tree.Resolve(null, "Game.CurrentGameDay"));
+
+        static DateOnly MondayOf(DateOnly day) => day.AddDays(-(((int)day.DayOfWeek + 6) % 7));
+
+        // A date as the game packs it: the year from bit 17, the day of the year from bit 8.
+        static DateOnly DateOf(TypedValue value)
+        {
+            long packed = Number(value);
+            return new DateOnly((int)(packed >> 17), 1, 1).AddDays((int)((packed >> 8) & 0x1FF) - 1);
+        }
+
+        static long Number(TypedValue value) =>
+            long.TryParse(value?.AsString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : 0;
+
+        static long NumberOf(TypedValue group)
+        {
+            var ids = (group?.Get() as InteropReference)?.m_id;
+            for (int i = 0; ids != null && i < ids.Count; i++)
+                if (ids[i].ID == GroupNumberField) return ids[i].Value;
+            return 0;
+        }
+
+        static Record Fields(TypedValue value) => value?.Get() as Record ?? (value?.Get() as InteropReference)?.Fields;
+
+        static TypedValue Field(TypedValue value, uint id) => Fields(value)?[id];
+
+        static TypedValue Child(TypedValue value, string field) => value?.Child(field);
+
+        static TypedValue Child(Record record, string field) => record?.IdOf(field) is { } id ? record[id] : null;
+
+        static List<TypedValue> Items(TypedValue value)
+        {
+            var items = new List<TypedValue>();
+            for (int i = 0; value?.Get() is ValueList list && i < list.Count; i++) items.Add(list[i]);
+            return items;
+        }
+
+        static void Replace(TypedValue owner, string field, IEnumerable<TypedValue> items) =>
+            Set(Fields(owner), field, TypedValue.Create(new ValueList(items)));
+
+        // Sets a record's field by name, naming the field first where the game's data has no such field yet.
+        static void Set(Record record, string field, TypedValue value)
+        {
+            if (record == null) return;
+            var id = record.IdOf(field) ?? nextField++;
+            if (PropertyIdentifierSet.Instance.GetInfo(new PropertyID(id)) == null) PropertyIdentifierSet.Instance.Add(id, field);
+            record[id] = value;
+        }
+    }
+}
