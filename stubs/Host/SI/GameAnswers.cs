@@ -40,6 +40,8 @@ namespace FM.GamePlugin
         readonly Dictionary<(long Team, DateOnly Day), string[]> days = new();
         // Calendar edits begun and not yet committed: the slot selected and the sessions confirmed.
         readonly Dictionary<InteropReference, ((DateOnly, int)? Selected, Dictionary<(DateOnly Day, int Slot), int> Sessions)> edits = new();
+        // The teams whose calendar has taken its first week from the team's training.
+        readonly HashSet<long> seeded = new();
         // Responsibility groups taken and not yet committed.
         readonly List<Record> taking = new();
 
@@ -117,7 +119,7 @@ namespace FM.GamePlugin
             foreach (var ((day, slot), type) in sessions)
                 if (slot is >= 0 and < SlotsInDay && SessionNames.TryGetValue(type, out var name))
                     DayOf(team, day)[slot] = name;
-            Shown(team);
+            Show();
         }
 
         // A schedule applied to a week: a schedule the plug-in makes has no sessions of its own, so
@@ -127,40 +129,44 @@ namespace FM.GamePlugin
             var team = TeamOf("TrainingCalendar", calendar) ?? FirstTeam();
             for (var day = week; day < week.AddDays(7); day = day.AddDays(1))
                 if (day > Today) Array.Fill(DayOf(team, day), "");
-            Shown(team);
+            Show();
         }
 
-        // The day's three sessions: as the calendar changed them, else this week's as the team's
-        // training lists them, else none.
+        // The day's three sessions: as the calendar holds them, which is at first the week the team's
+        // training lists as this week, and no sessions on other days.
         string[] DayOf(TypedValue team, DateOnly day)
         {
-            var key = (Number(Child(team, "UniqueId")), day);
-            if (days.TryGetValue(key, out var sessions)) return sessions;
-            var week = Items(Child(Fields(Child(team, "TeamTraining")), "CurrentWeekTraining"));
-            int at = day.DayNumber - MondayOf(Today).DayNumber;
-            return days[key] = at is >= 0 and < 7 && week.Count >= 28
-                ? Enumerable.Range(at * 4 + 1, SlotsInDay).Select(i => week[i]?.AsString() ?? "").ToArray()
-                : new string[SlotsInDay].Select(_ => "").ToArray();
+            long id = Number(Child(team, "UniqueId"));
+            if (seeded.Add(id))
+            {
+                var week = Items(Child(Fields(Child(team, "TeamTraining")), "CurrentWeekTraining"));
+                for (int d = 0; d < 7 && week.Count >= 28; d++)
+                    days[(id, MondayOf(Today).AddDays(d))] = Enumerable.Range(d * 4 + 1, SlotsInDay).Select(i => week[i]?.AsString() ?? "").ToArray();
+            }
+            return days.TryGetValue((id, day), out var sessions) ? sessions : days[(id, day)] = new[] { "", "", "" };
         }
 
-        // The team's week in its training data, and every calendar screen, show its sessions.
-        void Shown(TypedValue team)
+        // Each team's training lists its sessions of this week, and every calendar screen shows them:
+        // the game does so as its day moves on and when its calendar changes.
+        public void Show()
         {
-            var training = Fields(Child(team, "TeamTraining"));
-            var week = Items(Child(training, "CurrentWeekTraining"));
-            if (week.Count >= 28)
+            foreach (var team in Teams())
             {
+                var training = Fields(Child(team, "TeamTraining"));
+                var week = Items(Child(training, "CurrentWeekTraining"));
+                if (week.Count < 28) continue;
                 for (int d = 0; d < 7; d++)
                     for (int s = 0; s < SlotsInDay; s++)
                         week[d * 4 + 1 + s] = TypedValue.Create(DayOf(team, MondayOf(Today).AddDays(d))[s]);
                 Set(training, "CurrentWeekTraining", TypedValue.Create(new ValueList(week)));
             }
             ShowCalendars();
+            Tree.Changed();
         }
 
         // Draws each calendar screen's day lists: the month its dropdown names, laid out from the
         // Monday on or before the 1st, for the team named on its team dropdown, else the first team.
-        public void ShowCalendars()
+        void ShowCalendars()
         {
             foreach (var document in UnityEngine.Object.FindObjectsByType(Il2CppType.Of<UIDocument>(), FindObjectsSortMode.None))
                 foreach (var dropdown in ((UIDocument)document).rootVisualElement.Query("MonthDropdown").Matches())
