@@ -294,7 +294,7 @@ namespace TrainingAssistant
             PlanWindow.ApplyDueWeeks();
             DevTools.Note("button: due weeks", mark);
             mark = System.Diagnostics.Stopwatch.GetTimestamp();
-            PlanWindow.ReadAhead(force: true);
+            PlanWindow.ReadAhead(waitForQuiet: false);
             DevTools.Note("button: read ahead", mark);
             mark = System.Diagnostics.Stopwatch.GetTimestamp();
             Pulse();

@@ -5,11 +5,10 @@
  * instead, and drops the focus mark when the choice no longer differs. The methods share static
  * state (squadLines, squadApplying, notice, focusPopup, card). ApplySquad snapshots the marked
  * values, then writes one team at a time through callbacks, moving to the next team only after the
- * previous one answers on the main thread. A few Dev methods drive the same paths for checks.
+ * previous one answers, and reads the squads back. A few Dev methods drive the same paths for checks.
  */
 using System.Collections.Generic;
 using System.Linq;
-using TrainingAssistant.Bridges;
 using UnityEngine;
 using UnityEngine.UIElements;
 using static TrainingAssistant.Ui;
@@ -286,59 +285,12 @@ internal static partial class PlanWindow
         // run don't alter what is written. ToDictionary throws if two selected lines share a
         // Person.
         var asked = selected.ToDictionary(l => l.Facts.Person, l => (FocusWanted: l.MarkedWanted(TrainingSetting.Focus), RoleIn: l.MarkedWanted(TrainingSetting.RoleIn), RoleOut: l.MarkedWanted(TrainingSetting.RoleOut), Intensity: l.MarkedWanted(TrainingSetting.Intensity)));
-        // There is one group per team; written keeps those teams for the reload at the end.
+        // There is one group per team; written keeps those teams for the read-back at the end.
         var byTeam = selected.GroupBy(l => l.Team).ToList();
         var written = byTeam.Select(g => g.Key).ToList();
-        var answered = new List<PlayerFacts>();
-        // Open(i) writes team i, and its callback schedules Open(i + 1), so teams are handled one
-        // after another. Reaching byTeam.Count ends the chain.
-        void Open(int i)
-        {
-            if (i == byTeam.Count)
-            {
-                TrainingAssistantPlugin.Logger.LogInfo("[Training] squad apply: settings opened for " + answered.Count + " players");
-                notice = Texts.Of("ApplyRefreshed");
-                squadApplying = false;
-                // When Reload returns true, the whole window is redrawn; otherwise only the footer
-                // is repainted to show the notice.
-                if (GameRead.Reload(written))
-                {
-                    Redraw();
-                    return;
-                }
-                FillFoot();
-                return;
-            }
-            var group = byTeam[i];
-            var team = group.Key;
-            // A line without a Place is sent with position 0.
-            IndividualWriter.Apply(team.Team, group.Select(l => new IndividualWriter.Wanted(l.Facts.Reference, asked[l.Facts.Person].FocusWanted, asked[l.Facts.Person].RoleIn, l.Place?.Position ?? 0, asked[l.Facts.Person].RoleOut, asked[l.Facts.Person].Intensity)).ToArray(), sent =>
-            {
-                MainThread.Dispatch(() =>
-                {
-                    // If the window was closed or detached in the meantime, the chain stops here.
-                    if (card?.panel == null)
-                        return;
-                    // The team is unselected before sent is checked. With zero events sent, the
-                    // next team opens at once without reselecting or counting progress.
-                    var select = team.Team.GetComponent<SquadDevelopmentSelect>();
-                    select.Unselect();
-                    if (sent == 0)
-                    {
-                        Open(i + 1);
-                        return;
-                    }
-                    select.Select();
-                    answered.AddRange(group.Select(l => l.Facts));
-                    // Progress is the share of selected players answered so far; for example, 4 of
-                    // 10 gives 0.4. The next team then waits for BatchDelay.
-                    UpdateActiveProgress(answered.Count / (double)selected.Count);
-                    GameData.After(BatchDelay(), () => Open(i + 1));
-                });
-                return;
-            });
-        }
-        Open(0);
+        // Each team is written after the one before it answers; then the squads are read back and
+        // the notice says how many players took what was asked.
+        new IndividualRun { asked = asked, answered = new(), written = written, byTeam = byTeam }.ApplyFrom(0);
     }
 
     /// <summary>Shows the first team's first ten player photos at two sizes, then removes them after the given seconds.</summary>

@@ -381,6 +381,7 @@ internal static partial class PlanWindow
             scroll.Add(block);
         }
         AddTo(Ui.Margin(Ui.Text(group.Name, 16, Ui.White, bold: true), 0, 0, 10, 0));
+        void AddMentor(ScrollView list, MentoringCandidate mentor) => new MentorList { scroll = list, stage = stage }.AddCandidate(mentor);
         AddTo(Ui.Text(Texts.Of(mentorProposal ? "MentorPanelMentor" : "MentorPanelMarks"), 11, MentorTeal));
         AddMentor(scroll, group.Mentor);
         if (group.Passes.Count > 0)

@@ -2,8 +2,8 @@
  * Builds the mentoring parts of the plan window and the checks that tell whether each managed
  * team's plan is complete. The mentoring notes and footer are drawn from a MentoringScene and from
  * shared flags: mentorGenerated, mentorProposal and mentorCreating. CreateGroups first moves the
- * youth mentees of groups that cannot be made yet, then asks MentoringWriter for the groups that
- * can. CheckArrivals rereads the squad in the background and fills mentorArrived, and
+ * youth mentees of groups that cannot be made yet, then has MentorCreate write the groups that
+ * can, save the waiting ones and show the result. CheckArrivals rereads the squad in the background and fills mentorArrived, and
  * ArrivedBanner and CreateArrived turn that list into groups. The readiness predicates chain
  * together: a team is marked only when it is ready, and ready only when both its objective and its
  * calendar are done.
@@ -155,12 +155,12 @@ internal static partial class PlanWindow
         var stage = mentorStage;
         if (mentorCreating || stage?.Team == null || !mentorProposal) return;
         var waiting = stage.Scene.Groups.Where(g => !GroupReady(g)).ToList();
-        // Only ready groups are written, each player paired with his person and reference; youths
-        // of waiting groups are only moved.
-        var wanted = stage.Scene.Groups.Where(GroupReady).Select(g => new MentoringGroupWanted(
-            g.Name, g.Mentees.Select(m => (m.Player.Person, m.Player.Reference)).ToList())).ToList();
+        var run = new MentorCreate { stage = stage, waiting = waiting };
+        // Only ready groups are written, the mentor first, each player paired with his person and
+        // the stage's reference; youths of waiting groups are only moved, by their number.
+        var wanted = run.wanted = stage.Scene.Groups.Where(GroupReady).Select(run.GroupWanted).ToList();
         var moving = waiting.SelectMany(g => g.Mentees).Where(m => m.Player.Youth)
-            .Select(m => m.Player.Person).ToList();
+            .Select(run.ReferenceNumber).ToList();
         // All of it or nothing: a half-made plan is worse than none.
         if (wanted.Count + moving.Count == 0 || wanted.Any(w => w.Players.Any(p => p.Item2 == null))
             || moving.Contains(0))
@@ -180,11 +180,9 @@ internal static partial class PlanWindow
             // disabled.
             if (mentorInput == null) { mentorCreating = false; if (IsOpen) Redraw(); return; }
             if (page != Page.Mentoring) { mentorCreating = false; return; }   // no plan asked behind this page
-            // The flag is cleared when the writer reports back, whatever the result; a redraw
-            // happens only if the mentoring page is still open.
-            MentoringWriter.Add(stage.Team,
-                wanted,
-                (made, reason) => { mentorCreating = false; if (IsOpen && page == Page.Mentoring) Redraw(); });
+            // The flag is cleared when the writer reports back, whatever the result; the waiting
+            // groups are saved and the result is shown.
+            run.Send(moved);
         });
     }
 

@@ -5,7 +5,7 @@
  * current, wanted and displayed value of the four training settings and whether applying the plan
  * would change each one. A setting the user has marked only counts while it still differs from the
  * current value. PlacedGroup and MentorStage keep the layout, camera and selection state of the
- * mentoring scene, and AddFactor appends coloured factor cards to a card's factor list.
+ * mentoring scene, and Fact appends coloured factor cards to a card's factor list.
  */
 using System;
 using System.Collections.Generic;
@@ -115,9 +115,9 @@ internal static partial class PlanWindow
     private static readonly List<MentoringWaiting> mentorArrived = new List<MentoringWaiting>();
 
     // One factor as a coloured card: the value large on the left, the label and its detail beside it.
-    private static void AddFactor(string label, string value, string detail, UnityEngine.Color color, [Optional] [DefaultParameterValue(false)] bool first, [Optional] [DefaultParameterValue(1f)] float weight, ref ju card)
+    private static void Fact(VisualElement factors, string label, string value, string detail, UnityEngine.Color color, [Optional] [DefaultParameterValue(false)] bool first, [Optional] [DefaultParameterValue(1f)] float grow)
     {
-        VisualElement visualElement = TrainingAssistant.Ui.Grow(TrainingAssistant.Ui.Row(), weight);
+        VisualElement visualElement = TrainingAssistant.Ui.Grow(TrainingAssistant.Ui.Row(), grow);
         visualElement.style.alignItems = Align.FlexStart;
         if (!first)
             visualElement.style.marginLeft = 6f;
@@ -135,14 +135,14 @@ internal static partial class PlanWindow
         visualElement2.Add(TrainingAssistant.Ui.Cut(TrainingAssistant.Ui.Semi(label, 12.5f)));
         visualElement2.Add(TrainingAssistant.Ui.Margin(TrainingAssistant.Ui.Cut(TrainingAssistant.Ui.Text(detail, 12f, TrainingAssistant.Ui.Hex("#c9ccd1"), bold: false)), 1f));
         visualElement.Add(visualElement2);
-        card.factors.Add(visualElement);
+        factors.Add(visualElement);
     }
 
     /// <summary>
     /// Closes the dialog before running the follow-up, so the follow-up never runs while the dialog
     /// is still shown; a null follow-up just dismisses.
     /// </summary>
-    internal static void DismissThen(Action then)
+    internal static void Answer(Action then)
     {
         DismissDialog();
         if (then != null)

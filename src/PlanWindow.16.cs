@@ -158,7 +158,7 @@ namespace TrainingAssistant
         /// <summary>
         /// hand is indexed by day, then by slot.
         /// </summary>
-        private sealed class jw
+        private sealed class ChangeMarks
         {
             public List<SessionChange> changes;
             public int[][] hand;
@@ -178,17 +178,17 @@ namespace TrainingAssistant
                 return null;
             }
 
-            public string bvj(int d, int s)
+            public string labelFor(int d, int s)
             {
                 return bvi(d, s, c => Texts.Of("CardBecomes", Texts.Session(c.To)));
             }
 
-            public string bvk(int d, int s)
+            public string labelWas(int d, int s)
             {
                 return bvi(d, s, c => Texts.Of("ChangeWas", Texts.Session(c.From)));
             }
 
-            public bool bvl(int d, int s)
+            public bool iswas(int d, int s)
             {
                 // A negative entry counts as no session set by hand.
                 return hand[d][s] >= 0;
@@ -320,7 +320,7 @@ namespace TrainingAssistant
             }
         }
 
-        private sealed partial class ln
+        private sealed partial class IndividualRun
         {
             /// <summary>
             /// Maps each person to the wanted focus, role in, role out and intensity; a null focus
@@ -372,19 +372,19 @@ namespace TrainingAssistant
             }
 
             /// <summary>
-            /// Reads the written teams one at a time through lo; past the last team, the answers
+            /// Reads the written teams one at a time through SquadReadBack; past the last team, the answers
             /// are judged.
             /// </summary>
-            public void byk(int index)
+            public void ReadFrom(int index)
             {
-                var reading = new lo { byo = this, index = index };
+                var reading = new SquadReadBack { run = this, index = index };
                 if (reading.index >= written.Count)
                 {
                     byh();
                     return;
                 }
 
-                GameRead.Squad(written[reading.index].Team, reading.byp);
+                GameRead.Squad(written[reading.index].Team, reading.Read);
             }
         }
     }

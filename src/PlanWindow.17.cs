@@ -40,6 +40,10 @@ static partial class PlanWindow
             IndividualWriter.Apply(byTeam[index].Key.Team, wanted, _ => ApplyFrom(index + 1));
         }
 
+        // A line without a Place is sent with position 0.
+        internal IndividualWriter.Wanted WantedOf(PlayerLine l) => new(l.Facts.Reference, asked[l.Facts.Person].Item1,
+            asked[l.Facts.Person].Item2, l.Place?.Position ?? 0, asked[l.Facts.Person].Item3, asked[l.Facts.Person].Item4);
+
         internal void ReadAll()
         {
             ReadFrom(0);
@@ -191,6 +195,13 @@ static partial class PlanWindow
         }
     }
 
+    // Gets each chosen team with weeks due ready in turn, then writes the ready ones together.
+    static void ApplyTeams(List<TeamData> chosen)
+    {
+        var withWeeks = chosen.Where(team => WeeksDue(team).Count > 0).ToList();
+        new ReadyRun { order = withWeeks, ready = new(), left = new(), shown = current, withWeeks = withWeeks }.Next();
+    }
+
     // Gets each team's calendar ready in turn, then writes the ready ones together.
     private sealed class ReadyRun
     {
@@ -229,6 +240,20 @@ static partial class PlanWindow
             var lead = ready.Contains(shown) ? shown : withWeeks.First(ready.Contains);
             WriteTogether(lead, ready.Where(team => team != lead).ToList(), left);
         }
+    }
+
+    // The lead's weeks go on the board as the one team is shown; the others start once its first
+    // week is under way.
+    static void WriteTogether(TeamData lead, List<TeamData> others, List<TeamData> left)
+    {
+        current = lead;
+        weeks = WeeksOf(lead);
+        var due = WeeksDue(lead);
+        var run = new OthersRun { pending = others.Count + 1, applied = new(), shown = lead, left = left, others = others,
+            perWeek = Math.Clamp(SeasonSeconds / due.Count, MinSecondsPerWeek, MaxSecondsPerWeek), shownDue = due };
+        Marked(weekToApply.HasValue ? due.Select(w => w.Item1).ToList() : weeks);
+        ApplySeason(due, run.perWeek, run.ShownWritten, run.Next,
+            string.Join(", ", new[] { lead }.Concat(others).Select(team => TeamName(team.Team))));
     }
 
     // Writes the other teams' weeks alongside the shown team's.
@@ -317,6 +342,15 @@ static partial class PlanWindow
         }
     }
 
+    // Loads the plan, the date and every team, then runs then; a load already going takes then along.
+    static void Load(Action then)
+    {
+        whenLoaded.Add(then);
+        if (loading) return;
+        loading = true;
+        GameRead.Owner(new LoadRun { started = Stopwatch.GetTimestamp() }.Owner);
+    }
+
     // Loads the plan, the date and every team when the window opens.
     private sealed class LoadRun
     {
@@ -385,6 +419,8 @@ static partial class PlanWindow
             ReadNext();
         }
     }
+
+    static void ReadAgain(TeamData shown) => GameRead.Owner(new RefreshRun { shown = shown }.Owner);
 
     // Reads the shown team again and redraws when the game changed under the window.
     private sealed class RefreshRun

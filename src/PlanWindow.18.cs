@@ -6,7 +6,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -14,11 +13,15 @@ namespace TrainingAssistant;
 
 static partial class PlanWindow
 {
-    private enum Page { Plan, Week, Individual, Mentoring }
+    private enum Page { Plan, Week, Individual, Mentoring, Calendar = Plan }
     private enum SquadFilter { All, Role, Focus, Intensity }
     private enum TrainingSetting { RoleIn, RoleOut, Focus, Intensity }
 
-    private sealed partial class ne
+    // The card's facts for the weeks on screen; the middle argument, 0 at every caller, is not read.
+    static void ReadWeek(IReadOnlyList<string>? screenTexts, int _, Action<CardFacts?> done) =>
+        new CardRead { screenTexts = screenTexts, done = done }.BuildCard();
+
+    private sealed partial class CardRead
     {
         internal void BuildCard()
         {
@@ -73,11 +76,5 @@ static partial class PlanWindow
         {
             Load(BuildCard);
         }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct FactorsScope
-    {
-        public VisualElement factors;
     }
 }

@@ -93,7 +93,7 @@ internal static partial class PlanWindow
                 // A moved slot with no match in `current.Matches` still gets a sentence, with an
                 // empty opponent.
                 sentence.Add(Texts.Of("ChangedMatchIn",
-                    current.Matches.FirstOrDefault(m => m.Slot == slot)?.Opponent ?? "", DayOf(slot)));
+                    current.Matches.FirstOrDefault(m => m.Date == week.AddDays(slot))?.Opponent ?? "", DayOf(slot)));
             }
             foreach (int slot in gone)
             {

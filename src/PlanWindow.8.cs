@@ -183,47 +183,8 @@ internal static partial class PlanWindow
         // last squad.
         if (squadsReading) return;
         squadsReading = true;
-        var started = System.Diagnostics.Stopwatch.GetTimestamp();
-        // Each team's reply schedules the next, so calendars build strictly one after another.
-        void Next(int i)
-        {
-            // The chain stops once the window's card is gone.
-            if (card == null) return;
-            // After the last squad the redraw finds every Lines set and draws the list.
-            if (i >= squads.Count) { squadsReading = false; Redraw(); return; }
-            // The club's own coach reads only on the game's account, switched for this
-            // read alone and put back before the next team's calendar builds.
-            var keep = TrainingAssistantPlugin.SquadReadCoach.Value;
-            TrainingAssistantPlugin.SquadReadCoach.Value = true;
-            squads[i].Coach.CalendarPreview(PrepareReference(squads[i]), (reply, error) =>
-            {
-                try
-                {
-                    // An error reply is treated the same as unreadable facts.
-                    var lines = error == null ? TrainingCoach.Facts(reply) : null;
-                    if (lines != null)
-                    {
-                        squads[i].Lines = lines;
-                        squads[i].Calendar = BuildCalendar(squads[i].Ref, lines);
-                        // ToList gives the suggestion its own copy, separate from Calendar.
-                        squads[i].Plan.Suggestion = squads[i].Calendar.ToList();
-                    }
-                    else squads[i].Lines ??= [];
-                }
-                catch (System.Exception ex)
-                {
-                    // Lines becomes empty rather than null, so the squad counts as read and the
-                    // note can switch to "ReadFailed".
-                    squads[i].Lines ??= [];
-                    TrainingAssistantPlugin.Logger.LogError($"squad {squads[i].Ref.TeamName}: {ex}");
-                }
-                // Runs after both success and failure, so the setting is always restored before
-                // the next team.
-                TrainingAssistantPlugin.SquadReadCoach.Value = keep;
-                GameData.After(3, () => Next(i + 1));
-            });
-        }
-        Next(0);
+        // Each team's squad is read from the game's answer before the next one starts.
+        new la { squads = squads, started = System.Diagnostics.Stopwatch.GetTimestamp() }.bxl(0);
     }
 
     /// <summary>

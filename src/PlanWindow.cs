@@ -113,7 +113,8 @@ namespace TrainingAssistant
         static bool mentorReading;
         static bool mentorProposal;
         static bool mentorGenerated;
-        static bool mentorSub20;
+        // The sub-20 choice is the plan's, so it is kept with the season.
+        static bool mentorSub20 { get => plan?.MentoringIncludeSub20 == true; set { plan.MentoringIncludeSub20 = value; PlanStore.Save(plan); } }
         static MentorStage mentorStage;
         static Texture2D glowTexture;
         const float HelixStart = 0.52f;
@@ -228,25 +229,12 @@ namespace TrainingAssistant
                   .ToList();
 
         /// <summary>
-        /// Checks at once, then every RecheckEvery seconds. done gets Written as soon as
-        /// GameRefused says no, or Refused's result once RecheckSeconds have passed. If the window
-        /// closes meanwhile, done is never called.
+        /// Checks at once, then every second. done gets Written as soon as GameRefused says no;
+        /// after three seconds the weeks are sent once more and checked again, and only then does
+        /// done get Refused's result. If the window closes meanwhile, done is never called.
         /// </summary>
         static void Confirm(List<(DateOnly week, int[][] days)> due, Action<WriteResult> done, bool sentAgain = false)
-        {
-            var started = Time.unscaledTime;
-
-            void Tried()
-            {
-                if (!IsOpen) return;
-
-                if (!GameRefused(due)) done(WriteResult.Written);
-                else if (Time.unscaledTime - started >= RecheckSeconds) done(Refused(due));
-                else GameData.After(RecheckEvery, Tried);
-            }
-
-            Tried();
-        }
+            => new jh { due = due, started = Time.unscaledTime, sentAgain = sentAgain, done = done }.bul();
 
         /// <summary>
         /// Stores each chosen week as approved together with a key of its fixtures at this moment,
