@@ -242,8 +242,8 @@ static partial class PlanWindow
         }
     }
 
-    // The lead's weeks go on the board as the one team is shown; the others start once its first
-    // week is under way.
+    // The lead's weeks go on the season board under every team's name; the others start once its
+    // first week is under way, and the last write to end sums them all up.
     static void WriteTogether(TeamData lead, List<TeamData> others, List<TeamData> left)
     {
         current = lead;
