@@ -12,6 +12,7 @@ using System.IO;
 using UnityEngine;
 using Il2CppInterop.Runtime;
 using FMTalvoRio;
+using Updater = FMTalvoRio.Updater;
 using Math = System.Math;
 
 namespace TrainingAssistant;
