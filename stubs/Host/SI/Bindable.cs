@@ -129,9 +129,11 @@ namespace SI.Bindable
             }
         }
 
+        // A binding whose last callback goes is let go.
         public void Unbind(ref Key key, ValueChangedCallback callback)
         {
-            if (nodes.TryGetValue(key.m_key, out var node)) node.Callbacks.Remove(callback);
+            if (nodes.TryGetValue(key.m_key, out var node) && node.Callbacks.Remove(callback) && node.Callbacks.Count == 0)
+                nodes.Remove(key.m_key);
         }
 
         // Something in the tree changed: every binding whose value is now another is called back.
