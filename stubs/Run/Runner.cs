@@ -109,6 +109,7 @@ public sealed class Runner
         input?.Invoke();
         foreach (var plugin in plugins) plugin.UpdateComponents();
         world.Skin(panel.visualTree);
+        world.Pictures(panel.visualTree);
         RunLayout.Lay(panel.visualTree);
         panel.Update();
     }
@@ -279,6 +280,7 @@ public sealed class Runner
         if (e.resolvedStyle.backgroundColor.a > 0f) line.Append(" back #").Append(ColorUtility.ToHtmlStringRGB(e.resolvedStyle.backgroundColor));
         if (e is SIGradient gradient && gradient.m_endColour.a > 0f)
             line.Append(" gradient #").Append(ColorUtility.ToHtmlStringRGB(gradient.m_startColour)).Append("-#").Append(ColorUtility.ToHtmlStringRGB(gradient.m_endColour));
+        if (e is Image { image: { } picture }) line.Append(" picture ").Append(picture.name);
         if (e is TextElement && e.resolvedStyle.color.a > 0f) line.Append(" ink #").Append(ColorUtility.ToHtmlStringRGB(e.resolvedStyle.color));
         return line.ToString();
     }

@@ -23,7 +23,9 @@ public sealed class World
     readonly Dictionary<string, TypedValue> built = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, (Color? Color, Color? Back, Color? Start, Color? End)> skin = new();
     readonly HashSet<VisualElement> skinned = new();
+    readonly Dictionary<int, Texture2D> pictures = new();
     static uint nextField = 100000;
+    const uint PersonIdField = 1685218662;
 
     public World(string path, IPanel panel, Func<string, string> command)
     {
@@ -40,6 +42,15 @@ public sealed class World
         foreach (var rule in Objects(Of(file, "styles")))
             skin[rule.Name] = (ColorOf(rule.Value, "color"), ColorOf(rule.Value, "backgroundColor"),
                 ColorOf(rule.Value, "startColour"), ColorOf(rule.Value, "endColour"));
+
+        foreach (var picture in Objects(Of(file, "pictures")))
+            if (ColorUtility.TryParseHtmlString(picture.Value.GetString(), out var color))
+            {
+                var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "person " + picture.Name };
+                texture.SetPixel(0, 0, color);
+                pictures[int.Parse(picture.Name)] = texture;
+            }
+        new VisualTreeAsset { name = "PersonPicture" };
 
         var size = Of(file, "screen")?.EnumerateArray().Select(v => v.GetSingle()).ToArray() ?? new[] { 1920f, 1080f };
         Screen.height = (int)size[1];
@@ -220,6 +231,25 @@ public sealed class World
                 if (element is SIGradient gradient && gradient.m_endColour.a == 0f && rule.Start is { } start && rule.End is { } end)
                     gradient.ApplyColours(start, end);
             }
+        }
+    }
+
+    // The game's PersonPicture template: bound to a person, it shows that person's picture.
+    public void Pictures(VisualElement root)
+    {
+        var tree = GameSubsystems.Get<BindingSubsystem>();
+        foreach (var bound in Tree(root).OfType<BindingRoot>().Where(b => b.Bound != null).ToList())
+        {
+            var key = bound.Bound.Value;
+            var ids = (tree.Get(ref key)?.Get() as InteropReference)?.m_id;
+            for (int i = 0; ids != null && i < ids.Count; i++)
+                if (ids[i].ID == PersonIdField && pictures.TryGetValue(ids[i].Value, out var picture)
+                    && bound.Q<TemplateContainer>() is { } template && template.Q<Image>() == null)
+                {
+                    var shown = new Image { image = picture };
+                    shown.style.width = shown.style.height = Length.Percent(100f);
+                    template.Add(shown);
+                }
         }
     }
 
