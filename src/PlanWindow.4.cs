@@ -73,7 +73,7 @@ static partial class PlanWindow
                 selected = weekNow;
                 comparing = false;
                 Redraw();
-            }, height: 24, size: 11.5f), left: 12f));
+            }, height: 24, fontSize: 11.5f), left: 12f));
         }
         return row;
     }

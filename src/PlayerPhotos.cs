@@ -265,11 +265,11 @@ static class PlayerPhotos
                 // Polling stops after 40 checks, or once the picture has stayed the same for eight
                 // more checks. The first check runs at 0.1 s and later ones every 0.25 s, so a
                 // picture first seen at check 3 settles at check 11, about 2.6 s after the start.
-                if (num >= 40 || (photo.Last != nint.Zero && steady >= 8))
+                if (num >= 40 || (photo.Last != 0 && steady >= 8))
                 {
                     // A photo is settled only if some picture was seen, so one that found nothing
                     // polls again on its next attach.
-                    photo.Settled = photo.Last != nint.Zero;
+                    photo.Settled = photo.Last != 0;
                     photo.Looking = false;
                 }
                 else

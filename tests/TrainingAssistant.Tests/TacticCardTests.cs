@@ -1,9 +1,12 @@
+using BepInEx.Logging;
 using TrainingAssistant;
 using UnityEngine.UIElements;
-using Xunit;
 
 public class TacticCardTests
 {
+    // Texts logs the language it picks through the plug-in's log.
+    public TacticCardTests() => TrainingAssistantPlugin.Logger ??= new ManualLogSource("test");
+
     // A 4-4-2: the keeper, four defenders with the two central ones split by their side flags,
     // four midfielders and two strikers.
     static readonly long[] FourFourTwo =

@@ -1,9 +1,12 @@
+using BepInEx.Logging;
 using TrainingAssistant;
 using UnityEngine.UIElements;
-using Xunit;
 
 public class WeekViewTests
 {
+    // Texts logs the language it picks through the plug-in's log.
+    public WeekViewTests() => TrainingAssistantPlugin.Logger ??= new ManualLogSource("test");
+
     static readonly DateOnly Monday = new(2026, 9, 14);
 
     static IEnumerable<VisualElement> Children(VisualElement element) =>
