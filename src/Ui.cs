@@ -5,8 +5,8 @@
  * resolve to. Small builders such as Box, Row, Text, Border and Round are combined by the panel,
  * button and gauge builders, and OnClick and OnHover attach the handlers. A shared tween list
  * drives the motions: Animate queues a tween and Tick, which must be called repeatedly, advances
- * it and retires it. UiChain gives Grow, Fill, Pad and the margins in chained form, returning the
- * element's own type.
+ * it and retires it. UiChain gives Grow, Fill, Pad, the top and left margins, Height and Stretch in
+ * chained form, each returning the element's own type.
  */
 using System;
 using System.Collections.Generic;
