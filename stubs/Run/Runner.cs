@@ -84,6 +84,7 @@ public sealed class Runner
                 case "drag": return Drag(rest);
                 case "key": return Key(rest);
                 case "screen": return ShowScreen(rest);
+                case "close": return Close(rest);
                 case "show": return Show(rest);
                 case "data": return Describe(GameSubsystems.Get<BindingSubsystem>().Resolve(null, rest), 2) ?? $"no data at {rest}";
                 case "events": return Events();
@@ -120,22 +121,29 @@ public sealed class Runner
         return $"frame {Time.frameCount}, {Time.unscaledTime:0.00} s";
     }
 
+    // Shows a game screen in place of the one shown, or an overlay over it; the panel manager hears of each change.
     string ShowScreen(string name)
     {
         if (!world.Screens.TryGetValue(name, out var next)) return $"no screen {name}";
-        if (shown != null && world.Screens.TryGetValue(shown, out var before))
-        {
-            before.Document.rootVisualElement.style.display = DisplayStyle.None;
-            manager.Close(before.Id);
-        }
+        if (!next.Overlay && shown != null) Close(shown);
         next.Document.rootVisualElement.style.display = DisplayStyle.Flex;
-        shown = name;
+        if (!next.Overlay) shown = name;
         manager.Open(next.Id, name, null, null, null, RebindMethod.None);
         return $"screen {name}";
     }
 
-    // The shown element of that name, or else of that text, that the pointer reaches at its centre; the last one in the tree.
-    VisualElement Found(string nameOrText)
+    string Close(string name)
+    {
+        if (!world.Screens.TryGetValue(name, out var screen)) return $"no screen {name}";
+        screen.Document.rootVisualElement.style.display = DisplayStyle.None;
+        manager.Close(screen.Id);
+        return $"closed {name}";
+    }
+
+    // The shown element of that name, or else of that text, or else holding that text: of those the pointer reaches
+    // at their centre, the one it reaches closest (on it or inside it, else the nearest ancestor), the last in the tree
+    // of equals. To be shown, an element need not be reached.
+    VisualElement Found(string nameOrText, bool reached = true)
     {
         RunLayout.Lay(panel.visualTree);
         var shown = World.Tree(panel.visualTree).Where(Shown).ToList();
@@ -145,12 +153,22 @@ public sealed class Runner
                 e => Plain(e) == nameOrText,
                 e => Plain(e)?.Contains(nameOrText, StringComparison.OrdinalIgnoreCase) == true,
             }
-            .Select(test => shown.Where(test).LastOrDefault(Reached)).FirstOrDefault(e => e != null);
+            .Select(test => shown.Where(test).Select(e => (Element: e, Steps: reached ? Steps(e) : 0)).Where(m => m.Steps >= 0)
+                .OrderBy(m => m.Steps).ThenByDescending(m => shown.IndexOf(m.Element)).FirstOrDefault().Element)
+            .FirstOrDefault(e => e != null);
     }
 
-    static Vector3 At(Vector2 point) => new(point.x, point.y, 0f);
-
-    static string Plain(VisualElement e) => (e as TextElement)?.text?.Replace("\u200B", "").Trim();
+    // How far up from the element the pointer at its centre lands: 0 on it or inside it, -1 off it.
+    int Steps(VisualElement e)
+    {
+        var picked = panel.Pick(e.worldBound.center);
+        for (var at = picked; at != null; at = at.hierarchy.parent)
+            if (at == e) return 0;
+        int steps = 0;
+        for (var at = e; at != null; at = at.hierarchy.parent, steps++)
+            if (at == picked) return steps;
+        return -1;
+    }
 
     static string Missing(string nameOrText) => $"no shown element \"{nameOrText}\"";
 
@@ -161,16 +179,9 @@ public sealed class Runner
         return e.worldBound.width >= 1f && e.worldBound.height >= 1f;
     }
 
-    // The pointer at the element's centre lands on it, on something inside it, or on something it lies in.
-    bool Reached(VisualElement e)
-    {
-        var picked = panel.Pick(e.worldBound.center);
-        for (var at = picked; at != null; at = at.hierarchy.parent)
-            if (at == e) return true;
-        for (var at = e; at != null; at = at.hierarchy.parent)
-            if (at == picked) return true;
-        return false;
-    }
+    static Vector3 At(Vector2 point) => new(point.x, point.y, 0f);
+
+    static string Plain(VisualElement e) => (e as TextElement)?.text?.Replace("\u200B", "").Trim();
 
     // Moves the pointer: the mouse's position is y up from the screen's bottom, events' y down from the top.
     VisualElement MoveTo(Vector2 point)
@@ -197,10 +208,11 @@ public sealed class Runner
     {
         if (Found(nameOrText) is not { } target) return Missing(nameOrText);
         var point = target.worldBound.center;
-        VisualElement picked = null;
+        var picked = panel.Pick(point);
+        var answer = $"{(button == 0 ? "clicked" : "right-clicked")} {Line(picked ?? target)}";
         Frame(() =>
         {
-            picked = MoveTo(point);
+            MoveTo(point);
             Press(button, true);
             picked?.Dispatch(new PointerDownEvent { position = At(point), button = button });
         });
@@ -208,9 +220,9 @@ public sealed class Runner
         {
             Press(button, false);
             picked?.Dispatch(new PointerUpEvent { position = At(point), button = button });
-            picked?.Dispatch(new ClickEvent { position = At(point), button = button });
+            if (button == 0) picked?.Dispatch(new ClickEvent { position = At(point) });
         });
-        return $"{(button == 0 ? "clicked" : "right-clicked")} {Line(picked ?? target)}";
+        return answer;
     }
 
     static void Press(int button, bool down) =>
@@ -255,7 +267,7 @@ public sealed class Runner
     {
         RunLayout.Lay(panel.visualTree);
         panel.Repaint();
-        var top = nameOrText.Length == 0 ? panel.visualTree : Found(nameOrText);
+        var top = nameOrText.Length == 0 ? panel.visualTree : Found(nameOrText, reached: false);
         if (top == null) return Missing(nameOrText);
         var text = new StringBuilder();
         void Walk(VisualElement e, int depth)

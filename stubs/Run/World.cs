@@ -64,11 +64,12 @@ public sealed class World
             document.rootVisualElement.Add(Element(named.Value, command));
             bool always = Of(named.Value, "always")?.GetBoolean() ?? false;
             if (!always) document.rootVisualElement.style.display = DisplayStyle.None;
-            Screens[named.Name] = (document, new PanelID { name = named.Name });
+            Screens[named.Name] = (document, new PanelID { name = named.Name }, Of(named.Value, "overlay")?.GetBoolean() ?? false);
         }
     }
 
-    public Dictionary<string, (UIDocument Document, PanelID Id)> Screens { get; } = new(StringComparer.OrdinalIgnoreCase);
+    // A screen takes the place of the one shown before; an overlay opens over it until it is closed.
+    public Dictionary<string, (UIDocument Document, PanelID Id, bool Overlay)> Screens { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public string Start => Of(file, "start")?.GetString();
 
@@ -167,7 +168,7 @@ public sealed class World
     // An element of a screen: its type (VisualElement unless named), name, classes, text and
     // rectangle, a row where it lays its children along, and what the game does on a click on it
     // or a choice in it: runner commands. Its children may also be written as texts (labels) or as
-    // a calendar day's sessions.
+    // a calendar day's sessions, with what a click on a session does.
     static VisualElement Element(JsonElement e, Func<string, string> command)
     {
         var typeName = Of(e, "type")?.GetString() ?? nameof(VisualElement);
@@ -198,19 +199,22 @@ public sealed class World
             element.Add(Element(child, command));
         foreach (var line in Of(e, "texts")?.EnumerateArray() ?? Enumerable.Empty<JsonElement>())
             element.Add(new Label(line.GetString()));
+        var opens = Of(e, "sessionClick")?.GetString();
         foreach (var session in Of(e, "sessions")?.EnumerateArray() ?? Enumerable.Empty<JsonElement>())
-            element.Add(Cell(session.GetString()));
+            element.Add(Cell(session.GetString(), opens, command));
         return element;
     }
 
     // A day's cell on the training calendar: a session, a button under the session class with its
-    // name; or, written "#Opponent", the match.
-    static VisualElement Cell(string session)
+    // name, which runs the day's session click; or, written "#Opponent", the match.
+    static VisualElement Cell(string session, string click, Func<string, string> command)
     {
         if (session.StartsWith('#')) return new Label(session[1..]) { name = "TeamOpponent" };
         var cell = new VisualElement();
         cell.AddToClassList("calendar-training-session-gradient-element");
         var button = new SIButton();
+        if (click != null)
+            button.RegisterCallback(DelegateSupport.ConvertDelegate<EventCallback<ClickEvent>>(new Action<ClickEvent>(_ => command(click))));
         button.Add(new Label(session) { name = "Name" });
         cell.Add(button);
         return cell;
