@@ -2,7 +2,8 @@
 // own elements keep the rectangles the world gives them (Fix); every other element is given one once
 // a frame: its style's size where set, else what its text or its children need; children follow one
 // another down a column or along a row, inside the parent's padding and their own margins, grow into
-// the room left, and sit at the start, centre or end of the cross axis, or stretch across it.
+// the room left or give up what is too much, and sit at the start, centre or end of the cross axis,
+// or stretch across it.
 namespace UnityEngine.UIElements
 {
     public static class RunLayout
@@ -83,6 +84,10 @@ namespace UnityEngine.UIElements
             float used = flow.Select((c, i) => Before(c) + Main(sizes[i]) + After(c)).Sum();
             float room = Math.Max(0f, Main(inner) - used);
             float grow = flow.Where(c => !fixedOnes.Contains(c)).Sum(c => Math.Max(0f, c.style.flexGrow.value));
+            // Too little room: each child gives up its share, by its shrink (1 unless set) and its size.
+            float Shrink(VisualElement c) => fixedOnes.Contains(c) ? 0f : c.style.flexShrink.keyword == StyleKeyword.Undefined ? c.style.flexShrink.value : 1f;
+            float over = used - Main(inner);
+            float weights = flow.Select((c, i) => Shrink(c) * Main(sizes[i])).Sum();
             float cursor = grow > 0f ? 0f : s.justifyContent.value switch
             {
                 Justify.Center => room / 2f,
@@ -99,13 +104,14 @@ namespace UnityEngine.UIElements
                     continue;
                 }
                 float main = Main(sizes[i]) + (grow > 0f ? room * Math.Max(0f, child.style.flexGrow.value) / grow : 0f);
+                if (over > 0f && weights > 0f) main = Math.Max(0f, main - over * Shrink(child) * Main(sizes[i]) / weights);
                 float cross = Cross(sizes[i]);
                 float crossBefore = row ? Px(child.style.marginTop, inner.y) : Px(child.style.marginLeft, inner.x);
                 float crossAfter = row ? Px(child.style.marginBottom, inner.y) : Px(child.style.marginRight, inner.x);
                 float crossRoom = Cross(inner) - crossBefore - crossAfter;
                 var align = child.style.alignSelf.value != 0 ? child.style.alignSelf.value : s.alignItems.value;
                 bool crossSet = (row ? child.style.height : child.style.width).Of(Cross(inner)) != null;
-                if ((align == 0 || align == Align.Stretch) && !crossSet) cross = Math.Max(cross, crossRoom);
+                if ((align == 0 || align == Align.Stretch) && !crossSet) cross = crossRoom;
                 float at = crossBefore + align switch
                 {
                     Align.Center => (crossRoom - cross) / 2f,

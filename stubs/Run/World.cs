@@ -220,15 +220,18 @@ public sealed class World
         return cell;
     }
 
-    // The game's style classes, as its sheets paint them: each fills what an element's own style leaves unset.
+    // The game's style classes, as its sheets paint them: a rule "a b" paints an element of class b
+    // inside one of class a, and fills what the element's own style leaves unset.
     public void Skin(VisualElement root)
     {
         foreach (var element in Tree(root))
         {
             if (skinned.Contains(element)) continue;
-            foreach (var name in ClassesOf(element))
+            var classes = ClassesOf(element);
+            foreach (var (selector, rule) in skin)
             {
-                if (!skin.TryGetValue(name, out var rule)) continue;
+                var names = selector.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (!classes.Contains(names[^1]) || !names[..^1].All(outer => Inside(element, outer))) continue;
                 skinned.Add(element);
                 if (rule.Color is { } color && element.resolvedStyle.color.a == 0f) element.style.color = color;
                 if (rule.Back is { } back && element.resolvedStyle.backgroundColor.a == 0f) element.style.backgroundColor = back;
@@ -255,6 +258,13 @@ public sealed class World
                     template.Add(shown);
                 }
         }
+    }
+
+    static bool Inside(VisualElement element, string className)
+    {
+        for (var at = element.hierarchy.parent; at != null; at = at.hierarchy.parent)
+            if (at.ClassListContains(className)) return true;
+        return false;
     }
 
     public static IEnumerable<VisualElement> Tree(VisualElement root)
