@@ -107,12 +107,19 @@ public sealed class Runner
     void Frame(Action input = null)
     {
         Time.NextFrame();
-        input?.Invoke();
-        foreach (var plugin in plugins) plugin.UpdateComponents();
+        Guarded(input);
+        foreach (var plugin in plugins) Guarded(plugin.UpdateComponents);
         world.Skin(panel.visualTree);
         world.Pictures(panel.visualTree);
         RunLayout.Lay(panel.visualTree);
         panel.Update();
+    }
+
+    // As the game does, an exception in a callback or an update is logged, and the frame goes on.
+    static void Guarded(Action act)
+    {
+        try { act?.Invoke(); }
+        catch (Exception error) { Console.WriteLine($"[Error  :runner] {error}"); }
     }
 
     string Frames(int count)
