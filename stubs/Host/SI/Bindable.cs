@@ -62,12 +62,11 @@ namespace SI.Bindable
         // The value at a path below the owner, or below the root or held value whose name starts the path.
         public TypedValue Resolve(TypedValue owner, string path)
         {
-            var steps = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
-            int taken = 0;
+            string rest = path;
             if (owner == null)
-                for (int count = steps.Length; count > 0 && owner == null; count--)
-                    if (roots.TryGetValue(string.Join('.', steps[..count]), out owner)) taken = count;
-            var value = steps[taken..].Aggregate(owner, (at, step) => at?.Child(step));
+                for (int end = path.Length; end > 0 && owner == null; end = path.LastIndexOf('.', end - 1))
+                    if (roots.TryGetValue(path[..end], out owner)) rest = path[end..];
+            var value = rest.Split('.', StringSplitOptions.RemoveEmptyEntries).Aggregate(owner, (at, step) => at?.Child(step));
             return value == null ? null : TypedValue.CreateCopyFrom(value);
         }
 
