@@ -391,8 +391,8 @@ namespace TrainingAssistant
         }
 
         /// <summary>
-        /// Calls a Bind method: the root's key and the path by reference, no owner, and the callback.
-        /// Without a root the path is resolved from the top of the tree.
+        /// Calls a Bind method with the root's key and the path by address, a null owner where the
+        /// method takes one, and the callback. Without a root the path starts at the top of the tree.
         /// </summary>
         private static unsafe ulong Invoke(string field, Bindings bindings, ulong? root, string path, nint callback)
         {
