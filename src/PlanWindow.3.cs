@@ -126,7 +126,7 @@ internal static partial class PlanWindow
 
         // While teams are still loading, the read waits in whenLoaded. With no teams yet, loading
         // starts and the read follows it. Otherwise it runs at once, unless fresh sends it through
-        // WhenRead first.
+        // WhenRead first, which loads again before a stale read.
         if (loading)
         {
             whenLoaded.Add(Read);
@@ -142,7 +142,7 @@ internal static partial class PlanWindow
             Read();
             return;
         }
-        WhenRead(() => ReadWeek(screenTexts, 0, done), Read);
+        WhenRead(() => Load(Read), Read);
     }
 
     /// <summary>The days behind a message: the days last written when the
