@@ -1,0 +1,206 @@
+using BepInEx;
+using SI.Core;
+using TrainingAssistant;
+using UnityEngine;
+using UnityEngine.UIElements;
+using static DataTree;
+
+/// <summary>
+/// The planner window as the loader starts the plug-in: a small club of a first team and a youth team,
+/// the plug-in loaded, and its ticker run frame by frame.
+/// </summary>
+public class PlanWindowTests : IDisposable
+{
+    const uint FixtureDate = 1717859429, FixtureAway = 1717663572;
+    static readonly DateOnly Today = new(2026, 8, 12);   // a Wednesday
+    static int clubs;
+
+    readonly string folder = Directory.CreateTempSubdirectory("planwindow").FullName;
+    readonly List<UIDocument> documents = new();
+    readonly TrainingAssistantPlugin plugin = new();
+    readonly StringWriter log = new();
+    readonly TextWriter console = Console.Out;
+    // Each test is another club and manager, so nothing read for an earlier one counts as fresh.
+    readonly int club = 800 + 2 * ++clubs, firstId, youthId;
+
+    public PlanWindowTests()
+    {
+        (firstId, youthId) = (club * 10 + 1, club * 10 + 2);
+        Paths.UseGameRoot(folder);
+        Console.SetOut(log);
+        Fresh();
+        plugin.Load();
+    }
+
+    public void Dispose()
+    {
+        Console.SetOut(console);
+        PlanWindow.Close();
+        documents.ForEach(UnityEngine.Object.Destroy);
+        GameUi.ForgetRoots();
+        Directory.Delete(folder, true);
+    }
+
+    static int Packed(DateOnly date) => (date.Year << 17) | (date.DayOfYear << 8);
+
+    static TypedValue Person(int number, string name, int age) =>
+        Ref(number, ("Name", name), ("Age", age), ("UniqueId", number), ("AttributeDetermination", 15),
+            ("PerceivedPotentialAbility", 150), ("BestPositionShortString", "D (C)"), ("HierarchyInfluenceCategoryString", "Team Leader"));
+
+    /// <summary>The club's two teams, whose training the user runs, and the day in the game.</summary>
+    void World(TypedValue[] firstSquad, TypedValue[] youthSquad, DateOnly? day = null, int unitedIn = 10)
+    {
+        var tree = GameSubsystems.Get<SI.Bindable.BindingSubsystem>();
+        var clubValue = Obj(("UniqueId", club), ("TrainingTeams", List()), ("TeamSettingsEditSession", Obj(("TrainingResponsibilityGroup", Obj(("IsUserInControl", true))))));
+        var first = Ref(firstId, ("Name", "First XI"), ("TeamTypeStringTypeOnly", "Senior"), ("UniqueId", firstId), ("IsFirstTeam", true),
+            ("Club", clubValue), ("PlayersAvailableForTraining", List(firstSquad)), ("FixtureList", List(
+                Ref(new[] { (FixtureDate, Packed(Today.AddDays(3))), (FixtureAway, 300) },
+                    ("TeamOpponent", Obj(("Name", "Rovers"), ("AbbreviatedName", "ROV"))), ("Competition", Obj(("UniqueId", 9), ("ShortName", "LGE")))),
+                Ref(new[] { (FixtureDate, Packed(Today.AddDays(unitedIn))), (FixtureAway, firstId) },
+                    ("TeamOpponent", Obj(("Name", "United"), ("AbbreviatedName", "UTD"))), ("Competition", Obj(("UniqueId", 9), ("ShortName", "LGE")))))));
+        var youth = Ref(youthId, ("Name", "Under 19s"), ("TeamTypeStringTypeOnly", "U19"), ("UniqueId", youthId), ("IsFirstTeam", false),
+            ("Club", clubValue), ("PlayersAvailableForTraining", List(youthSquad)));
+        clubValue.SetTypedValue(".TrainingTeams", List(youth, first));
+        tree.SetRoot("Human", Obj(("UniqueId", club + 1), ("Club", clubValue), ("Team", first)));
+        tree.SetRoot("Game", Obj(("CurrentGameDay", Packed(day ?? Today))));
+    }
+
+    void World() => World(new[] { Person(11, "Mentor", 31) }, new[] { Person(21, "Youngster", 17) });
+
+    /// <summary>Frames of the game, each with the plug-in's updates, until the condition holds.</summary>
+    void Until(Func<bool> done, int frames = 3000)
+    {
+        for (int i = 0; i < frames && !done(); i++)
+        {
+            Time.NextFrame();
+            plugin.UpdateComponents();
+        }
+        Assert.True(done(), "the plug-in never got there");
+    }
+
+    /// <summary>A game screen: a document whose root holds the given elements.</summary>
+    VisualElement Screen(params VisualElement[] elements)
+    {
+        var document = new UIDocument();
+        documents.Add(document);
+        var root = document.rootVisualElement;
+        root.style.width = 1920;
+        root.style.height = 1080;
+        foreach (var element in elements) root.Add(element);
+        GameUi.ForgetRoots();
+        return root;
+    }
+
+    static IEnumerable<VisualElement> Tree(VisualElement element) =>
+        new[] { element }.Concat(Enumerable.Range(0, element.hierarchy.childCount).SelectMany(i => Tree(element.hierarchy.ElementAt(i))));
+
+    static List<string> Words(VisualElement element) => Tree(element).OfType<TextElement>().Select(t => t.text).ToList();
+
+    static VisualElement Window(VisualElement screen) =>
+        screen.panel.visualTree.Q("training-assistant-window");
+
+    [Fact]
+    public void The_entry_button_beside_the_month_opens_the_window_on_the_first_teams_plan_page()
+    {
+        World();
+        var month = new VisualElement { name = "MonthDropdown" };
+        month.style.width = 200;
+        month.style.height = 30;
+        var row = new VisualElement();
+        row.Add(month);
+        var page = new VisualElement();
+        page.Add(new VisualElement { name = "HasData" });
+        page.Add(row);
+        var screen = Screen(page);
+
+        Until(() => row.Q("training-assistant-button") != null);
+        row.Q("training-assistant-button").Dispatch(new ClickEvent());
+        Until(() => Window(screen) is { } window && !Words(window).Contains(Texts.Of("Reading")));
+
+        var words = Words(Window(screen));
+        Assert.Contains(Texts.Of("Objective").ToUpperInvariant(), words);
+        // The first team's match is in the week band; the youth team has none.
+        Assert.Contains("Rovers", words);
+    }
+
+    [Fact]
+    public void Load_reads_both_teams_so_the_window_then_opens_on_them_at_once()
+    {
+        World();
+        var screen = Screen();
+
+        PlanWindow.ReadAhead(waitForQuiet: false);
+        Until(() => log.ToString().Contains("[Training] read 2 teams"));
+        PlanWindow.OpenPlan(screen);
+
+        // Each team's line counts its weeks once the team is read: the first team's run to its last match.
+        var words = Words(Window(screen));
+        Assert.DoesNotContain(Texts.Of("Reading"), words);
+        Assert.Contains(Texts.Of("TeamWeeks", 2), words);
+        Assert.Contains(words, w => w.EndsWith(" · " + Texts.Of("TeamWeeks", 12)));
+    }
+
+    /// <summary>A week's training message as its texts read: each day's label, then each slot's label and session.</summary>
+    static List<string> WeekOnScreen(DateOnly monday, int matchDay)
+    {
+        string[] dayNames = ["Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun"];
+        var texts = new List<string>();
+        for (var d = 0; d < 7; d++)
+            texts.AddRange([$"{dayNames[d]} {monday.AddDays(d).Day}", Texts.Of("Slot1"), Texts.Session(0),
+                Texts.Of("Slot2"), Texts.Session(d == matchDay ? 500 : 300), Texts.Of("Slot3"), Texts.Session(301)]);
+        return texts;
+    }
+
+    PlanWindow.CardFacts Card(List<string> texts)
+    {
+        PlanWindow.CardFacts? card = null;
+        PlanWindow.ReadForCard(texts, true, facts => card = facts);
+        Until(() => card != null);
+        return card!;
+    }
+
+    [Fact]
+    public void The_card_gets_the_week_on_screen_with_its_match_and_reads_again_once_the_game_moved_on()
+    {
+        World();
+        var card = Card(WeekOnScreen(new DateOnly(2026, 8, 10), 5));
+
+        Assert.Equal(new DateOnly(2026, 8, 10), card.Week);
+        Assert.Equal(new[] { 0, 300, 301 }, card.Shown[2]);
+        Assert.Equal(new[] { 0, 500, 301 }, card.Shown[5]);
+        Assert.Equal((5, "Rovers"), card.Games.Select(g => (g.Key, g.Value.Opponent)).Single());
+
+        // The game moves to the next Monday, and the next match to the Sunday: what was read is stale.
+        World(new[] { Person(11, "Mentor", 31) }, new[] { Person(21, "Youngster", 17) }, Today.AddDays(5), unitedIn: 11);
+        card = Card(WeekOnScreen(new DateOnly(2026, 8, 17), 6));
+
+        Assert.Equal(new DateOnly(2026, 8, 17), card.Week);
+        Assert.Equal((6, "United"), card.Games.Select(g => (g.Key, g.Value.Opponent)).Single());
+    }
+
+    [Fact]
+    public void After_loading_a_waiting_group_whose_youngster_came_up_counts_as_arrived()
+    {
+        PlanStore.Save(new SeasonPlan
+        {
+            Club = club,
+            Manager = club + 1,
+            MentoringWaiting =
+            {
+                new() { Name = "Arrived", Sent = "2026-08-10", Players = { 11, 21 }, Names = { "Mentor", "Youngster" }, Arriving = { 21 } },
+                new() { Name = "Waiting", Sent = "2026-08-10", Players = { 12, 22 }, Names = { "Captain", "Stays" }, Arriving = { 22 } },
+            },
+        });
+        World(new[] { Person(11, "Mentor", 31), Person(12, "Captain", 33), Person(21, "Youngster", 17) }, new[] { Person(22, "Stays", 16) });
+        var screen = Screen();
+
+        PlanWindow.ReadAhead(waitForQuiet: false);
+        Until(() => log.ToString().Contains("[Training] mentoring: 2 groups waited"));
+
+        Assert.Equal(1, PlanWindow.AlertCount());
+        PlanWindow.OpenPlan(screen);
+        var words = Words(Window(screen));
+        Assert.Contains(words, w => w.StartsWith(Texts.Of("MentorArrivedOne", "Youngster")));
+        Assert.DoesNotContain(words, w => w.Contains("Stays"));
+    }
+}
