@@ -341,6 +341,9 @@ static class PlayerPhotos
         return visualElement;
     }
 
+    // How many photos are kept, for the developer's log.
+    public static int DevCount() => photos.Count;
+
     public static void Release()
     {
         foreach (Photo value in photos.Values)
