@@ -3,10 +3,10 @@
  * team's plan is complete. The mentoring notes and footer are drawn from a MentoringScene and from
  * shared flags: mentorGenerated, mentorProposal and mentorCreating. CreateGroups first moves the
  * youth mentees of groups that cannot be made yet, then has MentorCreate write the groups that
- * can, save the waiting ones and show the result. CheckArrivals rereads the squad in the background and fills mentorArrived, and
- * ArrivedBanner and CreateArrived turn that list into groups. The readiness predicates chain
- * together: a team is marked only when it is ready, and ready only when both its objective and its
- * calendar are done.
+ * can, save the waiting ones and show the result. CheckArrivals rereads the squad in the
+ * background and fills mentorArrived, and ArrivedBanner and CreateArrived turn that list into
+ * groups. The readiness predicates chain together: a team is marked only when it is ready, and
+ * ready only when both its objective and its calendar are done.
  */
 using System;
 using System.Collections.Generic;

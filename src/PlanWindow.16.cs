@@ -55,9 +55,9 @@ namespace TrainingAssistant
 
                 // Still missing, so it checks again each second, e.g. started 10.0 and now 12.4
                 // gives 2.4 < 3, so the next check comes at about 13.4.
-                if (Time.unscaledTime - started < 3f)
+                if (Time.unscaledTime - started < RecheckSeconds)
                 {
-                    GameData.After(1f, bul);
+                    GameData.After(RecheckEvery, bul);
                     return;
                 }
 

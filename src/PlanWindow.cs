@@ -36,7 +36,7 @@ namespace TrainingAssistant
         const float RecheckSeconds = 3f;
         /// <summary>
         /// With these values Confirm looks at about 0, 1, 2 and 3 seconds, and only the last look
-        /// can end as refused.
+        /// sends the weeks again, or, once they were sent again, ends as refused.
         /// </summary>
         const float RecheckEvery = 1f;
 
@@ -229,9 +229,9 @@ namespace TrainingAssistant
                   .ToList();
 
         /// <summary>
-        /// Checks at once, then every second. done gets Written as soon as GameRefused says no;
-        /// after three seconds the weeks are sent once more and checked again, and only then does
-        /// done get Refused's result. If the window closes meanwhile, done is never called.
+        /// Checks at once, then every RecheckEvery seconds. done gets Written as soon as
+        /// GameRefused says no; once RecheckSeconds have passed the weeks are sent once more and
+        /// checked again, and only then does done get Refused's result. If the window closes meanwhile, done is never called.
         /// </summary>
         static void Confirm(List<(DateOnly week, int[][] days)> due, Action<WriteResult> done, bool sentAgain = false)
             => new jh { due = due, started = Time.unscaledTime, sentAgain = sentAgain, done = done }.bul();
