@@ -20,7 +20,7 @@ using UnityEngine.UIElements;
 
 namespace Run;
 
-public sealed class Runner
+public sealed class Runner : IDisposable
 {
     readonly IPanel panel = new();
     readonly World world;
@@ -47,6 +47,15 @@ public sealed class Runner
     }
 
     public bool Quit { get; private set; }
+
+    // The game ends: its screens and what the plug-in placed on them go, and a new panel manager
+    // stands with no screens, as at the start of another game.
+    public void Dispose()
+    {
+        foreach (var screen in world.Screens.Values) UnityEngine.Object.Destroy(screen.Document);
+        panel.visualTree.Clear();
+        ManualSingleton<PanelManager>.Instance = new PanelManager();
+    }
 
     // As the loader does: every class with [BepInPlugin] that is a plug-in is listed, created and loaded.
     void Load(string path)

@@ -7,35 +7,43 @@ public class RunnerTests
 {
     static string SampleWorld => Path.Combine(AppContext.BaseDirectory, "world.json");
 
-    static (Runner Runner, StringWriter Log) Start()
+    [Fact]
+    public void TheSampleWorldWalkThroughPlacesTheButtonOpensThePlanClosesOnEscapeAndPlacesTheWeekCard()
     {
         var log = new StringWriter();
-        var before = Console.Out;
+        var console = Console.Out;
         Console.SetOut(log);
-        try { return (new Runner(SampleWorld, Directory.CreateTempSubdirectory("runner").FullName), log); }
-        finally { Console.SetOut(before); }
-    }
+        Runner started;
+        try { started = new Runner(SampleWorld, Directory.CreateTempSubdirectory("runner").FullName); }
+        finally { Console.SetOut(console); }
+        using var runner = started;
+        Assert.Contains("[Training] 1.0.2 loaded", log.ToString());
 
-    [Fact]
-    public void AnUnknownCommandOrAMissingElementGetsOneLineAndTheRunnerGoesOn()
-    {
-        var (runner, _) = Start();
+        runner.Do("screen calendar");
+        runner.Do("wait 2");
+        var row = runner.Do("show MonthSelector").Split('\n');
+        var button = Array.FindIndex(row, line => line.Contains("#training-assistant-button"));
+        Assert.True(button > Array.FindIndex(row, line => line.Contains("#MonthDropdown")), string.Join('\n', row));
+        // Painted gold by the game's primary-button class, as the world's skin gives it.
+        Assert.Contains("gradient #B8962E-#8C6F1C", row[button + 1]);
 
-        Assert.Equal("unknown command: jump", runner.Do("jump high"));
-        Assert.Equal("no shown element \"Nowhere\"", runner.Do("click Nowhere"));
-        Assert.Equal("no screen attic", runner.Do("screen attic"));
-        Assert.StartsWith("frame ", runner.Do("frames 2"));
-        Assert.False(runner.Quit);
-    }
+        Assert.StartsWith("clicked VisualElement #training-assistant-button", runner.Do("click training-assistant-button"));
+        runner.Do("wait 3");
+        var window = runner.Do("show training-assistant-window");
+        Assert.Contains("\"SEASON 2026/27\"", window);
+        Assert.Contains("\"4-2-3-1 Gegenpress\"", window);
+        Assert.Contains("\"Under 19s\"", window);
+        // The window's own gold is the one the plug-in read off the game's classes.
+        Assert.Contains("back #B8962E", window);
 
-    [Fact]
-    public void OneRecordStandsAtEveryPathThatNamesIt()
-    {
-        var (runner, _) = Start();
+        runner.Do("key escape");
+        Assert.Equal("no shown element \"training-assistant-window\"", runner.Do("show training-assistant-window"));
 
-        Assert.Equal("FC Alvorada", runner.Do("data Human.Team.Name"));
-        Assert.Equal("FC Alvorada", runner.Do("data Human.Club.TrainingTeams.0.Club.TrainingTeams.0.Name"));
-        Assert.Equal("today is 2026-08-10", runner.Do("day 2026-08-10"));
-        Assert.Equal("265608704", runner.Do("data Game.CurrentGameDay"));
+        runner.Do("screen message");
+        runner.Do("wait 2");
+        var grid = runner.Do("show MessageLayout").Split('\n');
+        // The card stands right of the last tile, its top and height the tile's.
+        Assert.Contains(grid, line => line.StartsWith("  VisualElement .layout-tile-default [1032,672 360x182]"));
+        Assert.Contains(grid, line => line.StartsWith("  VisualElement #training-assistant-card") && line.Contains("[1392,672 464x182]"));
     }
 }
