@@ -98,8 +98,9 @@ public sealed class Runner : IDisposable
                 case "data": return Describe(GameSubsystems.Get<BindingSubsystem>().Resolve(null, rest), 2) ?? $"no data at {rest}";
                 case "events": return Events();
                 case "day":
-                    world.Today = DateOnly.ParseExact(rest, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                    return $"today is {world.Today:yyyy-MM-dd}";
+                    var date = DateOnly.ParseExact(rest, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    world.MoveTo(date);
+                    return $"today is {date:yyyy-MM-dd}";
                 case "quit":
                     Quit = true;
                     return "";

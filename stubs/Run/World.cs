@@ -4,9 +4,7 @@
 // that name it; "=path" stands for the value at another path; a date (yyyy-MM-dd) is kept packed, as
 // the game keeps it.
 using System.Globalization;
-using System.Reflection;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Il2CppInterop.Runtime;
 using SI.Bindable;
 using SI.Bindable.Reference.Core;
@@ -33,11 +31,10 @@ public sealed class World
         data = Of(file, "data") ?? default;
         Application.productName = Of(file, "productName")?.GetString() ?? "";
         SI.Translation.TranslationManager.CurrentLanguage = Of(file, "language")?.GetString() ?? "English";
-        foreach (var field in Objects(Of(file, "fields"))) PropertyIdentifierSet.Instance.Add(uint.Parse(field.Name), field.Value.GetString());
 
         var tree = GameSubsystems.Get<BindingSubsystem>();
         foreach (var root in Objects(data)) tree.SetRoot(root.Name, At(root.Name));
-        if (Of(file, "today")?.GetString() is { } today) Today = DateOnly.Parse(today, CultureInfo.InvariantCulture);
+        if (Of(file, "today")?.GetString() is { } today) MoveTo(DateOnly.Parse(today, CultureInfo.InvariantCulture));
 
         foreach (var rule in Objects(Of(file, "styles")))
             skin[rule.Name] = (ColorOf(rule.Value, "color"), ColorOf(rule.Value, "backgroundColor"),
@@ -73,25 +70,13 @@ public sealed class World
 
     public string Start => Of(file, "start")?.GetString();
 
-    // The game's date, which the data tree holds at Game.CurrentGameDay.
-    public DateOnly Today
+    // The game moves to a date, which the data tree holds at Game.CurrentGameDay.
+    public void MoveTo(DateOnly date)
     {
-        get => SeasonDate(GameData("CurrentGameDay"));
-        set
-        {
-            var tree = GameSubsystems.Get<BindingSubsystem>();
-            Field("CurrentGameDay");
-            if (tree.Resolve(null, "Game") is not { } game) tree.SetRoot("Game", game = TypedValue.Create(new Record()));
-            game.SetTypedValue(".CurrentGameDay", TypedValue.Create(Packed(value)));
-        }
-    }
-
-    static TypedValue GameData(string field) => GameSubsystems.Get<BindingSubsystem>().Resolve(null, "Game." + field);
-
-    static DateOnly SeasonDate(TypedValue value)
-    {
-        long packed = long.Parse(value.AsString(), CultureInfo.InvariantCulture);
-        return new DateOnly((int)(packed >> 17), 1, 1).AddDays((int)((packed >> 8) & 0x1FF) - 1);
+        var tree = GameSubsystems.Get<BindingSubsystem>();
+        Field("CurrentGameDay");
+        if (tree.Resolve(null, "Game") is not { } game) tree.SetRoot("Game", game = TypedValue.Create(new Record()));
+        game.SetTypedValue(".CurrentGameDay", TypedValue.Create(Packed(date)));
     }
 
     // A date as the game keeps it: the year from bit 17, the day of the year from bit 8.
