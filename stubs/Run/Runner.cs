@@ -5,6 +5,7 @@
 // one a line and each gets its answer back as text.
 using System.Globalization;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -20,7 +21,7 @@ using UnityEngine.UIElements;
 
 namespace Run;
 
-public sealed class Runner : IDisposable
+public sealed class Runner
 {
     readonly IPanel panel = new();
     readonly World world;
@@ -48,19 +49,11 @@ public sealed class Runner : IDisposable
 
     public bool Quit { get; private set; }
 
-    // The game ends: its screens and what the plug-in placed on them go, and a new panel manager
-    // stands with no screens, as at the start of another game.
-    public void Dispose()
-    {
-        foreach (var screen in world.Screens.Values) UnityEngine.Object.Destroy(screen.Document);
-        panel.visualTree.Clear();
-        ManualSingleton<PanelManager>.Instance = new PanelManager();
-    }
-
-    // As the loader does: every class with [BepInPlugin] that is a plug-in is listed, created and loaded.
+    // As the loader does: every class with [BepInPlugin] that is a plug-in is listed, created and loaded,
+    // beside the runner's own host.
     void Load(string path)
     {
-        var assembly = Assembly.LoadFrom(path);
+        var assembly = AssemblyLoadContext.GetLoadContext(typeof(Runner).Assembly).LoadFromAssemblyPath(Path.GetFullPath(path));
         Type[] types;
         try { types = assembly.GetTypes(); }
         catch (ReflectionTypeLoadException partly) { types = partly.Types.Where(t => t != null).ToArray(); }
