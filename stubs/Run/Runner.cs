@@ -5,6 +5,7 @@
 // one a line and each gets its answer back as text.
 using System.Globalization;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -48,10 +49,11 @@ public sealed class Runner
 
     public bool Quit { get; private set; }
 
-    // As the loader does: every class with [BepInPlugin] that is a plug-in is listed, created and loaded.
+    // As the loader does: every class with [BepInPlugin] that is a plug-in is listed, created and loaded,
+    // beside the runner's own host.
     void Load(string path)
     {
-        var assembly = Assembly.LoadFrom(path);
+        var assembly = AssemblyLoadContext.GetLoadContext(typeof(Runner).Assembly).LoadFromAssemblyPath(Path.GetFullPath(path));
         Type[] types;
         try { types = assembly.GetTypes(); }
         catch (ReflectionTypeLoadException partly) { types = partly.Types.Where(t => t != null).ToArray(); }
@@ -89,8 +91,9 @@ public sealed class Runner
                 case "data": return Describe(GameSubsystems.Get<BindingSubsystem>().Resolve(null, rest), 2) ?? $"no data at {rest}";
                 case "events": return Events();
                 case "day":
-                    world.Today = DateOnly.ParseExact(rest, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-                    return $"today is {world.Today:yyyy-MM-dd}";
+                    var date = DateOnly.ParseExact(rest, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    world.MoveTo(date);
+                    return $"today is {date:yyyy-MM-dd}";
                 case "quit":
                     Quit = true;
                     return "";
@@ -107,12 +110,19 @@ public sealed class Runner
     void Frame(Action input = null)
     {
         Time.NextFrame();
-        input?.Invoke();
-        foreach (var plugin in plugins) plugin.UpdateComponents();
+        Guarded(input);
+        foreach (var plugin in plugins) Guarded(plugin.UpdateComponents);
         world.Skin(panel.visualTree);
         world.Pictures(panel.visualTree);
         RunLayout.Lay(panel.visualTree);
         panel.Update();
+    }
+
+    // As the game does, an exception in a callback or an update is logged, and the frame goes on.
+    static void Guarded(Action act)
+    {
+        try { act?.Invoke(); }
+        catch (Exception error) { Console.WriteLine($"[Error  :runner] {error}"); }
     }
 
     string Frames(int count)

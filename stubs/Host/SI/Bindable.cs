@@ -62,18 +62,19 @@ namespace SI.Bindable
         // The value at a path below the owner, or below the root or held value whose name starts the path.
         public TypedValue Resolve(TypedValue owner, string path)
         {
-            var steps = path.Split('.', StringSplitOptions.RemoveEmptyEntries);
-            int taken = 0;
+            string rest = path;
             if (owner == null)
-                for (int count = steps.Length; count > 0 && owner == null; count--)
-                    if (roots.TryGetValue(string.Join('.', steps[..count]), out owner)) taken = count;
+                for (int end = path.Length; end > 0 && owner == null; end = path.LastIndexOf('.', end - 1))
+                    if (roots.TryGetValue(path[..end], out owner)) rest = path[end..];
+            var steps = rest.Split('.', StringSplitOptions.RemoveEmptyEntries);
             // A field the held value lacks is the game's context: the first step may be found on the
             // values held beside it, as the human's training calendar is that of the team held with it.
-            var beside = string.Join('.', steps[..Math.Max(taken - 1, 0)]) + ".";
-            if (taken > 1 && taken < steps.Length && owner?.Child(steps[taken]) == null)
+            var beside = path[..(path.Length - rest.Length)];
+            beside = beside[..(beside.LastIndexOf('.') + 1)];
+            if (beside.Length > 0 && steps.Length > 0 && owner?.Child(steps[0]) == null)
                 owner = roots.Where(r => r.Key.StartsWith(beside) && r.Key.IndexOf('.', beside.Length) < 0)
-                    .Select(r => r.Value).FirstOrDefault(r => r.Child(steps[taken]) != null) ?? owner;
-            var value = steps[taken..].Aggregate(owner, (at, step) => at?.Child(step));
+                    .Select(r => r.Value).FirstOrDefault(r => r.Child(steps[0]) != null) ?? owner;
+            var value = steps.Aggregate(owner, (at, step) => at?.Child(step));
             return value == null ? null : TypedValue.CreateCopyFrom(value);
         }
 
