@@ -1,8 +1,7 @@
 // Stand-in for the game's side of the events its interop bridge takes: the training calendar's
 // session edits and schedules, the training charge, the squad move, mentoring groups and individual
 // training. Each event changes the data tree as the game would, and the calendar screens' day lists
-// show each team's sessions by the game's names for them, which the world gives (SessionNames).
-// Clicking a session on a calendar opens the game's session card, with its confirm and cancel.
+// show each team's sessions by the game's names for them, which its data holds under SessionTypes.
 using System.Globalization;
 using Il2CppInterop.Runtime;
 using SI.Bindable;
@@ -33,15 +32,10 @@ namespace FM.GamePlugin
         static readonly string[] PlayerSlots = { "MentoringGroupPlayerOne", "MentoringGroupPlayerTwo", "MentoringGroupPlayerThree" };
         static uint nextField = 200000;
 
-        // The game's name for each session type it offers; a type it does not offer is not taken.
-        public Dictionary<int, string> SessionNames { get; } = new();
-
         // Each team's sessions by day, three slots a day, once the calendar has changed them.
         readonly Dictionary<(long Team, DateOnly Day), string[]> days = new();
         // Calendar edits begun and not yet committed: the slot selected and the sessions confirmed.
         readonly Dictionary<InteropReference, ((DateOnly, int)? Selected, Dictionary<(DateOnly Day, int Slot), int> Sessions)> edits = new();
-        // The teams whose calendar has taken its first week from the team's training.
-        readonly HashSet<long> seeded = new();
         // Responsibility groups taken and not yet committed.
         readonly List<Record> taking = new();
 
@@ -112,12 +106,13 @@ namespace FM.GamePlugin
             Tree.Changed();
         }
 
-        // A committed edit: each slot takes the session confirmed for it, where the game offers it.
+        // A committed edit: each slot takes the session confirmed for it, where the game offers that
+        // session: its session types are named by their ids.
         void Commit(InteropReference calendar, Dictionary<(DateOnly Day, int Slot), int> sessions)
         {
             var team = TeamOf("TrainingCalendar", calendar) ?? FirstTeam();
             foreach (var ((day, slot), type) in sessions)
-                if (slot is >= 0 and < SlotsInDay && SessionNames.TryGetValue(type, out var name))
+                if (slot is >= 0 and < SlotsInDay && Fields(Tree.Resolve(null, "SessionTypes"))?[(uint)type]?.AsString() is { } name)
                     DayOf(team, day)[slot] = name;
             Show();
         }
@@ -132,99 +127,68 @@ namespace FM.GamePlugin
             Show();
         }
 
-        // The day's three sessions: as the calendar holds them, which is at first the week the team's
-        // training lists as this week, and no sessions on other days.
+        // A day's sessions, for the calendar to change: as it last changed them, else as the team's
+        // training lists this week's, else none.
         string[] DayOf(TypedValue team, DateOnly day)
         {
-            long id = Number(Child(team, "UniqueId"));
-            if (seeded.Add(id))
-            {
-                var week = Items(Child(Fields(Child(team, "TeamTraining")), "CurrentWeekTraining"));
-                for (int d = 0; d < 7 && week.Count >= 28; d++)
-                    days[(id, MondayOf(Today).AddDays(d))] = Enumerable.Range(d * 4 + 1, SlotsInDay).Select(i => week[i]?.AsString() ?? "").ToArray();
-            }
-            return days.TryGetValue((id, day), out var sessions) ? sessions : days[(id, day)] = new[] { "", "", "" };
+            var key = (Number(Child(team, "UniqueId")), day);
+            if (days.TryGetValue(key, out var sessions)) return sessions;
+            var week = Items(Child(Fields(Child(team, "TeamTraining")), "CurrentWeekTraining"));
+            int at = day.DayNumber - MondayOf(Today).DayNumber;
+            return days[key] = at is >= 0 and < 7 && week.Count >= 28
+                ? Enumerable.Range(at * 4 + 1, SlotsInDay).Select(i => week[i]?.AsString() ?? "").ToArray()
+                : new[] { "", "", "" };
         }
 
-        // Each team's training lists its sessions of this week, and every calendar screen shows them:
-        // the game does so as its day moves on and when its calendar changes.
+        // The days the calendar changed show in each team's training list of this week, and on the
+        // calendar screens: those of the month each screen's dropdown names, laid out from the Monday
+        // on or before the 1st, for the team named on the screen's team dropdown, else the first team.
         public void Show()
         {
             foreach (var team in Teams())
             {
                 var training = Fields(Child(team, "TeamTraining"));
                 var week = Items(Child(training, "CurrentWeekTraining"));
-                if (week.Count < 28) continue;
-                for (int d = 0; d < 7; d++)
-                    for (int s = 0; s < SlotsInDay; s++)
-                        week[d * 4 + 1 + s] = TypedValue.Create(DayOf(team, MondayOf(Today).AddDays(d))[s]);
-                Set(training, "CurrentWeekTraining", TypedValue.Create(new ValueList(week)));
+                for (int d = 0; d < 7 && week.Count >= 28; d++)
+                    if (days.TryGetValue((Number(Child(team, "UniqueId")), MondayOf(Today).AddDays(d)), out var sessions))
+                        for (int s = 0; s < SlotsInDay; s++) week[d * 4 + 1 + s] = TypedValue.Create(sessions[s]);
+                if (week.Count >= 28) Set(training, "CurrentWeekTraining", TypedValue.Create(new ValueList(week)));
             }
-            ShowCalendars();
-            Tree.Changed();
-        }
-
-        // Draws each calendar screen's day lists: the month its dropdown names, laid out from the
-        // Monday on or before the 1st, for the team named on its team dropdown, else the first team.
-        void ShowCalendars()
-        {
             foreach (var document in UnityEngine.Object.FindObjectsByType(Il2CppType.Of<UIDocument>(), FindObjectsSortMode.None))
                 foreach (var dropdown in ((UIDocument)document).rootVisualElement.Query("MonthDropdown").Matches())
                 {
-                    var block = dropdown;
-                    for (int up = 0; up < 8 && block.hierarchy.parent != null; up++) block = block.hierarchy.parent;
+                    var block = ((UIDocument)document).rootVisualElement;
                     if (!DateTime.TryParseExact(TextOf(dropdown), "MMMM yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var month))
                         continue;
                     var named = block.Query("SecondaryTabDropdownButton").Matches().Select(TextOf).FirstOrDefault();
-                    var team = Teams().FirstOrDefault(t => Child(t, "Name")?.AsString() == named) ?? FirstTeam();
+                    long team = Number(Child(Teams().FirstOrDefault(t => Child(t, "Name")?.AsString() == named) ?? FirstTeam(), "UniqueId"));
                     var first = MondayOf(DateOnly.FromDateTime(month));
                     var lists = block.Query("EventsList").Matches().ToList();
-                    for (int i = 0; i < lists.Count && team != null; i++) Draw(lists[i], DayOf(team, first.AddDays(i)));
+                    for (int i = 0; i < lists.Count; i++)
+                        if (days.TryGetValue((team, first.AddDays(i)), out var sessions)) Draw(lists[i], sessions);
                 }
         }
 
-        // A day's list: a cell for each slot, with the session's name on a button that opens the card.
-        void Draw(VisualElement list, string[] sessions)
+        // A day's list shows the day's sessions on its session cells in order; a day short of cells
+        // gets more.
+        static void Draw(VisualElement list, string[] sessions)
         {
-            list.Clear();
-            float height = list.layout.height / SlotsInDay;
-            for (int s = 0; s < SlotsInDay; s++)
+            var names = list.Query("Name").Matches().OfType<TextElement>().ToList();
+            for (int s = 0; s < sessions.Length; s++)
             {
-                var cell = Placed(new VisualElement(), 0f, s * height, list.layout.width, height);
+                if (s < names.Count)
+                {
+                    names[s].text = sessions[s];
+                    continue;
+                }
+                var cell = new VisualElement();
                 cell.AddToClassList(SessionCell);
-                var button = Placed(new SIButton(), 0f, 0f, list.layout.width, height);
-                button.Add(Placed(new Label(sessions[s]) { name = "Name" }, 4f, 0f, list.layout.width - 8f, height));
-                OnClick(button, () => OpenCard(list));
+                var button = new SIButton();
+                button.Add(new Label(sessions[s]) { name = "Name" });
                 cell.Add(button);
                 list.Add(cell);
             }
         }
-
-        // The session card over the screen the cell is on; confirm and cancel close it.
-        static void OpenCard(VisualElement cell)
-        {
-            var root = cell;
-            while (root.hierarchy.parent?.hierarchy.parent != null) root = root.hierarchy.parent;
-            var card = Placed(new VisualElement { name = "SessionCard" }, 660f, 300f, 600f, 400f);
-            foreach (var (name, left) in new[] { ("confirm", 300f), ("cancel", 450f) })
-            {
-                var button = Placed(new SIButton { name = name }, left, 340f, 130f, 40f);
-                button.Add(new Label(name == "confirm" ? "Confirm" : "Cancel"));
-                OnClick(button, () => card.RemoveFromHierarchy());
-                card.Add(button);
-            }
-            root.Add(card);
-        }
-
-        static T Placed<T>(T element, float left, float top, float width, float height) where T : VisualElement
-        {
-            element.style.position = Position.Absolute;
-            (element.style.left, element.style.top, element.style.width, element.style.height) = (left, top, width, height);
-            return element;
-        }
-
-        static void OnClick(VisualElement element, Action clicked) =>
-            element.RegisterCallback(DelegateSupport.ConvertDelegate<EventCallback<ClickEvent>>(new Action<ClickEvent>(_ => clicked())));
 
         static string TextOf(VisualElement element) =>
             element.Query().Matches().OfType<TextElement>().Select(t => t.text).FirstOrDefault(t => !string.IsNullOrEmpty(t));
