@@ -180,4 +180,25 @@ public class WriteJobsTests
         Assert.Contains("The individual training of 1 player is in the game.", output);
         Assert.Equal("Half", output.Trim().Split('\n')[^1].Trim());
     }
+
+    [Fact]
+    public void Creating_mentoring_groups_moves_the_youths_up_keeps_their_groups_waiting_and_creates_them_once_they_arrive()
+    {
+        var game = new Game(plan: plan => Planned(plan));
+        var output = game.Play(OpenPlanner.Concat(new[] { "click Mentoring", "wait 6", "click Include the youth teams", "wait 4", "click Generate groups", "wait 6",
+            "click Move 3 young players up to the first team", "wait 6", "data Human.Club.TrainingTeams.1.PlayersAvailableForTraining",
+            "key Escape", "frames 5", "key Escape", "frames 5", "day 2026-08-06", "screen message", "wait 2", "screen calendar", "frames 30",
+            "click training-assistant-button", "wait 5", "click Create the remaining group", "wait 8", "show", "data Human.Club.TrainingTeams.0.MentoringGroups" }).ToArray());
+
+        // The youth team's three players moved first; once a day had passed the planner offered the
+        // group that waited for them, and it went into the game with its mentor and both youths.
+        Assert.DoesNotContain("no shown element", output);
+        Assert.Contains("\n[]\n", output);
+        Assert.Contains("Mentoring groups created", output);
+        var made = output.Trim().Split('\n')[^1].Split("(1835493732=2)")[1];
+        Assert.Contains("Name: TA Rui Coelho", made);
+        Assert.Contains("MentoringGroupPlayerOne: (1685218662=7001)", made);
+        Assert.Contains("MentoringGroupPlayerThree: (1685218662=7103)", made);
+        Assert.DoesNotContain(PlanStore.Load(Club, Manager).MentoringWaiting, group => group.Name == "TA Rui Coelho");
+    }
 }
