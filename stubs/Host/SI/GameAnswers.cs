@@ -55,7 +55,9 @@ namespace FM.GamePlugin
                     break;
                 case CommitWeek when edits.Remove(target, out var edit): Commit(target, edit.Sessions); break;
                 case CancelWeek: edits.Remove(target); break;
-                case ApplySchedule: Clear(target, DateOf(Field(data, DateField))); break;
+                // A schedule the plug-in makes holds no sessions of its own, so the week that takes it
+                // keeps its days until the sessions that follow fill them.
+                case ApplySchedule: break;
                 case NewCustomSchedule:
                     foreach (var name in new[] { "Name", "FileName" }) Set(target.Fields, name, TypedValue.Create(""));
                     break;
@@ -117,16 +119,6 @@ namespace FM.GamePlugin
             Show();
         }
 
-        // A schedule applied to a week: a schedule the plug-in makes has no sessions of its own, so
-        // the week's days to come are emptied for the sessions that follow.
-        void Clear(InteropReference calendar, DateOnly week)
-        {
-            var team = TeamOf("TrainingCalendar", calendar) ?? FirstTeam();
-            for (var day = week; day < week.AddDays(7); day = day.AddDays(1))
-                if (day > Today) Array.Fill(DayOf(team, day), "");
-            Show();
-        }
-
         // A day's sessions, for the calendar to change: as it last changed them, else as the team's
         // training lists this week's, else none.
         string[] DayOf(TypedValue team, DateOnly day)
@@ -143,7 +135,7 @@ namespace FM.GamePlugin
         // The days the calendar changed show in each team's training list of this week, and on the
         // calendar screens: those of the month each screen's dropdown names, laid out from the Monday
         // on or before the 1st, for the team named on the screen's team dropdown, else the first team.
-        public void Show()
+        void Show()
         {
             foreach (var team in Teams())
             {
