@@ -225,7 +225,8 @@ namespace TrainingAssistant {
             // TacticSlot2Name, and an index outside 0–2 gives an empty name.
             var slot = Whole(Get(values, t + ".PrimaryTrainingTacticSlotIndex"));
             var names = new[] { 1, 2, 3 }.Select(i => Get(values, t + ".TacticSlot" + i + "Name")?.AsString()).ToList();
-            var name = names.Where((candidate, i) => i == slot).FirstOrDefault() ?? "";
+            // The card names the other slot beside it: slot 2 when slot 1 is primary, else slot 1.
+            var other = names.ElementAtOrDefault(slot == 0 ? 1 : 0) ?? "";
             var effectiveness = Get(values, t + ".TacticalEffectiveness");
             // Each AreaFields entry supplies a label and a sub-path under TacticalEffectiveness,
             // from which Grade and Value are read.
@@ -234,7 +235,7 @@ namespace TrainingAssistant {
             int score(string field) => Whole(GameData.Navigate(effectiveness, field));
             // In-possession positions that read as 0 are dropped, so the list can hold fewer than
             // eleven entries.
-            return new TacticFacts(names.ElementAtOrDefault(slot) ?? "", name, slot, Get(values, t + ".MentalityString")?.AsString() ?? "",
+            return new TacticFacts(names.ElementAtOrDefault(slot) ?? "", other, slot, Get(values, t + ".MentalityString")?.AsString() ?? "",
                 TacticSketch.InstructionKeys(new[] { "PassingDirectness", "BuildUpStrategy", "TacticWidth", "PressingTrap" }
                     .Select(f => GameData.Number(Get(values, t + "." + f)) ?? 0)),
                 score("OverallEffectiveness"), score("TacticalUnderstanding.OverallEffectiveness"),
