@@ -20,6 +20,7 @@ namespace TrainingAssistant;
 /// </summary>
 internal static class TeamScreens
 {
+    // The class, in the game's kebab-case style sheet naming, that every side menu entry carries.
     private const string SideEntry = "buttons-button-navigation-default";
     private const string TeamMenu = "SecondaryTabDropdownButton";
 
@@ -106,7 +107,7 @@ internal static class TeamScreens
         // One text entry may list several accepted labels separated by '|', so "A|B" matches a
         // button whose plain text is A or B, ignoring case.
         var names = name.Split('|');
-        var button = GameUi.Named(SideEntry).Where(GameUi.IsShown)
+        var button = GameUi.WithClass(SideEntry).Where(GameUi.IsShown)
             .FirstOrDefault(e => GameUi.Descendants(e).Select(GameUi.TextOf).Any(text => names.Any(known => string.Equals(ScreenWeek.Plain(text), known, StringComparison.OrdinalIgnoreCase))))
             ?.TryCast<SIButton>();
         if (button is null) { TrainingAssistantPlugin.Logger.LogWarning($"[Training] no \"{name}\" in the game's side menu"); return false; }
