@@ -19,6 +19,8 @@ public class PlanWindowTests : IDisposable
     readonly List<UIDocument> documents = new();
     readonly TrainingAssistantPlugin plugin = new();
     readonly StringWriter log = new();
+    // The updater that Load starts logs from a thread of its own, so the log is written and read under one lock.
+    readonly TextWriter synced;
     readonly TextWriter console = Console.Out;
     // Each test is another club and manager, so nothing read for an earlier one counts as fresh.
     readonly int club = 800 + 2 * ++clubs, firstId, youthId;
@@ -27,10 +29,12 @@ public class PlanWindowTests : IDisposable
     {
         (firstId, youthId) = (club * 10 + 1, club * 10 + 2);
         Paths.UseGameRoot(folder);
-        Console.SetOut(log);
+        Console.SetOut(synced = TextWriter.Synchronized(log));
         Fresh();
         plugin.Load();
     }
+
+    string Log() { lock (synced) return log.ToString(); }
 
     public void Dispose()
     {
@@ -130,7 +134,7 @@ public class PlanWindowTests : IDisposable
         var screen = Screen();
 
         PlanWindow.ReadAhead(waitForQuiet: false);
-        Until(() => log.ToString().Contains("[Training] read 2 teams"));
+        Until(() => Log().Contains("[Training] read 2 teams"));
         PlanWindow.OpenPlan(screen);
 
         // Each team's line counts its weeks once the team is read: the first team's run to its last match.
@@ -195,7 +199,7 @@ public class PlanWindowTests : IDisposable
         var screen = Screen();
 
         PlanWindow.ReadAhead(waitForQuiet: false);
-        Until(() => log.ToString().Contains("[Training] mentoring: 2 groups waited"));
+        Until(() => Log().Contains("[Training] mentoring: 2 groups waited"));
 
         Assert.Equal(1, PlanWindow.AlertCount());
         PlanWindow.OpenPlan(screen);
