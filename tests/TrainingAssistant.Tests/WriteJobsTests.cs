@@ -16,7 +16,7 @@ public class WriteJobsTests
         public readonly string Folder = Directory.CreateTempSubdirectory("write-jobs").FullName;
         readonly string world;
 
-        public Game(Action<JsonNode> world = null, Action<SeasonPlan> plan = null)
+        public Game(Action<JsonNode>? world = null, Action<SeasonPlan>? plan = null)
         {
             var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "world.json")))!;
             world?.Invoke(data);
