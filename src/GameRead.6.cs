@@ -295,7 +295,8 @@ namespace TrainingAssistant
                 persons = persons,
             };
             // The coach is read first so every pass can hold it as judge. A null result only means
-            // no judge is held.
+            // no judge is held. The team is held first, for the coach's path to start from it.
+            GameData.Hold(scope + ".team", team.Reference, KeepNodes);
             ReadAll(new[] { scope + ".team.AssistantManagerOrBestCoach" }, found =>
             {
                 training.judge = Get(found, scope + ".team.AssistantManagerOrBestCoach");
