@@ -586,8 +586,8 @@ internal static partial class PlanWindow
         tip.Add(Ui.Semi(Of("Harvest"), 14f, Ui.GoldLight));
         foreach (var para in new[]
         {
-            Of("HarvestHelpWhat"),
-            Of("HarvestHelpHow", Of("FocusQuickness"), Session(300)),
+            Of("HarvestHelpWhat", Of("FocusQuickness"), Session(300)),
+            Of("HarvestHelpHow", Of("FocusQuickness")),
             Of("HarvestHelpLevels"),
             Of("HarvestHelpLoss"),
             Of("HarvestHelpHand", Of("IntensityScreen"), Of("NoPitchOrGym"), Of("DoubleIntensity")),
