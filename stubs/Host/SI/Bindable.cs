@@ -86,9 +86,12 @@ namespace SI.Bindable
         }
 
         // Binds a path below a node's value, or from the top of the tree when root is 0.
-        Key Bind(ulong root, string path, ValueChangedCallback callback)
+        Key Bind(ulong root, string path, ValueChangedCallback callback) =>
+            Watch(new Node { Root = root, Path = path }, callback);
+
+        // A node that calls back with its value now, and again whenever it changes.
+        Key Watch(Node node, ValueChangedCallback callback)
         {
-            var node = new Node { Root = root, Path = path };
             node.Callbacks.Add(callback);
             var key = Add(node);
             Tell(key.m_key, node);
@@ -110,14 +113,8 @@ namespace SI.Bindable
         }
 
         // The owner keeps the request alive in the game; here the request lives until it is removed.
-        public Key Request(TypedValue owner, string path, UnityEngine.GameObject keeper, ValueChangedCallback callback)
-        {
-            var node = new Node { Owner = owner, Path = path };
-            node.Callbacks.Add(callback);
-            var key = Add(node);
-            Tell(key.m_key, node);
-            return key;
-        }
+        public Key Request(TypedValue owner, string path, UnityEngine.GameObject keeper, ValueChangedCallback callback) =>
+            Watch(new Node { Owner = owner, Path = path }, callback);
 
         public TypedValue Get(ref Key key) => nodes.TryGetValue(key.m_key, out var node) ? ValueOf(node) : null;
 
