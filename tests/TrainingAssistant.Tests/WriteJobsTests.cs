@@ -11,7 +11,7 @@ public class WriteJobsTests
 
     // A game on the sample world, changed as a test needs, with the plan the player saved before. The
     // runner plays it in a process of its own, as the plug-in keeps its state for the one game.
-    sealed class Game
+    internal sealed class Game
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("write-jobs").FullName;
         readonly string world;
@@ -47,7 +47,7 @@ public class WriteJobsTests
     }
 
     // The planner opened from the calendar's button, the week built from the plan, and approved.
-    static readonly string[] OpenPlanner = { "screen calendar", "frames 30", "click training-assistant-button", "wait 4" };
+    internal static readonly string[] OpenPlanner = { "screen calendar", "frames 30", "click training-assistant-button", "wait 4" };
 
     static string[] Approve(string which = "Approve week") => OpenPlanner.Concat(new[] { "click Build plan", "wait 2", "click " + which, "wait 8" }).ToArray();
 
