@@ -29,7 +29,7 @@ internal static class CalendarScreen
 
     // Team editors cover the calendar with widgets of their own; a bare Q finds whichever
     // Calendar was built first and names the month behind the editor.
-    private static VisualElement? Dropdown() => PlanWindow.Uncovered(() =>
+    internal static VisualElement? Dropdown() => PlanWindow.Uncovered(() =>
         GameUi.Named(MonthRow).Where(GameUi.IsShown).Reverse().FirstOrDefault(GameUi.IsOnTop));
 
     /// <summary>The calendar panel itself: its month row, day grid and weekday row.</summary>

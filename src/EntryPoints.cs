@@ -243,7 +243,7 @@ namespace TrainingAssistant
             }
 
             // Any Calendar month page, whichever tab it's opened on.
-            var monthDropdown = GameUi.Find(MonthRow);
+            var monthDropdown = CalendarScreen.Dropdown();
             if (monthDropdown == null || !GameUi.IsShown(monthDropdown))
             {
                 return;

@@ -244,8 +244,15 @@ static partial class PlanWindow
 
     // The lead's weeks go on the season board under every team's name; the others start once its
     // first week is under way, and the last write to end sums them all up.
-    static void WriteTogether(TeamData lead, List<TeamData> others, List<TeamData> left)
+    static void WriteTogether(TeamData lead, List<TeamData> others, List<TeamData> left, bool leadShown = false)
     {
+        // The last team got ready holds the screen: the lead's calendar comes back first, so that
+        // GameRefused reads the lead's weeks back after the write.
+        if (!leadShown && !CalendarScreen.Shows(lead.Team, teams))
+        {
+            TeamScreens.GoTo(lead.Team, _ => { if (IsOpen) WriteTogether(lead, others, left, true); });
+            return;
+        }
         current = lead;
         weeks = WeeksOf(lead);
         var due = WeeksDue(lead);

@@ -232,19 +232,20 @@ internal static partial class PlanWindow
                 // The team list is filtered again by UniqueId against the same plan, and the chain
                 // starts at index 0.
                 GameRead.ReadTeams(list => ApplyTeam(list.Where(t =>
-                    plan.Team(t.UniqueId).Approved.Contains(Key(week)) &&
-                    !plan.Team(t.UniqueId).Written.Contains(Key(week))).ToList(), 0, week));
+                    owner.Team(t.UniqueId).Approved.Contains(Key(week)) &&
+                    !owner.Team(t.UniqueId).Written.Contains(Key(week))).ToList(), 0, week, owner));
             });
         });
     }
 
-    static void ApplyTeam(List<TeamFacts> teamsDue, int index, DateOnly week)
+    static void ApplyTeam(List<TeamFacts> teamsDue, int index, DateOnly week, SeasonPlan owner)
     {
         // The chain ends when every team is done or the window has been reopened, and both paths
-        // save the plan, so weeks already marked written persist.
+        // save the plan the chain loaded (a read-ahead may have loaded another meanwhile), so
+        // weeks already marked written persist.
         if (index >= teamsDue.Count || IsOpen)
         {
-            PlanStore.Save(plan);
+            PlanStore.Save(owner);
             return;
         }
         var team = teamsDue[index];
@@ -254,12 +255,12 @@ internal static partial class PlanWindow
         {
             TrainingAssistantPlugin.Logger.LogInfo(
                 $"[Training] {team.Name}: week of {Key(week)} waits, the training is not in the user's charge");
-            ApplyTeam(teamsDue, index + 1, week);
+            ApplyTeam(teamsDue, index + 1, week, owner);
             return;
         }
         // Each team's read and write run inside the previous one's callbacks, so teams are handled
         // strictly one after another.
-        ReadTeam(new TeamData { Team = team, Plan = plan.Team(team.UniqueId) }, teamData =>
+        ReadTeam(new TeamData { Team = team, Plan = owner.Team(team.UniqueId) }, teamData =>
         {
             // The window has been reopened in the meantime: nothing is written from this read.
             if (IsOpen)
@@ -270,7 +271,8 @@ internal static partial class PlanWindow
             var days = DaysOf(week);
             var names = ScheduleNames([(week, days)]);
             current = null;
-            WeekWriter.ApplyAll(team, [(week, days)], today, names, (written, _) =>
+            // The card is got ready first; without a calendar ApplyAll still saves the schedule file.
+            WeekWriter.GetReady(team, _ => WeekWriter.ApplyAll(team, [(week, days)], today, names, (written, _) =>
             {
                 // The week is marked written, and its days stored in the plan and in knownWeeks,
                 // only when at least one day was written; otherwise it stays due. In either case
@@ -281,8 +283,8 @@ internal static partial class PlanWindow
                     teamData.Plan.WrittenDays[Key(week)] = days;
                     knownWeeks[(team.UniqueId, Key(week))] = days;
                 }
-                ApplyTeam(teamsDue, index + 1, week);
-            });
+                ApplyTeam(teamsDue, index + 1, week, owner);
+            }));
         });
     }
 

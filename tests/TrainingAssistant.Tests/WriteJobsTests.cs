@@ -63,6 +63,14 @@ public class WriteJobsTests
     }
 
     [Fact]
+    public void The_button_stands_beside_the_month_on_another_month_page_too()
+    {
+        var output = new Game().Play("screen calendar", "frames 30", "click Next", "frames 30", "show MonthSelector");
+
+        Assert.Contains("#training-assistant-button", output[output.IndexOf("\"September 2026\"")..]);
+    }
+
+    [Fact]
     public void Approving_a_week_writes_it_for_each_marked_team_shows_it_in_the_game_and_saves_it_as_written()
     {
         var game = new Game(plan: plan => Planned(plan, youthToo: true));
@@ -109,15 +117,15 @@ public class WriteJobsTests
     }
 
     [Fact]
-    public void An_approved_week_is_written_when_the_day_moves_on()
+    public void A_week_approved_in_the_saved_plan_is_written_on_the_day_change_of_a_new_session_and_saved_as_written()
     {
-        const string nextWeek = "2026-08-10";
+        const string nextWeek = "2026-08-17";
         var game = new Game(plan: plan =>
         {
             Planned(plan);
             plan.Team(FirstTeam).Approved.Add(nextWeek);
         });
-        game.Play(Approve().Concat(new[] { "key Escape", "frames 5", "key Escape", "frames 5", "day 2026-08-06", "screen message", "wait 3", "screen calendar", "wait 6" }).ToArray());
+        game.Play("screen calendar", "wait 3", "day 2026-08-12", "screen message", "wait 8");
 
         Assert.Contains(nextWeek, game.Plan(FirstTeam).Written);
     }
@@ -147,6 +155,18 @@ public class WriteJobsTests
 
         Assert.Contains("The training did not go in", output);
         Assert.Contains("the game's calendar did not change", output);
+        Assert.DoesNotContain(ThisWeek, game.Plan(FirstTeam).Written);
+    }
+
+    [Fact]
+    public void Two_marked_teams_whose_weeks_the_game_does_not_take_are_reported_as_not_written()
+    {
+        var game = new Game(world => world["data"]!["SessionTypes"] = new JsonObject(), plan => Planned(plan, youthToo: true));
+        var output = game.Play(Approve().Concat(new[] { "wait 6", "show" }).ToArray());
+
+        // The lead's calendar is on screen again when its weeks are read back.
+        Assert.Contains("The training did not go in", output);
+        Assert.DoesNotContain("is in the game's calendar", output);
         Assert.DoesNotContain(ThisWeek, game.Plan(FirstTeam).Written);
     }
 
