@@ -82,7 +82,7 @@ public sealed class Runner
                 case "wait": return Frames((int)Math.Ceiling(float.Parse(rest, CultureInfo.InvariantCulture) / Time.Step));
                 case "click": return Click(rest, 0);
                 case "rightclick": return Click(rest, 1);
-                case "hover": return Found(rest) is { } over ? Hover(over) : Missing(rest);
+                case "hover": return PointOf(rest) is { } over ? Hover(over) : Missing(rest);
                 case "drag": return Drag(rest);
                 case "key": return Key(rest);
                 case "screen": return ShowScreen(rest);
@@ -182,6 +182,17 @@ public sealed class Runner
 
     static string Missing(string nameOrText) => $"no shown element \"{nameOrText}\"";
 
+    // Where the pointer goes for "X,Y", as show prints positions: that point, where the topmost shown element under it
+    // takes the pointer; else the centre of the shown element found by name or text.
+    Vector2? PointOf(string what)
+    {
+        var at = what.Split(',');
+        if (at.Length == 2 && float.TryParse(at[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+            && float.TryParse(at[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
+            return new Vector2(x, y);
+        return Found(what)?.worldBound.center;
+    }
+
     static bool Shown(VisualElement e)
     {
         for (var at = e; at != null; at = at.hierarchy.parent)
@@ -207,19 +218,19 @@ public sealed class Runner
         return picked;
     }
 
-    string Hover(VisualElement target)
+    string Hover(Vector2 point)
     {
         VisualElement picked = null;
-        Frame(() => picked = MoveTo(target.worldBound.center));
-        return $"over {Line(picked ?? target)}";
+        Frame(() => picked = MoveTo(point));
+        return picked == null ? $"over nothing at {point.x:0},{point.y:0}" : $"over {Line(picked)}";
     }
 
     string Click(string nameOrText, int button)
     {
-        if (Found(nameOrText) is not { } target) return Missing(nameOrText);
-        var point = target.worldBound.center;
+        if (PointOf(nameOrText) is not { } point) return Missing(nameOrText);
         var picked = panel.Pick(point);
-        var answer = $"{(button == 0 ? "clicked" : "right-clicked")} {Line(picked ?? target)}";
+        if (picked == null) return Missing(nameOrText);
+        var answer = $"{(button == 0 ? "clicked" : "right-clicked")} {Line(picked)}";
         Frame(() =>
         {
             MoveTo(point);
@@ -243,9 +254,9 @@ public sealed class Runner
     {
         var ends = rest.Split(" to ", 2, StringSplitOptions.TrimEntries);
         if (ends.Length < 2) return "drag: say drag FROM to TO";
-        if (Found(ends[0]) is not { } from) return Missing(ends[0]);
-        if (Found(ends[1]) is not { } to) return Missing(ends[1]);
-        Vector2 start = from.worldBound.center, end = to.worldBound.center;
+        if (PointOf(ends[0]) is not { } start) return Missing(ends[0]);
+        if (PointOf(ends[1]) is not { } end) return Missing(ends[1]);
+        VisualElement from = panel.Pick(start);
         Frame(() =>
         {
             MoveTo(start)?.Dispatch(new PointerDownEvent { position = At(start) });
@@ -259,7 +270,7 @@ public sealed class Runner
             Press(0, false);
             (dropped = panel.Pick(end))?.Dispatch(new PointerUpEvent { position = At(end) });
         });
-        return $"dragged {Line(from)} to {Line(dropped ?? to)}";
+        return $"dragged {(from == null ? ends[0] : Line(from))} to {(dropped == null ? ends[1] : Line(dropped))}";
     }
 
     // A key pressed in one frame and released in the next; the keyboard knows Escape by name, others as any key.
