@@ -1,8 +1,9 @@
 // The world file, built into the stand-in game: the data tree's roots, the game's screens as element
 // trees, each in a document of its own on the one panel, and the skin the game's style classes give.
 // In the data, an object is a record, or a reference to a game object where "$ids" gives the id pairs
-// that name it; "=path" stands for the value at another path; a date (yyyy-MM-dd) is kept packed, as
-// the game keeps it.
+// that name it, or, where "$per" names a context field, a value for each of that field's values
+// ("$values", a list by index or an object by value); "=path" stands for the value at another path; a
+// date (yyyy-MM-dd) is kept packed, as the game keeps it.
 using System.Globalization;
 using System.Text.Json;
 using Il2CppInterop.Runtime;
@@ -121,6 +122,14 @@ public sealed class World
         if (built.TryGetValue(path, out var made)) return made;
         switch (element.ValueKind)
         {
+            case JsonValueKind.Object when Of(element, "$per")?.GetString() is { } context:
+                var each = new Dictionary<string, TypedValue>();
+                var values = element.GetProperty("$values");
+                foreach (var (key, value) in values.ValueKind == JsonValueKind.Array
+                    ? values.EnumerateArray().Select((value, index) => (index.ToString(CultureInfo.InvariantCulture), value))
+                    : values.EnumerateObject().Select(field => (field.Name, field.Value)))
+                    each[key] = Build(value, path + "." + key);
+                return built[path] = TypedValue.Create(new PerContext(context, each));
             case JsonValueKind.Object:
                 var record = new Record();
                 built[path] = made = Of(element, "$ids") is { } ids

@@ -1,6 +1,7 @@
 // Stand-in for the game's bindable data tree (SI.Bindable and its Reference namespace): named values a
 // runner or test sets at the root, values held under a name of their own, and paths that resolve field
-// by field through records, references and lists below a root, a held value, a node or an owner. Each
+// by field through records, references and lists below a root, a held value, a node or an owner, where a
+// value that is one for each context is the one for the context held beside the root read from. Each
 // binding calls back with the value it finds and again whenever a change in the tree changes it. The
 // game reaches Bind and Set through their native method pointers; here the pointer fields lead to
 // managed methods that read their arguments as the native side lays them out.
@@ -74,8 +75,16 @@ namespace SI.Bindable
             if (beside.Length > 0 && steps.Length > 0 && owner?.Child(steps[0]) == null)
                 owner = roots.Where(r => r.Key.StartsWith(beside) && r.Key.IndexOf('.', beside.Length) < 0)
                     .Select(r => r.Value).FirstOrDefault(r => r.Child(steps[0]) != null) ?? owner;
-            var value = steps.Aggregate(owner, (at, step) => at?.Child(step));
+            var value = steps.Aggregate(owner, (at, step) => InContext(at?.Child(step), beside));
             return value == null ? null : TypedValue.CreateCopyFrom(value);
+        }
+
+        // A value that is one for each context is the one for the context held beside the path's root.
+        TypedValue InContext(TypedValue value, string beside)
+        {
+            while (value?.Get() is PerContext each && beside.Length > 0 && roots.TryGetValue(beside + each.Context, out var held))
+                value = held.AsString() is { } key ? each.Values.GetValueOrDefault(key) : null;
+            return value;
         }
 
         Key Add(Node node)

@@ -143,6 +143,20 @@ namespace SI.Core
                 .ToList().GetEnumerator();
     }
 
+    // A field whose value is another in each context it is read in, as a tactic's slot fields are one
+    // for each team selection index and possession held beside the tactic: the value for each value of
+    // the context field, which may itself depend on another.
+    public class PerContext : Il2CppSystem.Object
+    {
+        public PerContext(string context, Dictionary<string, TypedValue> values) => (Context, Values) = (context, values);
+
+        public string Context { get; }
+
+        public Dictionary<string, TypedValue> Values { get; }
+
+        public override string ToString() => $"one for each {Context}: {string.Join(", ", Values.Keys)}";
+    }
+
     public class TypedValue : Il2CppSystem.Object
     {
         readonly object value;
@@ -160,6 +174,8 @@ namespace SI.Core
         public static TypedValue Create(Il2CppSystem.Collections.Generic.List<TypedValue> value) => new(value);
 
         public static TypedValue Create(InteropReference value) => new(value);
+
+        public static TypedValue Create(PerContext value) => new(value);
 
         public static TypedValue CreateCopyFrom(TypedValue other) => new(other.value);
 

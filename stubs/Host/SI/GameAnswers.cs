@@ -26,7 +26,8 @@ namespace FM.GamePlugin
             IntensityChanged = 0x67787731, IntensityRowChanged = 0x64393268;
         const uint DateField = 1131498817, SessionIndexField = 1382758229, SessionTypeField = 1330735726,
             GroupNumberField = 1835493732, ActionField = 0x61636964, NumberField = 0x64726566,
-            ConditionLevelField = 0x636E646E;
+            ConditionLevelField = 0x636E646E, FocusLineField = 0x72396D4D, RoleInLineField = 0x58745A59,
+            RoleOutLineField = 0x4634466C, LineNameField = 1903577654, LinePositionField = 1886680684;
         const int ChangeClubSquad = 0x5A676A67, SlotsInDay = 3;
         const string SessionCell = "calendar-training-session-gradient-element";
         static readonly string[] PlayerSlots = { "MentoringGroupPlayerOne", "MentoringGroupPlayerTwo", "MentoringGroupPlayerThree" };
@@ -81,6 +82,7 @@ namespace FM.GamePlugin
                     var made = new Record();
                     Set(made, "Name", TypedValue.Create(""));
                     Set(made, "SelectedPlayers", TypedValue.Create(new ValueList()));
+                    Set(made, "PlayersAvailableForMentoring", TypedValue.Create(new ValueList(Items(Child(team, "PlayersAvailableForTraining")))));
                     Replace(team, "MentoringGroups", groups.Append(TypedValue.Create(new InteropReference(number, made))));
                     break;
                 case SetPlayers:
@@ -90,9 +92,9 @@ namespace FM.GamePlugin
                         Set(target.Fields, PlayerSlots[slot], slot < selected.Count ? selected[slot] : null);
                     break;
                 case SetName: Set(target.Fields, "Name", TypedValue.Create(data.AsString())); break;
-                case RoleInChanged: Take(target, "TrainingPosition", data); break;
-                case RoleOutChanged: Take(target, "OOPTraining", data); break;
-                case FocusChanged: Take(target, "AdditionalFocus", data); break;
+                case RoleInChanged: Take(target, "TrainingPosition", data, RoleInLineField, "NewPositionAndRoleRow", "DisplayValue"); break;
+                case RoleOutChanged: Take(target, "OOPTraining", data, RoleOutLineField, "IndividualOOPTrainingRole", "Name"); break;
+                case FocusChanged: Take(target, "AdditionalFocus", data, FocusLineField, "IndividualTrainingType", "Name"); break;
                 case IntensityChanged:
                     Set(Fields(Child(target.Fields, "TrainingIntensityOrRest")), "IndividualTrainingIntensityRow", data);
                     break;
@@ -109,10 +111,10 @@ namespace FM.GamePlugin
         }
 
         // A committed edit: each slot takes the session confirmed for it, where the game offers that
-        // session: its session types are named by their ids.
+        // session: its session types are named by their ids. A calendar that is no team's takes nothing.
         void Commit(InteropReference calendar, Dictionary<(DateOnly Day, int Slot), int> sessions)
         {
-            var team = TeamOf("TrainingCalendar", calendar) ?? FirstTeam();
+            if (TeamOf("TrainingCalendar", calendar) is not { } team) return;
             foreach (var ((day, slot), type) in sessions)
                 if (slot is >= 0 and < SlotsInDay && Fields(Tree.Resolve(null, "SessionTypes"))?[(uint)type]?.AsString() is { } name)
                     DayOf(team, day)[slot] = name;
@@ -213,11 +215,21 @@ namespace FM.GamePlugin
             }
         }
 
-        // The training state takes the one the player chose: every field sent.
-        static void Take(InteropReference training, string state, TypedValue chosen)
+        // The training state takes the one the player chose: every field sent; and the line chosen, by
+        // its name or by that of the position row it holds, is what the state shows.
+        static void Take(InteropReference training, string state, TypedValue chosen, uint line, string shown, string name)
         {
             if (Fields(Child(training.Fields, state)) is not { } fields || Fields(chosen) is not { } sent) return;
             foreach (var field in sent) fields[field.Key] = field.Value;
+            if ((Field(sent[line], LineNameField) ?? Field(Field(sent[line], LinePositionField), LineNameField))?.AsString() is { } text)
+                Set(fields, shown, TypedValue.Create(Named(name, text)));
+        }
+
+        static Record Named(string field, string name)
+        {
+            var record = new Record();
+            Set(record, field, TypedValue.Create(name));
+            return record;
         }
 
         static List<TypedValue> Teams() => Items(Tree.Resolve(null, "Human.Club.TrainingTeams"));
