@@ -190,13 +190,14 @@ public class WriteJobsTests
     [Fact]
     public void Applying_individual_training_sends_the_chosen_changes_and_reports_what_the_game_took()
     {
-        // The physio recommends half intensity for the first team's goalkeeper, who trains at normal.
+        // The physio recommends half intensity for the first team's goalkeeper, who trains at normal; the
+        // tactic suggests another role for the defensive midfielder.
         var game = new Game(world => world["data"]!["Human"]!["Club"]!["TrainingTeams"]![0]!["PlayersAvailableForTraining"]![0]!
             ["PlayerTraining"]!["TrainingIntensityOrRest"]!["IntensityRecommendation"] = 10000, plan => Planned(plan));
         var output = game.Play(OpenPlanner.Concat(new[] { "click Individual training", "wait 4", "click Select All", "wait 1", "click Apply", "wait 8", "show",
             "data Human.Club.TrainingTeams.0.PlayersAvailableForTraining.0.PlayerTraining.TrainingIntensityOrRest.IndividualTrainingIntensityRow.DisplayValue" }).ToArray());
 
-        Assert.Contains("The individual training of 1 player is in the game.", output);
+        Assert.Contains("The individual training of 2 players is in the game.", output);
         Assert.Equal("Half", output.Trim().Split('\n')[^1].Trim());
     }
 
