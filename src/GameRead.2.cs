@@ -245,7 +245,7 @@ internal static partial class GameRead
     {
         ReadTeams(teams =>
         {
-            // teamIndex indexes the list in the order Teams supplies it.
+            // teamIndex indexes the list in the order ReadTeams supplies it.
             TeamFacts team = teams[teamIndex];
             int reading = ++readings;
             string scope = $"{Scope}R{reading}";

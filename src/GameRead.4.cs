@@ -230,7 +230,7 @@ internal static partial class GameRead
                     bool grouped = groups.TryGetValue(id, out var group);
                     bool isFirstTeam = GameData.IsTrue(Get(values, Node(i) + ".team.IsFirstTeam"));
                     // First team is decided by the main team id when it was read, else by
-                    // IsFirstTeam. A team is an age group when it is neither flagged first
+                    // IsFirstTeam. A team can be taken over only when it is neither flagged first
                     // team nor the main team; with no main id, mainTeam != id is always true, so
                     // only IsFirstTeam blocks it.
                     return new TeamFacts(

@@ -1,8 +1,8 @@
 /*
  * Reads the human manager's squad out of the running game as chains of asynchronous reads. Each
  * step holds live game values under string names built from a scope, asks GameData to read fields
- * below those names, and goes on inside the callback with the results. Mentoring groups, squad
- * members and training menus are read in small batches. Each batch is started from the previous
+ * below those names, and goes on inside the callback with the results. Squad members and
+ * training menus are read in small batches. Each batch is started from the previous
  * batch's callback, so results are collected in squad order and `done` is called only at the end.
  * Values must be held before any read that names a path below them, such as `scope.S3.person`.
  */

@@ -205,7 +205,6 @@ internal static class Texts
         ["AppliedPlayerOne"] = "The individual training of 1 player is in the game.",
         ["AppliedPlayers"] = "The individual training of {0} players is in the game.",
         ["NotAppliedPlayers"] = "The game did not take all of it for {0} of {1} players. Check them on the list.",
-        ["ApplyRefreshed"] = "The individual training is in the game, and the squad has been read again.",
         ["ApplyPlayersNone"] = "Apply",
         ["ApplyChangeOne"] = "Apply 1 change",
         ["ApplyChanges"] = "Apply {0} changes",

@@ -33,7 +33,6 @@ internal static class WeekRules
         // The first candidate that the week still has room for takes the slot; with none, Rest.
         void Put(int day, int slot, int[] candidates)
         {
-            days[day][slot] = SessionCatalog.Rest;
             days[day][slot] = candidates.Where(id => Fits(days, id, request.AgeGroup)).DefaultIfEmpty(SessionCatalog.Rest).First();
         }
 
