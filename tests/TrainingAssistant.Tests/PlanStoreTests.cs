@@ -1,8 +1,5 @@
 using TrainingAssistant;
-using Xunit;
 
-// PlanStore.Folder is shared, so these tests run one after another.
-[Collection(nameof(PlanStore))]
 public class PlanStoreTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "plans-" + Guid.NewGuid().ToString("N"));

@@ -1,5 +1,4 @@
 using TrainingAssistant;
-using Xunit;
 
 public class ScheduleFileTests
 {

@@ -3,15 +3,9 @@ using System.Text;
 using BepInEx;
 using BepInEx.Logging;
 using FMTalvoRio.Updater;
-using Xunit;
 
 namespace TrainingAssistant.Tests;
 
-// The updater writes the loader's config folder and logs to the console, both shared: these run alone.
-[CollectionDefinition(nameof(UpdaterTests), DisableParallelization = true)]
-public class UpdaterCollection { }
-
-[Collection(nameof(UpdaterTests))]
 public class UpdaterTests : IDisposable
 {
     const string Id = "TrainingAssistant.FM27";
