@@ -62,6 +62,7 @@ public class GameReadTests
         var (tactic, fitness) = Run<(TacticFacts?, SquadFitness?)>(done => GameRead.Tactic(team, (t, f) => done((t, f))));
 
         Assert.Equal("Counter", tactic!.Name);
+        Assert.Equal("Gegenpress", tactic.OtherSlotName);
         Assert.Equal(70, tactic.Overall);
         Assert.Equal(60, tactic.Understanding);
         Assert.Equal("Work on the press", tactic.Advice);

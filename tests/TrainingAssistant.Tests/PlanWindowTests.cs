@@ -207,4 +207,62 @@ public class PlanWindowTests : IDisposable
         Assert.Contains(words, w => w.StartsWith(Texts.Of("MentorArrivedOne", "Youngster")));
         Assert.DoesNotContain(words, w => w.Contains("Stays"));
     }
+
+    /// <summary>The window opened over a bare screen on the first team, once read, whose plan was chosen before.</summary>
+    VisualElement Planned()
+    {
+        var plan = new SeasonPlan { Club = club, Manager = club + 1 };
+        plan.Team(firstId).Objective = Objective.Balanced;
+        plan.Team(firstId).CalendarChosen = true;
+        plan.Team(firstId).Marked = true;
+        PlanStore.Save(plan);
+        World();
+        PlanWindow.ReadAhead(waitForQuiet: false);
+        Until(() => Log().Contains("[Training] read 2 teams"));
+        var screen = Screen();
+        // The window takes its size from the game's screen.
+        RunLayout.Fix(screen.panel.visualTree, new Rect(0f, 0f, 1920f, 1080f));
+        PlanWindow.OpenPlan(screen);
+        return screen;
+    }
+
+    static void Click(VisualElement window, string text) =>
+        Tree(window).OfType<TextElement>().First(t => t.text.StartsWith(text)).Dispatch(new ClickEvent());
+
+    [Fact]
+    public void A_team_tab_switches_the_window_to_that_teams_plan()
+    {
+        var screen = Planned();
+        Assert.Contains("Rovers", Words(Window(screen)));
+
+        Click(Window(screen), "U19");
+        Until(() => !Words(Window(screen)).Contains(Texts.Of("Reading")));
+
+        // The youth team has no objective and no match; its own weeks are on the strip.
+        var words = Words(Window(screen));
+        Assert.DoesNotContain("Rovers", words);
+        Assert.DoesNotContain(Texts.Of("Objective").ToUpperInvariant(), words);
+    }
+
+    [Fact]
+    public void A_session_is_changed_from_its_menu_and_two_are_swapped_by_dragging_one_onto_the_other()
+    {
+        var screen = Planned();
+        Click(Window(screen), Texts.Of("Build"));
+        // Friday 14 August: Press Avoidance, Defensive Block, Ball Progression.
+        Click(Window(screen), "Press Avoidance");
+        Click(Window(screen).Q("menu"), Texts.Session(SessionCatalog.TeamBonding));
+
+        // The game lays the window out each frame, so once it has opened each strip has its place to press and drop on.
+        VisualElement Strip(string name) => Tree(Window(screen)).OfType<TextElement>().First(t => t.text == name).hierarchy.parent;
+        Until(() => { RunLayout.Lay(screen.panel.visualTree); return Strip("Ball Progression").worldBound.width > 0; });
+        Vector3 At(string name) => new(Strip(name).worldBound.center.x, Strip(name).worldBound.center.y, 0f);
+        var (from, to) = (At("Defensive Block"), At("Ball Progression"));
+        Strip("Defensive Block").Dispatch(new PointerDownEvent { position = from });
+        Strip("Ball Progression").Dispatch(new PointerMoveEvent { position = to });
+        Strip("Ball Progression").Dispatch(new PointerUpEvent { position = to });
+
+        var friday = PlanStore.Load(club, club + 1).Team(firstId).HandEdited["2026-08-10"][4];
+        Assert.Equal(new[] { SessionCatalog.TeamBonding, Texts.SessionByName("Ball Progression")!.Value, Texts.SessionByName("Defensive Block")!.Value }, friday);
+    }
 }
