@@ -1,4 +1,6 @@
 using BepInEx;
+using Il2CppInterop.Runtime;
+using SI.Bindable;
 using SI.Core;
 using TrainingAssistant;
 using UnityEngine;
@@ -209,7 +211,7 @@ public class PlanWindowTests : IDisposable
     }
 
     /// <summary>The window opened over a bare screen on the first team, once read, whose plan was chosen before.</summary>
-    VisualElement Planned()
+    VisualElement Planned(params VisualElement[] elements)
     {
         var plan = new SeasonPlan { Club = club, Manager = club + 1 };
         plan.Team(firstId).Objective = Objective.Balanced;
@@ -219,9 +221,10 @@ public class PlanWindowTests : IDisposable
         World();
         PlanWindow.ReadAhead(waitForQuiet: false);
         Until(() => Log().Contains("[Training] read 2 teams"));
-        var screen = Screen();
-        // The window takes its size from the game's screen.
+        var screen = Screen(elements);
+        // The window takes its size from the game's screen, laid out.
         RunLayout.Fix(screen.panel.visualTree, new Rect(0f, 0f, 1920f, 1080f));
+        RunLayout.Lay(screen.panel.visualTree);
         PlanWindow.OpenPlan(screen);
         return screen;
     }
@@ -264,5 +267,44 @@ public class PlanWindowTests : IDisposable
 
         var friday = PlanStore.Load(club, club + 1).Team(firstId).HandEdited["2026-08-10"][4];
         Assert.Equal(new[] { SessionCatalog.TeamBonding, Texts.SessionByName("Ball Progression")!.Value, Texts.SessionByName("Defensive Block")!.Value }, friday);
+    }
+
+    [Fact]
+    public void Compare_turns_the_games_calendar_to_the_weeks_month_and_sets_the_week_read_there_beside_the_plan()
+    {
+        // The game's calendar shows September; its Prev button turns it to August, a grid of five
+        // weeks of rest from Monday 27 July.
+        var month = new Label("September 2026");
+        var dropdown = new VisualElement { name = "MonthDropdown" };
+        dropdown.style.width = 200;
+        dropdown.style.height = 30;
+        dropdown.Add(month);
+        var prev = new SIButton { name = "Prev" };
+        prev.style.width = prev.style.height = 30;
+        var grid = new VisualElement();
+        prev.RegisterCallback(DelegateSupport.ConvertDelegate<EventCallback<ClickEvent>>(new Action<ClickEvent>(_ =>
+        {
+            month.text = "August 2026";
+            for (var d = 0; d < 35; d++)
+            {
+                var day = new VisualElement { name = "EventsList" };
+                for (var s = 0; s < 3; s++) day.Add(new Label(Texts.Session(SessionCatalog.Rest)) { name = "Name" });
+                grid.Add(day);
+            }
+        })));
+        var row = new VisualElement();
+        row.style.flexDirection = FlexDirection.Row;
+        row.Add(prev);
+        row.Add(dropdown);
+        var page = new VisualElement();
+        page.Add(new VisualElement { name = "HasData" });
+        page.Add(row);
+        page.Add(grid);
+        var screen = Planned(page);
+        Click(Window(screen), Texts.Of("Build"));
+
+        Click(Window(screen), Texts.Of("CompareCurrent"));
+        Until(() => Words(Window(screen)).Contains(Texts.Of("CurrentWeek")));
+        Assert.Equal("August 2026", month.text);
     }
 }
