@@ -1,4 +1,6 @@
 using BepInEx;
+using Il2CppInterop.Runtime;
+using SI.Bindable;
 using SI.Core;
 using TrainingAssistant;
 using UnityEngine;
@@ -206,5 +208,103 @@ public class PlanWindowTests : IDisposable
         var words = Words(Window(screen));
         Assert.Contains(words, w => w.StartsWith(Texts.Of("MentorArrivedOne", "Youngster")));
         Assert.DoesNotContain(words, w => w.Contains("Stays"));
+    }
+
+    /// <summary>The window opened over a bare screen on the first team, once read, whose plan was chosen before.</summary>
+    VisualElement Planned(params VisualElement[] elements)
+    {
+        var plan = new SeasonPlan { Club = club, Manager = club + 1 };
+        plan.Team(firstId).Objective = Objective.Balanced;
+        plan.Team(firstId).CalendarChosen = true;
+        plan.Team(firstId).Marked = true;
+        PlanStore.Save(plan);
+        World();
+        PlanWindow.ReadAhead(waitForQuiet: false);
+        Until(() => Log().Contains("[Training] read 2 teams"));
+        var screen = Screen(elements);
+        // The window takes its size from the game's screen, laid out.
+        RunLayout.Fix(screen.panel.visualTree, new Rect(0f, 0f, 1920f, 1080f));
+        RunLayout.Lay(screen.panel.visualTree);
+        PlanWindow.OpenPlan(screen);
+        return screen;
+    }
+
+    static void Click(VisualElement window, string text) =>
+        Tree(window).OfType<TextElement>().First(t => t.text.StartsWith(text)).Dispatch(new ClickEvent());
+
+    [Fact]
+    public void A_team_tab_switches_the_window_to_that_teams_plan()
+    {
+        var screen = Planned();
+        Assert.Contains("Rovers", Words(Window(screen)));
+
+        Click(Window(screen), "U19");
+        Until(() => !Words(Window(screen)).Contains(Texts.Of("Reading")));
+
+        // The youth team has no objective and no match; its own weeks are on the strip.
+        var words = Words(Window(screen));
+        Assert.DoesNotContain("Rovers", words);
+        Assert.DoesNotContain(Texts.Of("Objective").ToUpperInvariant(), words);
+    }
+
+    [Fact]
+    public void A_session_is_changed_from_its_menu_and_two_are_swapped_by_dragging_one_onto_the_other()
+    {
+        var screen = Planned();
+        Click(Window(screen), Texts.Of("Build"));
+        // Friday 14 August: Press Avoidance, Defensive Block, Ball Progression.
+        Click(Window(screen), "Press Avoidance");
+        Click(Window(screen).Q("menu"), Texts.Session(SessionCatalog.TeamBonding));
+
+        // The game lays the window out each frame, so once it has opened each strip has its place to press and drop on.
+        VisualElement Strip(string name) => Tree(Window(screen)).OfType<TextElement>().First(t => t.text == name).hierarchy.parent;
+        Until(() => { RunLayout.Lay(screen.panel.visualTree); return Strip("Ball Progression").worldBound.width > 0; });
+        Vector3 At(string name) => new(Strip(name).worldBound.center.x, Strip(name).worldBound.center.y, 0f);
+        var (from, to) = (At("Defensive Block"), At("Ball Progression"));
+        Strip("Defensive Block").Dispatch(new PointerDownEvent { position = from });
+        Strip("Ball Progression").Dispatch(new PointerMoveEvent { position = to });
+        Strip("Ball Progression").Dispatch(new PointerUpEvent { position = to });
+
+        var friday = PlanStore.Load(club, club + 1).Team(firstId).HandEdited["2026-08-10"][4];
+        Assert.Equal(new[] { SessionCatalog.TeamBonding, Texts.SessionByName("Ball Progression")!.Value, Texts.SessionByName("Defensive Block")!.Value }, friday);
+    }
+
+    [Fact]
+    public void Compare_turns_the_games_calendar_to_the_weeks_month_and_sets_the_week_read_there_beside_the_plan()
+    {
+        // The game's calendar shows September; its Prev button turns it to August, a grid of five
+        // weeks of rest from Monday 27 July.
+        var month = new Label("September 2026");
+        var dropdown = new VisualElement { name = "MonthDropdown" };
+        dropdown.style.width = 200;
+        dropdown.style.height = 30;
+        dropdown.Add(month);
+        var prev = new SIButton { name = "Prev" };
+        prev.style.width = prev.style.height = 30;
+        var grid = new VisualElement();
+        prev.RegisterCallback(DelegateSupport.ConvertDelegate<EventCallback<ClickEvent>>(new Action<ClickEvent>(_ =>
+        {
+            month.text = "August 2026";
+            for (var d = 0; d < 35; d++)
+            {
+                var day = new VisualElement { name = "EventsList" };
+                for (var s = 0; s < 3; s++) day.Add(new Label(Texts.Session(SessionCatalog.Rest)) { name = "Name" });
+                grid.Add(day);
+            }
+        })));
+        var row = new VisualElement();
+        row.style.flexDirection = FlexDirection.Row;
+        row.Add(prev);
+        row.Add(dropdown);
+        var page = new VisualElement();
+        page.Add(new VisualElement { name = "HasData" });
+        page.Add(row);
+        page.Add(grid);
+        var screen = Planned(page);
+        Click(Window(screen), Texts.Of("Build"));
+
+        Click(Window(screen), Texts.Of("CompareCurrent"));
+        Until(() => Words(Window(screen)).Contains(Texts.Of("CurrentWeek")));
+        Assert.Equal("August 2026", month.text);
     }
 }
