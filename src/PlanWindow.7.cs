@@ -224,7 +224,8 @@ internal static partial class PlanWindow
                 // Monday, plus seven days.
                 var week = SeasonRules.MondayOf(day).AddDays(7);
                 // This is a quick check against the stored plans before the game is asked for its
-                // teams; plan and today are then kept in fields for ApplyTeam.
+                // teams; plan and today are then kept in fields for the week's reads in ApplyTeam, which
+                // saves the plan it is handed.
                 if (!owner.Teams.Values.Any(t => t.Approved.Contains(Key(week)) && !t.Written.Contains(Key(week))))
                     return;
                 plan = owner;

@@ -147,25 +147,18 @@ public class WriteJobsTests
         Assert.DoesNotContain("2026-08-10", game.Plan(FirstTeam).Written);
     }
 
-    [Fact]
-    public void A_week_the_game_does_not_take_gives_the_reason_and_stays_unwritten()
+    // One team, or two marked teams, where the lead's calendar is on screen again when its weeks are
+    // read back.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_week_the_game_does_not_take_gives_the_reason_and_stays_unwritten(bool youthToo)
     {
-        var game = new Game(world => world["data"]!["SessionTypes"] = new JsonObject(), plan => Planned(plan));
+        var game = new Game(world => world["data"]!["SessionTypes"] = new JsonObject(), plan => Planned(plan, youthToo));
         var output = game.Play(Approve().Concat(new[] { "wait 6", "show" }).ToArray());
 
         Assert.Contains("The training did not go in", output);
         Assert.Contains("the game's calendar did not change", output);
-        Assert.DoesNotContain(ThisWeek, game.Plan(FirstTeam).Written);
-    }
-
-    [Fact]
-    public void Two_marked_teams_whose_weeks_the_game_does_not_take_are_reported_as_not_written()
-    {
-        var game = new Game(world => world["data"]!["SessionTypes"] = new JsonObject(), plan => Planned(plan, youthToo: true));
-        var output = game.Play(Approve().Concat(new[] { "wait 6", "show" }).ToArray());
-
-        // The lead's calendar is on screen again when its weeks are read back.
-        Assert.Contains("The training did not go in", output);
         Assert.DoesNotContain("is in the game's calendar", output);
         Assert.DoesNotContain(ThisWeek, game.Plan(FirstTeam).Written);
     }
