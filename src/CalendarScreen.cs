@@ -36,9 +36,9 @@ internal static class CalendarScreen
     private static VisualElement? Block() => BlockOf(Dropdown());
 
     /// <summary>
-    /// Always climbs as far as eight parents, or until the root is reached, without stopping at the
-    /// first ancestor that holds the marker. The result is accepted only if it contains an element
-    /// named by CalendarMarker, so a dropdown from some other screen yields null.
+    /// Climbs as far as eight parents, stopping at the first ancestor that holds the marker, or at the
+    /// root. The result is accepted only if it contains an element named by CalendarMarker, so a
+    /// dropdown from some other screen yields null.
     /// </summary>
     private static VisualElement? BlockOf(VisualElement? dropdown)
     {
@@ -48,7 +48,7 @@ internal static class CalendarScreen
         }
 
         var block = dropdown;
-        for (var steps = 0; steps < 8 && block!.hierarchy.parent != null; steps++)
+        for (var steps = 0; steps < 8 && block!.Q(CalendarMarker) == null && block.hierarchy.parent != null; steps++)
         {
             block = block.hierarchy.parent;
         }

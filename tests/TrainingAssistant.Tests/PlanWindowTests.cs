@@ -273,7 +273,7 @@ public class PlanWindowTests : IDisposable
     public void Compare_turns_the_games_calendar_to_the_weeks_month_and_sets_the_week_read_there_beside_the_plan()
     {
         // The game's calendar shows September; its Prev button turns it to August, a grid of five
-        // weeks of rest from Monday 27 July.
+        // weeks of rest from Monday 27 July. A panel before it on the screen has a Prev of its own.
         var month = new Label("September 2026");
         var dropdown = new VisualElement { name = "MonthDropdown" };
         dropdown.style.width = 200;
@@ -300,7 +300,9 @@ public class PlanWindowTests : IDisposable
         page.Add(new VisualElement { name = "HasData" });
         page.Add(row);
         page.Add(grid);
-        var screen = Planned(page);
+        var other = new VisualElement();
+        other.Add(new SIButton { name = "Prev" });
+        var screen = Planned(other, page);
         Click(Window(screen), Texts.Of("Build"));
 
         Click(Window(screen), Texts.Of("CompareCurrent"));
