@@ -131,17 +131,15 @@ internal static class PersonalityMemory
     }
 
     /// <summary>
-    /// Follows root to inner, then inner+128 to the vector, then reads begin and end. Example:
+    /// Follows root to inner, then reads begin at inner+128 and end at inner+136. Example:
     /// begin 0x1000 and end 0x1800 give 256 entries.
     /// </summary>
     static (long Start, long Length)? Table(long rootAddress, Func<long, int, byte[]> read)
     {
         long? inner = Long(rootAddress, read);
         if (inner is not > 0) return null;
-        long? vector = Long((long)inner + VectorOffset, read);
-        if (vector is not > 0) return null;
-        long? begin = Long((long)vector, read);
-        long? end = Long((long)vector + 8, read);
+        long? begin = Long((long)inner + VectorOffset, read);
+        long? end = Long((long)inner + VectorOffset + 8, read);
         // A zero or unreadable begin, an unreadable end, or an end not past begin all mean there
         // is no usable table.
         if (begin is not > 0 || end is null || end <= begin) return null;

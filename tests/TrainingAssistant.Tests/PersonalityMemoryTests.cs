@@ -3,8 +3,8 @@ using TrainingAssistant;
 public class PersonalityMemoryTests
 {
     /// <summary>
-    /// Memory laid out as a build keeps it: the root points at an inner object, whose vector at +128
-    /// holds the table's begin and end; each table entry points 648 bytes into a person, whose number
+    /// Memory laid out as a build keeps it: the root points at an inner object, which holds the table's
+    /// begin at +128 and its end at +136; each table entry points 648 bytes into a person, whose number
     /// is at +12, ability at 614, determination at 402 and personality at 760 from the person.
     /// </summary>
     sealed class Memory
@@ -43,9 +43,8 @@ public class PersonalityMemoryTests
         var build = PersonalityMemory.BuildBySize(404_308_480)!;
         var memory = new Memory();
         memory.Long(0x100, 0x200);
-        memory.Long(0x200 + 128, 0x300);
-        memory.Long(0x300, 0x1000);
-        memory.Long(0x308, 0x1000 + 4 * 8);
+        memory.Long(0x200 + 128, 0x1000);
+        memory.Long(0x200 + 136, 0x1000 + 4 * 8);
         memory.Person(0x1000, 0x10000, 501, 150, 75, new byte[] { 10, 15, 5, 12, 18, 9, 7, 3 });
         // Personality bytes over 20 are no personality; an unreadable personality is none either.
         memory.Person(0x1008, 0x20000, 502, 120, 50, new byte[] { 10, 15, 5, 12, 18, 9, 7, 30 });
