@@ -286,8 +286,9 @@ internal static partial class PlanWindow
     private static bool Applies(TeamFacts team) => TeamIsMarked(team) && team.HumanControlled;
 
     /// <summary>
-    /// Lists every team with its state. The apply button counts the teams that are marked and under
-    /// your control, and it is disabled when there are none.
+    /// Lists every team with its state. The apply button counts the open team and the teams that are
+    /// marked and under your control, as ApproveTogether takes them, and it is disabled when there
+    /// are none.
     /// </summary>
     private static void ShowTeamsToApply()
     {
@@ -303,13 +304,14 @@ internal static partial class PlanWindow
         buttons.style.marginTop = 10f;
         buttons.Add(Ui.GreyButton(Texts.Of("Cancel"), DismissDialog, true, 32f, 13f));
 
-        var count = teams.Count(Applies);
+        bool Chosen(TeamFacts t) => t.UniqueId == current.Team.UniqueId || Applies(t);
+        var count = teams.Count(Chosen);
         var label = count == 1 ? Texts.Of("ApplyOne") : Texts.Of("ApplyMany", count);
         buttons.Add(Ui.Margin(Ui.GreenButton(label, () =>
         {
             // The teams are collected again at click time, so marks changed inside the dialog
             // count.
-            var chosen = teams.Where(Applies).Select(t => data[t.UniqueId]).ToList();
+            var chosen = teams.Where(Chosen).Select(t => data[t.UniqueId]).ToList();
             DismissDialog();
             ApplyTeams(chosen);
         }, count > 0, true), 0f, 0f, 0f, 10f));
@@ -358,7 +360,11 @@ internal static partial class PlanWindow
 
         if (!ready)
         {
-            line.Add(Ui.Semi(Texts.Of("MissingCalendar"), 12.5f, Ui.Hex("#f5a30f")));
+            // The missing step is named as the team list names it.
+            var missing = !ObjectiveDone(team) && !CalendarDone(teamPlan) ? "MissingBoth"
+                : !ObjectiveDone(team) ? "MissingObjective"
+                : "MissingCalendar";
+            line.Add(Ui.Semi(Texts.Of(missing), 12.5f, Ui.Hex("#f5a30f")));
             line.Add(Ui.Margin(Ui.TintedButton(Texts.Of("Choose"), () =>
             {
                 DismissDialog();
@@ -378,14 +384,15 @@ internal static partial class PlanWindow
             {
                 line.Add(Ui.Margin(Ui.TintedButton(Texts.Of("TakeOverShort"), () =>
                 {
-                    // The team is marked only when the take-over succeeded. After AnswerSeconds
-                    // the team list is read again, and each stored TeamData gets its fresh
-                    // TeamFacts, so the row sees the new HumanControlled state.
+                    // The team is marked, and the plan saved, only when the take-over succeeded.
+                    // After AnswerSeconds the team list is read again, and each stored TeamData
+                    // gets its fresh TeamFacts, so the row sees the new HumanControlled state.
                     WeekWriter.TakeControl(team, done =>
                     {
                         if (!done)
                             return;
                         teamPlan.Marked = true;
+                        PlanStore.Save(plan);
                         GameData.After(AnswerSeconds, () =>
                         {
                             GameRead.ReadTeams(list =>

@@ -263,9 +263,13 @@ internal static partial class PlanWindow
         // strictly one after another.
         ReadTeam(new TeamData { Team = team, Plan = owner.Team(team.UniqueId) }, teamData =>
         {
-            // The window has been reopened in the meantime: nothing is written from this read.
+            // The window has been reopened in the meantime: nothing is written from this read, and
+            // the plan is saved with the weeks already marked written.
             if (IsOpen)
+            {
+                PlanStore.Save(owner);
                 return;
+            }
             // current holds this team only around DaysOf and ScheduleNames and is cleared before
             // the write starts.
             current = teamData;

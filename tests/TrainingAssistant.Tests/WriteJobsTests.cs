@@ -117,6 +117,20 @@ public class WriteJobsTests
     }
 
     [Fact]
+    public void With_a_marked_team_left_to_the_staff_the_teams_dialog_applies_the_open_team_though_it_is_not_marked()
+    {
+        var game = new Game(world => world["data"]!["Human"]!["Club"]!["TeamSettingsEditSession"]!["ResponsibilityTabList"]![0]!
+            ["ResponsibilityGroupList"]![1]!["IsUserInControl"] = false, plan =>
+        {
+            Planned(plan, youthToo: true);
+            plan.Team(FirstTeam).Marked = false;
+        });
+        game.Play(Approve().Concat(new[] { "click Apply to 1 team", "wait 8" }).ToArray());
+
+        Assert.Contains(ThisWeek, game.Plan(FirstTeam).Written);
+    }
+
+    [Fact]
     public void A_week_approved_in_the_saved_plan_is_written_on_the_day_change_of_a_new_session_and_saved_as_written()
     {
         const string nextWeek = "2026-08-17";
@@ -128,6 +142,23 @@ public class WriteJobsTests
         game.Play("screen calendar", "wait 3", "day 2026-08-12", "screen message", "wait 8");
 
         Assert.Contains(nextWeek, game.Plan(FirstTeam).Written);
+    }
+
+    [Fact]
+    public void The_planner_opened_while_the_day_change_reads_the_next_team_keeps_the_week_written_before_it_saved()
+    {
+        const string nextWeek = "2026-08-17";
+        var game = new Game(plan: plan =>
+        {
+            Planned(plan, youthToo: true);
+            plan.Team(FirstTeam).Approved.Add(nextWeek);
+            plan.Team(Youth).Approved.Add(nextWeek);
+        });
+        // The first team's week is in the game by frame 362; the youth team is read over the next ten.
+        game.Play("screen calendar", "wait 3", "day 2026-08-12", "screen message", "frames 183", "click training-assistant-button", "wait 6");
+
+        Assert.Contains(nextWeek, game.Plan(FirstTeam).Written);
+        Assert.DoesNotContain(nextWeek, game.Plan(Youth).Written);
     }
 
     [Fact]
