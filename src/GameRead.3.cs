@@ -150,15 +150,15 @@ static partial class GameRead
                                     // list. It is needed to reach that player's answers in named.
                                     var mine = players.Select((p, i) => (p, i))
                                         .Where(x => x.p.Group == group).ToList();
-                                    // Empty names are dropped, and so are ids that do not read as
-                                    // numbers. Because these filters are separate, PlayerNames and
-                                    // PlayerIds can differ in length and stop lining up.
+                                    // A player whose name reads empty, or whose id does not read
+                                    // as a number, is dropped from both lists, so PlayerNames and
+                                    // PlayerIds keep lining up.
+                                    var kept = mine.Select(x => (Name: Text(named[2 * x.i]), Id: GameData.Number(named[2 * x.i + 1])))
+                                        .Where(p => p.Name.Length > 0 && p.Id is not null).ToList();
                                     picked.Add(new MentoringGroupFacts(
                                         Name: Text(values[group * GroupAsks.Length + 3]),
-                                        PlayerNames: [.. mine.Select(x => Text(named[2 * x.i]))
-                                            .Where(n => n.Length > 0)],
-                                        PlayerIds: [.. mine.Select(x => GameData.Number(named[2 * x.i + 1]))
-                                            .OfType<long>()]));
+                                        PlayerNames: [.. kept.Select(p => p.Name)],
+                                        PlayerIds: [.. kept.Select(p => p.Id!.Value)]));
                                 }
 
                                 TrainingAssistantPlugin.Logger.LogInfo(

@@ -458,7 +458,7 @@ internal static partial class PlanWindow
         Line(Texts.Of("ImpactCondition"), impact.Condition, other?.Condition,
             impact.Condition >= 0, impact.Condition, 2);
         Line(Texts.Of("ImpactFatigue"), -impact.Fatigue, other is null ? null : -other.Fatigue,
-            impact.Fatigue >= 0, impact.Fatigue, 3);
+            impact.Fatigue >= 0, -impact.Fatigue, 3);
         Line(Texts.Of("ImpactSharpness"), impact.Sharpness, other?.Sharpness,
             impact.Sharpness >= 0, impact.Sharpness, 4);
         Line(Texts.Of("ImpactHappiness"), impact.Happiness, other?.Happiness,

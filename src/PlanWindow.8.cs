@@ -86,7 +86,7 @@ internal static partial class PlanWindow
     /// <summary>
     /// Drops only the current week's hand edits, leaving other weeks untouched.
     /// </summary>
-    public static void DevClearHand() { current.Plan.HandEdited.Remove(Key(Week)); Saved(); }
+    public static void DevClearHand() { current.Plan.HandEdited.Remove(Key(Week)); current.Plan.WeekChanged(Key(Week)); Saved(); }
 
     /// <summary>
     /// The demonstration drives the drag logic directly — through the same helpers the

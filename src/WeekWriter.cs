@@ -357,7 +357,8 @@ internal static class WeekWriter
             var named = weeks.Select(w => w.Week)
                 .Where(w => WeekSlots.TakesSchedule(w, today)
                     && (scheduleNames?.ContainsKey(w) ?? false)).ToList();
-            if (named.Count == 0) { Send(target, weeks, today, done, secondsBetween, showing); return; }
+            // A rehearsal makes no schedule either, as it sends nothing to the game.
+            if (named.Count == 0 || Rehearsal) { Send(target, weeks, today, done, secondsBetween, showing); return; }
             // The list is read against the first named week's date. Distinct makes sure that a
             // name shared by several weeks is made only once.
             OwnSchedules(team, named[0], named.Select(w => scheduleNames![w]).Distinct().ToList(),
