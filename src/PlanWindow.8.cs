@@ -73,9 +73,9 @@ internal static partial class PlanWindow
             case "dismiss": DismissDialog(); break;
             case "apply":
                 {
-                    // Teams are collected before the dialog is dismissed, then applied to the list
-                    // gathered at that point.
-                    var those = teams.Where(Applies).Select(t => data[t.UniqueId]).ToList();
+                    // Teams are collected before the dialog is dismissed, the open team among them as
+                    // the dialog takes it, then applied to the list gathered at that point.
+                    var those = teams.Where(t => t.UniqueId == current.Team.UniqueId || Applies(t)).Select(t => data[t.UniqueId]).ToList();
                     DismissDialog();
                     ApplyTeams(those);
                     break;
