@@ -320,6 +320,15 @@ internal static partial class PlanWindow
 
     private static bool TeamIsReady(TeamFacts team) => ObjectiveDone(team) && CalendarDone(PlanOf(team));
 
+    /// <summary>
+    /// What an unready team lacks: both checks failing gives "MissingBoth"; only the objective
+    /// missing gives "MissingObjective"; any other unready case falls to "MissingCalendar".
+    /// </summary>
+    private static string MissingStep(TeamFacts team) =>
+        !ObjectiveDone(team) && !CalendarDone(PlanOf(team)) ? "MissingBoth"
+        : !ObjectiveDone(team) ? "MissingObjective"
+        : "MissingCalendar";
+
     private static bool TeamIsMarked(TeamFacts team) => TeamIsReady(team) && PlanOf(team).Marked;
 
     /// <summary>

@@ -58,12 +58,7 @@ internal static partial class PlanWindow
 
         if (!ready)
         {
-            // Both checks fail gives "MissingBoth"; only the objective missing gives
-            // "MissingObjective"; any other unready case falls to "MissingCalendar".
-            var missing = !ObjectiveDone(team) && !CalendarDone(teamPlan) ? "MissingBoth"
-                : !ObjectiveDone(team) ? "MissingObjective"
-                : "MissingCalendar";
-            line.Add(Ui.Semi(Texts.Of(missing), 11.5f, Ui.Hex("#f5a30f")));
+            line.Add(Ui.Semi(Texts.Of(MissingStep(team)), 11.5f, Ui.Hex("#f5a30f")));
             // The selected team already shows its plan, so it gets no Choose button.
             if (!selected)
                 line.Add(Ui.Margin(Ui.TintedButton(Texts.Of("Choose"), () => ShowTeam(team), false, 24f, 11.5f), 0f, 0f, 0f, 8f));
@@ -265,7 +260,7 @@ internal static partial class PlanWindow
         }
 
         var chosen = teams
-            .Where(t => t.UniqueId == current.Team.UniqueId || Applies(t))
+            .Where(Chosen)
             .Select(t => data[t.UniqueId])
             .ToList();
         // With only the open team chosen, the plain single-team approval runs instead.
@@ -284,6 +279,9 @@ internal static partial class PlanWindow
     }
 
     private static bool Applies(TeamFacts team) => TeamIsMarked(team) && team.HumanControlled;
+
+    /// <summary>The teams an approval for several teams takes: the open team and every one that applies.</summary>
+    private static bool Chosen(TeamFacts team) => team.UniqueId == current.Team.UniqueId || Applies(team);
 
     /// <summary>
     /// Lists every team with its state. The apply button counts the open team and the teams that are
@@ -304,7 +302,6 @@ internal static partial class PlanWindow
         buttons.style.marginTop = 10f;
         buttons.Add(Ui.GreyButton(Texts.Of("Cancel"), DismissDialog, true, 32f, 13f));
 
-        bool Chosen(TeamFacts t) => t.UniqueId == current.Team.UniqueId || Applies(t);
         var count = teams.Count(Chosen);
         var label = count == 1 ? Texts.Of("ApplyOne") : Texts.Of("ApplyMany", count);
         buttons.Add(Ui.Margin(Ui.GreenButton(label, () =>
@@ -360,11 +357,7 @@ internal static partial class PlanWindow
 
         if (!ready)
         {
-            // The missing step is named as the team list names it.
-            var missing = !ObjectiveDone(team) && !CalendarDone(teamPlan) ? "MissingBoth"
-                : !ObjectiveDone(team) ? "MissingObjective"
-                : "MissingCalendar";
-            line.Add(Ui.Semi(Texts.Of(missing), 12.5f, Ui.Hex("#f5a30f")));
+            line.Add(Ui.Semi(Texts.Of(MissingStep(team)), 12.5f, Ui.Hex("#f5a30f")));
             line.Add(Ui.Margin(Ui.TintedButton(Texts.Of("Choose"), () =>
             {
                 DismissDialog();

@@ -75,7 +75,7 @@ internal static partial class PlanWindow
                 {
                     // Teams are collected before the dialog is dismissed, the open team among them as
                     // the dialog takes it, then applied to the list gathered at that point.
-                    var those = teams.Where(t => t.UniqueId == current.Team.UniqueId || Applies(t)).Select(t => data[t.UniqueId]).ToList();
+                    var those = teams.Where(Chosen).Select(t => data[t.UniqueId]).ToList();
                     DismissDialog();
                     ApplyTeams(those);
                     break;
