@@ -1,7 +1,7 @@
 /*
  * Reads training-related game state by binding dotted paths to the game's bindable references and
  * collecting the latest value each one reports, always through callbacks rather than return values.
- * ReadAll (GameRead.4) is the core: it binds a batch of paths, stores a copy of each path's latest
+ * ReadAll (GameRead.ReadAll) is the core: it binds a batch of paths, stores a copy of each path's latest
  * value and calls back once the values have settled. The public readers chain several ReadAll rounds,
  * holding each intermediate value as a named node under a per-read scope so that the next round's
  * paths can start from it. Each read takes a fresh number from the shared readings counter, so the
