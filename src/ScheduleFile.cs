@@ -30,61 +30,61 @@ static class ScheduleFile
 
     public static byte[] Build(string name, string description, string author, int[][] days)
     {
-        MemoryStream memoryStream = new();
-        Dictionary<string, byte[]> dictionary = [];
+        MemoryStream bodies = new();
+        Dictionary<string, byte[]> entries = [];
         // Each member's index entry records where its body starts, counted from the first body,
         // plus the stored size and the uncompressed size. For example, a second member after a
         // 60-byte first body gets offset 60.
         void Add(string member, string extension, byte[] content)
         {
-            byte[] array = Member(content);
-            MemoryStream memoryStream2 = new();
-            WriteText(memoryStream2, member);
-            WriteText(memoryStream2, extension);
-            WriteU64(memoryStream2, (ulong)memoryStream.Length);
-            WriteU64(memoryStream2, (ulong)array.Length);
-            WriteU64(memoryStream2, (ulong)content.Length);
-            memoryStream2.Write(IndexDates);
-            dictionary[member] = memoryStream2.ToArray();
-            memoryStream.Write(array);
+            byte[] stored = Member(content);
+            MemoryStream entry = new();
+            WriteText(entry, member);
+            WriteText(entry, extension);
+            WriteU64(entry, (ulong)bodies.Length);
+            WriteU64(entry, (ulong)stored.Length);
+            WriteU64(entry, (ulong)content.Length);
+            entry.Write(IndexDates);
+            entries[member] = entry.ToArray();
+            bodies.Write(stored);
         }
         Add("details", ".aom", Aom(name, author));
         Add("image", ".img", Image);
         Add(name, ".tsc", Tsc(days, description));
-        MemoryStream output = new();
+        MemoryStream index = new();
         // The index holds the schedule's name, a count of two and those two entries, then a count
         // of one, the _data label, a count of one and the details entry, and finally a closing
         // zero.
-        WriteText(output, name);
-        WriteU32(output, 2u);
-        output.Write(dictionary["image"]);
-        output.Write(dictionary[name]);
-        WriteU32(output, 1u);
-        WriteText(output, "_data");
-        WriteU32(output, 1u);
-        output.Write(dictionary["details"]);
-        WriteU32(output, 0u);
-        MemoryStream memoryStream3 = new();
-        memoryStream3.Write(new byte[9] { 2, 1, 97, 102, 101, 46, 8, 0, 0 });
+        WriteText(index, name);
+        WriteU32(index, 2u);
+        index.Write(entries["image"]);
+        index.Write(entries[name]);
+        WriteU32(index, 1u);
+        WriteText(index, "_data");
+        WriteU32(index, 1u);
+        index.Write(entries["details"]);
+        WriteU32(index, 0u);
+        MemoryStream file = new();
+        file.Write(new byte[9] { 2, 1, 97, 102, 101, 46, 8, 0, 0 });
         // Both numbers count from the end of the first nine bytes. 17 is where the bodies start (8
         // + 8 + 1 header bytes), and 26 + length − 9 is where they end and the second marker
         // begins. For example, 300 bytes of bodies give 317.
-        WriteU64(memoryStream3, (ulong)(26 + memoryStream.Length - 9));
-        WriteU64(memoryStream3, 17uL);
-        memoryStream3.WriteByte(3);
-        memoryStream3.Write(memoryStream.ToArray());
-        memoryStream3.Write(new byte[9] { 2, 1, 102, 109, 102, 46, 8, 0, 0 });
-        memoryStream3.Write(ZstdRawFrame(output.ToArray()));
-        return memoryStream3.ToArray();
+        WriteU64(file, (ulong)(MembersStart + bodies.Length - 9));
+        WriteU64(file, 17uL);
+        file.WriteByte(3);
+        file.Write(bodies.ToArray());
+        file.Write(new byte[9] { 2, 1, 102, 109, 102, 46, 8, 0, 0 });
+        file.Write(ZstdRawFrame(index.ToArray()));
+        return file.ToArray();
     }
 
     public static byte[] Tsc(int[][] days, string description)
     {
         // There must be exactly seven days, each with exactly three sessions; otherwise
         // ArgumentException is thrown and nothing is returned.
-        if (days.Length != 7)
+        if (days.Length != DaysInWeek)
         {
-            throw new ArgumentException($"a schedule has {7} days", "days");
+            throw new ArgumentException($"a schedule has {DaysInWeek} days", "days");
         }
         MemoryStream memoryStream = new();
         memoryStream.Write(new byte[14]
@@ -92,21 +92,19 @@ static class ScheduleFile
             3, 1, 99, 115, 116, 46, 3, 0, 5, 1,
             0, 0, 0, 1
         });
-        int[][] array = days;
-        foreach (int[] array2 in array)
+        foreach (int[] day in days)
         {
-            if (array2.Length != 3)
+            if (day.Length != SessionsInDay)
             {
-                throw new ArgumentException($"a day has {3} sessions", "days");
+                throw new ArgumentException($"a day has {SessionsInDay} sessions", "days");
             }
             memoryStream.WriteByte(4);
-            int[] array3 = array2;
-            foreach (int num in array3)
+            foreach (int session in day)
             {
                 // Each session id is kept to 16 bits, low byte first. For example, 300 is written
                 // as 44 then 1, and 70000 loses its upper bits.
-                memoryStream.WriteByte((byte)num);
-                memoryStream.WriteByte((byte)(num >> 8));
+                memoryStream.WriteByte((byte)session);
+                memoryStream.WriteByte((byte)(session >> 8));
             }
             memoryStream.WriteByte(0);
         }
@@ -136,14 +134,14 @@ static class ScheduleFile
     {
         // Each member gets its own random 16-byte key and counter start, both written ahead of the
         // encrypted data.
-        byte[] bytes = RandomNumberGenerator.GetBytes(16);
-        byte[] bytes2 = RandomNumberGenerator.GetBytes(16);
+        byte[] key = RandomNumberGenerator.GetBytes(16);
+        byte[] counterStart = RandomNumberGenerator.GetBytes(16);
         MemoryStream memoryStream = new();
         WriteU32(memoryStream, 16u);
         WriteU32(memoryStream, 16u);
-        memoryStream.Write(bytes);
-        memoryStream.Write(bytes2);
-        memoryStream.Write(AesCounter(bytes, bytes2, ZstdRawFrame(content)));
+        memoryStream.Write(key);
+        memoryStream.Write(counterStart);
+        memoryStream.Write(AesCounter(key, counterStart, ZstdRawFrame(content)));
         return memoryStream.ToArray();
     }
 
@@ -159,49 +157,49 @@ static class ScheduleFile
         aes.Mode = CipherMode.ECB;
         aes.Padding = PaddingMode.None;
         using ICryptoTransform cryptoTransform = aes.CreateEncryptor();
-        byte[] array = (byte[])iv.Clone();
-        byte[] array2 = new byte[16];
-        byte[] array3 = new byte[data.Length];
+        byte[] counter = (byte[])iv.Clone();
+        byte[] keystream = new byte[16];
+        byte[] output = new byte[data.Length];
         for (int i = 0; i < data.Length; i += 16)
         {
-            cryptoTransform.TransformBlock(array, 0, 16, array2, 0);
+            cryptoTransform.TransformBlock(counter, 0, 16, keystream, 0);
             for (int j = 0; j < 16 && i + j < data.Length; j++)
             {
-                array3[i + j] = (byte)(data[i + j] ^ array2[j]);
+                output[i + j] = (byte)(data[i + j] ^ keystream[j]);
             }
             // Adds one to the counter as a 128-bit big-endian number, carrying from the last byte
             // toward the first. For example, a block ending 00 FF becomes one ending 01 00.
-            for (int num = 15; num >= 0 && ++array[num] == 0; num--)
+            for (int position = 15; position >= 0 && ++counter[position] == 0; position--)
             {
             }
         }
-        return array3;
+        return output;
     }
 
     private static byte[] ZstdRawFrame(byte[] content)
     {
         MemoryStream memoryStream = new();
         memoryStream.Write(new byte[4] { 40, 181, 47, 253 });
-        int num = content.Length;
+        int length = content.Length;
         // Lengths under 256 take one byte. Longer lengths are stored minus 256 in two bytes, which
         // covers lengths up to 65791.
-        if (num < 256)
+        if (length < 256)
         {
             memoryStream.WriteByte(32);
-            memoryStream.WriteByte((byte)num);
+            memoryStream.WriteByte((byte)length);
         }
         else
         {
             memoryStream.WriteByte(96);
-            memoryStream.WriteByte((byte)(num - 256));
-            memoryStream.WriteByte((byte)(num - 256 >> 8));
+            memoryStream.WriteByte((byte)(length - 256));
+            memoryStream.WriteByte((byte)(length - 256 >> 8));
         }
         // The block header is the length times eight plus one, written as three bytes, low byte
         // first. For example, 100 bytes give 801.
-        int num2 = num * 8 + 1;
-        memoryStream.WriteByte((byte)num2);
-        memoryStream.WriteByte((byte)(num2 >> 8));
-        memoryStream.WriteByte((byte)(num2 >> 16));
+        int blockHeader = length * 8 + 1;
+        memoryStream.WriteByte((byte)blockHeader);
+        memoryStream.WriteByte((byte)(blockHeader >> 8));
+        memoryStream.WriteByte((byte)(blockHeader >> 16));
         memoryStream.Write(content);
         return memoryStream.ToArray();
     }
