@@ -30,9 +30,9 @@ internal static class WeekSlots
             // With week on a Monday and today that Wednesday, days 0–2 are skipped and day 3
             // onward is compared.
             if (current <= today) continue;
-            if (plan[day].Contains(500)) continue;
+            if (plan[day].Contains(SessionCatalog.Match)) continue;
             // A 500 in either grid drops the whole day, not just that slot.
-            if (game[day].Contains(500)) continue;
+            if (game[day].Contains(SessionCatalog.Match)) continue;
             // Slots are counted from plan, so game needs at least as many days and slots per day
             // as plan.
             for (var slot = 0; slot < plan[day].Length; slot++)
@@ -63,7 +63,7 @@ internal static class WeekSlots
             var current = week.AddDays(day);
             // Same strictly-after-today cutoff as Changes.
             if (current <= today) continue;
-            if (days[day].Contains(500)) continue;
+            if (days[day].Contains(SessionCatalog.Match)) continue;
             // Every slot of a kept day is emitted, changed or not, tagged with its calendar date.
             for (var slot = 0; slot < days[day].Length; slot++)
                 output.Add((current, slot, days[day][slot]));
