@@ -103,7 +103,7 @@ internal static class SeasonRules
     /// Areas whose enum value is 3 or less count as in possession; every other area is out of
     /// possession.
     /// </summary>
-    public static bool InPossession(TacticalArea area) => (int)area <= 3;
+    public static bool InPossession(TacticalArea area) => area <= TacticalArea.InPossessionShape;
 
     /// <summary>
     /// Average of whichever areas the week trains. -1 on a side means the week
@@ -209,7 +209,7 @@ internal static class SeasonRules
             var after = Trained(shown, days);
             // Understanding rises by the average gain per area, truncated: four areas gaining 6
             // points in total add 6 / 4 = 1. With no reading it stays null for every later week.
-            if (shown.Count > 0 && shownUnderstanding is { } u) shownUnderstanding = u + ((int)after.Sum(a => a.Overall) - shown.Sum(a => a.Overall)) / shown.Count;
+            if (shown.Count > 0 && shownUnderstanding is { } u) shownUnderstanding = u + (after.Sum(a => a.Overall) - shown.Sum(a => a.Overall)) / shown.Count;
 
             shown = after;
         }

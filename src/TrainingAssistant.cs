@@ -33,7 +33,7 @@ public class TrainingAssistantPlugin : BasePlugin
         // The component type must be registered with IL2CPP before AddComponent can create it.
         ClassInjector.RegisterTypeInIl2Cpp<TrainingAssistantTicker>();
         AddComponent<TrainingAssistantTicker>();
-        base.Log.LogInfo((object)("[Training] " + Version + " loaded"));
+        base.Log.LogInfo("[Training] " + Version + " loaded");
         Updater.PluginAutoUpdater.Start(CatalogId, Version, base.Log);
     }
 }
