@@ -30,7 +30,7 @@ internal static class TacticCard
     {
         // Every layout choice below that depends on the team count reads this flag, except the
         // pitch scaling, which checks for three and four teams separately.
-        bool two = teamsInClub > 1;
+        bool severalTeams = teamsInClub > 1;
 
         VisualElement box = Ui.PanelBox();
         box.style.width = width;
@@ -132,7 +132,7 @@ internal static class TacticCard
         slots.style.marginTop = 9;
         // With several teams and a change notice shown, the slot row is still built and filled,
         // but it is not displayed.
-        if (two && changed)
+        if (severalTeams && changed)
         {
             slots.style.display = DisplayStyle.None;
         }
@@ -180,8 +180,8 @@ internal static class TacticCard
 
         VisualElement effectiveness = Ui.Row();
         // With several teams, the margin and padding around the divider shrink from 9 to 5.
-        effectiveness.style.marginTop = two ? 5 : 9;
-        effectiveness.style.paddingTop = two ? 5 : 9;
+        effectiveness.style.marginTop = severalTeams ? 5 : 9;
+        effectiveness.style.paddingTop = severalTeams ? 5 : 9;
         effectiveness.style.borderTopWidth = 1;
         effectiveness.style.borderTopColor = Ui.Hex("#444444");
         VisualElement efficiency = Ui.Grow(Ui.Column(), 1);
@@ -195,7 +195,7 @@ internal static class TacticCard
         box.Add(effectiveness);
 
         // With more than one team the bars stand in a two-by-two grid instead.
-        if (two)
+        if (severalTeams)
         {
             // The grid drops the note on whether training raises a value and gives every cell the
             // same tint.
