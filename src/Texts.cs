@@ -25,7 +25,7 @@ internal static class Texts
     /// Only manifest resources whose names start with this prefix count as translations. The check
     /// is ordinal, so the case must match exactly.
     /// </summary>
-    private const string Resources = "TrainingAssistant.lang.";
+    private const string ResourcePrefix = "TrainingAssistant.lang.";
 
     /// <summary>
     /// GameLanguagesOf looks for this key at the start of a line. Lines also reads every key=value
@@ -823,7 +823,7 @@ internal static class Texts
         var spellings = new Dictionary<string, string>();
 
         // Each translation's GameLanguages line is read from its own resource stream.
-        foreach (string resource in Assembly.GetExecutingAssembly().GetManifestResourceNames().Where(r => r.StartsWith(Resources, System.StringComparison.Ordinal)))
+        foreach (string resource in Assembly.GetExecutingAssembly().GetManifestResourceNames().Where(r => r.StartsWith(ResourcePrefix, System.StringComparison.Ordinal)))
         {
             // Spellings are separated by commas. A file without a GameLanguages line gives "",
             // which splits into one empty spelling. That spelling is skipped, so such a file is
@@ -872,15 +872,12 @@ internal static class Texts
             // begins with these letters counts, whatever follows them.
             if (line.StartsWith(GameLanguagesKey, System.StringComparison.Ordinal))
             {
-                // The whole line is kept, key included, so that the text after the '=' can be cut
-                // out of it.
-                string value = line;
                 // One past the first '='. With no '=' on the line this is 0, and the whole line
                 // comes back.
                 int equals = line.IndexOf('=') + 1;
                 // Only the outer whitespace is trimmed here. Spaces inside each spelling are
                 // removed later by Letters.
-                return value.Substring(equals, value.Length - equals).Trim();
+                return line.Substring(equals, line.Length - equals).Trim();
             }
         }
 
