@@ -454,32 +454,32 @@ namespace TrainingAssistant
             }
             // The title's grandparent is kept as the week's page box; ReadCardWeeks searches it
             // for the Weeks panel.
-            var marker = preview.hierarchy.parent?.hierarchy.parent; // the week preview's own page box
-            var panel = preview.hierarchy.parent;
+            var pageBox = preview.hierarchy.parent?.hierarchy.parent; // the week preview's own page box
+            var grid = preview.hierarchy.parent;
             VisualElement heading = null;
             // Walks up from the title's parent until an ancestor holds the attachments heading;
             // that ancestor becomes the grid the card is added to.
-            while (panel != null && heading == null)
+            while (grid != null && heading == null)
             {
-                heading = panel.Q(AttachmentsHeading); // the grid's heading its message tiles hang off
+                heading = grid.Q(AttachmentsHeading); // the grid's heading its message tiles hang off
                 if (heading == null)
                 {
-                    panel = panel.hierarchy.parent;
+                    grid = grid.hierarchy.parent;
                 }
             }
-            if (panel == null || heading == null || marker == null)
+            if (grid == null || heading == null || pageBox == null)
             {
                 return;
             }
             // A card already in this grid, shown again after being covered, is kept as it is.
-            if (messageCard?.panel != null && messageCard.hierarchy.parent == panel)
+            if (messageCard?.panel != null && messageCard.hierarchy.parent == grid)
             {
                 ReadCardWeeks(); // already placed here
                 return;
             }
 
             // The grid's right-most message tile below the heading.
-            var sibling = LastTile(panel, heading);
+            var sibling = LastTile(grid, heading);
             if (sibling == null)
             {
                 return;
@@ -489,7 +489,7 @@ namespace TrainingAssistant
             // first one, so it is passed on as a guess.
             messageCard?.RemoveFromHierarchy(); // the grid changed; re-add under the right one
             messageTile = sibling;
-            messageBlock = marker;
+            messageBlock = pageBox;
             // Facts read for an earlier card are cleared, so the delayed paint doesn't draw them
             // on this one.
             cardFacts = null;
@@ -497,10 +497,10 @@ namespace TrainingAssistant
             cardSteadyLooks = 0;
             messageCard = NewCard(sibling);
             messageCard.style.position = Position.Absolute; // placed over the grid beside the tile, whatever the parent's own layout flow
-            panel.hierarchy.Add(messageCard);
+            grid.hierarchy.Add(messageCard);
             // The position is set now and kept in step whenever the tile's geometry changes.
             FollowTile(messageCard, sibling);
-            Ui.ReadSkin(panel);
+            Ui.ReadSkin(grid);
             var painted = messageCard;
             // After SkinReadSeconds the game's classes are in place, so the card is painted again
             // from the tile's resolved back.
@@ -519,7 +519,7 @@ namespace TrainingAssistant
             // The first session read starts at once, before the delayed paint runs.
             ReadCardWeeks();
             PlanWindow.ApplyDueWeeks();
-            TrainingAssistantPlugin.Logger.LogInfo($"[Training] card placed in {GameUi.Describe(panel)} after {GameUi.Describe(sibling)}");
+            TrainingAssistantPlugin.Logger.LogInfo($"[Training] card placed in {GameUi.Describe(grid)} after {GameUi.Describe(sibling)}");
         }
 
         // The week's sessions, out of what's on screen right now: a new count reads the card's
@@ -884,10 +884,10 @@ namespace TrainingAssistant
                 // A copy of the loop index for the hover handler, so each day refills the line
                 // with its own index.
                 var index = d;
-                var game = facts.Games.TryGetValue(d, out var match);
-                var back = game ? MatchDayBack : PlainDayBack;
-                var lit = game ? Ui.Hex("#215647") : Ui.Hex("#30343f"); // the day's paint on hover
-                var day = DayFrame(d, game ? match : null, scale, out var bars);
+                var matchDay = facts.Games.TryGetValue(d, out var match);
+                var back = matchDay ? MatchDayBack : PlainDayBack;
+                var lit = matchDay ? Ui.Hex("#215647") : Ui.Hex("#30343f"); // the day's paint on hover
+                var day = DayFrame(d, matchDay ? match : null, scale, out var bars);
                 if (freeDays[d])
                 {
                     Ui.Border(day, Ui.Hex("#ff6b6b"), 1f); // a free day, framed red
@@ -896,8 +896,7 @@ namespace TrainingAssistant
                 {
                     // Example: with widest at 12, a -6 day is 18 high before scaling and hangs
                     // down. A zero day is a 1-high sliver, and any other day is at least 3.
-                    var size = new[] { 12f * scale, Math.Max(value == 0 ? 1f : 3f, Math.Abs(value) / widest * 36f) * scale };
-                    var bar = Ui.Box(width: size[0], height: size[1], back: color);
+                    var bar = Ui.Box(width: 12f * scale, height: Math.Max(value == 0 ? 1f : 3f, Math.Abs(value) / widest * 36f) * scale, back: color);
                     bar.style.position = Position.Absolute;
                     bar.style.left = Length.Percent(50f);
                     // Two 12-wide bars start at -13 and +1 from the middle, leaving a 2 gap
@@ -988,20 +987,20 @@ namespace TrainingAssistant
             line.Clear();
             var shown = (facts.Shown ?? facts.Plan)[d];
             var differs = facts.Differs && !shown.SequenceEqual(facts.Plan[d]);
-            var game = facts.Games.TryGetValue(d, out var match);
+            var matchDay = facts.Games.TryGetValue(d, out var match);
             // Ids 300, 402 and 500 are left out of the list. With nothing left, the line reads
             // CardMatchDay on a match day and Session(300)'s name otherwise.
             var names = (differs ? facts.Plan[d] : shown).Where(id => id != 300 && id != 402 && id != 500).Select(Texts.Session).ToList();
-            var dayWork = names.Count > 0 ? string.Join(", ", names) : game ? Texts.Of("CardMatchDay") : Texts.Session(300);
+            var dayWork = names.Count > 0 ? string.Join(", ", names) : matchDay ? Texts.Of("CardMatchDay") : Texts.Session(300);
             // The date is the week's start plus d days, so d = 2 shows the day of the month two
             // days after the start. The opponent is given by ShortName when present, and by
             // Opponent otherwise.
             var dayTitle = $"{Texts.Of($"Day{d}")} {facts.Week.AddDays(d).Day}"
-                + (game ? ", " + (string.IsNullOrEmpty(match.ShortName) ? match.Opponent : match.ShortName) : "");
+                + (matchDay ? ", " + (string.IsNullOrEmpty(match.ShortName) ? match.Opponent : match.ShortName) : "");
             // The title never shrinks; the sessions after it are cut to fit the line's width.
-            var dayTile = Ui.Semi(dayTitle, 13f * scale, Ui.White);
-            dayTile.style.flexShrink = 0;
-            line.Add(dayTile);
+            var dayTitleLabel = Ui.Semi(dayTitle, 13f * scale, Ui.White);
+            dayTitleLabel.style.flexShrink = 0;
+            line.Add(dayTitleLabel);
             line.Add(Ui.Margin(Ui.Cut(Ui.Text(differs ? Texts.Of("CardBecomes", dayWork) : dayWork, 13f * scale, Ui.Hex("#d9dbe0"))), left: 6f * scale));
         }
     }
