@@ -522,7 +522,7 @@ static class WeekView
                 else
                 {
                     // Travel strips get neither a click nor a hover handler.
-                    var recreation = id == SessionCatalog.Travel;
+                    var travel = id == SessionCatalog.Travel;
                     // A non-null note marks the slot as changed. The same note is handed on to the
                     // hover callback.
                     var note = changeNote?.Invoke(d, s);
@@ -539,8 +539,8 @@ static class WeekView
                             HandEdited = handEdited?.Invoke(d, s) ?? false,
                             Lightable = id >= 0 && id <= 7,
                             // Only days still to come can be clicked, and travel never.
-                            Click = click is null || recreation || !future ? null : () => click(day, slot, strip),
-                            Hover = hover is null || recreation ? null : (element, inside) => hover(element, id, inside, note),
+                            Click = click is null || travel || !future ? null : () => click(day, slot, strip),
+                            Hover = hover is null || travel ? null : (element, inside) => hover(element, id, inside, note),
                         });
                 }
 
@@ -848,57 +848,57 @@ static class WeekView
 
         panel.Add(titleRow);
 
-        var bar = Ui.Row(null, 18);
-        bar.style.alignItems = Align.FlexStart;
+        var monthRow = Ui.Row(null, 18);
+        monthRow.style.alignItems = Align.FlexStart;
         var bars = Ui.Row();
         // The week start for today. Bars are compared against it, so the weeks passed in must be
         // given in the same form.
-        var matchDate = SeasonRules.MondayOf(today);
-        var boundary = (DateOnly?)null;
+        var thisWeek = SeasonRules.MondayOf(today);
+        DateOnly? previousWeek = null;
 
         for (var i = 0; i < weeks.Count; i++)
         {
             var date = weeks[i];
             var index = i;
-            var at = matchesOf(date);
+            var matchCount = matchesOf(date);
 
             // The month label above a week's bar; it may overflow into the bars that follow.
-            var block = Ui.Grow(Ui.Box(null, 18));
-            block.style.overflow = Overflow.Visible;
+            var monthSlot = Ui.Grow(Ui.Box(null, 18));
+            monthSlot.style.overflow = Overflow.Visible;
 
             // A month is named over the first of its weeks, except over the current week and the one after it,
             // where the "this week" tag sits.
-            if (date != matchDate && date != matchDate.AddDays(7) && (boundary is null || date.Month != boundary.Value.Month))
+            if (date != thisWeek && date != thisWeek.AddDays(7) && (previousWeek is null || date.Month != previousWeek.Value.Month))
             {
-                block.Add(Ui.Margin(Ui.Text(WeekView.Month(date), 10, Ui.Mute, false), 0, 0, 0, 1));
+                monthSlot.Add(Ui.Margin(Ui.Text(WeekView.Month(date), 10, Ui.Mute, false), 0, 0, 0, 1));
             }
 
             // Updated even when a label was skipped. A month that begins in the current week
             // therefore gets no label at all.
-            boundary = date;
+            previousWeek = date;
 
             if (i > 0)
             {
-                block.style.marginLeft = 2;
+                monthSlot.style.marginLeft = 2;
             }
 
-            bar.Add(block);
+            monthRow.Add(monthSlot);
 
-            var mini = Ui.Grow(Ui.Column(null, 27));
+            var weekBar = Ui.Grow(Ui.Column(null, 27));
             if (i > 0)
             {
-                mini.style.marginLeft = 2;
+                weekBar.style.marginLeft = 2;
             }
 
-            mini.style.alignItems = Align.Center;
-            mini.style.backgroundColor = WeekView.TypeColor(typeOf(date));
-            Ui.Round(mini, 3);
+            weekBar.style.alignItems = Align.Center;
+            weekBar.style.backgroundColor = WeekView.TypeColor(typeOf(date));
+            Ui.Round(weekBar, 3);
             // Bars sit at 0.86 opacity, and the current week at full. The hover handler returns
             // each bar to this value.
-            var rest = date == matchDate ? 1f : 0.86f;
-            mini.style.opacity = rest;
-            mini.style.paddingTop = 2;
-            mini.Add(Ui.Semi(date.Day.ToString(), 10.5f, new Color(1, 1, 1, 0.88f)));
+            var rest = date == thisWeek ? 1f : 0.86f;
+            weekBar.style.opacity = rest;
+            weekBar.style.paddingTop = 2;
+            weekBar.Add(Ui.Semi(date.Day.ToString(), 10.5f, new Color(1, 1, 1, 0.88f)));
 
             // One dot per match, along the bottom edge.
             var dots = Ui.Row();
@@ -907,14 +907,14 @@ static class WeekView
             dots.style.bottom = 2;
             dots.style.justifyContent = Justify.Center;
             // matchesOf gives the dot count directly. Zero or a negative number draws no dots.
-            for (var m = 0; m < at; m++)
+            for (var m = 0; m < matchCount; m++)
             {
                 var dot = Ui.Box(4, 4, new Color(1, 1, 1, 0.92f));
                 Ui.Round(dot, 2);
                 dots.Add(Ui.Margin(dot, 0, 0, 0, m == 0 ? 0 : 2));
             }
 
-            mini.Add(dots);
+            weekBar.Add(dots);
 
             // A thin line across the top of an approved week.
             var tick = Ui.Box(null, 2, Ui.Lime);
@@ -925,15 +925,15 @@ static class WeekView
             // Built for every week, even unapproved ones, so SeasonView.Mark can switch it on
             // later.
             tick.style.display = approved(date) ? DisplayStyle.Flex : DisplayStyle.None;
-            mini.Add(tick);
+            weekBar.Add(tick);
 
             // The white selection frame. Built on every bar and shown only on the selected one,
             // for SeasonView.Select to move.
-            var marked = Ui.Fill(Ui.Box(), -3);
-            Ui.Border(marked, Ui.White, 2);
-            Ui.Round(marked, 5);
-            marked.style.display = i == selected ? DisplayStyle.Flex : DisplayStyle.None;
-            mini.Add(marked);
+            var selectionFrame = Ui.Fill(Ui.Box(), -3);
+            Ui.Border(selectionFrame, Ui.White, 2);
+            Ui.Round(selectionFrame, 5);
+            selectionFrame.style.display = i == selected ? DisplayStyle.Flex : DisplayStyle.None;
+            weekBar.Add(selectionFrame);
 
             // The warning ring and the change dot are only built when true at build time, so
             // SeasonView cannot switch them later.
@@ -942,44 +942,44 @@ static class WeekView
                 var ring = Ui.Fill(Ui.Box(), -2);
                 Ui.Border(ring, Ui.Alert, 2);
                 Ui.Round(ring, 4);
-                mini.Add(ring);
+                weekBar.Add(ring);
             }
 
             if (changed(date))
             {
-                var hand = Ui.Box(6, 6, ChangeColor);
-                hand.pickingMode = PickingMode.Ignore;
-                Ui.Round(hand, 3);
-                hand.style.position = Position.Absolute;
-                hand.style.right = 2;
-                hand.style.top = 2;
-                mini.Add(hand);
+                var changeDot = Ui.Box(6, 6, ChangeColor);
+                changeDot.pickingMode = PickingMode.Ignore;
+                Ui.Round(changeDot, 3);
+                changeDot.style.position = Position.Absolute;
+                changeDot.style.right = 2;
+                changeDot.style.top = 2;
+                weekBar.Add(changeDot);
             }
 
             // The current week; on the last two bars the tag is anchored to the right.
-            if (date == matchDate)
+            if (date == thisWeek)
             {
                 // With 40 weeks, indices 38 and 39 anchor the tag to the right.
-                mini.Add(ThisWeekMark(i >= weeks.Count - 2));
+                weekBar.Add(ThisWeekMark(i >= weeks.Count - 2));
             }
 
             // index is a per-iteration copy, so each bar passes its own position rather than the
             // loop's final value.
-            Ui.OnClick(mini, () => pick(index));
+            Ui.OnClick(weekBar, () => pick(index));
 
             // A hovered bar is shown at full opacity and lifted by a pixel.
-            Ui.OnHover(mini, inside =>
+            Ui.OnHover(weekBar, inside =>
             {
-                mini.style.opacity = inside ? 1f : rest;
-                mini.style.translate = new Translate(0, inside ? -1 : 0);
+                weekBar.style.opacity = inside ? 1f : rest;
+                weekBar.style.translate = new Translate(0, inside ? -1 : 0);
             });
 
-            bars.Add(mini);
+            bars.Add(weekBar);
             // Registered in bar order, so SeasonView indices match the weeks list.
-            view.Add(marked, tick);
+            view.Add(selectionFrame, tick);
         }
 
-        panel.Add(bar);
+        panel.Add(monthRow);
         panel.Add(bars);
         if (below is not null)
         {
