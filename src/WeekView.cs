@@ -245,7 +245,7 @@ static class WeekView
         // DayFull6 for Sunday.
         var day = date == today
             ? Texts.Of("Today")
-            : Texts.Of($"DayFull{((int)date.DayOfWeek + 6) % 7}") + ", " + WeekView.DayMonth(date);
+            : Texts.Of($"DayFull{((int)date.DayOfWeek + 6) % 7}") + ", " + DayMonth(date);
         texts.Add(Ui.Margin(Ui.Cut(Ui.Semi(day + " · " + Texts.Of(match.Away ? "Away" : "Home"), 12f, new Color(1, 1, 1, 0.92f))), 0, 0, 0, 10));
         card.Add(texts);
 
@@ -486,10 +486,10 @@ static class WeekView
             header.style.marginLeft = 3;
             header.style.alignItems = Align.FlexEnd;
             // The week's first day and a month's first carry the month name as well as the number.
-            header.Add(DayNumber(d == 0 || date.Day == 1 ? WeekView.DayMonth(date) : date.Day.ToString(), isToday, compact ? 12 : 14));
+            header.Add(DayNumber(d == 0 || date.Day == 1 ? DayMonth(date) : date.Day.ToString(), isToday, compact ? 12 : 14));
             // Past days add the "gone" text after the day name, and today adds "Today".
-            var name = isToday ? WeekView.DayName(date) + " · " + Texts.Of("Today")
-                : gone ? WeekView.DayName(date) + " · " + Texts.Of("DayGone") : WeekView.DayName(date);
+            var name = isToday ? DayName(date) + " · " + Texts.Of("Today")
+                : gone ? DayName(date) + " · " + Texts.Of("DayGone") : DayName(date);
             header.Add(Ui.Margin(Ui.Semi(name, 11, isToday ? Ui.GoldInk : Ui.Mute), 0, 0, 0, 5));
             if (gone)
             {
@@ -659,11 +659,11 @@ static class WeekView
             // dim text.
             if (date == today)
             {
-                header.Add(DayNumber(WeekView.DayName(date), true, 11));
+                header.Add(DayNumber(DayName(date), true, 11));
             }
             else
             {
-                header.Add(Ui.Semi(WeekView.DayName(date), 11, Ui.Dim));
+                header.Add(Ui.Semi(DayName(date), 11, Ui.Dim));
             }
 
             if (date < today)
@@ -823,10 +823,10 @@ static class WeekView
         legendRow.style.marginLeft = StyleKeyword.Auto;
         foreach (var type in legend)
         {
-            var swatch = Ui.Box(9, 9, WeekView.TypeColor(type));
+            var swatch = Ui.Box(9, 9, TypeColor(type));
             Ui.Round(swatch, 2);
             legendRow.Add(Ui.Margin(swatch, 0, 4, 0, 11));
-            legendRow.Add(Ui.Text(WeekView.TypeName(type), 10.5f, Ui.Dim, false));
+            legendRow.Add(Ui.Text(TypeName(type), 10.5f, Ui.Dim, false));
         }
 
         // The match dots the bars below show.
@@ -870,7 +870,7 @@ static class WeekView
             // where the "this week" tag sits.
             if (date != thisWeek && date != thisWeek.AddDays(7) && (previousWeek is null || date.Month != previousWeek.Value.Month))
             {
-                monthSlot.Add(Ui.Margin(Ui.Text(WeekView.Month(date), 10, Ui.Mute, false), 0, 0, 0, 1));
+                monthSlot.Add(Ui.Margin(Ui.Text(Month(date), 10, Ui.Mute, false), 0, 0, 0, 1));
             }
 
             // Updated even when a label was skipped. A month that begins in the current week
@@ -891,7 +891,7 @@ static class WeekView
             }
 
             weekBar.style.alignItems = Align.Center;
-            weekBar.style.backgroundColor = WeekView.TypeColor(typeOf(date));
+            weekBar.style.backgroundColor = TypeColor(typeOf(date));
             Ui.Round(weekBar, 3);
             // Bars sit at 0.86 opacity, and the current week at full. The hover handler returns
             // each bar to this value.
