@@ -583,7 +583,7 @@ internal static class Ui
             button.Add(Margin(badge, right: 10f));
         }
 
-        button.Add(Semi(text, size, enabled ? White : Hex("#a9adb3")));
+        button.Add(Semi(text, size, enabled ? White : Dim));
         if (chevron) AddChevron(button, enabled);
 
         if (enabled && click is not null)
@@ -599,8 +599,8 @@ internal static class Ui
     {
         var start = Hex("#4da84d");
         var end = Hex("#3a8f44");
-        var light = Hex("#5cbc5c");
-        var lighter = Hex("#46a04f");
+        var hoverStart = Hex("#5cbc5c");
+        var hoverEnd = Hex("#46a04f");
 
         var button = Row(height: 38f);
         Pad(button, 0f, 11f, 0f, 20f);
@@ -616,7 +616,7 @@ internal static class Ui
             OnClick(button, click);
             // Hover swaps both ends of the same gradient for lighter shades and restores the base
             // pair on leave.
-            OnHover(button, inside => paint.ApplyColours(inside ? light : start, inside ? lighter : end));
+            OnHover(button, inside => paint.ApplyColours(inside ? hoverStart : start, inside ? hoverEnd : end));
         }
         else if (!enabled) button.style.opacity = 0.45f;
         return button;
@@ -650,15 +650,15 @@ internal static class Ui
         Pad(gauge, 0, 7f, 0, 7f);
         // Maps value 28 to bar 0 and 75 to bar 13, linearly, and clamps outside that range. For
         // example, 50 gives 22/47*13 ≈ 6.1, so the marker is bar 6.
-        var filled = Math.Clamp((int)Math.Round((value - 28) / 47f * 13f), 0, 13);
+        var markerBar = Math.Clamp((int)Math.Round((value - 28) / 47f * 13f), 0, 13);
         // Thresholds at 45, 55 and 68 give four colours; 68 and above uses Good.
         var colour = value < 45 ? Hex("#f0652b") : value < 55 ? Hex("#f5a30f") : value < 68 ? Hex("#e6e51e") : Good;
         for (var i = 0; i < 14; i++)
         {
             // The marked bar is wider and taller in the band colour. Bars 6 and 7 are lighter
             // grey, and the rest are dark.
-            var bar = Box(width: i == filled ? 3f : 2f, height: i == filled ? 16f : 12f,
-                back: i == filled ? colour : i is >= 6 and <= 7 ? Hex("#a5a5a5") : Hex("#6c6c6c"));
+            var bar = Box(width: i == markerBar ? 3f : 2f, height: i == markerBar ? 16f : 12f,
+                back: i == markerBar ? colour : i is >= 6 and <= 7 ? Hex("#a5a5a5") : Hex("#6c6c6c"));
             // The first bar has no left gap, so the padding alone sets the edge spacing.
             if (i > 0) bar.style.marginLeft = 2f;
             gauge.Add(bar);
@@ -739,14 +739,14 @@ internal static class Ui
         });
 
     // The element's own inline opacity, or full opacity if it sets none.
-    static float OpacitySet(VisualElement element) =>
+    static float InlineOpacity(VisualElement element) =>
         element.style.opacity.keyword != StyleKeyword.Undefined ? 1f : element.style.opacity.value;
 
     // Dropping into place from above while fading in.
     public static void Drop(VisualElement element, float delay, float distance = 7f, float duration = 0.28f)
     {
         // Read before Animate, because Animate's first apply overwrites the inline opacity with 0.
-        var end = OpacitySet(element);
+        var end = InlineOpacity(element);
         Animate(element, delay, duration, (e, t) =>
         {
             var p = Out(t);
@@ -759,7 +759,7 @@ internal static class Ui
     // Landing from above with a slight overshoot and a shrink from a little larger.
     public static void Land(VisualElement element, float delay = 0f, float duration = 0.42f)
     {
-        var end = OpacitySet(element);
+        var end = InlineOpacity(element);
         Animate(element, delay, duration, (e, t) =>
         {
             var p = Overshoot(t);
