@@ -3,7 +3,7 @@
  * or saves a schedule file when no calendar can be read. Before any week is sent, GetReady must
  * have clicked a session cell, waited for the game's card, and closed it once for that calendar;
  * ApplyAll refuses with NoCalendarOnScreen until then. ApplyAll reads the calendar and has
- * OwnSchedules make any missing named schedules. Send then walks the weeks one at a time with a
+ * MakeMissingSchedules make any missing named schedules. Send then walks the weeks one at a time with a
  * pause between them, and SendWeek builds each week's events from records keyed by field ids. The
  * shared writing counter and preparing flag make Busy true while work is under way, and
  * cardsOpened remembers opened cards until ForgetCard clears it.
@@ -125,8 +125,8 @@ internal static class WeekWriter
         // navigating to the team's screen.
         if (!viaMenu && OnItsCalendar(team))
         {
-            var opened = VisibleSession();
-            if (opened != null) { OpenCard(team, calendar, opened, done); return; }
+            var cell = VisibleSession();
+            if (cell != null) { OpenCard(team, calendar, cell, done); return; }
         }
         // Otherwise the team's screen is shown first.
         TeamScreens.GoTo(team, shown =>
@@ -134,14 +134,14 @@ internal static class WeekWriter
             // A failed navigation reports false. GetReady's callback then clears the preparing
             // flag.
             if (!shown) { done(false); return; }
-            var built = VisibleSession();
-            if (built == null)
+            var cell = VisibleSession();
+            if (cell == null)
             {
                 TrainingAssistantPlugin.Logger.LogWarning(
                     $"[Training] no session of the calendar on screen: the game's card could not be opened; {WhyNoSession()}");
                 done(false);
             }
-            else { OpenCard(team, calendar, built, done); }
+            else { OpenCard(team, calendar, cell, done); }
         });
     }
 
@@ -169,7 +169,7 @@ internal static class WeekWriter
         var startedFrame = UnityEngine.Time.frameCount;
         void Wait()
         {
-            var cancel = CardButton();
+            var cancel = CardCancelButton();
             if (cancel == null)
             {
                 if (!GameData.WaitedLongEnough(started, startedFrame, CardPatience))
@@ -257,10 +257,10 @@ internal static class WeekWriter
         foreach (var child in GameUi.Children(cell))
         foreach (var within in new[] { child }.Concat(GameUi.Children(child)))
         {
-            var box = within.TryCast<SIButton>();
+            var button = within.TryCast<SIButton>();
             // Only buttons that are enabled through their ancestors and that GameUi.IsShown
             // accepts are yielded, in tree order.
-            if (box != null && box.enabledInHierarchy && GameUi.IsShown(box)) yield return box;
+            if (button != null && button.enabledInHierarchy && GameUi.IsShown(button)) yield return button;
         }
     }
 
@@ -278,15 +278,15 @@ internal static class WeekWriter
             var cells = GameUi.WithClass(SessionCellClass);
             // Repeats the walk of SessionButtons, but keeps the list after each filter so the log
             // shows at which step the buttons drop out.
-            var cell = cells.SelectMany(GameUi.Children).SelectMany(child =>
+            var buttons = cells.SelectMany(GameUi.Children).SelectMany(child =>
                 new[] { child }.Concat(GameUi.Children(child)))
                 .Select(e => e.TryCast<SIButton>()).Where(b => b != null).ToList();
-            var enabled = cell.Where(b => b!.enabledInHierarchy).ToList();
+            var enabled = buttons.Where(b => b!.enabledInHierarchy).ToList();
             var shown = enabled.Where(GameUi.IsShown).ToList();
             // Picks the element under the centre of the last shown button to tell what covers it.
             // It is null when no button is shown or the button has no panel.
             var over = shown.LastOrDefault()?.panel?.Pick(shown.Last()!.worldBound.center);
-            return $"{cells.Count} cells, {cell.Count} buttons, {enabled.Count} enabled, {shown.Count} shown, {shown.Count(GameUi.IsOnTop)} on top; over the last shown: {(over == null ? "nothing" : GameUi.Describe(over))}";
+            return $"{cells.Count} cells, {buttons.Count} buttons, {enabled.Count} enabled, {shown.Count} shown, {shown.Count(GameUi.IsOnTop)} on top; over the last shown: {(over == null ? "nothing" : GameUi.Describe(over))}";
         });
 
     /// <summary>
@@ -294,7 +294,7 @@ internal static class WeekWriter
     /// ancestors. It returns the first descendant named "cancel" that is an SIButton, or null when
     /// no such button is found.
     /// </summary>
-    private static SIButton? CardButton()
+    private static SIButton? CardCancelButton()
     {
         foreach (var confirm in GameUi.Named(CardConfirmName).Where(GameUi.IsShown))
         {
@@ -361,7 +361,7 @@ internal static class WeekWriter
             if (named.Count == 0 || Rehearsal) { Send(target, weeks, today, done, secondsBetween, showing); return; }
             // The list is read against the first named week's date. Distinct makes sure that a
             // name shared by several weeks is made only once.
-            OwnSchedules(team, named[0], named.Select(w => scheduleNames![w]).Distinct().ToList(),
+            MakeMissingSchedules(team, named[0], named.Select(w => scheduleNames![w]).Distinct().ToList(),
                 (listed, control) =>
                 {
                     // A week whose name is still missing from the list after making is left out,
@@ -377,7 +377,7 @@ internal static class WeekWriter
     /// Makes the named schedules that are not on the team's list yet, then
     /// reports the list as read again.
     /// </summary>
-    private static void OwnSchedules(TeamFacts team, DateOnly week, IReadOnlyList<string> names,
+    private static void MakeMissingSchedules(TeamFacts team, DateOnly week, IReadOnlyList<string> names,
         Action<IReadOnlyDictionary<string, TypedValue>, TypedValue?> done)
     {
         // The date of the first named week serves for both reads of the list.
@@ -412,7 +412,7 @@ internal static class WeekWriter
                     {
                         // After the last name, a 0.5 s pause comes before the list is read again.
                         // The caller gets this fresh list and control, not the first ones.
-                        GameData.After(0.5f, () => GameRead.Schedules(team, date, (after, afterControl) =>
+                        GameData.After(ScheduleOnList, () => GameRead.Schedules(team, date, (after, afterControl) =>
                         {
                             foreach (var name in missing)
                             {
@@ -569,12 +569,12 @@ internal static class WeekWriter
         GameRead.TrainingResponsibility(team, (group, session) =>
         {
             var groupRef = group?.IsNull == false ? group.Get()?.TryCast<InteropReference>() : null;
-            var session_ = session?.IsNull == false ? session.Get()?.TryCast<InteropReference>() : null;
-            if (groupRef == null || session_ == null) { done(false); return; }
+            var sessionRef = session?.IsNull == false ? session.Get()?.TryCast<InteropReference>() : null;
+            if (groupRef == null || sessionRef == null) { done(false); return; }
             try
             {
                 Interop().SendEvent(TakeResponsibilityGroup, groupRef, NoData());
-                Interop().SendEvent(CommitTeamSettings, session_, NoData());
+                Interop().SendEvent(CommitTeamSettings, sessionRef, NoData());
                 // Success means only that both events were sent without throwing.
                 done(true);
             }
@@ -597,8 +597,8 @@ internal static class WeekWriter
     {
         // Buttons are grouped by the ancestors that hide them, so a log line covers many buttons
         // with the same cause.
-        var panels = SessionButtons().ToList();
-        foreach (var group in panels.GroupBy(button =>
+        var buttons = SessionButtons().ToList();
+        foreach (var group in buttons.GroupBy(button =>
         {
             var marks = new List<string>();
             for (var e = button.hierarchy.parent; e != null; e = e.hierarchy.parent)
@@ -670,9 +670,9 @@ internal static class WeekWriter
         // No team is passed to the read; only the session reference is used.
         GameRead.TrainingResponsibility(null, (_, session) =>
         {
-            var ref_ = session?.IsNull == false ? session.Get()?.TryCast<InteropReference>() : null;
-            if (ref_ != null) Interop().SendEvent(CommitTeamSettings, ref_, NoData());
-            TrainingAssistantPlugin.Logger.LogInfo($"[Training] dev commit alone: {ref_ != null}");
+            var sessionRef = session?.IsNull == false ? session.Get()?.TryCast<InteropReference>() : null;
+            if (sessionRef != null) Interop().SendEvent(CommitTeamSettings, sessionRef, NoData());
+            TrainingAssistantPlugin.Logger.LogInfo($"[Training] dev commit alone: {sessionRef != null}");
         });
     }
 
@@ -849,7 +849,7 @@ internal static class WeekWriter
     private const float CardPatience = 6f;
     private const int CardFrames = 10;
     /// <summary>
-    /// Names of the card's buttons. CardButton looks for "confirm" first and then searches near it
+    /// Names of the card's buttons. CardCancelButton looks for "confirm" first and then searches near it
     /// for "cancel".
     /// </summary>
     private const string CardCancelName = "cancel";
