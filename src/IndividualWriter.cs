@@ -116,7 +116,7 @@ internal static class IndividualWriter
     /// The session set at each condition level: none at the lower three levels,
     /// a double session at the top two.
     /// </summary>
-    private static readonly int[] HarvestByLevel = [0, 0, 0, DoubleIntensity, DoubleIntensity];
+    private static readonly int[] HarvestByLevel = [NoPitchOrGym, NoPitchOrGym, NoPitchOrGym, DoubleIntensity, DoubleIntensity];
 
     /// <summary>
     /// Sets the team's training intensity for each condition level and reports how
@@ -205,24 +205,24 @@ internal static class IndividualWriter
     {
         // Returns null, after logging which input was missing, when the state is not a record or
         // no row was found; Send then logs that there is nothing to send and skips the event.
-        Record? menu = GameData.AsRecord(state);
-        if (menu == null || line == null) {
+        Record? record = GameData.AsRecord(state);
+        if (record == null || line == null) {
             TrainingAssistantPlugin.Logger.LogWarning(
-                $"[Training] field {field}: state {(menu == null ? "not read" : "read")}, line {(line == null ? "not found" : "found")}");
+                $"[Training] field {field}: state {(record == null ? "not read" : "read")}, line {(line == null ? "not found" : "found")}");
             return null;
         }
         // Every key is copied into a new record, so the state read from the game is not modified,
         // with line put under the one key equal to field.
         Record copy = new Record();
-        bool done = false;
-        foreach (Il2CppSystem.Collections.Generic.KeyValuePair<uint, TypedValue> entry in menu) {
+        bool replaced = false;
+        foreach (Il2CppSystem.Collections.Generic.KeyValuePair<uint, TypedValue> entry in record) {
             bool changed = entry.Key == field;
             copy[entry.Key] = changed ? line : entry.Value;
-            done = done || changed;
+            replaced = replaced || changed;
         }
         // If the state had no key equal to field, the copy would only repeat the old state, so
         // null is returned and nothing is sent.
-        return done ? TypedValue.Create(copy) : null;
+        return replaced ? TypedValue.Create(copy) : null;
     }
 
     private static void Send(uint id, string what, TypedValue? data,
