@@ -130,7 +130,7 @@ namespace TrainingAssistant
                         continue;
                     system.Unbind(ref unbind, callback);
                     // The callback is not forgotten at once but queued with a later time.
-                    toForget.Enqueue((now + 5f, callback));
+                    toForget.Enqueue((now + ForgetAfter, callback));
                 }
                 catch { /* already gone */ }
             }

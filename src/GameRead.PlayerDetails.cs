@@ -67,7 +67,7 @@ static partial class GameRead
     /// </summary>
     private static int Attribute(TypedValue value) =>
         Whole(FieldById(value, AttributeValueField)) is > 0 and var full ? full :
-        Whole(FieldById(value, AttributeValueField2)) is > 0 and var fallback ? fallback :
+        Whole(FieldById(value, AttributeFallbackField)) is > 0 and var fallback ? fallback :
         Whole(value);
 
     /// <summary>

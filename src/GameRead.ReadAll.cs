@@ -239,9 +239,9 @@ internal static partial class GameRead
                         id,
                         mainTeam.HasValue ? id == mainTeam.Value : isFirstTeam,
                         !isFirstTeam && mainTeam != id,
-                        grouped ? group.Item1 : GameData.IsTrue(Get(values, Node(i) + InChargePath)),
-                        grouped && group.Item2,
-                        grouped ? group.Item3 : null,
+                        grouped ? group.userInControl : GameData.IsTrue(Get(values, Node(i) + InChargePath)),
+                        grouped && group.canTakeControl,
+                        grouped ? group.group : null,
                         reference);
                 }).ToList();
 

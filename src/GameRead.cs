@@ -65,7 +65,7 @@ namespace TrainingAssistant {
         static int readings;
         const int PlayersOnPitch = 11;
         const uint PersonNumberField = 1685218662;
-        const uint AttributeValueField = 829967672, AttributeValueField2 = 1147566661;
+        const uint AttributeValueField = 829967672, AttributeFallbackField = 1147566661;
         const int SquadBatch = 4;
         const uint PersonIdField = 1685218662;
         const uint RowValueField = 1383036740;
@@ -230,8 +230,8 @@ namespace TrainingAssistant {
             var effectiveness = Get(values, t + ".TacticalEffectiveness");
             // Each AreaFields entry supplies a label and a sub-path under TacticalEffectiveness,
             // from which Grade and Value are read.
-            var areas = AreaFields.Select(f => new AreaScore(f.Item1, Whole(GameData.Navigate(effectiveness, f.Item2 + ".Grade")),
-                Whole(GameData.Navigate(effectiveness, f.Item2 + ".Value")))).ToList();
+            var areas = AreaFields.Select(f => new AreaScore(f.Area, Whole(GameData.Navigate(effectiveness, f.Field + ".Grade")),
+                Whole(GameData.Navigate(effectiveness, f.Field + ".Value")))).ToList();
             int score(string field) => Whole(GameData.Navigate(effectiveness, field));
             // In-possession positions that read as 0 are dropped, so the list can hold fewer than
             // eleven entries.
@@ -242,8 +242,8 @@ namespace TrainingAssistant {
                 score("PlayerAbility.OverallEffectiveness"), score("PlayerBuyIn.OverallEffectiveness"), score("NextMatchInformation.OverallEffectiveness"),
                 areas, GameData.Navigate(effectiveness, "TacticalUnderstanding.AdviceForTacticalAreas.Text")?.AsString() ?? "",
                 [.. Enumerable.Range(0, PlayersOnPitch).Select(i => GameData.Number(Get(values, $"{scope}.P{i}.T.IPPosition")) ?? 0).Where(mask => mask != 0)],
-                (long)(GameData.Number(Get(values, t + ".LineOfEngagement")) ?? 0),
-                (long)(GameData.Number(Get(values, t + ".DefensiveLine")) ?? 0));
+                GameData.Number(Get(values, t + ".LineOfEngagement")) ?? 0,
+                GameData.Number(Get(values, t + ".DefensiveLine")) ?? 0);
         }
         /// <summary>
         /// Null when the levels object is missing; otherwise each of the five condition counts
