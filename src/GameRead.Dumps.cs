@@ -277,7 +277,7 @@ internal static partial class GameRead
                     TypedValue? tactic = Get(found, scope + ".team.Tactic");
                     // Without a tactic nothing is written and no file is made.
                     if (tactic is null) return;
-                    var paths = Target.Paths(PlayersOnPitch, tactic, scope);
+                    var paths = SlotNodes.Paths(PlayersOnPitch, tactic, scope);
                 ReadAll(paths, values =>
                 {
                     var lines = new List<string>();
@@ -296,7 +296,7 @@ internal static partial class GameRead
     }
 
     /// <summary>The pitch slots of a tactic, in and out of possession, held under a scope.</summary>
-    private static class Target
+    private static class SlotNodes
     {
         /// <summary>Holds every slot's nodes and gives the two paths read for each slot.</summary>
         internal static List<string> Paths(int players, TypedValue tactic, string scope)
@@ -423,12 +423,11 @@ internal static partial class GameRead
         {
             foreach (var team in teams)
             {
-                TeamFacts current = team;
                 // Logs each team's name and first-team flag, with the reference ids of the team
                 // and of its calendar side by side.
                 Calendar(team, calendar => TrainingAssistantPlugin.Logger.LogInfo(
-                    $"[Training] dev target {current.Name} first={current.FirstTeam} " +
-                    $"team[{IdsOf(current.Reference)}] calendar[{IdsOf(calendar)}]"));
+                    $"[Training] dev target {team.Name} first={team.FirstTeam} " +
+                    $"team[{IdsOf(team.Reference)}] calendar[{IdsOf(calendar)}]"));
             }
         });
     }
@@ -532,7 +531,7 @@ internal static partial class GameRead
         // reference or matching entry exists.
         var id = (reference is not null && !reference.IsNull ? reference.Get()?.TryCast<InteropReference>() : null)?.m_id;
         for (int i = 0; id is not null && i < id.Count; i++)
-            if (id[i].ID == 1685218662u) return id[i].Value;
+            if (id[i].ID == PersonNumberField) return id[i].Value;
         return 0;
     }
 }

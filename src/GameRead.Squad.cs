@@ -95,13 +95,13 @@ namespace TrainingAssistant
                 new[] { HumanPath, FirstTeamFlagPath },
                 top =>
                 {
-                    var humanHit = Get(top, HumanPath);
+                    var human = Get(top, HumanPath);
                     var flag = Get(top, FirstTeamFlagPath);
-                    if (humanHit == null || flag == null) { done(null); return; }
+                    if (human == null || flag == null) { done(null); return; }
                     // Holding these values lets later paths such as `scope.team.Tactic` resolve
                     // below the scope. The flag is held under both the Boolean and the
                     // InPossession names.
-                    GameData.Hold(scope + ".Human", humanHit, KeepNodes);
+                    GameData.Hold(scope + ".Human", human, KeepNodes);
                     GameData.Hold(scope + ".team", team.Reference, KeepNodes);
                     GameData.Hold($"{scope}.{nameof(Boolean)}", flag, KeepNodes);
                     GameData.Hold($"{scope}.{nameof(LiveMatchController.InPossession)}", flag, KeepNodes);
@@ -117,7 +117,6 @@ namespace TrainingAssistant
                         {
                             // Players are read four per pass, and each pass makes three chained
                             // reads: squad fields, attribute lists, and the attribute items.
-                            const int PerPass = 4;
                             var read = new List<PlayerFacts>();
                             Action next = null!;
                             next = () =>
@@ -128,7 +127,7 @@ namespace TrainingAssistant
                                 // SquadFacts is returned.
                                 int from = read.Count;
                                 if (from >= list.Count) { done(new SquadFacts(read, places)); return; }
-                                var indexes = Enumerable.Range(from, Math.Min(PerPass, list.Count - from)).ToList();
+                                var indexes = Enumerable.Range(from, Math.Min(SquadBatch, list.Count - from)).ToList();
                                 var paths = new List<string>();
                                 foreach (int i in indexes)
                                 {
@@ -208,23 +207,23 @@ namespace TrainingAssistant
             GameData.Hold(scope + ".Tactic", tactic, KeepNodes);
             // Names each slot by phase: "I" for in possession and "O" for out of possession.
             string Slot(bool inPossession, int i) => $"{scope}.Slot{(inPossession ? "I" : "O")}{i}";
-            ReadAll(Target.Paths(PlayersOnPitch, tactic, scope), values =>
+            ReadAll(SlotNodes.Paths(PlayersOnPitch, tactic, scope), values =>
             {
                 var places = new List<TacticPlace>();
                 for (int i = 0; i < PlayersOnPitch; i++)
                 {
                     // The person and the first position come from the in-possession slot. The
                     // second position and role come from the out-of-possession slot.
-                    var oldPosition = Get(values, Slot(true, i) + ".T.PositionFromTeamSelectionIndex");
-                    var person = ReferenceField(FieldById(oldPosition, PlacePersonField), 1685218662u);
+                    var positionIn = Get(values, Slot(true, i) + ".T.PositionFromTeamSelectionIndex");
+                    var person = ReferenceField(FieldById(positionIn, PlacePersonField), PersonIdField);
                     if (!person.HasValue) continue; // nobody stands there
-                    var newPosition = Get(values, Slot(false, i) + ".T.PositionFromTeamSelectionIndex");
+                    var positionOut = Get(values, Slot(false, i) + ".T.PositionFromTeamSelectionIndex");
                     // A missing position number becomes 0 rather than dropping the place.
                     places.Add(new TacticPlace(person.Value,
-                        GameData.Number(FieldById(oldPosition, PlacePositionField)).GetValueOrDefault(),
+                        GameData.Number(FieldById(positionIn, PlacePositionField)).GetValueOrDefault(),
                         ChosenRole(Get(values, Slot(true, i) + ".T.AvailableRolesDropdown")),
                         ChosenRole(Get(values, Slot(false, i) + ".T.AvailableRolesDropdown")),
-                        GameData.Number(FieldById(newPosition, PlacePositionField)).GetValueOrDefault()));
+                        GameData.Number(FieldById(positionOut, PlacePositionField)).GetValueOrDefault()));
                 }
                 // Places keep slot order. Skipped slots leave no entry, so list indexes need not
                 // match slot numbers.
@@ -235,7 +234,7 @@ namespace TrainingAssistant
         /// Carries the state shared between passes of ReadTrainingMenus, so each pass only needs
         /// its starting index.
         /// </summary>
-        private sealed class TrainingBase
+        private sealed class TrainingMenuPasses
         {
             public string scope;
             public TeamFacts team;
@@ -256,7 +255,7 @@ namespace TrainingAssistant
                 }
                 // Each pass takes at most four people. Example: 6 people are read as 0–3 and then
                 // 4–5.
-                var indexes = Enumerable.Range(from, Math.Min(4, persons.Count - from)).ToList();
+                var indexes = Enumerable.Range(from, Math.Min(SquadBatch, persons.Count - from)).ToList();
                 foreach (int i in indexes)
                 {
                     GameData.Hold($"{scope}.S{i}" + ".team", team.Reference, KeepNodes);
@@ -277,7 +276,7 @@ namespace TrainingAssistant
                             Field("PlayerTraining.IndividualTrainingIntensityList", i)));
                     // Moves on by four after a zero-delay callback. Once `from` passes the end,
                     // the next call returns the menus, so they stay in squad order.
-                    GameData.After(0f, () => Next(from + 4));
+                    GameData.After(0f, () => Next(from + SquadBatch));
                 }, null);
             }
         }
@@ -285,7 +284,7 @@ namespace TrainingAssistant
         internal static void ReadTrainingMenus(string scope, TeamFacts team, IReadOnlyList<SI.Core.TypedValue> persons, Action<IReadOnlyList<TrainingMenu>> done)
         {
             // `judge` is left unset here and filled once the coach has been read.
-            var training = new TrainingBase
+            var training = new TrainingMenuPasses
             {
                 scope = scope,
                 team = team,
