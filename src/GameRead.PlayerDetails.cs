@@ -8,7 +8,6 @@
  */
 using SI.Core;
 using SI.Interop;
-using Il2CppInterop.Runtime.InteropTypes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,12 +76,10 @@ static partial class GameRead
     /// </summary>
     private static MentoringPlayer ToMentoringPlayer(TypedValue person, bool youth, Func<string, TypedValue> of)
     {
-        TypedValue value = person;
         long id = GameData.Number(of("UniqueId"))
-            ?? ReferenceField(person, 1685218662u) ?? 0;
+            ?? ReferenceField(person, PersonIdField) ?? 0;
         string name = Text(of("Name"));
         int age = Whole(of("Age"));
-        bool kind = youth;
         string bestWord = Text(of("BestPositionShortString"));
         long bestCategory = GameData.Number(of("coachbestposition")) ?? 0;
         string personality = Text(of("Personality"));
@@ -91,7 +88,7 @@ static partial class GameRead
         int potential = Whole(of("PerceivedPotentialAbility"));
         long hierarchyCategory = GameData.Number(of("HierarchyInfluenceCategory")) ?? -1;
         string hierarchyWord = Text(of("HierarchyInfluenceCategoryString"));
-        return new(value, id, name, age, kind, bestWord, bestCategory, personality,
+        return new(person, id, name, age, youth, bestWord, bestCategory, personality,
             determination, leadership, potential, hierarchyCategory, hierarchyWord);
     }
 
@@ -190,7 +187,7 @@ static partial class GameRead
             memory.TryGetValue(player.Person, out value);
         }
 
-        string on = player.Youth ? team.ShortName : "";
+        string youthTeam = player.Youth ? team.ShortName : "";
         int hier = player.Youth ? 0 :
             player.HierarchyCategory >= 0 ? MentoringRules.HierarchyOfCategory(player.HierarchyCategory)
             : MentoringRules.HierarchyOf(player.HierarchyWord);
@@ -201,8 +198,8 @@ static partial class GameRead
             value?.Personality,
             value?.Cp > 0 ? value.Cp : player.Potential,
             false,
-            player.Youth ? on : player.HierarchyWord,
-            player.Position, on);
+            player.Youth ? youthTeam : player.HierarchyWord,
+            player.Position, youthTeam);
     }
 
     /// <summary>
@@ -237,12 +234,12 @@ static partial class GameRead
         TypedValue happiness = Of("HappinessTraining");
         // The readable names of the intensity rows are passed to RecommendedIntensity. The first
         // of them becomes AutomaticIntensity, which is null when the list is empty.
-        var rows2 = Rows(Of("PlayerTraining.IndividualTrainingIntensityList"));
-        List<string> onTeam = [.. rows2.Select(RowName)];
+        var intensityRows = Rows(Of("PlayerTraining.IndividualTrainingIntensityList"));
+        List<string> offered = [.. intensityRows.Select(RowName)];
         string shown = Words("PlayerTraining.TrainingIntensityOrRest.IndividualTrainingIntensityRow.DisplayValue");
         return new(
             Reference: person,
-            Person: ReferenceField(person, 1685218662u) ?? 0,
+            Person: ReferenceField(person, PersonIdField) ?? 0,
             Name: Words("Name"),
             Age: Whole(Of("Age")),
             Positions: Words("PositionCombinedString"),
@@ -261,12 +258,12 @@ static partial class GameRead
             RoleOut: Words("PlayerTraining.OOPTraining.IndividualOOPTrainingRole.Name"),
             Intensity: shown,
             CanIntensity: GameData.IsTrue(Of("PlayerTraining.TrainingIntensityOrRest.CanEdit")),
-            IntensityWanted: IndividualRules.RecommendedIntensity(shown, onTeam,
+            IntensityWanted: IndividualRules.RecommendedIntensity(shown, offered,
                 GameData.Number(Of("PlayerTraining.TrainingIntensityOrRest.IntensityRecommendation")) ?? 0),
             BestPosition: GameData.Number(Of("coachbestposition")) ?? 0,
             Attributes: [.. attributes],
             Focuses: [.. FocusChoices(Of("PlayerTraining.IndividualTrainingAdditionalFocusList"))],
-            AutomaticIntensity: onTeam.FirstOrDefault());
+            AutomaticIntensity: offered.FirstOrDefault());
     }
 
     /// <summary>
@@ -378,24 +375,24 @@ static partial class GameRead
     }
 
     /// <summary>
-    /// Reads all four paths in one request. done receives null if the squad count, club, current
-    /// team or coach reads as 0, or if the team list is empty.
+    /// Reads all four paths in one request. done receives null if the session guid, club, human
+    /// or coach reads as 0, or if the team list is empty.
     /// </summary>
     public static void SquadContext(Action<SquadMover.Context> done) =>
         ReadAll([HumanPath, "Human.Club", TeamsPath, HumanPath + ".Team.AssistantManagerOrBestCoach"],
         values =>
         {
-            TypedValue squad = Get(values, HumanPath);
-            InteropReference reference = squad != null && !squad.IsNull
-                ? ((Il2CppObjectBase)squad.Get())?.TryCast<InteropReference>() : null;
-            int squads = 0;
+            TypedValue human = Get(values, HumanPath);
+            InteropReference reference = human != null && !human.IsNull
+                ? human.Get()?.TryCast<InteropReference>() : null;
+            int guid = 0;
             // Every entry of the reference's id list is checked. If the id appears more than once,
-            // the last match sets squads.
+            // the last match sets guid.
             for (int i = 0; reference?.m_id != null && i < reference.m_id.Count; i++)
             {
                 if (reference.m_id[i].ID == 1198877028u)
                 {
-                    squads = reference.m_id[i].Value;
+                    guid = reference.m_id[i].Value;
                 }
             }
 
@@ -408,12 +405,12 @@ static partial class GameRead
 
             // These numbers are returned together with the team order and the squad count. If any
             // one of them is zero, the whole context is dropped.
-            long own = PersonNumber(Get(values, "Human.Club"));
-            long current = PersonNumber(squad);
-            long founder = PersonNumber(Get(values,
+            long club = PersonNumber(Get(values, "Human.Club"));
+            long humanNumber = PersonNumber(human);
+            long assistant = PersonNumber(Get(values,
                 HumanPath + ".Team.AssistantManagerOrBestCoach"));
-            done(squads == 0 || own == 0 || current == 0 || founder == 0 || order.Count == 0
-                ? null : new(squads, current, own, order, founder));
+            done(guid == 0 || club == 0 || humanNumber == 0 || assistant == 0 || order.Count == 0
+                ? null : new(guid, humanNumber, club, order, assistant));
         });
 
     public static long NumberOf(TypedValue reference) => PersonNumber(reference);
