@@ -19,7 +19,7 @@ internal static partial class GameRead
     // whether it is valid, the category dropdown, the list of schedules and
     // the first schedule; then each category's schedules, with the rows of
     // the last category logged field by field.
-    private static void Setups(string scope, TeamFacts team, TypedValue date, Dictionary<string, TypedValue> top)
+    private static void DumpPlans(string scope, TeamFacts team, TypedValue date, Dictionary<string, TypedValue> top)
     {
         // Without a Human nothing is held or read; the method logs and returns.
         var human = Get(top, HumanPath);
@@ -84,12 +84,11 @@ internal static partial class GameRead
                     {
                         for (var r = 0; r < rows.Count; r++)
                         {
-                            var row = r;
                             // Rows are read for every category, but only the last one logs them;
                             // with 4 categories only index 3 logs.
                             if (index == categories.Count - 1)
                             {
-                                TrainingAssistantPlugin.Logger.LogInfo($"[Training] dev category {index} plan {row}: " + string.Join(" | ", rowFields.Select(f => $"{f}=" + DevRecorder.Describe(Get(cells, $"{inner}.Row{row}.{f}")))));
+                                TrainingAssistantPlugin.Logger.LogInfo($"[Training] dev category {index} plan {r}: " + string.Join(" | ", rowFields.Select(f => $"{f}=" + DevRecorder.Describe(Get(cells, $"{inner}.Row{r}.{f}")))));
                             }
                         }
                     }, null);
@@ -100,7 +99,7 @@ internal static partial class GameRead
 
     // Responsibility groups per tab: each tab's name, then every group in
     // its list held and read with who is in charge and what the human may change.
-    private static void DevTabs(int m, Il2CppSystem.Collections.Generic.List<TypedValue> tabs, Dictionary<string, TypedValue> items)
+    private static void DevTabs(int reading, Il2CppSystem.Collections.Generic.List<TypedValue> tabs, Dictionary<string, TypedValue> items)
     {
         // Nine fields per group. The same array builds the paths and labels the logged values, so
         // both stay in the same order.
@@ -112,13 +111,13 @@ internal static partial class GameRead
         for (var c = 0; c < tabs.Count; c++)
         {
             // Tab names and group lists come from items the caller already read under Scope + "R"
-            // + m + ".Tab" + c.
-            TrainingAssistantPlugin.Logger.LogInfo($"[Training] dev tab {c}: {ScreenWeek.ReadableName(Get(items, $"{Scope}R{m}.Tab{c}.ResponsibilityName")?.AsString())}");
-            var groups = GameData.AsList(Get(items, $"{Scope}R{m}.Tab{c}.ResponsibilityGroupList"));
+            // + reading + ".Tab" + c.
+            TrainingAssistantPlugin.Logger.LogInfo($"[Training] dev tab {c}: {ScreenWeek.ReadableName(Get(items, $"{Scope}R{reading}.Tab{c}.ResponsibilityName")?.AsString())}");
+            var groups = GameData.AsList(Get(items, $"{Scope}R{reading}.Tab{c}.ResponsibilityGroupList"));
             for (var h = 0; groups != null && h < groups.Count; h++)
             {
-                // For example m = 1, c = 0, h = 2 gives Scope + "R1.Tab0G2".
-                var node = $"{Scope}R{m}.Tab{c}G{h}";
+                // For example reading = 1, c = 0, h = 2 gives Scope + "R1.Tab0G2".
+                var node = $"{Scope}R{reading}.Tab{c}G{h}";
                 var group = TypedValue.CreateCopyFrom(groups[h]);
                 GameData.Hold(node, group, KeepNodes);
                 groupNodes.Add((c, node, IdsOf(group)));
@@ -187,7 +186,7 @@ internal static partial class GameRead
                 if (from >= list.Count) { Finish(); return; }
                 // Batches hold at most four players. With 10 players they are 0–3, 4–7 and 8–9,
                 // then from = 12 reaches Finish.
-                var indexes = Enumerable.Range(from, Math.Min(4, list.Count - from)).ToList();
+                var indexes = Enumerable.Range(from, Math.Min(SquadBatch, list.Count - from)).ToList();
                 var paths = new List<string>();
                 foreach (var index in indexes)
                 {
@@ -205,10 +204,9 @@ internal static partial class GameRead
                     {
                         GameData.Hold(s + ".judge", coach, KeepNodes);
                     }
-                    var humanValue = Get(top, HumanPath);
-                    if (humanValue != null)
+                    if (human != null)
                     {
-                        GameData.Hold(s + ".Human", humanValue, KeepNodes);
+                        GameData.Hold(s + ".Human", human, KeepNodes);
                     }
                     paths.AddRange(MentoringFields.Select(f => s + ".person." + f));
                 }
@@ -228,7 +226,7 @@ internal static partial class GameRead
                     }
                     // The next batch starts from GameData.After with zero delay instead of
                     // directly inside this callback.
-                    GameData.After(0f, () => ReadFrom(from + 4));
+                    GameData.After(0f, () => ReadFrom(from + SquadBatch));
                 }, paths.Where(OptionalPath).ToList());
             }
 
