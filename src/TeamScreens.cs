@@ -101,9 +101,9 @@ internal static class TeamScreens
         }
     });
 
-    private static bool PressSide(string words)
+    private static bool PressSide(string key)
     {
-        var name = Texts.Of(words);
+        var name = Texts.Of(key);
         // One text entry may list several accepted labels separated by '|', so "A|B" matches a
         // button whose plain text is A or B, ignoring case.
         var names = name.Split('|');
@@ -129,11 +129,11 @@ internal static class TeamScreens
     /// </summary>
     public static string? ActiveTeamName()
     {
-        foreach (var root in GameUi.Named(TeamMenu).Where(e => GameUi.IsShown(e) && GameUi.IsOnTop(e))) {
+        foreach (var dropdown in GameUi.Named(TeamMenu).Where(e => GameUi.IsShown(e) && GameUi.IsOnTop(e))) {
             // Walks up from the dropdown through its parents, and stops at the enclosing streamed
             // list item so ancestors above it are never checked for the active marker.
-            for (VisualElement? node = root; node is not null; node = node.hierarchy.parent) {
-                if (GameUi.Describe(node).Contains("-active-true")) return GameUi.Descendants(root).Select(GameUi.TextOf).Select(ScreenWeek.ReadableName).FirstOrDefault(text => !string.IsNullOrEmpty(text));
+            for (VisualElement? node = dropdown; node is not null; node = node.hierarchy.parent) {
+                if (GameUi.Describe(node).Contains("-active-true")) return GameUi.Descendants(dropdown).Select(GameUi.TextOf).Select(ScreenWeek.ReadableName).FirstOrDefault(text => !string.IsNullOrEmpty(text));
                 if (node.ClassListContains("streamed-object-list-item")) break;
             }
         }
