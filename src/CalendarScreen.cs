@@ -197,7 +197,7 @@ internal static class CalendarScreen
 
             if (element.name == Opponent)
             {
-                names.Add("#");
+                names.Add(ScreenWeek.MatchMark);
                 return;
             }
 
