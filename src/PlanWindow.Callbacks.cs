@@ -23,14 +23,14 @@ namespace TrainingAssistant
         /// State for one write check: due is what the calendar should show, started is the unscaled
         /// time the wait began, and done receives the final result.
         /// </summary>
-        private sealed class jh
+        private sealed class WriteCheck
         {
             public List<(DateOnly Date, int[][] Hand)> due;
             public float started;
             public bool sentAgain;
             public Action<WriteResult> done;
 
-            public void bul()
+            public void Look()
             {
                 // If the window has closed, the chain stops here and done is never called.
                 if (!IsOpen)
@@ -57,7 +57,7 @@ namespace TrainingAssistant
                 // gives 2.4 < 3, so the next check comes at about 13.4.
                 if (Time.unscaledTime - started < RecheckSeconds)
                 {
-                    GameData.After(RecheckEvery, bul);
+                    GameData.After(RecheckEvery, Look);
                     return;
                 }
 
@@ -107,19 +107,19 @@ namespace TrainingAssistant
         /// <summary>
         /// week is the first day of the week, and band is the row that gap labels are added to.
         /// </summary>
-        private sealed class jl
+        private sealed class MatchGaps
         {
             public DateOnly week;
             public UnityEngine.UIElements.VisualElement band;
 
-            public bool but(GameMatch m)
+            public bool InWeek(GameMatch m)
             {
                 // Inclusive seven-day range: a week starting on the 3rd covers matches dated the
                 // 3rd through the 9th.
                 return m.Date >= week && m.Date <= week.AddDays(6);
             }
 
-            public void buu(DateOnly from, DateOnly to)
+            public void AddGap(DateOnly from, DateOnly to)
             {
                 // Whole days between two matches, e.g. the 3rd and the 6th give 3.
                 var gap = to.DayNumber - from.DayNumber;
@@ -142,13 +142,13 @@ namespace TrainingAssistant
                 band.Add(column);
             }
 
-            public bool buv(GameMatch m)
+            public bool BeforeWeek(GameMatch m)
             {
                 // Matches before the week's first day.
                 return m.Date < week;
             }
 
-            public bool buw(GameMatch m)
+            public bool AfterWeek(GameMatch m)
             {
                 // Matches after the week's seventh day.
                 return m.Date > week.AddDays(6);
@@ -163,7 +163,7 @@ namespace TrainingAssistant
             public List<SessionChange> changes;
             public int[][] hand;
 
-            private string bvi(int d, int s, Func<SessionChange, string> say)
+            private string FirstChange(int d, int s, Func<SessionChange, string> say)
             {
                 // Formats only the first change on that day and slot, and returns null when none
                 // matches.
@@ -178,28 +178,28 @@ namespace TrainingAssistant
                 return null;
             }
 
-            public string labelFor(int d, int s)
+            public string LabelFor(int d, int s)
             {
-                return bvi(d, s, c => Texts.Of("CardBecomes", Texts.Session(c.To)));
+                return FirstChange(d, s, c => Texts.Of("CardBecomes", Texts.Session(c.To)));
             }
 
-            public string labelWas(int d, int s)
+            public string LabelWas(int d, int s)
             {
-                return bvi(d, s, c => Texts.Of("ChangeWas", Texts.Session(c.From)));
+                return FirstChange(d, s, c => Texts.Of("ChangeWas", Texts.Session(c.From)));
             }
 
-            public bool iswas(int d, int s)
+            public bool SetByHand(int d, int s)
             {
                 // A negative entry counts as no session set by hand.
                 return hand[d][s] >= 0;
             }
         }
 
-        private sealed class ka
+        private sealed class WeekDays
         {
             public DateOnly week;
 
-            public string bvq(int d)
+            public string DayLabel(int d)
             {
                 // For a week starting on the 3rd, d = 2 gives the day name of the 5th followed by
                 // 5.
@@ -207,19 +207,19 @@ namespace TrainingAssistant
             }
         }
 
-        private sealed class kb
+        private sealed class DayMatch
         {
             public int d;
-            public ka bvr;
+            public WeekDays days;
 
-            public bool bvs(GameMatch m)
+            public bool IsOn(GameMatch m)
             {
                 // Matches only the single day that lies d days after the shared week start.
-                return m.Date == bvr.week.AddDays(d);
+                return m.Date == days.week.AddDays(d);
             }
         }
 
-        private sealed class la
+        private sealed class SquadReadRun
         {
             public List<TeamData> squads;
             public long started;
@@ -228,7 +228,7 @@ namespace TrainingAssistant
             /// Each team is read from the game's callback before moving on to index + 1, so teams
             /// are read one after another.
             /// </summary>
-            public void bxl(int index)
+            public void ReadFrom(int index)
             {
                 if (index >= squads.Count)
                 {
@@ -251,7 +251,7 @@ namespace TrainingAssistant
                 // Teams that already have lines are passed over straight away.
                 if (team.Lines != null)
                 {
-                    bxl(index + 1);
+                    ReadFrom(index + 1);
                     return;
                 }
 
@@ -260,18 +260,18 @@ namespace TrainingAssistant
                     // A null squad still gets an empty list, so the team counts as read and is
                     // skipped next time.
                     team.Lines = squad == null ? new List<PlayerLine>() : LinesOf(squad, team);
-                    bxl(index + 1);
+                    ReadFrom(index + 1);
                 });
             }
         }
 
-        private sealed class le
+        private sealed class SpeechBar
         {
             public UnityEngine.UIElements.VisualElement segments;
             public List<PlayerLine> open;
             public bool all;
 
-            public void bxr(SquadFilter filter, string text)
+            public void AddSegment(SquadFilter filter, string text)
             {
                 // The chosen segment gets a darker background and white text.
                 var chosen = squadFilter == filter;
@@ -299,7 +299,7 @@ namespace TrainingAssistant
             /// With all set, clears every setting mark on the open lines; otherwise it marks each
             /// setting the line changes, then redraws the tickets.
             /// </summary>
-            public void bxs()
+            public void SelectOrClear()
             {
                 foreach (var l in open)
                 {
@@ -335,11 +335,11 @@ namespace TrainingAssistant
             /// Runs once the written squads have been read back: it clears squadApplying, logs
             /// every player who missed part of the training and sets the notice.
             /// </summary>
-            public void byh()
+            public void JudgeAnswers()
             {
                 squadApplying = false;
-                var taken = answered.Count(byi);
-                foreach (var p in answered.Where(p => !byi(p)))
+                var taken = answered.Count(TookAll);
+                foreach (var p in answered.Where(p => !TookAll(p)))
                 {
                     TrainingAssistantPlugin.Logger.LogWarning(
                         $"[Training] {p.Name} did not take all of it: {p.Focus}, {p.RoleIn}, {p.RoleOut}, {p.Intensity}");
@@ -356,7 +356,7 @@ namespace TrainingAssistant
                 }
             }
 
-            public bool byi(PlayerFacts player)
+            public bool TookAll(PlayerFacts player)
             {
                 // asked must hold an entry for every answered player's Person.
                 var want = asked[player.Person];
@@ -366,9 +366,9 @@ namespace TrainingAssistant
                     && (want.Item4 == null || player.Intensity == want.Item4);
             }
 
-            public bool byj(PlayerFacts p)
+            public bool MissedSome(PlayerFacts p)
             {
-                return !byi(p);
+                return !TookAll(p);
             }
 
             /// <summary>
@@ -380,7 +380,7 @@ namespace TrainingAssistant
                 var reading = new SquadReadBack { run = this, index = index };
                 if (reading.index >= written.Count)
                 {
-                    byh();
+                    JudgeAnswers();
                     return;
                 }
 

@@ -217,7 +217,7 @@ static partial class PlanWindow
 
         // Link is called for each neighbouring pair of dates. The pairs run from the last match
         // before the week, through the week's matches, to the first match after it.
-        void Link(DateOnly from, DateOnly to) => new jl { week = week, band = band }.buu(from, to);
+        void Link(DateOnly from, DateOnly to) => new MatchGaps { week = week, band = band }.AddGap(from, to);
         var lastBefore = current.Matches.LastOrDefault(m => m.Date < matches[0].Date);
         if (lastBefore is not null)
         {

@@ -440,20 +440,20 @@ internal static partial class PlanWindow
             // The current grid is drawn above the planned one, smaller at 17, only when changes
             // show.
             body.Add(WeekView.CalendarRow(pt, today, days, labels, nowColumn, 17,
-                marks.labelFor, null, true, null, SessionTip, null).MarginTop(9));
+                marks.LabelFor, null, true, null, SessionTip, null).MarginTop(9));
         }
         else if (comparingNow && days != null && DaysLeft(pt) > 0)
             // nothing here differs to compare against - say so
             // where the two grids would have gone
             body.Add(NothingToChange(pt).MarginTop(9));
 
-        // Hand-edited days for this week, if any; the is-was marking is only passed when they
+        // Hand-edited days for this week, if any; the SetByHand marking is only passed when they
         // exist.
         marks.hand = current.Plan.HandEdited.TryGetValue(Key(pt), out int[][]? edited) ? edited : null;
         // The planned grid shrinks from 35 to 30 when the current grid is also shown.
         body.Add(WeekView.CalendarRow(pt, today, wstatus, labels, FocusColumn(pt, wstatus, onObjective, ptType, days),
             showChanges ? 30 : 35,
-            showChanges ? marks.labelWas : null, marks.hand == null ? null : marks.iswas, false,
+            showChanges ? marks.LabelWas : null, marks.hand == null ? null : marks.SetByHand, false,
             ChangeSession, SessionTip, changed).MarginTop(9));
         ListDragSlots(pt, wstatus, changed);
         foreach (var (day, strip) in changed)

@@ -184,7 +184,7 @@ internal static partial class PlanWindow
         if (squadsReading) return;
         squadsReading = true;
         // Each team's squad is read from the game's answer before the next one starts.
-        new la { squads = squads, started = System.Diagnostics.Stopwatch.GetTimestamp() }.bxl(0);
+        new SquadReadRun { squads = squads, started = System.Diagnostics.Stopwatch.GetTimestamp() }.ReadFrom(0);
     }
 
     /// <summary>

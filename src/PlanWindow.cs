@@ -234,7 +234,7 @@ namespace TrainingAssistant
         /// checked again, and only then does done get Refused's result. If the window closes meanwhile, done is never called.
         /// </summary>
         static void Confirm(List<(DateOnly week, int[][] days)> due, Action<WriteResult> done, bool sentAgain = false)
-            => new jh { due = due, started = Time.unscaledTime, sentAgain = sentAgain, done = done }.bul();
+            => new WriteCheck { due = due, started = Time.unscaledTime, sentAgain = sentAgain, done = done }.Look();
 
         /// <summary>
         /// Stores each chosen week as approved together with a key of its fixtures at this moment,
