@@ -326,7 +326,7 @@ namespace TrainingAssistant
             /// Maps each person to the wanted focus, role in, role out and intensity; a null focus
             /// or intensity is not checked.
             /// </summary>
-            public Dictionary<long, (string, string, string, string)> asked;
+            public Dictionary<long, (string FocusWanted, string RoleIn, string RoleOut, string Intensity)> asked;
             public List<PlayerFacts> answered;
             public List<TeamData> written;
             public List<IGrouping<TeamData, PlayerLine>> byTeam;
@@ -360,10 +360,10 @@ namespace TrainingAssistant
             {
                 // asked must hold an entry for every answered player's Person.
                 var want = asked[player.Person];
-                return (want.Item1 == null || player.Focus == want.Item1)
-                    && TookRole(player.RoleIn, want.Item2, HasRoleIn)
-                    && TookRole(player.RoleOut, want.Item3, IndividualRules.HasRoleOut)
-                    && (want.Item4 == null || player.Intensity == want.Item4);
+                return (want.FocusWanted == null || player.Focus == want.FocusWanted)
+                    && TookRole(player.RoleIn, want.RoleIn, HasRoleIn)
+                    && TookRole(player.RoleOut, want.RoleOut, IndividualRules.HasRoleOut)
+                    && (want.Intensity == null || player.Intensity == want.Intensity);
             }
 
             public bool MissedSome(PlayerFacts p)

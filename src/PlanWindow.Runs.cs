@@ -41,8 +41,8 @@ static partial class PlanWindow
         }
 
         // A line without a Place is sent with position 0.
-        internal IndividualWriter.Wanted WantedOf(PlayerLine l) => new(l.Facts.Reference, asked[l.Facts.Person].Item1,
-            asked[l.Facts.Person].Item2, l.Place?.Position ?? 0, asked[l.Facts.Person].Item3, asked[l.Facts.Person].Item4);
+        internal IndividualWriter.Wanted WantedOf(PlayerLine l) => new(l.Facts.Reference, asked[l.Facts.Person].FocusWanted,
+            asked[l.Facts.Person].RoleIn, l.Place?.Position ?? 0, asked[l.Facts.Person].RoleOut, asked[l.Facts.Person].Intensity);
 
         internal void ReadAll()
         {
