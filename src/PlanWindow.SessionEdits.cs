@@ -97,8 +97,8 @@ internal static partial class PlanWindow
     {
         // When no slot matches, the point is Vector2.zero, so the step acts on whatever lies at
         // the origin.
-        var slotVe = dragSlots.FirstOrDefault(s => s.Day == day && s.Slot == slot);
-        var point = slotVe?.Strip.worldBound.center ?? Vector2.zero;
+        var found = dragSlots.FirstOrDefault(s => s.Day == day && s.Slot == slot);
+        var point = found?.Strip.worldBound.center ?? Vector2.zero;
         // The extra move is about 14 units away, past DragMove's 6-unit threshold, so the drag
         // really starts.
         if (step == "start") { DragDown(point); DragMove(point + new Vector2(10, 10)); }

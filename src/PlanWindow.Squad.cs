@@ -105,7 +105,7 @@ namespace TrainingAssistant
                 roles = "SpeechRole";
             // Roles and focus are both named when both change. Intensity is mentioned only when
             // neither does, so 2 role, 0 focus and 5 intensity changes mention only the 2 roles.
-            string focuses = roleChanges > 0 && focusChanges > 0 ? Texts.Of("SpeechBoth", Counted(roleChanges, roles), Counted(focusChanges, "SpeechFocus"))
+            string sentence = roleChanges > 0 && focusChanges > 0 ? Texts.Of("SpeechBoth", Counted(roleChanges, roles), Counted(focusChanges, "SpeechFocus"))
                 : roleChanges > 0 ? Counted(roleChanges, roles)
                 : focusChanges > 0 ? Counted(focusChanges, "SpeechFocusAlone")
                 : Counted(intensityChanges, "SpeechIntensity");
@@ -119,7 +119,7 @@ namespace TrainingAssistant
                 : outOfPosition > 1 ? Texts.Of("SpeechOutOfPosition", outOfPosition)
                 : lines.Any(l => l.Team.Team.FirstTeam && l.InEleven && l.ChangesAny) ? Texts.Of("SpeechStart") : null;
             // The sentence always ends with a period, and the note follows after one space.
-            return focuses + "." + (note != null ? " " + note : "");
+            return sentence + "." + (note != null ? " " + note : "");
         }
 
         private static void FillSpeech()
@@ -134,13 +134,13 @@ namespace TrainingAssistant
             segments.style.overflow = Overflow.Hidden;
             // The order of these calls sets the order of the segments. The local function can be
             // called before its declaration because it only captures segments.
-            click(SquadFilter.All, Texts.Of("IndAll"));
-            click(SquadFilter.Role, Texts.Of("IndRole"));
-            click(SquadFilter.Focus, Texts.Of("IndFocus"));
-            click(SquadFilter.Intensity, Texts.Of("IndIntensity"));
+            AddSegment(SquadFilter.All, Texts.Of("IndAll"));
+            AddSegment(SquadFilter.Role, Texts.Of("IndRole"));
+            AddSegment(SquadFilter.Focus, Texts.Of("IndFocus"));
+            AddSegment(SquadFilter.Intensity, Texts.Of("IndIntensity"));
             squadSpeech.Add(Ui.Margin(segments, left: 14));
 
-            void click(SquadFilter value, string text)
+            void AddSegment(SquadFilter value, string text)
             {
                 // A flat segment inside the bordered row: its caption, centred, and the click.
                 var segment = Ui.Row(height: 28f);

@@ -117,25 +117,25 @@ internal static partial class PlanWindow
     // One factor as a coloured card: the value large on the left, the label and its detail beside it.
     private static void Fact(VisualElement factors, string label, string value, string detail, UnityEngine.Color color, [Optional] [DefaultParameterValue(false)] bool first, [Optional] [DefaultParameterValue(1f)] float grow)
     {
-        VisualElement visualElement = TrainingAssistant.Ui.Grow(TrainingAssistant.Ui.Row(), grow);
-        visualElement.style.alignItems = Align.FlexStart;
+        VisualElement box = TrainingAssistant.Ui.Grow(TrainingAssistant.Ui.Row(), grow);
+        box.style.alignItems = Align.FlexStart;
         if (!first)
-            visualElement.style.marginLeft = 6f;
-        visualElement.style.backgroundColor = TrainingAssistant.Ui.Foot;
-        TrainingAssistant.Ui.Border(visualElement, TrainingAssistant.Ui.Hex("#3a3a3a"));
-        visualElement.style.borderLeftWidth = 3f;
-        visualElement.style.borderLeftColor = color;
-        TrainingAssistant.Ui.Round(visualElement, 4f);
-        TrainingAssistant.Ui.Pad(visualElement, 4f, 8f, 4f, 9f);
-        Label label2 = TrainingAssistant.Ui.Text(value, 24f, color, bold: true);
-        label2.style.minWidth = 30f;
-        visualElement.Add(TrainingAssistant.Ui.Margin(label2, 0f, 9f));
-        VisualElement visualElement2 = TrainingAssistant.Ui.Grow(TrainingAssistant.Ui.Column());
-        visualElement2.style.minWidth = 0f;
-        visualElement2.Add(TrainingAssistant.Ui.Cut(TrainingAssistant.Ui.Semi(label, 12.5f)));
-        visualElement2.Add(TrainingAssistant.Ui.Margin(TrainingAssistant.Ui.Cut(TrainingAssistant.Ui.Text(detail, 12f, TrainingAssistant.Ui.Hex("#c9ccd1"), bold: false)), 1f));
-        visualElement.Add(visualElement2);
-        factors.Add(visualElement);
+            box.style.marginLeft = 6f;
+        box.style.backgroundColor = TrainingAssistant.Ui.Foot;
+        TrainingAssistant.Ui.Border(box, TrainingAssistant.Ui.Hex("#3a3a3a"));
+        box.style.borderLeftWidth = 3f;
+        box.style.borderLeftColor = color;
+        TrainingAssistant.Ui.Round(box, 4f);
+        TrainingAssistant.Ui.Pad(box, 4f, 8f, 4f, 9f);
+        Label valueLabel = TrainingAssistant.Ui.Text(value, 24f, color, bold: true);
+        valueLabel.style.minWidth = 30f;
+        box.Add(TrainingAssistant.Ui.Margin(valueLabel, 0f, 9f));
+        VisualElement words = TrainingAssistant.Ui.Grow(TrainingAssistant.Ui.Column());
+        words.style.minWidth = 0f;
+        words.Add(TrainingAssistant.Ui.Cut(TrainingAssistant.Ui.Semi(label, 12.5f)));
+        words.Add(TrainingAssistant.Ui.Margin(TrainingAssistant.Ui.Cut(TrainingAssistant.Ui.Text(detail, 12f, TrainingAssistant.Ui.Hex("#c9ccd1"), bold: false)), 1f));
+        box.Add(words);
+        factors.Add(box);
     }
 
     /// <summary>
@@ -223,8 +223,7 @@ internal static partial class PlanWindow
             get
             {
                 long? person = Place?.Person;
-                long person2 = Facts.Person;
-                if (person.GetValueOrDefault() == person2)
+                if (person.GetValueOrDefault() == Facts.Person)
                 {
                     return person.HasValue;
                 }
