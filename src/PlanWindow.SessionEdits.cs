@@ -157,7 +157,7 @@ internal static partial class PlanWindow
             var pane = Ui.Column().Grow();
             Ui.Pad(pane, 0, 14, 0, 14);
             squadHead = Ui.Row(height: 36);
-            squadHead.style.paddingRight = 8;
+            squadHead.style.paddingRight = SquadScrollBar;
             pane.Add(squadHead);
             // The scroller stays visible even when the list fits.
             squadList = ThinScroll().Grow();
@@ -200,8 +200,8 @@ internal static partial class PlanWindow
         if (area is { } score)
             return Texts.Of("TipArea", score.Overall, MatchShare(score), score.Training)
                 + (score.Overall < 55 ? " " + Texts.Of("TipWeak") : "");
-        if (id == 301) return Texts.Of("TipRecovery");
-        if (id == 300) return Texts.Of("TipRest");
+        if (id == SessionCatalog.Recovery) return Texts.Of("TipRecovery");
+        if (id == SessionCatalog.Rest) return Texts.Of("TipRest");
         // Groups not listed here give null, meaning no tip.
         return SessionCatalog.Get(id).Group switch
         {
@@ -240,7 +240,7 @@ internal static partial class PlanWindow
             && (matchClose || s.Group != SessionGroup.Preparation)
             && !s.Name.EndsWith("(IM)", StringComparison.Ordinal)
             && s.Group != SessionGroup.Match
-            && s.Id != 402);
+            && s.Id != SessionCatalog.Travel);
 
         // GroupBy keeps first-seen order, and every unlisted group shares the "GroupExtra"
         // heading.
@@ -276,7 +276,7 @@ internal static partial class PlanWindow
     {
         var scroll = new ScrollView();
         var bar = scroll.verticalScroller;
-        bar.style.width = 8;
+        bar.style.width = SquadScrollBar;
         bar.style.borderLeftWidth = 0;
         bar.lowButton.style.display = DisplayStyle.None;
         bar.highButton.style.display = DisplayStyle.None;
@@ -343,8 +343,8 @@ internal static partial class PlanWindow
             var (id, ve) = strips[i];
             var day = i / 3;
             // Session 402 never drags, and neither does any day holding 500.
-            if (id == 402) continue;
-            if (days[day].Contains(500)) continue;
+            if (id == SessionCatalog.Travel) continue;
+            if (days[day].Contains(SessionCatalog.Match)) continue;
             // Days on or before today are skipped by date: week start plus the day offset.
             if (week.AddDays(day) <= today) continue;
             dragSlots.Add(new DragSlot(day, i % 3, id, ve));
@@ -390,7 +390,7 @@ internal static partial class PlanWindow
         if (!Dragging)
         {
             // Under 6 units from the press, nothing happens, so a plain click stays a click.
-            if ((point - pressedAt).magnitude < 6) return;
+            if ((point - pressedAt).magnitude < DragStartsAfter) return;
             StartDrag();
         }
         // Subtracting the grab offset keeps the ghost under the pointer where it was grabbed.

@@ -211,7 +211,7 @@ namespace TrainingAssistant
             element.style.flexShrink = 1;
             // A zero minWidth lets a column shrink below its text, which Ui.Cut then shortens.
             element.style.minWidth = 0;
-            element.style.marginLeft = 8;
+            element.style.marginLeft = SettingGap;
             return element;
         }
 
@@ -220,7 +220,7 @@ namespace TrainingAssistant
             squadHead.Clear();
             // The 300px width matches the player cell in PlayerRow, so the setting columns line up
             // with the tickets.
-            var player = Sized(Ui.Row(), 300f);
+            var player = Sized(Ui.Row(), PlayerColumnWidth);
             player.style.justifyContent = Justify.FlexEnd;
             player.Add(Ui.Cut(Ui.Text(Texts.Of("IndHappyTitle"), 11, Ui.Dim)));
             squadHead.Add(player);
@@ -317,7 +317,7 @@ namespace TrainingAssistant
             Ui.Pad(row, 4, 0, 4, 0);
             row.style.borderTopWidth = 1;
             row.style.borderTopColor = Ui.Hex("#2a2a2a");
-            var player = Sized(Ui.Row(), 300f);
+            var player = Sized(Ui.Row(), PlayerColumnWidth);
             player.Add(Ui.Margin(PlayerPhotos.For(line.Facts.Person, line.Facts.Reference, 38), right: 9));
             var who = Ui.Grow(Ui.Column());
             who.Add(Ui.Cut(Ui.Semi(line.Facts.Name, 13, Ui.White)));
@@ -339,7 +339,7 @@ namespace TrainingAssistant
                 ticket.style.flexBasis = 0;
                 ticket.style.flexShrink = 1;
                 ticket.style.minWidth = 0;
-                ticket.style.marginLeft = 8;
+                ticket.style.marginLeft = SettingGap;
                 // Registering the ticket lets FillAllTickets refill it later without rebuilding
                 // the row.
                 line.Tickets[setting] = ticket;

@@ -28,9 +28,9 @@ namespace TrainingAssistant;
 
 internal static partial class PlanWindow
 {
-    private static float WindowWidth = 1690f;
+    private static float WindowWidth = MaxWindowWidth;
 
-    private static float WindowHeight = 840f;
+    private static float WindowHeight = MaxWindowHeight;
 
     /// <summary>
     /// Starts empty rather than null, so code can enumerate it before any team has been loaded.
