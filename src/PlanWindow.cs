@@ -197,15 +197,15 @@ namespace TrainingAssistant
             // and keeps the reading whose best-matching sent week scores highest. For example, a
             // best share of 0.2 against 0.95 picks the later one. The sort is stable, so a tie
             // keeps offset 0, and a reading with no matching weeks scores 0.
-            var later = new[] { 0, 1 }
+            var bestReading = new[] { 0, 1 }
                             .Select(ahead => (first: ahead, weeks: Compared(due, CalendarScreen.ReadWeeks(ahead))))
                             .OrderByDescending(reading => reading.weeks.Select(w => w.sharing.GetValueOrDefault()).DefaultIfEmpty().Max())
                             .First();
 
-            if (later.first > 0)
+            if (bestReading.first > 0)
                 TrainingAssistantPlugin.Logger.LogInfo("[Training] the calendar's grid starts a week after the week of the month's 1st");
 
-            foreach (var (first, days, sharing) in later.weeks)
+            foreach (var (first, days, sharing) in bestReading.weeks)
             {
                 // Whatever the calendar shows is stored for each read week, whether or not the
                 // write went in.
@@ -215,7 +215,7 @@ namespace TrainingAssistant
             }
 
             // Weeks whose share could not be worked out are left out of the decision.
-            return ScreenWeek.NoneWentIn(later.weeks.Where(w => w.sharing.HasValue)
+            return ScreenWeek.NoneWentIn(bestReading.weeks.Where(w => w.sharing.HasValue)
                                                     .Select(w => w.sharing!.Value).ToList(), EnoughOnCalendar);
         }
 
@@ -402,14 +402,14 @@ namespace TrainingAssistant
             // column's first child, and keeps those on days after today. i / 3 takes three cards
             // per day: with today one day after the week's start, cards 0 to 5 are dropped and
             // card 6 onward are kept.
-            var lastCard = GameUi.Children(GameUi.Children(GameUi.Children(card).ElementAt(1)).ElementAt(1)).Skip(1)
+            var dayCards = GameUi.Children(GameUi.Children(GameUi.Children(card).ElementAt(1)).ElementAt(1)).Skip(1)
                                .SelectMany(column => GameUi.Children(column).Skip(1))
                                .Where((_, i) => week.AddDays(i / 3) > today).ToList();
-            for (int i = 0; i < lastCard.Count; i++)
-                Ui.Land(lastCard[i], i * OneWeekStagger, 0.42f);
+            for (int i = 0; i < dayCards.Count; i++)
+                Ui.Land(dayCards[i], i * OneWeekStagger, 0.42f);
             // For example, 12 cards give 12 × 0.07 + 0.5 = 1.34 s, the same time the bar takes to
             // fill.
-            float total = lastCard.Count * OneWeekStagger + 0.5f;
+            float total = dayCards.Count * OneWeekStagger + 0.5f;
 
             Ui.Animate(fill, 0, total, (e, t) => e.style.width = Length.Percent(t * 100f));
 
