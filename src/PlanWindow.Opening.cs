@@ -39,7 +39,7 @@ internal static partial class PlanWindow
         // Spreads about eight seconds across the run, bounded by the per-week limits: four due
         // weeks give 8/4 = 2 seconds each unless the clamp moves it. A passed seconds value skips
         // the clamp entirely.
-        var perWeek = seconds ?? Math.Clamp(8f / due.Count, MinSecondsPerWeek, MaxSecondsPerWeek);
+        var perWeek = seconds ?? Math.Clamp(SeasonSeconds / due.Count, MinSecondsPerWeek, MaxSecondsPerWeek);
         card.Add(Bar(null));
         var body = Ui.Grow(Ui.Column(null, null), 1f);
         Ui.Pad(body, 9f, 14f, 9f, 14f);
@@ -233,7 +233,7 @@ internal static partial class PlanWindow
                 var past = monday.AddDays(day) <= today;
                 // An id of 500 anywhere in a day's slots makes the whole day use match-day
                 // colours.
-                var matchDay = days[day].Contains(500);
+                var matchDay = days[day].Contains(SessionCatalog.Match);
                 for (var slot = 0; slot < 3; slot++)
                 {
                     var cell = Ui.Grow(Ui.Box(null, null, null), 1f);
@@ -243,7 +243,7 @@ internal static partial class PlanWindow
                     dayBox.Add(cell);
                     // The list of cells is flat, seven days times three slots, in the same order
                     // the per-week callback walks.
-                    cells.Add((cell, past ? (Color?)null : CellColor(days[day][slot], matchDay)));
+                    cells.Add((cell, past ? null : CellColor(days[day][slot], matchDay)));
                 }
                 row.Add(dayBox);
             }
@@ -270,10 +270,10 @@ internal static partial class PlanWindow
     private static Color CellColor(int id, bool matchDay)
     {
         // Slot 500 is always white, regardless of match day.
-        if (id == 500) return Ui.White;
+        if (id == SessionCatalog.Match) return Ui.White;
         var (main, accent, _, _) = WeekView.ColorsOf(id, matchDay);
         // Ids 300 and 402 take the accent colour; every other id takes the main one.
-        return id is 300 or 402 ? accent : main;
+        return id is SessionCatalog.Rest or SessionCatalog.Travel ? accent : main;
     }
 
     private static bool calendarChosen
