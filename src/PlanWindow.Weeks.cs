@@ -47,7 +47,7 @@ internal static partial class PlanWindow
 
         // The card is capped at 1690 wide and 98% of the tree; a 1600-wide tree gives 1568, while
         // a 1920-wide one gives 1690.
-        WindowWidth = Math.Min(1690, visual.layout.width * 0.98f);
+        WindowWidth = Math.Min(MaxWindowWidth, visual.layout.width * 0.98f);
         WindowHeight = Math.Min(MaxWindowHeight, visual.layout.height * 0.96f);
         card = Ui.Column(WindowWidth, WindowHeight);
         card.style.position = Position.Relative;
@@ -366,8 +366,8 @@ internal static partial class PlanWindow
         // The screen is read only when the game's calendar shows this team; each week read
         // replaces any earlier entry.
         if (!CalendarScreen.Shows(current!.Team, teams)) return;
-        foreach (var (start, weeksRead) in CalendarScreen.ReadWeeks(0))
-            gameWeeks[Key(start)] = weeksRead;
+        foreach (var (start, days) in CalendarScreen.ReadWeeks(0))
+            gameWeeks[Key(start)] = days;
     }
 
     static void Compare(DateOnly week)
@@ -586,7 +586,7 @@ internal static partial class PlanWindow
         tip.Add(Ui.Semi(Of("Harvest"), 14f, Ui.GoldLight));
         foreach (var para in new[]
         {
-            Of("HarvestHelpWhat", Of("FocusQuickness"), Session(300)),
+            Of("HarvestHelpWhat", Of("FocusQuickness"), Session(SessionCatalog.Rest)),
             Of("HarvestHelpHow", Of("FocusQuickness")),
             Of("HarvestHelpLevels"),
             Of("HarvestHelpLoss"),
