@@ -28,8 +28,8 @@ static partial class PlanWindow
 
         // The Monday of today's week decides whether the label reads as this week or as a named
         // week.
-        var span = SeasonRules.MondayOf(today);
-        row.Add(Ui.Margin(Ui.Text(Week == span
+        var thisWeek = SeasonRules.MondayOf(today);
+        row.Add(Ui.Margin(Ui.Text(Week == thisWeek
                                       ? Texts.Of("ThisWeek")
                                       : Texts.Of("SummaryWeek", WeekView.DayMonth(Week)),
                                   12.5f, Ui.Dim), right: 7));
@@ -63,10 +63,10 @@ static partial class PlanWindow
         // This is today's Monday's position in weeks, or -1 when today falls outside the listed
         // weeks. For example, with three listed Mondays and today inside the second week, weekNow
         // is 1.
-        var weekNow = weeks.ToList().IndexOf(span);
+        var weekNow = weeks.ToList().IndexOf(thisWeek);
         // The way back is offered only when another week is showing and today's week can actually
         // be selected.
-        if (Week != span && weekNow >= 0)
+        if (Week != thisWeek && weekNow >= 0)
         {
             row.Add(Ui.Margin(Ui.TintedButton(Texts.Of("BackToThisWeek"), () =>
             {
@@ -117,7 +117,7 @@ static partial class PlanWindow
     {
         var tab = Ui.Row(height: 28);
         Ui.Pad(tab, 0, 12, 0, 12);
-        tab.style.justifyContent = new StyleEnum<Justify>(Justify.Center);
+        tab.style.justifyContent = Justify.Center;
         tab.style.backgroundColor = on ? Ui.OptionOn : Ui.PanelBack;
         Ui.Border(tab, on ? Ui.White : Ui.OptionLine);
         Ui.Round(tab, 4);
@@ -190,7 +190,7 @@ static partial class PlanWindow
     static VisualElement MatchesBand(DateOnly week)
     {
         var band = Ui.Row(height: 36);
-        band.style.alignItems = new StyleEnum<Align>(Align.Stretch);
+        band.style.alignItems = Align.Stretch;
         band.style.marginTop = 8;
         // A match belongs to the band when the Monday of its date equals the given week. The
         // matches keep their order from current.Matches.
@@ -206,7 +206,7 @@ static partial class PlanWindow
         if (matches.Count == 0)
         {
             var empty = Ui.Grow(Ui.Row(), 1);
-            empty.style.justifyContent = new StyleEnum<Justify>(Justify.Center);
+            empty.style.justifyContent = Justify.Center;
             empty.style.backgroundColor = Ui.Hex("#242424");
             Ui.Border(empty, Ui.Hex("#4a4a4a"));
             Ui.Round(empty, 5);
@@ -263,7 +263,7 @@ static partial class PlanWindow
         void Arrow(string text, int step)
         {
             var arrow = Ui.Row(width: 26, height: 26);
-            arrow.style.justifyContent = new StyleEnum<Justify>(Justify.Center);
+            arrow.style.justifyContent = Justify.Center;
             arrow.style.backgroundColor = Ui.PanelBack;
             Ui.Border(arrow, Ui.Hex("#5a5a5a"));
             Ui.Round(arrow, 4);
@@ -311,7 +311,7 @@ static partial class PlanWindow
         var header = Ui.Row();
         header.style.marginBottom = 7;
         var circle = Ui.Row(width: 20, height: 20);
-        circle.style.justifyContent = new StyleEnum<Justify>(Justify.Center);
+        circle.style.justifyContent = Justify.Center;
         Ui.Round(circle, 10);
         circle.style.backgroundColor = state == "now" ? Ui.GoldLight
                                      : state == "done" ? Ui.Hex("#2f4a1b") : Ui.Hex("#3a3a3a");
@@ -353,10 +353,10 @@ static partial class PlanWindow
                                 bool marked, Action click)
     {
         var box = Ui.Grow(Ui.Row(height: 38));
-        box.style.justifyContent = new StyleEnum<Justify>(Justify.Center);
+        box.style.justifyContent = Justify.Center;
         Ui.Round(box, 4);
         // Hidden overflow clips the box's contents, such as the marker dot, to its rounded bounds.
-        box.style.overflow = new StyleEnum<Overflow>(Overflow.Hidden);
+        box.style.overflow = Overflow.Hidden;
         var fill = on ? Ui.OptionOn : Ui.OptionBack;
         if (suggestion)
         {
@@ -388,7 +388,7 @@ static partial class PlanWindow
             Ui.Round(dot, 3.5f);
             // The marker is taken out of the row's layout and pinned 6 units from the top-right
             // corner.
-            dot.style.position = new StyleEnum<Position>(Position.Absolute);
+            dot.style.position = Position.Absolute;
             dot.style.right = 6;
             dot.style.top = 6;
             box.Add(dot);
@@ -423,7 +423,7 @@ static partial class PlanWindow
     {
         // A 9 by 9 square turned 45 degrees reads as a diamond star.
         var star = Ui.Box(9, 9, Ui.GoldLight);
-        star.style.rotate = new StyleRotate(new Rotate(new Angle(45f)));
+        star.style.rotate = new Rotate(new Angle(45f));
         at.Add(Ui.Margin(star, right: 9, left: 2));
     }
 
