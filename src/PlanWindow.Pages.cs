@@ -75,37 +75,37 @@ internal static partial class PlanWindow
             left.Add(Shining(box, how));
         }
 
-        DateOnly pt = Week;
+        DateOnly week = Week;
         // The calendar step only exists when harvest is off.
         if (Harvest == HarvestLevel.Off)
         {
             // auto is the type the rules would pick for this week from its match count, youth flag
             // and facts; it is passed to the option that matches it.
-            CalendarType auto = SeasonRules.AutoType(pt, SeasonRules.MatchesInWeek(FixturesOf(pt)), IsYouth, Facts());
+            CalendarType auto = SeasonRules.AutoType(week, SeasonRules.MatchesInWeek(FixturesOf(week)), IsYouth, Facts());
             // Example: with an objective chosen but no calendar picked, this gives "now"; with
             // neither, it gives "later".
             string calHow = calendarChosen ? "done" : chosen ? "now" : "later";
             // A youth team has no objective step, so its calendar step is numbered 1.
             VisualElement calBox = Step(IsYouth ? 1 : 2, calHow, Texts.Of("Calendar"),
-                $"{Ui.Coloured("●", Ui.Lime)} {Texts.Of("MarkedByPlugin")} · {Texts.Of("WeekOf", WeekView.WeekSpan(pt))}");
+                $"{Ui.Coloured("●", Ui.Lime)} {Texts.Of("MarkedByPlugin")} · {Texts.Of("WeekOf", WeekView.WeekSpan(week))}");
             calBox.Add(OptionsRow(
                 from type in Legend()
                 select Option(WeekView.TypeName(type), null,
-                    calendarChosen && TypeOf(pt) == type, false, auto == type,
+                    calendarChosen && TypeOf(week) == type, false, auto == type,
                     () =>
                     {
                         calendarChosen = true;
                         // Picking the automatic type removes the override rather than storing it,
                         // so the week keeps following the rules; only this week is flagged as
                         // changed.
-                        if (type == auto) current.Plan.Types.Remove(Key(pt));
-                        else current.Plan.Types[Key(pt)] = type;
-                        current.Plan.WeekChanged(Key(pt));
+                        if (type == auto) current.Plan.Types.Remove(Key(week));
+                        else current.Plan.Types[Key(week)] = type;
+                        current.Plan.WeekChanged(Key(week));
                         Saved();
                     })));
             left.Add(Shining(calBox, calHow).MarginTop(8));
         }
-        left.Add(SeasonStrip(WeekPicker(), true, MatchesBand(pt)).Root.MarginTop(8));
+        left.Add(SeasonStrip(WeekPicker(), true, MatchesBand(week)).Root.MarginTop(8));
 
         // The preview and the reasoning panel need Ready; until then a bordered placeholder asks
         // for the missing pick.
@@ -114,10 +114,10 @@ internal static partial class PlanWindow
             VisualElement preview = Ui.PanelBox();
             preview.style.marginTop = 8;
             preview.Add(Ui.PanelTitle(Texts.Of("Preview"),
-                ScheduleNameOf(pt) + " · " + WeekView.WeekSpan(pt)));
-            preview.Add(WeekView.Preview(pt, today, ShownDays(pt), MatchLabels(pt), SessionTip));
+                ScheduleNameOf(week) + " · " + WeekView.WeekSpan(week)));
+            preview.Add(WeekView.Preview(week, today, ShownDays(week), MatchLabels(week), SessionTip));
             left.Add(preview);
-            left.Add(Ui.Grow(SeenPanel(pt), 1).MarginTop(8));
+            left.Add(Ui.Grow(SeenPanel(week), 1).MarginTop(8));
         }
         else
         {
@@ -287,33 +287,33 @@ internal static partial class PlanWindow
         // Only levels B and C add an impact line; A gets an empty one.
         string impact = Harvest == HarvestLevel.C ? Texts.Of("WhyHarvestC")
             : Harvest == HarvestLevel.B ? Texts.Of("WhyHarvestB") : "";
-        return Texts.Of("WhyHarvest", Harvest, Texts.Session(303), Texts.Session(201), Texts.Session(202), impact, Texts.Session(300));
+        return Texts.Of("WhyHarvest", Harvest, Texts.Session(SessionCatalog.Conditioning), Texts.Session(SessionCatalog.AttackingBallWork), Texts.Session(SessionCatalog.DefensiveBallWork), impact, Texts.Session(SessionCatalog.Rest));
     }
 
     /// <summary>
     /// The reasoning in a sentence under the grid: the calendar, the matches, the understanding
     /// ahead and what the suggested or chosen objective does about it.
     /// </summary>
-    private static string SuggestionSentence(DateOnly pt)
+    private static string SuggestionSentence(DateOnly week)
     {
         // Youth teams get a fixed sentence naming the team.
         if (IsYouth) return Texts.Of("WhyYouth", ShortTeamName(current.Team));
 
-        CalendarType type = TypeOf(pt);
-        int matches = SeasonRules.MatchesInWeek(FixturesOf(pt));
-        var planned = Planned(pt);
+        CalendarType type = TypeOf(week);
+        int matches = SeasonRules.MatchesInWeek(FixturesOf(week));
+        var planned = Planned(week);
         int? score = planned.Understanding;
         // Projects tiredness WeeksAhead weeks forward from today's flag, which counts as not tired
         // when there is no fitness data.
-        bool tired = SeasonRules.TiredThen(current.Fitness?.Tired ?? false, WeeksAhead(pt));
+        bool tired = SeasonRules.TiredThen(current.Fitness?.Tired ?? false, WeeksAhead(week));
         Objective suggested = SeasonRules.Suggest(type, matches, score, tired);
 
-        string lowline = Texts.Of(WeeksAhead(pt) == 0 ? "UnderstandingNow" : "UnderstandingLater", score);
+        string understandingLine = Texts.Of(WeeksAhead(week) == 0 ? "UnderstandingNow" : "UnderstandingLater", score);
         string name = Ui.Coloured(Texts.Of(suggested.ToString()), Ui.GoldLight);
 
         // The condition-first lead is added with two or more matches, except in season start or
         // pre-season weeks.
-        string letFor = matches >= 2 && type is not (CalendarType.SeasonStart or CalendarType.PreSeason)
+        string conditionFirst = matches >= 2 && type is not (CalendarType.SeasonStart or CalendarType.PreSeason)
             ? Texts.Of("WhyConditionFirst") + " " : "";
         AreaScore? lowest = planned.Areas
             .OrderBy(a => a.Overall).ThenBy(a => a.Training).Cast<AreaScore?>().FirstOrDefault();
@@ -333,25 +333,25 @@ internal static partial class PlanWindow
         else if (tired)
             suggestion = Texts.Of("SuggestTired", name);
         else if (suggested == Objective.Tactical && lowest.HasValue)
-            suggestion = letFor + Texts.Of("SuggestArea", lowline, Texts.Session((int)lowest.Value.Area), lowest.Value.Overall, name);
+            suggestion = conditionFirst + Texts.Of("SuggestArea", understandingLine, Texts.Session((int)lowest.Value.Area), lowest.Value.Overall, name);
         else if (suggested == Objective.Development)
-            suggestion = letFor + Texts.Of("SuggestDevelopment", lowline, name);
+            suggestion = conditionFirst + Texts.Of("SuggestDevelopment", understandingLine, name);
         else
-            suggestion = letFor + Texts.Of("SuggestNothing", lowline, name);
+            suggestion = conditionFirst + Texts.Of("SuggestNothing", understandingLine, name);
 
         // If the manager picked an objective, the sentence only compares it with the suggestion,
         // and no bonding line is added.
         if (!current.Plan.UseSuggestion && current.Plan.Objective is Objective objective)
         {
             string chosen = Ui.Coloured(Texts.Of(objective.ToString()), Ui.GoldLight);
-            return objective != suggested ? letFor + Texts.Of("ChosenDiffers", chosen, name)
-                : letFor + Texts.Of("ChosenAgrees", chosen);
+            return objective != suggested ? conditionFirst + Texts.Of("ChosenDiffers", chosen, name)
+                : conditionFirst + Texts.Of("ChosenAgrees", chosen);
         }
 
         // The bonding line is added only when BondingOf is nonzero. It talks about cohesion if the
         // rules call for bonding sessions, and about buy-in otherwise.
-        if (BondingOf(pt) == 0) return suggestion;
-        bool bonding = SeasonRules.BondingSessions(current.Cohesion?.Level, WeeksAhead(pt), null) > 0;
+        if (BondingOf(week) == 0) return suggestion;
+        bool bonding = SeasonRules.BondingSessions(current.Cohesion?.Level, WeeksAhead(week), null) > 0;
         return suggestion + " " + (bonding
             ? Texts.Of("SuggestCohesion", current.Cohesion!.Word, current.Cohesion.Value)
             : Texts.Of("SuggestBuyIn", Texts.Of("BuyIn"), current.Tactic.BuyIn));
@@ -402,26 +402,26 @@ internal static partial class PlanWindow
     /// </summary>
     private static void DrawWeek()
     {
-        DateOnly pt = Week;
-        // wstatus is the planned week; days, the game's current days, is the grid the changes are
+        DateOnly week = Week;
+        // shownDays is the planned week; days, the game's current days, is the grid the changes are
         // measured against.
-        int[][] wstatus = ShownDays(pt);
-        int[][] days = GameDaysOf(pt);
-        CalendarType ptType = TypeOf(pt);
-        Objective onObjective = ObjectiveOf(pt);
+        int[][] shownDays = ShownDays(week);
+        int[][] days = GameDaysOf(week);
+        CalendarType type = TypeOf(week);
+        Objective objective = ObjectiveOf(week);
 
-        card!.Add(Bar(WeekSummary(onObjective, ptType)));
+        card!.Add(Bar(WeekSummary(objective, type)));
 
         VisualElement body = Ui.Grow(Ui.Column(), 1).Pad(9, 14, 9, 14);
         body.Add(SeasonStrip(null, true, null).Root);
 
-        Dictionary<int, WeekView.MatchLabel> labels = MatchLabels(pt);
+        Dictionary<int, WeekView.MatchLabel> labels = MatchLabels(week);
 
         // What changes only shows when there is a change, while comparing or when the week is news.
-        var changes = ChangesOf(pt);
+        var changes = ChangesOf(week);
         // comparingNow is true when comparing or when the week is news; showChanges adds that
         // there are changes.
-        bool comparingNow = comparing || WeekIsNews(pt);
+        bool comparingNow = comparing || WeekIsNews(week);
         bool showChanges = comparingNow && changes.Count > 0;
         // marks shares the change list between the current grid's labels and the planned grid's
         // labels.
@@ -432,30 +432,30 @@ internal static partial class PlanWindow
         var changed = new List<(int Day, VisualElement Strip)>();
         if (showChanges)
         {
-            body.Add(ChangesSummary(pt, changes, changed).MarginTop(9));
+            body.Add(ChangesSummary(week, changes, changed).MarginTop(9));
             var nowColumn = Ui.Column();
             nowColumn.Add(Ui.Semi(
                 current.Team.HumanControlled ? Texts.Of("CurrentWeek") : Texts.Of("AssistantWeek"),
                 11.5f, Ui.GoldLight));
             // The current grid is drawn above the planned one, smaller at 17, only when changes
             // show.
-            body.Add(WeekView.CalendarRow(pt, today, days, labels, nowColumn, 17,
+            body.Add(WeekView.CalendarRow(week, today, days, labels, nowColumn, 17,
                 marks.LabelFor, null, true, null, SessionTip, null).MarginTop(9));
         }
-        else if (comparingNow && days != null && DaysLeft(pt) > 0)
+        else if (comparingNow && days != null && DaysLeft(week) > 0)
             // nothing here differs to compare against - say so
             // where the two grids would have gone
-            body.Add(NothingToChange(pt).MarginTop(9));
+            body.Add(NothingToChange(week).MarginTop(9));
 
         // Hand-edited days for this week, if any; the SetByHand marking is only passed when they
         // exist.
-        marks.hand = current.Plan.HandEdited.TryGetValue(Key(pt), out int[][]? edited) ? edited : null;
+        marks.hand = current.Plan.HandEdited.TryGetValue(Key(week), out int[][]? edited) ? edited : null;
         // The planned grid shrinks from 35 to 30 when the current grid is also shown.
-        body.Add(WeekView.CalendarRow(pt, today, wstatus, labels, FocusColumn(pt, wstatus, onObjective, ptType, days),
+        body.Add(WeekView.CalendarRow(week, today, shownDays, labels, FocusColumn(week, shownDays, objective, type, days),
             showChanges ? 30 : 35,
             showChanges ? marks.LabelWas : null, marks.hand == null ? null : marks.SetByHand, false,
             ChangeSession, SessionTip, changed).MarginTop(9));
-        ListDragSlots(pt, wstatus, changed);
+        ListDragSlots(week, shownDays, changed);
         foreach (var (day, strip) in changed)
         {
             // stripsShown gathers strips per day, creating a list the first time a day appears.
@@ -473,21 +473,21 @@ internal static partial class PlanWindow
 
         // The condition curve is left out when the changes show and the window is short.
         if (!showChanges || WindowHeight >= RoomForCurve)
-            body.Add(ConditionCurve(pt, wstatus, labels).MarginTop(9));
+            body.Add(ConditionCurve(week, shownDays, labels).MarginTop(9));
 
         // The current week's impact is measured only when changes show, so the panel compares the
         // two weeks only then.
-        Impact wnow = WeekRules.Measure(wstatus);
+        Impact plannedImpact = WeekRules.Measure(shownDays);
 
         VisualElement factors = Ui.Grow(Ui.Row(), 1);
         factors.style.alignItems = Align.Stretch;
         factors.style.marginTop = 9;
-        factors.Add(Ui.Grow(AreasPanel(wstatus, showChanges ? days : null), 1.45f));
-        factors.Add(Ui.Grow(ImpactPanel(wnow, showChanges ? WeekRules.Measure(days) : null), 1).MarginLeft(10));
-        factors.Add(Ui.Grow(WhyPanel(pt, wstatus), 1.25f).MarginLeft(10));
+        factors.Add(Ui.Grow(AreasPanel(shownDays, showChanges ? days : null), 1.45f));
+        factors.Add(Ui.Grow(ImpactPanel(plannedImpact, showChanges ? WeekRules.Measure(days) : null), 1).MarginLeft(10));
+        factors.Add(Ui.Grow(WhyPanel(week, shownDays), 1.25f).MarginLeft(10));
         body.Add(factors);
         card.Add(body);
 
-        card.Add(WeekFoot(pt));
+        card.Add(WeekFoot(week));
     }
 }
