@@ -166,16 +166,16 @@ internal static partial class PlanWindow
         VisualElement column = Ui.Column();
         column.Add(Ui.Margin(Ui.Text(Texts.Of("CalendarFocus"), 11.5f, Ui.Dim),
             bottom: 5f));
-        VisualElement use = Ui.Row(height: 30f);
-        Ui.Pad(use, 0f, 9f, 0f, 9f);
-        use.style.backgroundColor = Ui.OptionBack;
-        Ui.Border(use, Ui.Hex("#5a5a5a"), 1f);
-        Ui.Round(use, 4f);
+        VisualElement planTab = Ui.Row(height: 30f);
+        Ui.Pad(planTab, 0f, 9f, 0f, 9f);
+        planTab.style.backgroundColor = Ui.OptionBack;
+        Ui.Border(planTab, Ui.Hex("#5a5a5a"), 1f);
+        Ui.Round(planTab, 4f);
         // Youth sides label the plan by calendar type. Other teams label it by the objective,
         // whose enum name doubles as the text key.
-        use.Add(Ui.Cut(Ui.Semi(Texts.Of("PlanOf", IsYouth
+        planTab.Add(Ui.Cut(Ui.Semi(Texts.Of("PlanOf", IsYouth
             ? WeekView.TypeName(type) : Texts.Of(objective.ToString())), 12f, Ui.Hex("#eeeeee"))));
-        column.Add(use);
+        column.Add(planTab);
 
         column.Add(Ui.Margin(Ui.Text(Texts.Of("Intensity"), 11.5f, Ui.Dim),
             top: 8f, bottom: 5f));
@@ -184,7 +184,7 @@ internal static partial class PlanWindow
         bar.style.overflow = Overflow.Hidden;
         // Every planned session counts towards the intensity except ids 300, 301, 402 and 500.
         int hard = days.SelectMany(d => d)
-            .Count(id => id is not (300 or 301 or 402 or 500));
+            .Count(id => id is not (SessionCatalog.Rest or SessionCatalog.Recovery or SessionCatalog.Travel or SessionCatalog.Match));
         VisualElement fill = Ui.Box(height: 6f, back: Ui.Lime);
         // Fifteen counted sessions fill the bar. For example, 12 counted sessions give 80%, and
         // anything above 15 is capped at 100%.
@@ -227,19 +227,19 @@ internal static partial class PlanWindow
         const float top = 20f, bottom = 66f;
         // Condition starts at 100 and carries over from day to day, so each point reflects the
         // whole week so far.
-        float elapsed = 100f;
+        float condition = 100f;
         List<(float x, float y, int value)> points = [];
         for (int day = 0; day < 7; day++)
         {
-            bool matchday = days[day].Contains(500);
+            bool matchday = days[day].Contains(SessionCatalog.Match);
             float work = days[day].Sum(id => SessionCatalog.Get(id).Condition);
             // Each day adds 2.2 times the sum of its sessions' condition values, and takes 16 more
             // off when the day holds id 500. The result is clamped to 38–100. For example, a day
             // summing to −5 with no match takes 100 to 89.
-            elapsed = Math.Clamp(elapsed + work * 2.2f - (matchday ? 16 : 0), 38f, 100f);
+            condition = Math.Clamp(condition + work * 2.2f - (matchday ? 16 : 0), 38f, 100f);
             // The 62 is the clamp range 100 − 38, so 100 sits at y = 20 and 38 at y = 66. The
             // value 89 lands at 20 + 11 / 62 × 46 ≈ 28.2, at the centre of its column.
-            points.Add((width * (day + 0.5f), top + (100f - elapsed) / 62f * (bottom - top), (int)Math.Round(elapsed)));
+            points.Add((width * (day + 0.5f), top + (100f - condition) / 62f * (bottom - top), (int)Math.Round(condition)));
         }
         for (int day = 0; day < 7; day++)
         {
@@ -249,8 +249,8 @@ internal static partial class PlanWindow
             if (day > 0)
             {
                 (float x, float y, _) = points[day - 1];
-                (float to, float yTo, _) = points[day];
-                float across = to - x;
+                (float xTo, float yTo, _) = points[day];
+                float across = xTo - x;
                 float down = yTo - y;
                 // The segment is a thin box as long as the straight distance between the two
                 // points. It is rotated about its left middle by the angle of the rise over the
@@ -374,7 +374,7 @@ internal static partial class PlanWindow
     private static int MatchShare(AreaScore area) => Math.Max(0, area.Overall - area.Training);
 
     /// <summary>A sessions count on the game's own chip: teal where it is trained this week, gold where it is only hypothetical.</summary>
-    private static VisualElement SessionsBadge(int count, bool dashed)
+    private static VisualElement SessionsBadge(int count, bool hypothetical)
     {
         VisualElement badge = Ui.Row(width: 24f, height: 17f);
         badge.style.justifyContent = Justify.Center;
@@ -382,16 +382,16 @@ internal static partial class PlanWindow
         Ui.Round(badge, 3f);
         // A hypothetical badge always gets the faded gold fill and gold border. Otherwise teal
         // marks a session that is planned, and the plain option colour marks one that is not.
-        badge.style.backgroundColor = dashed ? Ui.Faded(Ui.Gold, 0.1f)
+        badge.style.backgroundColor = hypothetical ? Ui.Faded(Ui.Gold, 0.1f)
             : count > 0 ? Ui.Teal : Ui.OptionBack;
-        if (dashed)
+        if (hypothetical)
         {
             Ui.Border(badge, Ui.GoldLine, 1f);
         }
         // Positive counts carry a plus sign. Zero is shown as a bare 0 in a dim grey unless the
         // badge is hypothetical.
         badge.Add(Ui.Semi(count > 0 ? "+" + count : "0", 11f,
-            dashed ? Ui.GoldInk : count > 0 ? Ui.White : Ui.Hex("#6f7277")));
+            hypothetical ? Ui.GoldInk : count > 0 ? Ui.White : Ui.Hex("#6f7277")));
         return badge;
     }
 
