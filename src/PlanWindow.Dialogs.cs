@@ -19,7 +19,6 @@ namespace TrainingAssistant;
 
 internal static partial class PlanWindow
 {
-    // 2 · Comprendre
     static VisualElement WhyPanel(DateOnly week, int[][] days)
     {
         // The panel stacks up to four parts in a fixed order: the game's advice quote, the why
@@ -117,7 +116,7 @@ internal static partial class PlanWindow
             CalendarType.SeasonEnd => Texts.Of("WhySeasonEnd"),
             CalendarType.PreSeason => Texts.Of("WhyPreSeason"),
             CalendarType.Congestion => Texts.Of("WhyCongestion"),
-            _ => (string)null,
+            _ => null,
         };
         if (occasion != null)
             parts.Add(occasion);
@@ -141,10 +140,10 @@ internal static partial class PlanWindow
         // area 1 (55). An empty Areas list leaves untrained empty and so returns null.
         if (untrained.Count == 0 || trained.Count == 0)
             return null;
-        var left = scored.AsEnumerable().Reverse().Where(a => trained.Contains((int)a.Area)).Take(3);
+        var worked = scored.AsEnumerable().Reverse().Where(a => trained.Contains((int)a.Area)).Take(3);
         // Each area is shown as its localised session name with its overall in parentheses; only
         // the untrained part is coloured with Ui.Bad before being placed into the WhyLeftOut text.
-        return Texts.Of("WhyLeftOut", string.Join(", ", left.Select(a => $"{Texts.Session((int)a.Area)} ({a.Overall})")),
+        return Texts.Of("WhyLeftOut", string.Join(", ", worked.Select(a => $"{Texts.Session((int)a.Area)} ({a.Overall})")),
             Ui.Coloured(Texts.Of("WhyLeftOutPart", string.Join(", ", untrained.Select(a => $"{Texts.Session((int)a.Area)} ({a.Overall})"))), Ui.Bad));
     }
 
@@ -201,7 +200,7 @@ internal static partial class PlanWindow
         return box;
     }
 
-    // 4 · Appliquer : automatic — once the day has changed, for each team whose week ahead has been
+    // Automatic: once the day has changed, for each team whose week ahead has been
     // approved and not written yet. A team whose training is not in the user's charge waits.
     public static void ApplyDueWeeks()
     {
@@ -219,34 +218,34 @@ internal static partial class PlanWindow
             lastDayChecked = day;
             GameRead.Owner((club, manager) =>
             {
-                var owner = PlanStore.Load(club, manager);
+                var loadedPlan = PlanStore.Load(club, manager);
                 // The target is always the following week: any weekday maps to its own week's
                 // Monday, plus seven days.
                 var week = SeasonRules.MondayOf(day).AddDays(7);
                 // This is a quick check against the stored plans before the game is asked for its
                 // teams; plan and today are then kept in fields for the week's reads in ApplyTeam, which
                 // saves the plan it is handed.
-                if (!owner.Teams.Values.Any(t => t.Approved.Contains(Key(week)) && !t.Written.Contains(Key(week))))
+                if (!loadedPlan.Teams.Values.Any(t => t.Approved.Contains(Key(week)) && !t.Written.Contains(Key(week))))
                     return;
-                plan = owner;
+                plan = loadedPlan;
                 today = day;
                 // The team list is filtered again by UniqueId against the same plan, and the chain
                 // starts at index 0.
                 GameRead.ReadTeams(list => ApplyTeam(list.Where(t =>
-                    owner.Team(t.UniqueId).Approved.Contains(Key(week)) &&
-                    !owner.Team(t.UniqueId).Written.Contains(Key(week))).ToList(), 0, week, owner));
+                    loadedPlan.Team(t.UniqueId).Approved.Contains(Key(week)) &&
+                    !loadedPlan.Team(t.UniqueId).Written.Contains(Key(week))).ToList(), 0, week, loadedPlan));
             });
         });
     }
 
-    static void ApplyTeam(List<TeamFacts> teamsDue, int index, DateOnly week, SeasonPlan owner)
+    static void ApplyTeam(List<TeamFacts> teamsDue, int index, DateOnly week, SeasonPlan loadedPlan)
     {
         // The chain ends when every team is done or the window has been reopened, and both paths
         // save the plan the chain loaded (a read-ahead may have loaded another meanwhile), so
         // weeks already marked written persist.
         if (index >= teamsDue.Count || IsOpen)
         {
-            PlanStore.Save(owner);
+            PlanStore.Save(loadedPlan);
             return;
         }
         var team = teamsDue[index];
@@ -256,18 +255,18 @@ internal static partial class PlanWindow
         {
             TrainingAssistantPlugin.Logger.LogInfo(
                 $"[Training] {team.Name}: week of {Key(week)} waits, the training is not in the user's charge");
-            ApplyTeam(teamsDue, index + 1, week, owner);
+            ApplyTeam(teamsDue, index + 1, week, loadedPlan);
             return;
         }
         // Each team's read and write run inside the previous one's callbacks, so teams are handled
         // strictly one after another.
-        ReadTeam(new TeamData { Team = team, Plan = owner.Team(team.UniqueId) }, teamData =>
+        ReadTeam(new TeamData { Team = team, Plan = loadedPlan.Team(team.UniqueId) }, teamData =>
         {
             // The window has been reopened in the meantime: nothing is written from this read, and
             // the plan is saved with the weeks already marked written.
             if (IsOpen)
             {
-                PlanStore.Save(owner);
+                PlanStore.Save(loadedPlan);
                 return;
             }
             // current holds this team only around DaysOf and ScheduleNames and is cleared before
@@ -288,7 +287,7 @@ internal static partial class PlanWindow
                     teamData.Plan.WrittenDays[Key(week)] = days;
                     knownWeeks[(team.UniqueId, Key(week))] = days;
                 }
-                ApplyTeam(teamsDue, index + 1, week, owner);
+                ApplyTeam(teamsDue, index + 1, week, loadedPlan);
             }));
         });
     }
@@ -448,7 +447,7 @@ internal static partial class PlanWindow
         if (Dragging)
             return;
         if (areaRows.TryGetValue(id, out var row))
-            row.style.backgroundColor = inside ? new Color(1f, 1f, 1f, OneWeekStagger) : Color.clear;
+            row.style.backgroundColor = inside ? new Color(1f, 1f, 1f, 0.07f) : Color.clear;
         if (!inside)
         {
             // Leaving a strip hides the floating panel only when it is a tip, and any other
@@ -474,7 +473,7 @@ internal static partial class PlanWindow
             tip.Add(Ui.Margin(Ui.Text(note, 11.5f, Ui.Hex("#e3c350"), false), 0, 0, 6, 0));
 
         var effects = Ui.Row();
-        void effect(string name, int value)
+        void Effect(string name, int value)
         {
             // Zero effects produce no chip; positive values show in green and negative in red, and
             // the chips wrap across lines.
@@ -490,11 +489,11 @@ internal static partial class PlanWindow
             effects.Add(chip);
         }
         effects.style.flexWrap = Wrap.Wrap;
-        effect(Texts.Of("ImpactCondition"), session.Condition);
-        effect(Texts.Of("ImpactFatigue"), session.Fatigue);
-        effect(Texts.Of("ImpactHappiness"), session.Happiness);
-        effect(Texts.Of("ImpactInjury"), session.Injury);
-        effect(Texts.Of("ImpactSharpness"), session.Sharpness);
+        Effect(Texts.Of("ImpactCondition"), session.Condition);
+        Effect(Texts.Of("ImpactFatigue"), session.Fatigue);
+        Effect(Texts.Of("ImpactHappiness"), session.Happiness);
+        Effect(Texts.Of("ImpactInjury"), session.Injury);
+        Effect(Texts.Of("ImpactSharpness"), session.Sharpness);
         tip.Add(effects);
 
         // The reasoning paragraph is added only when Reason returns text for this session.
