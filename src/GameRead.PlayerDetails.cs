@@ -403,7 +403,7 @@ static partial class GameRead
                 order.Add(PersonNumber(TypedValue.CreateCopyFrom(teams[i])));
             }
 
-            // These numbers are returned together with the team order and the squad count. If any
+            // These numbers are returned together with the team order and the session guid. If any
             // one of them is zero, the whole context is dropped.
             long club = PersonNumber(Get(values, "Human.Club"));
             long humanNumber = PersonNumber(human);

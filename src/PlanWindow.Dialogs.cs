@@ -45,7 +45,7 @@ internal static partial class PlanWindow
 
         panel.Add(Ui.Paragraph(WhySentence(week), 12.5f, Ui.Hex("#d3d5da")));
 
-        // Les aspects de la tactique laissés de côté, nommés plutôt que par des numéros de session.
+        // The aspects of the tactic left out, named rather than given as session numbers.
         var gameDays = GameDaysOf(week);
         // The left-out line needs both the week's game days and a tactic, and is still dropped
         // when LeftOutSentence returns null.
@@ -56,7 +56,7 @@ internal static partial class PlanWindow
                 panel.Add(Ui.Margin(Ui.Paragraph(left, 12.5f, Ui.Hex("#e3c350")), 5f));
         }
 
-        // Ce que la semaine écrite ne peut pas faire.
+        // What the written week cannot do.
         if (advice is { } f)
         {
             // The limits section appears whenever a tactic is known, even when its advice text is
