@@ -10,7 +10,6 @@ using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using SI.Bindable;
 using SI.Core;
 using UnityEngine;
@@ -58,8 +57,7 @@ static class PlayerPhotos
     private const string TemplateName = "PersonPicture";
 
     /// <summary>
-    /// Check uses 40 and 8 as literals equal to these two constants, so a change must be made in
-    /// both places. At one check per 0.25 s, the cap is about ten seconds.
+    /// At one check per 0.25 s, the cap is about ten seconds.
     /// </summary>
     private const int MaxChecks = 40;
 
@@ -99,13 +97,13 @@ static class PlayerPhotos
         {
             foreach (UnityEngine.Object item in Resources.FindObjectsOfTypeAll(Il2CppType.Of<VisualTreeAsset>()))
             {
-                if (((UnityEngine.Object)(object)item).name == TemplateName)
+                if (item.name == TemplateName)
                 {
-                    template = ((UnityEngine.Object)(object)item).Cast<VisualTreeAsset>();
+                    template = item.Cast<VisualTreeAsset>();
                     break;
                 }
             }
-            TrainingAssistantPlugin.Logger.LogInfo((object)("[Training] photos: template " + ((UnityEngine.Object)(object)template == (UnityEngine.Object)null ? "not found" : ((UnityEngine.Object)template).name)));
+            TrainingAssistantPlugin.Logger.LogInfo("[Training] photos: template " + (template == null ? "not found" : template.name));
         }
         catch (Exception ex)
         {
@@ -117,39 +115,39 @@ static class PlayerPhotos
     {
         // A cached frame is detached from its current parent and returned as it is. Each person
         // and size therefore has one frame, shown in one place at a time.
-        if (photos.TryGetValue((person, size), out var value))
+        if (photos.TryGetValue((person, size), out var cached))
         {
-            value.Frame.RemoveFromHierarchy();
-            return value.Frame;
+            cached.Frame.RemoveFromHierarchy();
+            return cached.Frame;
         }
         Learn();
-        VisualElement visualElement = Ui.Box(size, size, Ui.Hex("#3c3f44"));
-        Ui.Round(visualElement, (float)size / 2f);
-        Ui.Border(visualElement, Ui.Hex("#55585e"));
-        visualElement.style.overflow = Overflow.Hidden;
+        VisualElement frame = Ui.Box(size, size, Ui.Hex("#3c3f44"));
+        Ui.Round(frame, size / 2f);
+        Ui.Border(frame, Ui.Hex("#55585e"));
+        frame.style.overflow = Overflow.Hidden;
         Photo photo = new()
         {
-            Frame = visualElement,
+            Frame = frame,
             Figure = Figure(size)
         };
-        visualElement.Add(photo.Figure);
+        frame.Add(photo.Figure);
         // Cached before the start is scheduled, so the delayed callback can tell whether this
         // photo was replaced or released in the meantime.
         photos[(person, size)] = photo;
         if (template == null || reference == null)
         {
-            return visualElement;
+            return frame;
         }
         // Starts are spaced StartEvery apart: three calls made at time 5.0 get delays of 0, 0.016
         // and 0.032 seconds.
         GameData.After((lastStart = Math.Max(Time.unscaledTime, lastStart + StartEvery)) - Time.unscaledTime, delegate
         {
-            if (photos.TryGetValue((person, size), out var value2) && value2 == photo)
+            if (photos.TryGetValue((person, size), out var current) && current == photo)
             {
-                Start(photo, visualElement, person, size, reference);
+                Start(photo, frame, person, size, reference);
             }
         });
-        return visualElement;
+        return frame;
     }
 
     private static void Start(Photo photo, VisualElement frame, long person, int size, TypedValue reference)
@@ -158,12 +156,11 @@ static class PlayerPhotos
         {
             // The path is unique per person and size, so two sizes of one person hold separate
             // nodes.
-            string text = $"{"TrainingAssistant."}Pic.{person}.{size}";
-            photo.Nodes.Add(GameData.Hold(text, reference));
-            string[] parameterNames = ParameterNames;
-            foreach (string path in parameterNames)
+            string path = $"TrainingAssistant.Pic.{person}.{size}";
+            photo.Nodes.Add(GameData.Hold(path, reference));
+            foreach (string name in ParameterNames)
             {
-                photo.Nodes.Add(GameData.Hold(text + "." + path, reference));
+                photo.Nodes.Add(GameData.Hold(path + "." + name, reference));
             }
             BindingRoot bindingRoot = Ui.Fill(new BindingRoot
             {
@@ -232,24 +229,23 @@ static class PlayerPhotos
         // consecutive checks that saw the same picture.
         void Check()
         {
-            int num;
             try
             {
                 var (texture, sprite) = PictureOf(photo.Root);
-                if ((UnityEngine.Object)texture != (UnityEngine.Object)null)
+                if (texture != null)
                 {
-                    nint instanceID = ((UnityEngine.Object)(object)texture).GetInstanceID();
-                    steady = (instanceID == photo.Last) ? (steady + 1) : 0;
-                    photo.Last = instanceID;
+                    nint id = texture.GetInstanceID();
+                    steady = (id == photo.Last) ? (steady + 1) : 0;
+                    photo.Last = id;
                     photo.Shown.image = texture;
                     photo.Shown.sprite = null;
                     photo.Figure.style.display = DisplayStyle.None;
                 }
-                else if ((UnityEngine.Object)sprite != (UnityEngine.Object)null)
+                else if (sprite != null)
                 {
-                    nint rawObject = ((UnityEngine.Object)(object)sprite).GetInstanceID();
-                    steady = ((rawObject == photo.Last) ? (steady + 1) : 0);
-                    photo.Last = rawObject;
+                    nint id = sprite.GetInstanceID();
+                    steady = ((id == photo.Last) ? (steady + 1) : 0);
+                    photo.Last = id;
                     photo.Shown.sprite = sprite;
                     photo.Shown.image = null;
                     photo.Figure.style.display = DisplayStyle.None;
@@ -260,12 +256,11 @@ static class PlayerPhotos
                     // yet. A picture shown earlier is kept if it later vanishes.
                     photo.Figure.style.display = DisplayStyle.Flex;
                 }
-                num = checks + 1;
-                checks = num;
+                checks++;
                 // Polling stops after 40 checks, or once the picture has stayed the same for eight
                 // more checks. The first check runs at 0.1 s and later ones every 0.25 s, so a
                 // picture first seen at check 3 settles at check 11, about 2.6 s after the start.
-                if (num >= 40 || (photo.Last != 0 && steady >= 8))
+                if (checks >= MaxChecks || (photo.Last != 0 && steady >= SteadyChecks))
                 {
                     // A photo is settled only if some picture was seen, so one that found nothing
                     // polls again on its next attach.
@@ -293,25 +288,25 @@ static class PlayerPhotos
         // texture, Image sprite, then background texture, render texture and sprite.
         foreach (VisualElement item in GameUi.Descendants(root))
         {
-            Image image = ((Il2CppObjectBase)(object)item).TryCast<Image>();
-            if ((UnityEngine.Object)image?.image != (UnityEngine.Object)null)
+            Image image = item.TryCast<Image>();
+            if (image?.image != null)
             {
                 return (image.image, null);
             }
-            if ((UnityEngine.Object)image?.sprite != (UnityEngine.Object)null)
+            if (image?.sprite != null)
             {
                 return (null, image.sprite);
             }
             Background backgroundImage = item.resolvedStyle.backgroundImage;
-            if ((UnityEngine.Object)backgroundImage.texture != (UnityEngine.Object)null)
+            if (backgroundImage.texture != null)
             {
                 return (backgroundImage.texture, null);
             }
-            if ((UnityEngine.Object)backgroundImage.renderTexture != (UnityEngine.Object)null)
+            if (backgroundImage.renderTexture != null)
             {
                 return (backgroundImage.renderTexture, null);
             }
-            if ((UnityEngine.Object)backgroundImage.sprite != (UnityEngine.Object)null)
+            if (backgroundImage.sprite != null)
             {
                 return (null, backgroundImage.sprite);
             }
@@ -322,23 +317,23 @@ static class PlayerPhotos
     private static VisualElement Figure(float size)
     {
         Color color = Ui.Hex("#8c8f95");
-        VisualElement visualElement = Ui.Fill(Ui.Box(null, null, null));
+        VisualElement figure = Ui.Fill(Ui.Box(null, null, null));
         // Head and body are sized from the frame. At size 40 the head is 14.4 wide, placed at
         // 12.4, 7.2, and the body is 28 by 20, placed at 5.6, 24. The body's lower part reaches
         // 44, so the frame's hidden overflow clips it.
-        VisualElement visualElement2 = Ui.Box(size * 36f / 100f, size * 36f / 100f, color);
-        Ui.Round(visualElement2, size * 18f / 100f);
-        visualElement2.style.position = Position.Absolute;
-        visualElement2.style.left = size * 31f / 100f;
-        visualElement2.style.top = size * 18f / 100f;
-        visualElement.Add(visualElement2);
-        VisualElement visualElement3 = Ui.Box(size * 70f / 100f, size * 50f / 100f, color);
-        Ui.Round(visualElement3, size * 30f / 100f);
-        visualElement3.style.position = Position.Absolute;
-        visualElement3.style.left = size * 14f / 100f;
-        visualElement3.style.top = size * 60f / 100f;
-        visualElement.Add(visualElement3);
-        return visualElement;
+        VisualElement head = Ui.Box(size * 36f / 100f, size * 36f / 100f, color);
+        Ui.Round(head, size * 18f / 100f);
+        head.style.position = Position.Absolute;
+        head.style.left = size * 31f / 100f;
+        head.style.top = size * 18f / 100f;
+        figure.Add(head);
+        VisualElement body = Ui.Box(size * 70f / 100f, size * 50f / 100f, color);
+        Ui.Round(body, size * 30f / 100f);
+        body.style.position = Position.Absolute;
+        body.style.left = size * 14f / 100f;
+        body.style.top = size * 60f / 100f;
+        figure.Add(body);
+        return figure;
     }
 
     // How many photos are kept, for the developer's log.
@@ -346,20 +341,20 @@ static class PlayerPhotos
 
     public static void Release()
     {
-        foreach (Photo value in photos.Values)
+        foreach (Photo photo in photos.Values)
         {
             try
             {
-                if (value.Bound)
+                if (photo.Bound)
                 {
                     // Unbind errors are ignored so that the held nodes are still released.
-                    value.Root?.Unbind(true);
+                    photo.Root?.Unbind(true);
                 }
             }
             catch
             {
             }
-            foreach (ulong node in value.Nodes)
+            foreach (ulong node in photo.Nodes)
             {
                 GameData.Release(node);
             }
@@ -374,7 +369,7 @@ static class PlayerPhotos
         if (!failedOnce)
         {
             failedOnce = true;
-            TrainingAssistantPlugin.Logger.LogWarning((object)("[Training] photos: " + e.GetType().Name + ": " + e.Message));
+            TrainingAssistantPlugin.Logger.LogWarning("[Training] photos: " + e.GetType().Name + ": " + e.Message);
         }
     }
 }
