@@ -273,7 +273,7 @@ namespace TrainingAssistant
         public static IReadOnlyList<bool> Compare(IReadOnlyList<MentoringGroupWanted> wanted,
             IReadOnlyList<MentoringGroupFacts> inGame)
             => wanted.Select(w => inGame.Any(g => g.Name == w.Name &&
-                g.PlayerIds.OrderBy(id => id).SequenceEqual(w.Players.Select(p => p.Item1).OrderBy(id => id)))).ToList();
+                g.PlayerIds.OrderBy(id => id).SequenceEqual(w.Players.Select(p => p.Person).OrderBy(id => id)))).ToList();
 
         /// <summary>The InteropReference inside a TypedValue, or null.</summary>
         private static InteropReference Reference(TypedValue value)

@@ -162,7 +162,7 @@ internal static partial class PlanWindow
         var moving = waiting.SelectMany(g => g.Mentees).Where(m => m.Player.Youth)
             .Select(run.ReferenceNumber).ToList();
         // All of it or nothing: a half-made plan is worse than none.
-        if (wanted.Count + moving.Count == 0 || wanted.Any(w => w.Players.Any(p => p.Item2 == null))
+        if (wanted.Count + moving.Count == 0 || wanted.Any(w => w.Players.Any(p => p.Reference == null))
             || moving.Contains(0))
         {
             TrainingAssistantPlugin.Logger.LogWarning("[Training] mentoring: nothing to create, or a player without his reference");
@@ -264,8 +264,8 @@ internal static partial class PlanWindow
         // mentorArrived changes before the callback.
         var groups = mentorArrived.ToList();
         var wanted = groups.Select(w => new MentoringGroupWanted(w.Name,
-            w.Players.Select(p => (person: p, reference: (TypedValue?)(mentorArrivedReferences!.TryGetValue(p, out var r) ? r : null))).ToList())).ToList();
-        if (wanted.Any(w => w.Players.Any(p => p.Item2 == null))) { TrainingAssistantPlugin.Logger.LogWarning("[Training] mentoring: an arrived player without his reference"); return; }
+            w.Players.Select(p => (person: p, reference: mentorArrivedReferences!.TryGetValue(p, out var r) ? r : null)).ToList())).ToList();
+        if (wanted.Any(w => w.Players.Any(p => p.Reference == null))) { TrainingAssistantPlugin.Logger.LogWarning("[Training] mentoring: an arrived player without his reference"); return; }
         mentorCreating = true;
         Redraw();
         MentoringWriter.Add(mentorArrivedTeam, wanted, (made, reason) =>
