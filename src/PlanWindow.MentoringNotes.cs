@@ -82,11 +82,10 @@ internal static partial class PlanWindow
             grid.style.flexDirection = FlexDirection.Column;
             grid.style.alignItems = Align.FlexStart;
         }
-        const int SEEN = 3;     // Up to three lines, the last cell telling how many are left out.
         // With perRow 3 and 10 rows, 10 > 9, so 8 names are shown and a ninth cell says 2 more.
         // With perRow 1 and 4 rows, 2 names are shown and the "more" line says 2, so there are
         // never more than three lines.
-        var shown = rows.Count > perRow * SEEN ? perRow * SEEN - 1 : rows.Count;
+        var shown = rows.Count > perRow * NoteRows ? perRow * NoteRows - 1 : rows.Count;
         for (var i = 0; i < shown; i++)
         {
             var cell = Ui.Row();
@@ -123,26 +122,26 @@ internal static partial class PlanWindow
         else if (mentorProposal && scene.Groups.Count > 0)
         {
             var ready = scene.Groups.Count(GroupReady);
-            var removed = scene.MoveUp?.Count ?? 0;
+            var moving = scene.MoveUp?.Count ?? 0;
             // Counts the groups of the first team in mentorInput, or zero when no input has been
             // read yet.
-            var alone = mentorInput?.Teams.FirstOrDefault()?.Groups.Count ?? 0;
+            var todayGroups = mentorInput?.Teams.FirstOrDefault()?.Groups.Count ?? 0;
             var notes = new List<string>();
-            if (alone > 0) notes.Add(alone == 1 ? Texts.Of("MentorNotesRemovedOne") : Texts.Of("MentorNotesRemoved", alone));
-            if (removed > 0) notes.Add(removed == 1 ? Texts.Of("MentorCreateMovingNoteOne") : Texts.Of("MentorCreateMovingNote", removed));
+            if (todayGroups > 0) notes.Add(todayGroups == 1 ? Texts.Of("MentorNotesRemovedOne") : Texts.Of("MentorNotesRemoved", todayGroups));
+            if (moving > 0) notes.Add(moving == 1 ? Texts.Of("MentorCreateMovingNoteOne") : Texts.Of("MentorCreateMovingNote", moving));
             if (notes.Count == 0) notes.Add(Texts.Of("MentorCreateNote"));
             foot.Add(Ui.Grow(Ui.Text(mentorCreating ? Texts.Of("MentorCreating") : string.Join(" ", notes), 12.5f, Ui.Mute), 1));
             // With no ready group the button only moves players, and its text is chosen by the
             // moving count instead.
             var label = ready switch
             {
-                0 => removed == 1 ? Texts.Of("MentorMoveOnlyOne") : Texts.Of("MentorMoveOnly", removed),
+                0 => moving == 1 ? Texts.Of("MentorMoveOnlyOne") : Texts.Of("MentorMoveOnly", moving),
                 1 => Texts.Of("MentorCreateOne"),
                 _ => Texts.Of("MentorCreate", ready),
             };
             // The button is enabled only while nothing is being created and there is at least one
             // group to make or one player to move.
-            foot.Add(Ui.GreenButton(label, CreateGroups, !mentorCreating && ready + removed > 0, true));
+            foot.Add(Ui.GreenButton(label, CreateGroups, !mentorCreating && ready + moving > 0, true));
         }
         else foot.Add(Ui.Grow(Ui.Text(Texts.Of("MentorNothingChanges"), 12.5f, Ui.Mute), 1));
         return foot;
@@ -207,12 +206,12 @@ internal static partial class PlanWindow
             var team = input.Teams.FirstOrDefault(t => t.Team.FirstTeam);
             if (team == null) return;
             // A person listed more than once keeps the youth flag of his first entry.
-            var candidates = input.Candidates
+            var youth = input.Candidates
                 .GroupBy(c => c.Person).ToDictionary(g => g.Key, g => g.First().Youth);
             // Player ids are gathered from every group of the first team, giving the set of
-            // players now in the squad.
-            var squad = new HashSet<long>(team.Groups.SelectMany(g => g.PlayerIds));
-            var (ready, kept) = MentoringView.Arrivals(waiting, candidates, squad, today);
+            // players now in a group.
+            var inGroups = new HashSet<long>(team.Groups.SelectMany(g => g.PlayerIds));
+            var (ready, kept) = MentoringView.Arrivals(waiting, youth, inGroups, today);
             // The plan is saved only when Arrivals dropped some waiting groups.
             if (kept.Count != waiting.Count) { plan!.MentoringWaiting = kept; PlanStore.Save(plan!); }
             mentorArrived.Clear();
@@ -283,16 +282,16 @@ internal static partial class PlanWindow
             if (!IsOpen) return;   // the dialog was left meanwhile
             Redraw();
             var dialog = NewDialog(640);
-            var made2 = done.Count;
+            var madeCount = done.Count;
             // If 2 of 3 groups were made, the title takes 2 and 3; if only one was made, the
             // singular text takes the total alone.
             dialog.Add(Ui.Margin(Ui.Text(
-                made2 == made.Count ? Texts.Of("MentorCreatedTitle")
-                : made2 == 1 ? Texts.Of("MentorCreatedSomeOne", made.Count) : Texts.Of("MentorCreatedSome", made2, made.Count),
+                madeCount == made.Count ? Texts.Of("MentorCreatedTitle")
+                : madeCount == 1 ? Texts.Of("MentorCreatedSomeOne", made.Count) : Texts.Of("MentorCreatedSome", madeCount, made.Count),
                 20f, Ui.White, bold: true), 0, 0, 14, 0));
             for (var i = 0; i < wanted.Count; i++)
                 dialog.Add(ResultLine(wanted[i].Name, Texts.Of(made[i] ? "MentorCreatedOk" : "MentorCreatedMissing"), made[i]));
-            if (made2 > 0)
+            if (madeCount > 0)
                 dialog.Add(Ui.Margin(Ui.Paragraph(Texts.Of("MentorCreatedNote"), 13f, Ui.Dim), 8, 0, 0, 0));
             var actions = Ui.Row();
             actions.style.justifyContent = Justify.FlexEnd;
