@@ -110,12 +110,12 @@ internal static class MentoringView {
             var shown = (means.Count > 0 ? means : passes).Select(k => Cap(Word(t, k))).ToList();
             players.Add(new ScenePlayer(mentee, effect, means.Count > 0, shown, string.Join(" ", reasons)));
         }
-        var pull0 = review.Pulls.FirstOrDefault();
+        var firstPull = review.Pulls.FirstOrDefault();
         // Priority runs: several problem mentees (their traits merged), one problem mentee, the
         // first pull, a weak verdict, then a good one. Only the first pull is ever named here.
         var problem = problems.Count > 1 ? T(t, "MentorProblemBoth", List(t, problems.SelectMany(p => p.Keys).Distinct().ToList()))
             : problems.Count == 1 ? T(t, "MentorProblemOne", problems[0].Mentee.Name, List(t, problems[0].Keys))
-            : pull0 is not null ? T(t, "MentorProblemOne", pull0.To.Name, List(t, pull0.Traits))
+            : firstPull is not null ? T(t, "MentorProblemOne", firstPull.To.Name, List(t, firstPull.Traits))
             : review.Verdict == MentoringVerdict.Weak ? T(t, "MentorProblemWeak")
             : T(t, "MentorProblemGood");
         var why = new List<string> { T(t, "MentorWhyMarks", mentor.HierarchyWord) };
@@ -128,7 +128,7 @@ internal static class MentoringView {
         // The first flag is set for any verdict other than Good. The second is set only when the
         // mentor blocks at least one mentee.
         return new SceneGroup(name, mentor, problem, review.Verdict != MentoringVerdict.Good, problems.Count > 0,
-            string.Join(" ", why), passes, players, pull0);
+            string.Join(" ", why), passes, players, firstPull);
     }
 
     /// <summary>The groups the tutor is proposing, with a reason for the mentor and for every player.</summary>
