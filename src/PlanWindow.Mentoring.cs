@@ -92,7 +92,7 @@ internal static partial class PlanWindow
         stage.Root = root;
         // Every position set in Place is in this fixed 1690-wide coordinate space; clicks are
         // mapped back into it with ToScene.
-        var world = Ui.Box(1690, SceneH);
+        var world = Ui.Box(SceneW, SceneH);
         world.style.position = Position.Absolute;
         world.style.left = world.style.top = 0;
         // A top-left origin keeps any scale on the world anchored to the same corner that the left
@@ -190,10 +190,10 @@ internal static partial class PlanWindow
             try
             {
                 var at = ToScene(stage, root.WorldToLocal(e.position));
-                // The hit box spans NoteCell either side of the slot centre and runs from NoteCell
+                // The hit box spans 190 either side of the slot centre and runs from 190
                 // above the slot to 170 below it, which reaches the mentees at Y+88.
                 var hit = stage.Groups.FindIndex(g =>
-                    at.x > g.X - NoteCell && at.x < g.X + NoteCell && at.y > g.Y - NoteCell && at.y < g.Y + 170);
+                    at.x > g.X - 190 && at.x < g.X + 190 && at.y > g.Y - 190 && at.y < g.Y + 170);
                 // Clicking the focused group again, or empty space, passes -1 and clears focus;
                 // clicking another group moves focus to it.
                 MentorFocus(stage, hit >= 0 && hit != stage.Focus ? hit : -1);
@@ -215,7 +215,7 @@ internal static partial class PlanWindow
         float margin = chip ? 24 : count >= 5 ? 40 : 120;
         // For three slots: margin 120 gives spacing (1690 − 240) / 3 ≈ 483.3, so slot 0 is centred
         // at x ≈ 361.7 and slot 1 at 845.
-        float spacing = (1690f - 2 * margin) / Math.Max(1, count);
+        float spacing = (SceneW - 2 * margin) / Math.Max(1, count);
         // Odd slots sit 50 lower, so neighbouring groups alternate in height.
         Vector2 Slot(int id) => new(margin + spacing * (id + 0.5f), id % 2 == 1 ? 445 : 395);
         // Mentees sit gap to each side of the slot centre: 118 at most, or 31% of the spacing when
@@ -279,7 +279,7 @@ internal static partial class PlanWindow
             var mid = new Vector2(at.x, at.y - 40);
             var parts = new List<VisualElement>
             {
-                SceneGlow(mid, PlayerRowHeight, MentorGold),
+                SceneGlow(mid, 50, MentorGold),
                 Face(note.Player, references, mid, 27, Ui.Faded(MentorGold, 0.55f)),
                 Caption(note.Player.Name, mid.x, mid.y + 44, 15f, Ui.Hex("#c9a94a"), true),
                 Caption($"{note.Player.Label} · {note.Player.HierarchyWord}", mid.x, mid.y + 62, 11.5f, Ui.Hex("#8b8e93")),

@@ -36,7 +36,7 @@ internal static partial class PlanWindow
                 p.BeginPath();
                 // Vertical lines every 34 units up to x = 1666, the last step below 1690; all
                 // segments share one path and a single Stroke.
-                for (float x = 0; x < 1690; x += 34)
+                for (float x = 0; x < SceneW; x += 34)
                 {
                     p.MoveTo(new Vector2(x, 0));
                     p.LineTo(new Vector2(x, SceneH));
@@ -44,7 +44,7 @@ internal static partial class PlanWindow
                 for (float y = 0; y < SceneH; y += 34)
                 {
                     p.MoveTo(new Vector2(0, y));
-                    p.LineTo(new Vector2(1690, y));
+                    p.LineTo(new Vector2(SceneW, y));
                 }
                 p.Stroke();
             }));
@@ -61,11 +61,11 @@ internal static partial class PlanWindow
     static (float, float) Arrival(MentorStage stage, int i)
     {
         // Both values are clamped to [0,1]; group i is staggered 0.42 s later. The first starts
-        // 0.15 s after Started and runs over AnswerSeconds, the second starts 0.45 s after and
+        // 0.15 s after Started and runs over 0.4 s, the second starts 0.45 s after and
         // lasts 0.7 s. Group 2 at t = 1.6 gives a second value of (1.6 - 0.45 - 0.84) / 0.7 ≈
         // 0.44.
         float t = Time.unscaledTime - stage.Started;
-        return (Mathf.Clamp01((t - 0.15f - .42f * i) / AnswerSeconds), Mathf.Clamp01((t - .45f - .42f * i) / 0.7f));
+        return (Mathf.Clamp01((t - 0.15f - .42f * i) / 0.4f), Mathf.Clamp01((t - .45f - .42f * i) / 0.7f));
     }
 
     static (Vector2, float) HelixPoint(Vector2 from, Vector2 to, float s, int side, float amplitude, float phase)
@@ -164,7 +164,7 @@ internal static partial class PlanWindow
                 float bright = (HelixPoint(from, to, s + (end - HelixStart) * 4f / 64f / 2, side, amplitude, phase).Item2 + 1) / 2;
                 // Width and brightness both rise with amplitude.
                 p.strokeColor = Ui.Faded(rung, (.25f + .75f * bright) * alpha);
-                p.lineWidth = QuietBeforeReadAhead + 2.5f * bright * (.6f + .6f * amp);
+                p.lineWidth = 1.5f + 2.5f * bright * (.6f + .6f * amp);
                 p.BeginPath();
                 p.MoveTo(HelixPoint(from, to, s, side, amplitude, phase).Item1);
                 for (int step = 1; step <= 4; step++)
@@ -229,7 +229,7 @@ internal static partial class PlanWindow
         // least 10.
         if (float.IsNaN(rect.width) || rect.width < 10) return;
         // Fit scales the 1690-by-SceneH scene uniformly into the root.
-        stage.Fit = Mathf.Min(rect.width / 1690, rect.height / SceneH);
+        stage.Fit = Mathf.Min(rect.width / SceneW, rect.height / SceneH);
         var focused = stage.Focus >= 0 ? stage.Groups[stage.Focus] : null;
         // The target is the focused group at zoom 1.75 (6 units above its centre), otherwise scene
         // point (845, 369) at zoom 1.
@@ -256,7 +256,7 @@ internal static partial class PlanWindow
             (float tutor, float flow) = Arrival(stage, g);
             float gain = stage.Focus >= 0 && stage.Focus != g ? .15f : 1;
             foreach (var card in pg.Tutor)
-                card.style.opacity = Mathf.Clamp01(tutor * QuietBeforeReadAhead) * gain;
+                card.style.opacity = Mathf.Clamp01(tutor * 1.5f) * gain;
             foreach (var card in pg.Young)
                 card.style.opacity = EaseOut(flow) * gain;
             // Each block follows mentee i's strand 0 using the same amplitude and phase as Helix.
