@@ -38,7 +38,7 @@ internal static partial class PlanWindow
         // Only the first team's groups are drawn; with no team the list is empty and the scene is
         // built with no current groups.
         var team = mentorInput.Teams.FirstOrDefault();
-        var groups = team?.Groups.Select(g => (g.Name, (IReadOnlyList<long>)g.PlayerIds)).ToList()
+        var groups = team?.Groups.Select(g => (g.Name, g.PlayerIds)).ToList()
             ?? new List<(string Name, IReadOnlyList<long> PlayerIds)>();
         var pool = mentorInput.Candidates;
         MentoringScene scene;
@@ -209,10 +209,10 @@ internal static partial class PlanWindow
         // With six or more groups the unassigned players get no slots at all.
         int alone = scene.Groups.Count >= 6 ? 0 : scene.Alone.Count;
         int count = scene.Groups.Count + alone;
-        bool chip = count >= 6;
+        bool compact = count >= 6;
         // Crowded scenes shrink the side margins: 120 for up to four slots, 40 for five, and 24
         // from six on.
-        float margin = chip ? 24 : count >= 5 ? 40 : 120;
+        float margin = compact ? 24 : count >= 5 ? 40 : 120;
         // For three slots: margin 120 gives spacing (1690 − 240) / 3 ≈ 483.3, so slot 0 is centred
         // at x ≈ 361.7 and slot 1 at 845.
         float spacing = (SceneW - 2 * margin) / Math.Max(1, count);
@@ -223,7 +223,7 @@ internal static partial class PlanWindow
         float gap = Math.Min(118, spacing * 0.31f);
         // In compact mode a caption is as wide as its slot minus 6, so neighbouring captions
         // cannot overlap; otherwise it is a fixed 320.
-        captionWidth = chip ? spacing - 6f : 320f;
+        captionWidth = compact ? spacing - 6f : 320f;
         for (int i = 0; i < scene.Groups.Count; i++)
         {
             var group = scene.Groups[i];
@@ -255,7 +255,7 @@ internal static partial class PlanWindow
                 // Compact mode draws no effect words; otherwise each word is kept with its mentee
                 // index, its own index, the word count and which side it is on, and gets no
                 // position here.
-                for (int k = 0; !chip && k < youth.Words.Count; k++)
+                for (int k = 0; !compact && k < youth.Words.Count; k++)
                 {
                     var word = Ui.Text(youth.Words[k], 11.5f, youth.AtRisk ? Ui.Hex("#ff9a7d") : Ui.Hex("#d7f3ef"));
                     word.style.position = Position.Absolute;
@@ -294,7 +294,7 @@ internal static partial class PlanWindow
             part.style.opacity = 0;
             stage.World.Add(part);
         }
-        foreach (var placed in stage.Groups.SelectMany(g => g.Words)) stage.World.Add(placed.Item1);
+        foreach (var word in stage.Groups.SelectMany(g => g.Words)) stage.World.Add(word.Item1);
     }
 
     static VisualElement Face(MentoringCandidate player, IReadOnlyDictionary<long, TypedValue> references,

@@ -68,7 +68,7 @@ internal static partial class PlanWindow
         return (Mathf.Clamp01((t - 0.15f - .42f * i) / 0.4f), Mathf.Clamp01((t - .45f - .42f * i) / 0.7f));
     }
 
-    static (Vector2, float) HelixPoint(Vector2 from, Vector2 to, float s, int side, float amplitude, float phase)
+    static (Vector2 Point, float Depth) HelixPoint(Vector2 from, Vector2 to, float s, int side, float amplitude, float phase)
     {
         // n is the unit normal to the line. The wave makes three full turns as s goes 0 to 1, and
         // side 1 is shifted by π so the strands mirror. The cosine comes back as a depth in
@@ -87,23 +87,23 @@ internal static partial class PlanWindow
         p.lineCap = LineCap.Round;
         for (int g = 0; g < stage.Groups.Count; g++)
         {
-            var pg = stage.Groups[g];
+            var placed = stage.Groups[g];
             (_, float flow) = Arrival(stage, g);
             if (flow <= 0) continue;
             // While any group is focused, every other group is drawn at 15%.
             float gain = stage.Focus >= 0 && stage.Focus != g ? .15f : 1;
             // Only the first two mentees get a helix, matching the two At(i) anchors that
             // MentorHover also tests.
-            for (int i = 0; i < pg.Group.Mentees.Count && i < 2; i++)
+            for (int i = 0; i < placed.Group.Mentees.Count && i < 2; i++)
             {
-                var player = pg.Group.Mentees[i];
+                var player = placed.Group.Mentees[i];
                 // In the current view, a mentee who is not at risk is drawn at 75% alpha.
-                bool impossible = !mentorProposal && !player.AtRisk;
-                Helix(p, pg.Mentor, pg.At(i), player.Effect, player.AtRisk, now, flow, gain * (impossible ? .75f : 1f));
+                bool faded = !mentorProposal && !player.AtRisk;
+                Helix(p, placed.Mentor, placed.At(i), player.Effect, player.AtRisk, now, flow, gain * (faded ? .75f : 1f));
             }
             // The pull arrow appears only once flow reaches 1, after the helices have fully grown.
-            if (pg.Group.Pull != null && flow >= 1)
-                PullLine(p, pg, now, gain);
+            if (placed.Group.Pull != null && flow >= 1)
+                PullLine(p, placed, now, gain);
         }
     }
 
@@ -112,7 +112,7 @@ internal static partial class PlanWindow
     {
         // amp drives the amplitude (7 + 9·amp), the spin speed (1.6 + amp) and the strand width.
         float amp = EffectStrength[(int)effect];
-        var expert = risk ? MentorRed : EffectColors[(int)effect];
+        var tone = risk ? MentorRed : EffectColors[(int)effect];
         float distance = (to - from).magnitude;
         // A distance of 300 gives end = 0.9, stopping the helix 30 units short of the anchor.
         float end = 1 - 30f / distance;   // the mentee's card, not her anchor
@@ -129,11 +129,11 @@ internal static partial class PlanWindow
             float s = HelixStart + (end - HelixStart) * (i + .5f) / 9;
             if (s > reach) break;
             (Vector2 a, float depth) = HelixPoint(from, to, s, 0, amplitude, phase);
-            Vector2 b = HelixPoint(from, to, s, 1, amplitude, phase).Item1;
+            Vector2 b = HelixPoint(from, to, s, 1, amplitude, phase).Point;
             // i % 3 == 1 picks rungs 1, 4 and 7; each of these is drawn as two stubs with a gap
             // from 35% to 65%.
             bool broken = risk && i % 3 == 1;
-            p.strokeColor = Ui.Faded(broken ? MentorRungGrey : expert, (.25f + .35f * Mathf.Abs(depth)) * alpha);
+            p.strokeColor = Ui.Faded(broken ? MentorRungGrey : tone, (.25f + .35f * Mathf.Abs(depth)) * alpha);
             p.lineWidth = broken ? 1 : 2;
             p.BeginPath();
             if (broken)
@@ -153,7 +153,7 @@ internal static partial class PlanWindow
         // Both strands: brightness and width follow depth.
         for (int side = 0; side < 2; side++)
         {
-            var rung = side == 1 ? expert : risk ? MentorDarkRed : MentorGold;
+            var strand = side == 1 ? tone : risk ? MentorDarkRed : MentorGold;
             // Each strand is 16 segments of four sub-steps out of 64. Every segment has its own
             // path so it can take its own colour and width, sampled half a segment ahead at its
             // midpoint.
@@ -161,18 +161,18 @@ internal static partial class PlanWindow
             {
                 float s = HelixStart + (end - HelixStart) * k / 64;
                 if (s > reach) break;
-                float bright = (HelixPoint(from, to, s + (end - HelixStart) * 4f / 64f / 2, side, amplitude, phase).Item2 + 1) / 2;
+                float bright = (HelixPoint(from, to, s + (end - HelixStart) * 4f / 64f / 2, side, amplitude, phase).Depth + 1) / 2;
                 // Width and brightness both rise with amplitude.
-                p.strokeColor = Ui.Faded(rung, (.25f + .75f * bright) * alpha);
+                p.strokeColor = Ui.Faded(strand, (.25f + .75f * bright) * alpha);
                 p.lineWidth = 1.5f + 2.5f * bright * (.6f + .6f * amp);
                 p.BeginPath();
-                p.MoveTo(HelixPoint(from, to, s, side, amplitude, phase).Item1);
+                p.MoveTo(HelixPoint(from, to, s, side, amplitude, phase).Point);
                 for (int step = 1; step <= 4; step++)
                 {
                     // Min with reach clips the last segment exactly at reach, so the strand grows
                     // smoothly rather than in segment-sized jumps.
                     float at = Mathf.Min(reach, HelixStart + (end - HelixStart) * (k + step) / 64);
-                    p.LineTo(HelixPoint(from, to, at, side, amplitude, phase).Item1);
+                    p.LineTo(HelixPoint(from, to, at, side, amplitude, phase).Point);
                 }
                 p.Stroke();
             }
@@ -252,28 +252,28 @@ internal static partial class PlanWindow
         float now = Time.unscaledTime;
         for (int g = 0; g < stage.Groups.Count; g++)
         {
-            var pg = stage.Groups[g];
+            var placed = stage.Groups[g];
             (float tutor, float flow) = Arrival(stage, g);
             float gain = stage.Focus >= 0 && stage.Focus != g ? .15f : 1;
-            foreach (var card in pg.Tutor)
+            foreach (var card in placed.Tutor)
                 card.style.opacity = Mathf.Clamp01(tutor * 1.5f) * gain;
-            foreach (var card in pg.Young)
+            foreach (var card in placed.Young)
                 card.style.opacity = EaseOut(flow) * gain;
             // Each block follows mentee i's strand 0 using the same amplitude and phase as Helix.
             // It is frozen at 0.5 of the run for a single line, otherwise at 0.2 + 0.6·line,
             // measured from HelixStart to end.
-            foreach (var (block, i, line, total, pre) in pg.Words)
+            foreach (var (block, i, line, total, onLeft) in placed.Words)
             {
-                var mentee = pg.Group.Mentees[i];
-                var anchor = pg.At(i);
+                var mentee = placed.Group.Mentees[i];
+                var anchor = placed.At(i);
                 float amp = EffectStrength[(int)mentee.Effect];
-                float span = (anchor - pg.Mentor).magnitude;
+                float span = (anchor - placed.Mentor).magnitude;
                 float end = 1 - 30f / span;   // the mentee's card
                 float frozen = HelixStart + (end - HelixStart) * (total <= 1 ? .5f : 0.2f + .6f * line);
-                (Vector2 point, float depth) = HelixPoint(pg.Mentor, anchor, frozen, 0, 7 + 9 * amp, now * (1.6f + amp));
-                // Blocks marked pre sit 170 wide plus a 16-unit gap to the left of the point; the
+                (Vector2 point, float depth) = HelixPoint(placed.Mentor, anchor, frozen, 0, 7 + 9 * amp, now * (1.6f + amp));
+                // Blocks marked onLeft sit 170 wide plus a 16-unit gap to the left of the point; the
                 // others sit 16 to the right.
-                block.style.left = pre ? point.x - 16 - 170 : point.x + 16;
+                block.style.left = onLeft ? point.x - 16 - 170 : point.x + 16;
                 block.style.top = point.y - 9;
                 // Blocks show only once fully arrived and while the strand faces front (depth >
                 // 0.15), with opacity equal to depth.
@@ -285,9 +285,9 @@ internal static partial class PlanWindow
         {
             // Lone notes start 0.2 s after the last group's 0.42 s slot and fade in over 0.5 s;
             // with three groups they begin at 1.46 s.
-            float oldLone = Time.unscaledTime - stage.Started - 0.2f - 0.42f * stage.Groups.Count;
+            float sinceLone = Time.unscaledTime - stage.Started - 0.2f - 0.42f * stage.Groups.Count;
             foreach (var card in cards)
-                card.style.opacity = Mathf.Clamp01(oldLone / .5f) * (stage.Focus >= 0 ? .15f : 1);
+                card.style.opacity = Mathf.Clamp01(sinceLone / .5f) * (stage.Focus >= 0 ? .15f : 1);
         }
         stage.Helices.MarkDirtyRepaint();
     }
