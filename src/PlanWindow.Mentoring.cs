@@ -242,22 +242,22 @@ internal static partial class PlanWindow
             // At most two mentees are drawn per tutor, however many the group holds.
             for (int j = 0; j < group.Mentees.Count && j < 2; j++)
             {
-                var youth = group.Mentees[j];
+                var mentee = group.Mentees[j];
                 var pos = placed.At(j);
                 // The at-risk red overrides the effect colour, which is looked up by the effect's
                 // integer value.
-                var ring = youth.AtRisk ? MentorRed : EffectColors[(int)youth.Effect];
+                var ring = mentee.AtRisk ? MentorRed : EffectColors[(int)mentee.Effect];
                 placed.Young.Add(SceneGlow(pos, 34, ring));
-                placed.Young.Add(Face(youth.Player, references, pos, 22, ring));
-                placed.Young.Add(Caption(youth.Player.Name, pos.x, pos.y + 38, 13.5f, Ui.White, true));
-                placed.Young.Add(Caption($"{youth.Player.Age} · {youth.Player.Position}", pos.x, pos.y + 55, 11, Ui.Hex("#8b8e93")));
-                placed.Young.Add(Caption(youth.Player.Label, pos.x, pos.y + 70, 11.5f, Ui.Hex("#b9bcc1")));
+                placed.Young.Add(Face(mentee.Player, references, pos, 22, ring));
+                placed.Young.Add(Caption(mentee.Player.Name, pos.x, pos.y + 38, 13.5f, Ui.White, true));
+                placed.Young.Add(Caption($"{mentee.Player.Age} · {mentee.Player.Position}", pos.x, pos.y + 55, 11, Ui.Hex("#8b8e93")));
+                placed.Young.Add(Caption(mentee.Player.Label, pos.x, pos.y + 70, 11.5f, Ui.Hex("#b9bcc1")));
                 // Compact mode draws no effect words; otherwise each word is kept with its mentee
                 // index, its own index, the word count and which side it is on, and gets no
                 // position here.
-                for (int k = 0; !compact && k < youth.Words.Count; k++)
+                for (int k = 0; !compact && k < mentee.Words.Count; k++)
                 {
-                    var word = Ui.Text(youth.Words[k], 11.5f, youth.AtRisk ? Ui.Hex("#ff9a7d") : Ui.Hex("#d7f3ef"));
+                    var word = Ui.Text(mentee.Words[k], 11.5f, mentee.AtRisk ? Ui.Hex("#ff9a7d") : Ui.Hex("#d7f3ef"));
                     word.style.position = Position.Absolute;
                     word.style.width = 170;
                     // Words beside a mentee to the left of the tutor align right, and the others
@@ -265,7 +265,7 @@ internal static partial class PlanWindow
                     word.style.unityTextAlign = pos.x < placed.Mentor.x ? TextAnchor.MiddleRight : TextAnchor.MiddleLeft;
                     word.pickingMode = PickingMode.Ignore;
                     word.style.opacity = 0;
-                    placed.Words.Add((word, j, k, youth.Words.Count, pos.x < placed.Mentor.x));
+                    placed.Words.Add((word, j, k, mentee.Words.Count, pos.x < placed.Mentor.x));
                 }
             }
             stage.Groups.Add(placed);
