@@ -289,12 +289,12 @@ internal static partial class PlanWindow
         }
         // Tutor parts go in before mentee parts, and all before the words, so later elements draw
         // on top.
-        foreach (var part in stage.Groups.SelectMany(g => g.Tutor.Concat(g.Young)).Concat(stage.Alone.SelectMany(a => a.Item3)))
+        foreach (var part in stage.Groups.SelectMany(g => g.Tutor.Concat(g.Young)).Concat(stage.Alone.SelectMany(a => a.Parts)))
         {
             part.style.opacity = 0;
             stage.World.Add(part);
         }
-        foreach (var word in stage.Groups.SelectMany(g => g.Words)) stage.World.Add(word.Item1);
+        foreach (var word in stage.Groups.SelectMany(g => g.Words)) stage.World.Add(word.Block);
     }
 
     static VisualElement Face(MentoringCandidate player, IReadOnlyDictionary<long, TypedValue> references,

@@ -201,7 +201,7 @@ internal static partial class PlanWindow
             // The in-flight flag is reset before any return below, so a later call can read again.
             checkingArrivals = false;
             // The dialog can close or the club be left while the read is away: a late read must not step on another club's state.
-            if (clubOwner != owner.Item1 || managerOwner != owner.Item2 || today != owner.Item3) return;
+            if (clubOwner != owner.clubOwner || managerOwner != owner.managerOwner || today != owner.today) return;
             arrivalsChecked = owner;
             var team = input.Teams.FirstOrDefault(t => t.Team.FirstTeam);
             if (team == null) return;

@@ -367,7 +367,7 @@ internal static partial class PlanWindow
         foot.style.minHeight = 52;
         foot.style.backgroundColor = Ui.Foot;
         foot.style.borderTopWidth = 1;
-        foot.style.borderTopColor = Ui.Line2;
+        foot.style.borderTopColor = Ui.FaintLine;
         return foot;
     }
 

@@ -440,9 +440,10 @@ internal static partial class PlanWindow
         public readonly List<VisualElement> Young = new List<VisualElement>();
 
         /// <summary>
-        /// Each entry pairs a label with three ints and a flag.
+        /// Each word block with its mentee, its line, the mentee's count of lines and whether it
+        /// sits left of the mentor.
         /// </summary>
-        public readonly List<ValueTuple<Label, int, int, int, bool>> Words = new List<ValueTuple<Label, int, int, int, bool>>();
+        public readonly List<(Label Block, int Mentee, int Line, int Total, bool OnLeft)> Words = new();
 
         public Vector2 A;
 
@@ -480,7 +481,7 @@ internal static partial class PlanWindow
 
         public readonly System.Collections.Generic.List<PlanWindow.PlacedGroup> Groups = new System.Collections.Generic.List<PlanWindow.PlacedGroup>();
 
-        public readonly System.Collections.Generic.List<System.ValueTuple<SceneNote, UnityEngine.Vector2, System.Collections.Generic.List<UnityEngine.UIElements.VisualElement>>> Alone = new System.Collections.Generic.List<System.ValueTuple<SceneNote, UnityEngine.Vector2, System.Collections.Generic.List<UnityEngine.UIElements.VisualElement>>>();
+        public readonly List<(SceneNote Note, Vector2 At, List<VisualElement> Parts)> Alone = new();
 
         public MentoringCandidate TipFor;
 

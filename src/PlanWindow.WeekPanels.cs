@@ -210,7 +210,7 @@ internal static partial class PlanWindow
     {
         VisualElement card = Ui.Row(height: 78f);
         card.style.alignItems = Align.Stretch;
-        Ui.Border(card, Ui.Line2, 1f);
+        Ui.Border(card, Ui.FaintLine, 1f);
         Ui.Round(card, 6f);
         card.style.overflow = Overflow.Hidden;
         VisualElement words = Ui.Column(width: 172f);
@@ -263,7 +263,7 @@ internal static partial class PlanWindow
                 line.style.transformOrigin = new TransformOrigin(Length.Percent(0f), Length.Percent(50f));
                 line.style.rotate = new Rotate(new Angle((float)(Math.Atan2(down, across) * 180 / Math.PI), AngleUnit.Degree));
                 plot.Add(line);
-                VisualElement separator = Ui.Box(width: 1f, height: 78f, back: Ui.Line2);
+                VisualElement separator = Ui.Box(width: 1f, height: 78f, back: Ui.FaintLine);
                 separator.style.position = Position.Absolute;
                 separator.style.left = width * day;
                 separator.style.top = 0f;

@@ -483,7 +483,7 @@ internal static partial class PlanWindow
         Ui.Pad(bar, 0, 14f, 0, 14f);
         bar.style.backgroundColor = Ui.BarBack;
         bar.style.borderBottomWidth = 1;
-        bar.style.borderBottomColor = Ui.Line2;
+        bar.style.borderBottomColor = Ui.FaintLine;
 
         bar.Add(Ui.Margin(Ui.Icon("game-concepts-in-possession_small", 16f), 0, 7f, 0, 0));
         bar.Add(Ui.Text("Training Assistant", 15f, Ui.White, true));

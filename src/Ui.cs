@@ -54,7 +54,7 @@ internal static class Ui
     public static readonly Color Foot = Hex("#1f1f1f");
     public static readonly Color PanelBack = Hex("#2b2b2b");
     public static readonly Color Line = Hex("#3d3d3d");
-    public static readonly Color Line2 = Hex("#2e2e2e");
+    public static readonly Color FaintLine = Hex("#2e2e2e");
     public static readonly Color Plain = Hex("#e8eaee");
     public static readonly Color Dim = Hex("#a9adb3");
     public static readonly Color Mute = Hex("#7d8187");

@@ -440,7 +440,7 @@ static class WeekView
         row.style.alignItems = Align.Stretch;
         // A highlighted row gets a gold border and tint, and its change notes are drawn as leaving
         // strips instead of changed ones.
-        Ui.Border(row, highlighted ? Ui.GoldLine : Ui.Line2);
+        Ui.Border(row, highlighted ? Ui.GoldLine : Ui.FaintLine);
         Ui.Round(row, 6);
         row.style.overflow = Overflow.Hidden;
         if (highlighted)
@@ -463,7 +463,7 @@ static class WeekView
             Ui.Grow(column);
             Ui.Pad(column, frame, 6, frame, 6);
             column.style.borderLeftWidth = 1;
-            column.style.borderLeftColor = highlighted ? Ui.Faded(Ui.Gold, 0.13f) : Ui.Line2;
+            column.style.borderLeftColor = highlighted ? Ui.Faded(Ui.Gold, 0.13f) : Ui.FaintLine;
 
             // Exactly one of gone, isToday and future is true. Only future days get a click
             // handler below.
